@@ -1,0 +1,17 @@
+using MivoNia.Core;
+
+namespace MivoNia.Reports;
+
+/// <summary>
+/// A PNG image block sized in centimetres.
+/// </summary>
+public sealed record ReportImage(byte[] Png, double WidthCm, double HeightCm,
+                                  string? Caption = null) : ReportBlock;
+
+/// <summary>
+/// A table block; Small defaults to false.
+/// </summary>
+public sealed record ReportTable(
+    IReadOnlyList<ReportColumn> Columns,
+    IReadOnlyList<IReadOnlyList<ReportCell>> Rows,
+    bool Small = false) : ReportBlock;
