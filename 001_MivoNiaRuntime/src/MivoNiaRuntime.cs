@@ -1,3 +1,5 @@
+using System.Text.Json;
+using MivoNia.Core.Configuration;
 using MivoNia.Core.Model;
 using MivoNia.Core.Site;
 using MivoNia.Modbus;
@@ -209,6 +211,67 @@ public sealed class MivoNiaRuntime : IAsyncDisposable
                 logger.LogError(exception, "Не удалось сохранить сетевые настройки");
                 Journal.Add(JournalLevel.Warning, "Система", "Не удалось сохранить сетевые настройки: " + exception.Message);
             }
+        }
+    }
+
+    /// <summary>
+    /// Записывает состав объекта из редактора (site.json) и приводит к нему группы (groups.json):
+    /// группы убранных модулей удаляются, новым модулям добавляются группы, собранный комплекс
+    /// ставится активным профилем. Вступает в силу после перезапуска.
+    /// </summary>
+    /// <param name="working">Состав из редактора.</param>
+    /// <param name="baseline">Состав, с которого редактор начинал.</param>
+    /// <param name="removed">Модули, убранные из состава или пересоздаваемые с новым профилем.</param>
+    /// <param name="added">Модель новых и пересоздаваемых модулей.</param>
+    /// <param name="complex">Собранная группа комплекса или null.</param>
+    /// <exception cref="IOException">Файл недоступен.</exception>
+    /// <exception cref="UnauthorizedAccessException">Нет прав на запись.</exception>
+    /// <exception cref="InvalidDataException">Файл групп повреждён.</exception>
+    public void SaveComposition(SiteDocument working, SiteDocument baseline, IReadOnlyList<string> removed,
+        SystemModel added, GroupProfile? complex)
+    {
+        lock (siteSync)
+        {
+            // A module the editor left as it was keeps what was saved for it meanwhile (network
+            // settings changed from the device panel).
+            for (int index = 0; index < working.Modules.Count; index++)
+            {
+                SiteModule module = working.Modules[index];
+                if (baseline.Find(module.Id) is { } before && site.Find(module.Id) is { } current
+                    && JsonSerializer.Serialize(module, ConfigJson.WriteOptions) == JsonSerializer.Serialize(before, ConfigJson.WriteOptions))
+                {
+                    working.Modules[index] = current;
+                }
+            }
+            GroupsDocument? groups = null;
+            IReadOnlyList<string> notes = [];
+            if (options.GroupsFile is { } groupsFile)
+            {
+                // The file, not the running profile, is what the next start reads. A damaged or
+                // locked file fails the save instead of being overwritten.
+                groups = JsonStore.Read<GroupsDocument>(groupsFile) is { Format: GroupsDocument.FormatName, FormatVersion: 1 } stored
+                    ? stored
+                    : Groups.Document;
+                notes = GroupRules.SyncWithComposition(groups, removed, added);
+                if (complex is not null)
+                {
+                    ComplexRules.Apply(groups, complex);
+                }
+            }
+            if (options.SiteFile is not null)
+            {
+                JsonStore.Write(options.SiteFile, working);
+            }
+            if (groups is not null && (notes.Count > 0 || complex is not null))
+            {
+                JsonStore.Write(options.GroupsFile!, groups);
+                foreach (string note in notes)
+                {
+                    Journal.Add(JournalLevel.Info, "Группы", note);
+                }
+            }
+            // Later network-settings saves of this session write the new composition, not the old.
+            site = working;
         }
     }
 

@@ -122,6 +122,13 @@ public readonly record struct DcSourceSample(double MeterV, double MeterA, doubl
 /// <summary>The time model of a DC source.</summary>
 public sealed class DcSourceModel
 {
+    public DcSourceModel(DcSourceSettings settings, Random random)
+    {
+        Settings = settings;
+        this.random = random;
+        Charge = settings.InitialCharge;
+    }
+
     public DcSourceSettings Settings { get; }
 
     /// <summary>State of charge of the battery, share of the capacity (discharges down to <see cref="MinCharge"/>).</summary>

@@ -103,9 +103,11 @@ public sealed class DemoSite : IAsyncDisposable
                     if (device.Type.Inputs[input].Auto != null) plc.SetExternalLoad(input, consumption);
 
             var host = module?.Host;
-            plc.Listen(network, module?.Port ?? 502, (byte)(module?.UnitId ?? 1), host);
+            // Ports and unit id left null in the site follow the profile, as the runtime reads them.
+            var ports = module?.Network(device.Type.Ports);
+            plc.Listen(network, ports?.Port ?? 502, (byte)(ports?.UnitId ?? 1), host);
             // Devices with ports also listen on the module's shared port.
-            if (device.Type.Ports != null && module?.SharedPort is { } sharedPort)
+            if (device.Type.Ports != null && ports?.SharedPort is { } sharedPort)
                 plc.ListenShared(network, sharedPort, host);
             plc.StartTimer(SimulationOptions.DefaultStepInterval);
             simulators.Add(plc);

@@ -73,8 +73,8 @@ public sealed class PlcSimulator : IAsyncDisposable
         }
         apparatus = type.Apparatus.Select(item => new ApparatusSim(item)).ToArray();
         meters = type.Meters.Select(meter => new MeterSim(meter)).ToArray();
-        acInputs = inputs.Where(input => input.Model.Supply != SupplyKind.Dc).ToArray();
-        acMeters = meters.Count(meter => meter.Model.Kind == MeterKind.Ac);
+        acInputs = inputs.Where(input => input.Model.Supply != SupplyKind.DC).ToArray();
+        acMeters = meters.Count(meter => meter.Model.Kind == MeterKind.AC);
         int dwords = type.Alarms?.Dwords ?? 0;
         alarmConditions = new uint[dwords];
         alarmLatched = new uint[dwords];
@@ -85,7 +85,7 @@ public sealed class PlcSimulator : IAsyncDisposable
         generator = sourceSettings.Profile == default
             ? null : new GeneratorModel(sourceSettings, random);
         dcSettings = this.options.DcSource ?? new DcSourceSettings();
-        dcModel = dcSettings.Profile == DcSourceProfile.None
+        dcModel = dcSettings.Profile == DcSourceProfile.Nominal
             ? null : new DcSourceModel(dcSettings, random);
         Bank.WriteFilter = FilterWrite;
         Bank.Written += OnWritten;
@@ -136,7 +136,7 @@ public sealed class PlcSimulator : IAsyncDisposable
         var descriptor = type.Serial;
         if (descriptor is null || descriptor.Address + descriptor.Width > type.RegisterCount)
             return;
-        if (descriptor.Type == RegisterType.InputRegister)
+        if (descriptor.Type == RegisterType.U16)
             Bank[descriptor.Address] = (ushort)Math.Min(serial, ushort.MaxValue);
         else
         {
@@ -162,7 +162,7 @@ public sealed class PlcSimulator : IAsyncDisposable
         // minutes; a shift of 65530 minutes shows the wrap 6 minutes into a run.
         uint units = (uint)((clock + ClockCounterShift).Ticks
             / TimeSpan.FromMinutes(clockDescriptor.UnitMinutes).Ticks);
-        if (clockDescriptor.Type == RegisterType.InputRegister)
+        if (clockDescriptor.Type == RegisterType.U16)
             Bank[clockDescriptor.Address] = (ushort)units;
         else
         {
@@ -174,7 +174,7 @@ public sealed class PlcSimulator : IAsyncDisposable
 
     /// <summary>Номинальная мощность вводов переменного тока, кВт (не меньше 1).</summary>
     public double DefaultRatedPowerKw =>
-        Math.Max(1, inputs.Where(input => input.Model.Supply != SupplyKind.Dc)
+        Math.Max(1, inputs.Where(input => input.Model.Supply != SupplyKind.DC)
             .Sum(input => input.Model.NominalPowerW) / 1000.0);
 
     /// <summary>Текущие параметры тестового источника — для панели средства проверки.</summary>
@@ -225,7 +225,7 @@ public sealed class PlcSimulator : IAsyncDisposable
         lock (sync)
         {
             dcSettings = settings;
-            dcModel = settings.Profile == DcSourceProfile.None
+            dcModel = settings.Profile == DcSourceProfile.Nominal
                 ? null : new DcSourceModel(settings, random);
             dcSample = null;
             // A zero-length step fills the registers before the first poll.
@@ -591,7 +591,7 @@ public sealed class PlcSimulator : IAsyncDisposable
             PublishApparatus();
             PublishInputs();
         }
-        Write($"{apparatus[item].Model.Name}: {LowerFirst(ApparatusViews.PositionText(apparatus[item].Model.View, closed ? ApparatusPosition.Closed : ApparatusPosition.Open))} на месте.");
+        Write($"{apparatus[item].Model.Name}: {LowerFirst(ApparatusViews.PositionText(apparatus[item].Model.View, closed ? ApparatusPosition.On : ApparatusPosition.Off))} на месте.");
     }
 
     public void SetEarthed(int item, bool earthed)
@@ -726,13 +726,13 @@ public sealed class PlcSimulator : IAsyncDisposable
                 {
                     item.Closed = target;
                     item.Target = null;
-                    events.Add($"{model.Name}: {LowerFirst(ApparatusViews.PositionText(model.View, target ? ApparatusPosition.Closed : ApparatusPosition.Open))}.");
+                    events.Add($"{model.Name}: {LowerFirst(ApparatusViews.PositionText(model.View, target ? ApparatusPosition.On : ApparatusPosition.Off))}.");
                 }
                 // защита отключает аппарат, если у него нет состояния «включен, защита»
                 if (item.Closed && item.Target is null && !TripsKeepOn(model) && model.Alarms.Any(IsLatched))
                 {
                     item.Closed = false;
-                    events.Add($"{model.Name}: {LowerFirst(ApparatusViews.PositionText(model.View, ApparatusPosition.Open))} защитой.");
+                    events.Add($"{model.Name}: {LowerFirst(ApparatusViews.PositionText(model.View, ApparatusPosition.Off))} защитой.");
                 }
             }
             // Switch locks are rebuilt before hidden steps and pending masks are applied, so a
@@ -911,7 +911,7 @@ public sealed class PlcSimulator : IAsyncDisposable
         // A forced code decides whether the fan runs by its position in the state table, whatever
         // the phase.
         bool running = fan.Forced is { } forced
-            ? fan.Model.StateEnum.Find(forced)?.Position == ApparatusPosition.Closed
+            ? fan.Model.StateEnum.Find(forced)?.Position == ApparatusPosition.On
             : fan.Phase is FanPhase.Run or FanPhase.Cool;
         // медленный дрейф тока вокруг номинала
         fan.DriftLeftS -= dt;
@@ -953,7 +953,7 @@ public sealed class PlcSimulator : IAsyncDisposable
 
     private void StepDcSource(double dt)
     {
-        dcConductance = inputs.Where(input => input.Model.Supply == SupplyKind.Dc)
+        dcConductance = inputs.Where(input => input.Model.Supply == SupplyKind.DC)
             .Sum(input => Conductance(input));
         dcSample = dcModel!.Step(dt, dcConductance);
     }
@@ -1020,7 +1020,7 @@ public sealed class PlcSimulator : IAsyncDisposable
         if (sample.Tripped)
         {
             // источник отключен: значения нулевые, коэффициент мощности 1
-            values[(int)Quantity.HelpCos] = 1;
+            values[(int)Quantity.PF] = 1;
             return values;
         }
         // Power follows the square of the voltage. At 0.9 of rated voltage, P and Q are scaled by
@@ -1035,20 +1035,20 @@ public sealed class PlcSimulator : IAsyncDisposable
         // Current comes from apparent power: I = S·1000 / (√3·U). For example, 100 kVA at 400 V
         // gives about 144.3 A. Line voltages of 1 V or less give zero current.
         double currentA = sample.ULine > 1 ? bigS * 1000 / (Math.Sqrt(3) * sample.ULine) : 0;
-        values[(int)Quantity.UA] = sample.Ua;
-        values[(int)Quantity.UB] = sample.Ub;
-        values[(int)Quantity.UC] = sample.Uc;
-        values[(int)Quantity.UAb] = sample.Uab;
-        values[(int)Quantity.UBc] = sample.Ubc;
-        values[(int)Quantity.UCa] = sample.Uca;
-        values[(int)Quantity.IA] = currentA * (1 + Noise(1));
-        values[(int)Quantity.IB] = currentA * (1 + Noise(1));
-        values[(int)Quantity.IC] = currentA * (1 + Noise(1));
+        values[(int)Quantity.Ua] = sample.Ua;
+        values[(int)Quantity.Ub] = sample.Ub;
+        values[(int)Quantity.Uc] = sample.Uc;
+        values[(int)Quantity.Uab] = sample.Uab;
+        values[(int)Quantity.Ubc] = sample.Ubc;
+        values[(int)Quantity.Uca] = sample.Uca;
+        values[(int)Quantity.Ia] = currentA * (1 + Noise(1));
+        values[(int)Quantity.Ib] = currentA * (1 + Noise(1));
+        values[(int)Quantity.Ic] = currentA * (1 + Noise(1));
         values[(int)Quantity.P] = kw;
         values[(int)Quantity.Q] = kvar;
         values[(int)Quantity.S] = bigS;
-        values[(int)Quantity.HelpF] = sample.F;
-        values[(int)Quantity.HelpCos] = bigS > 0.001 ? kw / bigS : 1;
+        values[(int)Quantity.F] = sample.F;
+        values[(int)Quantity.PF] = bigS > 0.001 ? kw / bigS : 1;
         WriteThd(values, sample.ThdUa, sample.ThdUb, sample.ThdUc, kw, kvar, sourceSettings.RatedPowerKw);
         return values;
     }
@@ -1071,9 +1071,9 @@ public sealed class PlcSimulator : IAsyncDisposable
         // and the factor is 1 − 0.4·0.6 = 0.76. For Q = −60 it is 1 + 0.8·0.6 = 1.48.
         double factor = loaded ? 1 - 0.4 * Math.Max(0, kvar) / power
             + 0.8 * Math.Max(0, -kvar) / power : 0;
-        values[(int)Quantity.ThdNa] = Math.Max(0, thdUa * factor * (1 + Noise(2)));
-        values[(int)Quantity.ThdNb] = Math.Max(0, thdUb * factor * (1 + Noise(2)));
-        values[(int)Quantity.ThdNc] = Math.Max(0, thdUc * factor * (1 + Noise(2)));
+        values[(int)Quantity.ThdIa] = Math.Max(0, thdUa * factor * (1 + Noise(2)));
+        values[(int)Quantity.ThdIb] = Math.Max(0, thdUb * factor * (1 + Noise(2)));
+        values[(int)Quantity.ThdIc] = Math.Max(0, thdUc * factor * (1 + Noise(2)));
     }
 
     private ModbusExceptionCode? FilterWrite(int start, int count)
@@ -1152,7 +1152,7 @@ public sealed class PlcSimulator : IAsyncDisposable
                 }
                 input.PendingMask = values2;
                 input.PendingAt = clock + options.StepResponseDelay;
-                string raw = mask.Unit == MaskUnit.Words
+                string raw = mask.Unit == MaskUnit.Word
                     ? string.Join(" ", StepMask.Encode(values2, mask, type.ByteOrder).Select(word => $"0x{word:X4}"))
                     : string.Join(" ", values2.Select(value => $"0x{value:X8}"));
                 events.Add($"{model.Name}: принята маска {raw}.");
@@ -1166,8 +1166,8 @@ public sealed class PlcSimulator : IAsyncDisposable
                 var words = Bank.ReadRange(command.Address, command.Length);
                 // Words must match the On or Off pattern exactly, and On is checked first. Any
                 // other value is ignored without a log entry.
-                var requested = command.On is not null && words.SequenceEqual(command.On) ? ApparatusCommand.Close
-                    : words.SequenceEqual(command.Off) ? ApparatusCommand.Open
+                var requested = command.On is not null && words.SequenceEqual(command.On) ? ApparatusCommand.On
+                    : words.SequenceEqual(command.Off) ? ApparatusCommand.Off
                     : (ApparatusCommand?)null;
                 if (requested is { } value)
                     events.Add(item.Model.View == ApparatusView.Fan ? CommandFan(item, value) : RequestSwitch(item, value));
@@ -1180,8 +1180,8 @@ public sealed class PlcSimulator : IAsyncDisposable
                 bool on = word is not null and not 0;
                 // The mode changes only between Auto and AutoRemote. Any other mode stays as it
                 // is.
-                if (on && mode == ControlMode.Auto) mode = ControlMode.AutoRemote;
-                if (!on && mode == ControlMode.AutoRemote) mode = ControlMode.Auto;
+                if (on && mode == ControlMode.Remote) mode = ControlMode.RemoteAuto;
+                if (!on && mode == ControlMode.RemoteAuto) mode = ControlMode.Remote;
                 PublishControlMode();
                 events.Add($"{input.Model.Name}: режим АВТО {(on ? "включён" : "отключён")}.");
             }
@@ -1202,7 +1202,7 @@ public sealed class PlcSimulator : IAsyncDisposable
         if (Number(setpoint) is not { } value)
             return $"Задание нагрузки «{setpoint.Name}» не число — не отработано.";
         // задание только с дистанционным управлением, если параметр того требует
-        if (setpoint.Write == ParameterWrite.Local && !StateTexts.IsRemote(mode))
+        if (setpoint.Write == ParameterWrite.Remote && !StateTexts.IsRemote(mode))
             return $"Задание нагрузки проигнорировано — {StateTexts.ToText(mode)}.";
         // The target is kept in watts. A setpoint in "Вт" is used as is; any other unit is read as
         // kilowatts. For example, 150 kW gives 150000 W.
@@ -1275,9 +1275,9 @@ public sealed class PlcSimulator : IAsyncDisposable
             {
                 if (parameter.Role == ParameterRole.PurgeTime)
                     SetInitial(parameter, 30);
-                else if (parameter.Role == ParameterRole.Current)
+                else if (parameter.Role == ParameterRole.NominalCurrent)
                     SetInitial(parameter, 12);
-                else if (parameter.Role == ParameterRole.Threshold && parameter.Unit == "%" &&
+                else if (parameter.Role == ParameterRole.Setting && parameter.Unit == "%" &&
                     PercentBound(parameter.Name) is { } bound)
                     SetInitial(parameter, bound);
             }
@@ -1344,7 +1344,7 @@ public sealed class PlcSimulator : IAsyncDisposable
 
     /// <summary>Есть ли у аппарата состояние «включен, защита»: тогда защита его не отключает.</summary>
     private static bool TripsKeepOn(ApparatusModel model) => model.StateEnum.Values.Any(
-        value => value.Position == ApparatusPosition.Closed && value.Status == ApparatusStatus.Tripped);
+        value => value.Position == ApparatusPosition.On && value.Status == ApparatusStatus.Alarm);
 
     private ushort StateCode(ApparatusSim item)
     {
@@ -1358,10 +1358,10 @@ public sealed class PlcSimulator : IAsyncDisposable
         {
             ushort? fanCode = item.Phase switch
             {
-                FanPhase.WaitOpen => CodeOf(states, ApparatusPosition.Opening, ApparatusStatus.Normal),
-                FanPhase.Run => CodeOf(states, ApparatusPosition.Closed, ApparatusStatus.Normal),
-                FanPhase.Cool => CodeOf(states, ApparatusPosition.Closed, ApparatusStatus.Purging),
-                _ => CodeOf(states, ApparatusPosition.Open, ApparatusStatus.Normal),
+                FanPhase.WaitOpen => CodeOf(states, ApparatusPosition.SwitchingOn, ApparatusStatus.Normal),
+                FanPhase.Run => CodeOf(states, ApparatusPosition.On, ApparatusStatus.Normal),
+                FanPhase.Cool => CodeOf(states, ApparatusPosition.On, ApparatusStatus.Info),
+                _ => CodeOf(states, ApparatusPosition.Off, ApparatusStatus.Normal),
             };
             return fanCode ?? 0xFFFF;
         }
@@ -1370,19 +1370,19 @@ public sealed class PlcSimulator : IAsyncDisposable
             // During a pending close, the first matching code is shown until CheckUntil and the
             // last one after it.
             ushort? code = target
-                ? CodeOf(states, ApparatusPosition.Opening, ApparatusStatus.Normal, clock >= item.CheckUntil)
-                : CodeOf(states, ApparatusPosition.Closing, ApparatusStatus.Normal);
+                ? CodeOf(states, ApparatusPosition.SwitchingOn, ApparatusStatus.Normal, clock >= item.CheckUntil)
+                : CodeOf(states, ApparatusPosition.SwitchingOff, ApparatusStatus.Normal);
             return code ?? 0xFFFF;
         }
-        var position = item.Closed ? ApparatusPosition.Closed : ApparatusPosition.Open;
+        var position = item.Closed ? ApparatusPosition.On : ApparatusPosition.Off;
         if (model.Alarms.Any(IsLatched))
         {
-            var trip = CodeOf(states, position, ApparatusStatus.Tripped);
-            return trip ?? CodeOf(states, ApparatusPosition.None, ApparatusStatus.Tripped) ?? 0xFFFF;
+            var trip = CodeOf(states, position, ApparatusStatus.Alarm);
+            return trip ?? CodeOf(states, ApparatusPosition.Unknown, ApparatusStatus.Alarm) ?? 0xFFFF;
         }
         // общая блокировка автоматов
         bool locked = breakersLocked && model.View == ApparatusView.Breaker;
-        return CodeOf(states, position, locked ? ApparatusStatus.Blocked : ApparatusStatus.Normal) ?? 0xFFFF;
+        return CodeOf(states, position, locked ? ApparatusStatus.Locked : ApparatusStatus.Normal) ?? 0xFFFF;
     }
 
     /// <summary>
@@ -1393,7 +1393,7 @@ public sealed class PlcSimulator : IAsyncDisposable
     private string RequestSwitch(ApparatusSim item, ApparatusCommand command)
     {
         var model = item.Model;
-        bool closing = command == ApparatusCommand.Close;
+        bool closing = command == ApparatusCommand.On;
         string name = closing ? "включения" : "отключения";
         var state = model.StateEnum.Find(StateCode(item));
         // A command is accepted only when the current state's code lists that same command.
@@ -1420,7 +1420,7 @@ public sealed class PlcSimulator : IAsyncDisposable
     /// </summary>
     private string CommandFan(ApparatusSim fan, ApparatusCommand command)
     {
-        if (command == ApparatusCommand.Close)
+        if (command == ApparatusCommand.On)
         {
             fan.ManualRun = true;
             return $"{fan.Model.Name}: команда пуска.";
@@ -1463,9 +1463,9 @@ public sealed class PlcSimulator : IAsyncDisposable
         {
             var state = item.Model.StateEnum.Find(StateCode(item));
             // секции питаются только через включенный аппарат (кроме выключателя — без аварии)
-            bool closed = item.Model.View == ApparatusView.Switch
-                ? state?.Position == ApparatusPosition.Closed
-                : state?.Position == ApparatusPosition.Closed && state.Status == ApparatusStatus.Normal;
+            bool closed = item.Model.View == ApparatusView.Kso
+                ? state?.Position == ApparatusPosition.On
+                : state?.Position == ApparatusPosition.On && state.Status == ApparatusStatus.Normal;
             if (!closed) Block(item.Model.Sections);
         }
     }
@@ -1509,7 +1509,7 @@ public sealed class PlcSimulator : IAsyncDisposable
         // Precedence: hidden, then fault, then blocked by apparatus position, then on or off.
         if (input.Hidden[index]) return StepState.Hidden;
         if (input.Fault[index] is { } fault) return fault;
-        if (input.Blocked[index]) return StepState.WithdrawnAsync; // ступень блокирована положением аппарата
+        if (input.Blocked[index]) return StepState.Locked; // ступень блокирована положением аппарата
         return input.Actual[index] ? StepState.On : StepState.Off;
     }
 
@@ -1585,7 +1585,7 @@ public sealed class PlcSimulator : IAsyncDisposable
                 Bank[model.Address + voff] = meter.Disconnected ? (ushort)999 : meter.WiringCode;
             if (meterType.PhaseOrderOffset is { } poff)
                 Bank[model.Address + poff] = type.Codes.TryGetCode(
-                    meter.Disconnected ? PhaseOrder.Mixed : PhaseOrder.Direct, out ushort code) ? code : (ushort)1;
+                    meter.Disconnected ? PhaseOrder.Disconnected : PhaseOrder.Abc, out ushort code) ? code : (ushort)1;
             PublishRefresh(meter);
             // с тестовым источником: основной блок и блок искажений — секундные средние,
             // быстрый блок — мгновенные значения
@@ -1701,14 +1701,14 @@ public sealed class PlcSimulator : IAsyncDisposable
         {
             values[(int)quantity] = quantity switch
             {
-                Quantity.UA or Quantity.UB or Quantity.UC => voltageV / Math.Sqrt(3) * (1 + Noise(1)),
-                Quantity.UAb or Quantity.UBc or Quantity.UCa => voltageNow * (1 + Noise(0.5)),
-                Quantity.IA or Quantity.IB or Quantity.IC => currentA * (1 + Noise(2)),
+                Quantity.Ua or Quantity.Ub or Quantity.Uc => voltageV / Math.Sqrt(3) * (1 + Noise(1)),
+                Quantity.Uab or Quantity.Ubc or Quantity.Uca => voltageNow * (1 + Noise(0.5)),
+                Quantity.Ia or Quantity.Ib or Quantity.Ic => currentA * (1 + Noise(2)),
                 Quantity.P => fastKw,
                 Quantity.Q => fastKvar,
                 Quantity.S => fastS,
-                Quantity.HelpF => sourceSettings.RatedFrequencyHz * (1 + Noise(0.4)),
-                Quantity.HelpCos => fastS > 0.001 ? fastKw / fastS : 1,
+                Quantity.F => sourceSettings.RatedFrequencyHz * (1 + Noise(0.4)),
+                Quantity.PF => fastS > 0.001 ? fastKw / fastS : 1,
                 _ => 0,
             };
         }
@@ -1728,19 +1728,19 @@ public sealed class PlcSimulator : IAsyncDisposable
             int offset = baseAddress + reg.Offset;
             switch (block.Type)
             {
-                case RegisterType.InputRegister:
+                case RegisterType.U16:
                     Bank[offset] = (ushort)Math.Clamp(Math.Round(raw), 0, ushort.MaxValue);
                     break;
-                case RegisterType.HoldingFloat32:
+                case RegisterType.F32:
                     WriteF32(offset, (float)raw);
                     break;
-                case RegisterType.HoldingInt16:
+                case RegisterType.I16:
                     Bank[offset] = (ushort)(short)Math.Clamp(Math.Round(raw), short.MinValue, short.MaxValue);
                     break;
-                case RegisterType.HoldingUInt32:
+                case RegisterType.U32:
                     WriteU32(offset, (uint)Math.Clamp(Math.Round(raw), 0, uint.MaxValue));
                     break;
-                case RegisterType.HoldingInt32:
+                case RegisterType.I32:
                     WriteU32(offset, (uint)(int)Math.Clamp(Math.Round(raw), int.MinValue, int.MaxValue));
                     break;
             }
@@ -1755,7 +1755,7 @@ public sealed class PlcSimulator : IAsyncDisposable
         {
             // In word units, each dword takes one register and keeps only its low 16 bits.
             // Otherwise it takes two registers.
-            if (block.Unit == MaskUnit.Words)
+            if (block.Unit == MaskUnit.Word)
                 Bank[block.Address + dword] = (ushort)alarmLatched[dword];
             else
                 WriteU32(block.Address + dword * 2, alarmLatched[dword]);
@@ -1767,13 +1767,13 @@ public sealed class PlcSimulator : IAsyncDisposable
         double raw = value / register.Scale;
         switch (register.Type)
         {
-            case RegisterType.HoldingFloat32:
+            case RegisterType.F32:
                 WriteF32(register.Address, (float)raw);
                 break;
-            case RegisterType.InputRegister:
+            case RegisterType.U16:
                 Bank[register.Address] = (ushort)Math.Clamp(Math.Round(raw), 0, ushort.MaxValue);
                 break;
-            case RegisterType.HoldingInt16:
+            case RegisterType.I16:
                 Bank[register.Address] = (ushort)(short)Math.Clamp(Math.Round(raw), short.MinValue, short.MaxValue);
                 break;
             default:
@@ -1928,7 +1928,7 @@ public sealed class PlcSimulator : IAsyncDisposable
     /// <summary>Номинальный ток вентилятора, А: уставка тока; без уставки — 12 А.</summary>
     private double NominalCurrent(ApparatusSim fan)
     {
-        double current = fan.Model.Settings.FirstOrDefault(item => item.Role == ParameterRole.Current)
+        double current = fan.Model.Settings.FirstOrDefault(item => item.Role == ParameterRole.NominalCurrent)
             is { } currentParam ? Number(currentParam) ?? 12 : 12;
         // Unreadable, zero or negative settings give 12 A.
         return current > 0 ? current : 12;

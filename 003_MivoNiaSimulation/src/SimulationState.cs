@@ -1,4 +1,3 @@
-using MivoNia.Core.Catalog;
 using MivoNia.Core.Codes;
 
 namespace MivoNia.Simulation;

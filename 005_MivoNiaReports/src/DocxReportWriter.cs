@@ -250,7 +250,7 @@ public static partial class DocxReportWriter
                 case ReportParagraph paragraph:
                     body.Append(new Paragraph(TextRuns(
                         paragraph.Text,
-                        paragraph.Tone != Tone.Neutral ? ReportLook.ToneColor(paragraph.Tone) : paragraph.Small ? "5B6778" : null,
+                        paragraph.Tone != Tone.None ? ReportLook.ToneColor(paragraph.Tone) : paragraph.Small ? "5B6778" : null,
                         paragraph.Small ? 8 : null,
                         paragraph.Bold)));
                     break;
@@ -304,7 +304,7 @@ public static partial class DocxReportWriter
                 }
                 label.Append(labelParagraph);
                 var value = Cell(widths[1]);
-                value.Append(CellParagraph(field?.Value ?? string.Empty, field is not null && field.Tone != Tone.Neutral ? ReportLook.ToneColor(field.Tone) : null, size: 8.5));
+                value.Append(CellParagraph(field?.Value ?? string.Empty, field is not null && field.Tone != Tone.None ? ReportLook.ToneColor(field.Tone) : null, size: 8.5));
                 var gap = Cell(widths[2]);
                 // The empty paragraph is required, because a cell with no paragraph is invalid.
                 gap.Append(new Paragraph());
@@ -484,7 +484,7 @@ public static partial class DocxReportWriter
                 var label = Cell(widths[0]);
                 label.Append(CellParagraph(field.Label, color: "5B6778", size: 8.5));
                 var value = Cell(widths[1]);
-                value.Append(CellParagraph(field.Value, field.Tone != Tone.Neutral ? ReportLook.ToneColor(field.Tone) : null, 8.5));
+                value.Append(CellParagraph(field.Value, field.Tone != Tone.None ? ReportLook.ToneColor(field.Tone) : null, 8.5));
                 tableRow.Append(label, value);
                 table.Append(tableRow);
             }
@@ -518,8 +518,8 @@ public static partial class DocxReportWriter
                     var cell = Cell(widths[column], new TableCellBorders { BottomBorder = Line<BottomBorder>(0.4, "DCE2EA") });
                     // Rows shorter than the column list are padded with empty neutral cells. Cells
                     // past the last column are never written.
-                    var text = column < row.Count ? row[column] : new ReportCell(string.Empty, Tone.Neutral, false);
-                    cell.Append(CellParagraph(text.Text, text.Tone != Tone.Neutral ? ReportLook.ToneColor(text.Tone) : null, fontSize, text.Bold, block.Columns[column].Align));
+                    var text = column < row.Count ? row[column] : new ReportCell(string.Empty, Tone.None, false);
+                    cell.Append(CellParagraph(text.Text, text.Tone != Tone.None ? ReportLook.ToneColor(text.Tone) : null, fontSize, text.Bold, block.Columns[column].Align));
                     tableRow.Append(cell);
                 }
 
@@ -578,6 +578,58 @@ public static partial class DocxReportWriter
         }
 
         /// <summary>
+        /// Bloque de firmas, una fila por firmante alineada abajo: el cargo en negrita
+        /// con el puesto debajo, la línea de firma con su leyenda y el nombre.
+        /// </summary>
+        private void AddSignatures(ReportSignatures block)
+        {
+            // A table with no rows is invalid, so an empty list adds nothing.
+            if (block.Signers.Count == 0)
+            {
+                return;
+            }
+
+            double[] widths = [6.5, 5.0, 6.0];
+            var table = NewTable(widths, vertical: 40, horizontal: 0);
+            TableCell SignerCell(double width)
+            {
+                // 10 pt above each signer and 6 pt right of each column, as in the PDF.
+                var cell = Cell(width, vertical: TableVerticalAlignmentValues.Bottom);
+                cell.TableCellProperties!.TableCellMargin = new TableCellMargin
+                {
+                    TopMargin = new TopMargin { Width = "200", Type = TableWidthUnitValues.Dxa },
+                    RightMargin = new RightMargin { Width = "120", Type = TableWidthUnitValues.Dxa },
+                };
+                return cell;
+            }
+
+            foreach (var signer in block.Signers)
+            {
+                var role = SignerCell(widths[0]);
+                role.Append(CellParagraph(signer.Role, bold: true));
+                if (!string.IsNullOrWhiteSpace(signer.Position))
+                {
+                    role.Append(CellParagraph(signer.Position, color: "5B6778", size: 7.5));
+                }
+
+                // The single space gives the paragraph a line, so its bottom rule is the
+                // signature line.
+                var line = SignerCell(widths[1]);
+                var rule = CellParagraph(" ");
+                rule.ParagraphProperties!.ParagraphBorders = new ParagraphBorders { BottomBorder = Line<BottomBorder>(0.5, "1A1F26") };
+                line.Append(rule, CellParagraph("подпись", color: "5B6778", size: 7.5, align: ReportAlign.Center));
+
+                var name = SignerCell(widths[2]);
+                name.Append(CellParagraph(string.IsNullOrWhiteSpace(signer.Name) ? "____________________" : signer.Name));
+
+                table.Append(new TableRow(new TableRowProperties(new CantSplit()), role, line, name));
+            }
+
+            body.Append(table);
+            Spacer(6);
+        }
+
+        /// <summary>
         /// Tabla de ancho fijo con márgenes de celda verticales y horizontales en
         /// twips y una columna de rejilla por cada ancho.
         /// </summary>
@@ -596,7 +648,7 @@ public static partial class DocxReportWriter
         /// Párrafo de celda sin espacio posterior, con interlineado sencillo y la
         /// alineación de la columna.
         /// </summary>
-        private static Paragraph CellParagraph(string text, string? color = null, double size = 8.5, bool bold = false, ReportAlign align = ReportAlign.Left) => new(
+        private static Paragraph CellParagraph(string text, string? color = null, double size = 8.5, bool bold = false, ReportAlign align = ReportAlign.Left) => Para(
             new ParagraphProperties
             {
                 SpacingBetweenLines = new SpacingBetweenLines { After = "0", Line = "240", LineRule = LineSpacingRuleValues.Auto },
@@ -730,8 +782,8 @@ public static partial class DocxReportWriter
                             new Drawing.Stretch(new Drawing.FillRectangle())),
                         new Pictures.ShapeProperties(
                             new Drawing.Transform2D(new Drawing.Offset { X = 0L, Y = 0L }, new Drawing.Extents { Cx = width, Cy = height }),
-                            new Drawing.PresetGeometry(new Drawing.AdjustValueList()) { Preset = Drawing.ShapeTypeValues.Rectangle }))
-                    { Uri = "http://schemas.openxmlformats.org/drawingml/2006/picture" })))
+                            new Drawing.PresetGeometry(new Drawing.AdjustValueList()) { Preset = Drawing.ShapeTypeValues.Rectangle })))
+                    { Uri = "http://schemas.openxmlformats.org/drawingml/2006/picture" }))
                 { DistanceFromTop = 0U, DistanceFromBottom = 0U, DistanceFromLeft = 0U, DistanceFromRight = 0U });
         }
 

@@ -1,10 +1,14 @@
 using MivoNia.Core;
-using MigraDoc.DocumentObjectModel;
-using MigraDoc.DocumentObjectModel.Shapes;
-using MigraDoc.DocumentObjectModel.Tables;
-using MigraDoc.Rendering;
-using PdfSharp.Drawing;
-using PdfSharp.Pdf;
+using MigraDocCore.DocumentObjectModel;
+using MigraDocCore.DocumentObjectModel.Shapes;
+using MigraDocCore.DocumentObjectModel.Tables;
+using MigraDocCore.Rendering;
+using PdfSharpCore.Drawing;
+using PdfSharpCore.Pdf;
+using PdfSharpCore.Utils;
+using SixLabors.ImageSharp.PixelFormats;
+using Images = MigraDocCore.DocumentObjectModel.MigraDoc.DocumentObjectModel.Shapes.ImageSource;
+using TextFormat = MigraDocCore.DocumentObjectModel.TextFormat;
 
 namespace MivoNia.Reports;
 
@@ -31,7 +35,7 @@ public static class PdfReportWriter
     public static void Write(ReportDocument report, Stream stream)
     {
         ReportFonts.Install();
-        var renderer = new PdfDocumentRenderer { Document = Build(report) };
+        var renderer = new PdfDocumentRenderer(unicode: true) { Document = Build(report) };
         renderer.RenderDocument();
         PdfDocument pages = renderer.PdfDocument;
         string? watermark = report.Watermark;
@@ -65,7 +69,7 @@ public static class PdfReportWriter
         // page, toward the upper right corner. On A4 (595 × 842 pt) atan2(842, 595) is about
         // 54.8°, so the rotation is about −54.8°.
         graphics.RotateTransform(-Math.Atan2(height, width) * 180 / Math.PI);
-        var font = new XFont("Arial", 150, XFontStyleEx.Bold);
+        var font = new XFont("Arial", 150, XFontStyle.Bold);
         byte[] ink = Convert.FromHexString("5B6778");
         // Alpha 46 of 255 is about 18 % opacity, light enough to read the report through it. The
         // ink is the same secondary text colour that the styles set with Rgb("5B6778").
@@ -353,7 +357,7 @@ public static class PdfReportWriter
             label.Format.Font.Color = Rgb("5B6778");
             Paragraph value = AddText(row.Cells[1].AddParagraph(), field.Value);
             value.Style = CellStyle;
-            if (field.Tone != Tone.Ok)
+            if (field.Tone != Tone.None)
             {
                 value.Format.Font.Color = Rgb(ReportLook.ToneColor(field.Tone));
             }
@@ -427,7 +431,7 @@ public static class PdfReportWriter
             paragraph.Style = SmallStyle;
         }
 
-        if (block.Tone != Tone.Ok)
+        if (block.Tone != Tone.None)
         {
             paragraph.Format.Font.Color = Rgb(ReportLook.ToneColor(block.Tone));
         }
@@ -463,7 +467,7 @@ public static class PdfReportWriter
             label.Format.Font.Color = Rgb("5B6778");
             Paragraph value = AddText(row.Cells[1].AddParagraph(), field.Value);
             value.Style = CellStyle;
-            if (field.Tone != Tone.Ok)
+            if (field.Tone != Tone.None)
             {
                 value.Format.Font.Color = Rgb(ReportLook.ToneColor(field.Tone));
             }
@@ -517,7 +521,7 @@ public static class PdfReportWriter
                 Paragraph cell = AddText(row.Cells[c].AddParagraph(), source.Text);
                 cell.Style = cellStyle;
                 cell.Format.Alignment = Align(block.Columns[c].Align);
-                if (source.Tone != Tone.Ok)
+                if (source.Tone != Tone.None)
                 {
                     cell.Format.Font.Color = Rgb(ReportLook.ToneColor(source.Tone));
                 }
@@ -672,10 +676,14 @@ public static class PdfReportWriter
     }
 
     /// <summary>
-    /// MigraDoc accepts image data inline under a "base64:" prefix where a file name would go.
+    /// MigraDocCore takes image data as a source read from the bytes, decoded through ImageSharp.
+    /// The name is the hash of the bytes, so only identical images share one PDF image.
     /// </summary>
-    private static string ImageSource(byte[] data) =>
-        "base64:" + Convert.ToBase64String(data);
+    private static Images.IImageSource ImageSource(byte[] data)
+    {
+        Images.ImageSourceImpl ??= new ImageSharpImageSource<Rgba32>();
+        return Images.FromBinary(Convert.ToHexString(System.Security.Cryptography.SHA256.HashData(data)), () => data, 100);
+    }
 
     private static ParagraphAlignment Align(ReportAlign align) => align switch
     {

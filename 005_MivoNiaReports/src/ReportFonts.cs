@@ -1,5 +1,5 @@
 using System.Collections.Concurrent;
-using PdfSharp.Fonts;
+using PdfSharpCore.Fonts;
 
 /*
  * Встроенный шрифт для отчётов.
@@ -63,9 +63,10 @@ internal sealed class ReportFonts : IFontResolver
                 return;
             }
 
-            // A resolver already set elsewhere is left in place. The flag is still set, so later
-            // calls never replace it.
-            if (GlobalFontSettings.FontResolver is null)
+            // A resolver already set elsewhere is left in place; PdfSharpCore's own default, which
+            // searches the system fonts, is replaced. The flag is still set, so later calls never
+            // replace it.
+            if (GlobalFontSettings.FontResolver is null or PdfSharpCore.Utils.FontResolver)
             {
                 GlobalFontSettings.FontResolver = new ReportFonts();
             }
@@ -73,6 +74,8 @@ internal sealed class ReportFonts : IFontResolver
             installed = true;
         }
     }
+
+    public string DefaultFontName => ReportFontFiles.Family;
 
     public FontResolverInfo ResolveTypeface(string familyName, bool bold, bool italic)
     {

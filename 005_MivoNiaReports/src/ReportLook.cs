@@ -104,7 +104,7 @@ internal static class ReportLook
         Tone.Success => Success,
         Tone.Danger => Danger,
         Tone.Warning => Warning,
-        Tone.Muted => Muted,
+        Tone.Neutral => Muted,
         _ => Text,
     };
 

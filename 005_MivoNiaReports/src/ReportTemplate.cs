@@ -58,18 +58,18 @@ public abstract record ReportBlock;
 public sealed record ReportHeading(string Text, int Level = 1) : ReportBlock;
 
 /// <summary>Абзац текста в цвете тона.</summary>
-public sealed record ReportParagraph(string Text, Tone Tone = Tone.Default,
+public sealed record ReportParagraph(string Text, Tone Tone = Tone.None,
     bool Bold = false, bool Small = false) : ReportBlock;
 
 /// <summary>Блок с парами «Подпись — Значение».</summary>
 public sealed record ReportFields(IReadOnlyList<ReportField> Rows) : ReportBlock;
 
 /// <summary>Строка блока полей: значение окрашено тоном.</summary>
-public sealed record ReportField(string Label, string Value, Tone Tone = Tone.Default);
+public sealed record ReportField(string Label, string Value, Tone Tone = Tone.None);
 
 /// <summary>Графа таблицы: заголовок, относительная ширина и выравнивание.</summary>
 public sealed record ReportColumn(string Header, double Weight,
     ReportAlign Align = ReportAlign.Left);
 
 /// <summary>Ячейка таблицы. Определяет цвет и начертание значения.</summary>
-public sealed record ReportCell(string Text, Tone Tone = Tone.Default, bool Bold = false);
+public sealed record ReportCell(string Text, Tone Tone = Tone.None, bool Bold = false);

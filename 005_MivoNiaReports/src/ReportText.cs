@@ -46,15 +46,15 @@ internal static class ReportText
             return text;
         }
         ReportFonts.Install();
-        var font = new PdfSharp.Drawing.XFont("Arial", sizePt);
+        var font = new PdfSharpCore.Drawing.XFont("Arial", sizePt);
         // Centimetres to points: 5 cm / 2.54 × 72 ≈ 141.7 pt, and 96 % of that leaves about 136.1
         // pt per line.
         double maxWidth = (widthCm / 2.54 * 72.0) * Reserve;
 
-        using var gfx = PdfSharp.Drawing.XGraphics.CreateMeasureContext(
-            new PdfSharp.Drawing.XSize(1000.0, 1000.0),
-            PdfSharp.Drawing.XGraphicsUnit.Point,
-            PdfSharp.Drawing.XPageDirection.Downwards);
+        using var gfx = PdfSharpCore.Drawing.XGraphics.CreateMeasureContext(
+            new PdfSharpCore.Drawing.XSize(1000.0, 1000.0),
+            PdfSharpCore.Drawing.XGraphicsUnit.Point,
+            PdfSharpCore.Drawing.XPageDirection.Downwards);
 
         var lines = new List<string>();
         string current = parts[0];

@@ -548,9 +548,9 @@ public sealed partial class CloudUploader : IAsyncDisposable
         List<string> held = current.Held.Select(item => item.Serial is null
             ? "данные группы" : "модуль №" + item.Serial).Distinct(StringComparer.Ordinal).Order(StringComparer.Ordinal).ToList();
         // Precedence: forced state, then refused modules, then held streams, then queued files,
-        // then Synced.
+        // then Uploaded.
         CloudState state = forced ?? (modules.Count > 0 ? CloudState.Refused : held.Count > 0 ? CloudState.Held
-            : files > 0 ? CloudState.Uploading : CloudState.Synced);
+            : files > 0 ? CloudState.Queued : CloudState.Uploaded);
         Volatile.Write(ref status, new CloudStatus(state, bymore, files, current.LastUploadUtc, error, modules)
         {
             ClockDifference = ClockDifference,
@@ -732,7 +732,7 @@ public sealed partial class CloudUploader : IAsyncDisposable
 
             // Fails when the reported end does not grow past the current window or lies beyond the
             // file, so the loop always ends.
-            if (status == ArchiveHeaderStatus.NotArchive || headerEnd == 0 || headerEnd > length || headerEnd <= count)
+            if (status == ArchiveHeaderStatus.Invalid || headerEnd == 0 || headerEnd > length || headerEnd <= count)
             {
                 return -1;
             }

@@ -107,7 +107,7 @@ public sealed class TrendChart : FrameworkElement
             double label = Math.Abs(value) < step * 1e-9 ? 0 : value;
             double y = plot.Bottom - plot.Height * (label - minimum) / (maximum - minimum);
             context.DrawLine(grid, new Point(plot.Left, y), new Point(plot.Right, y));
-            FormattedText text = Text(label.Number(decimals), textSize, dpi);
+            FormattedText text = Text(TextFormat.Number(label, decimals), textSize, dpi);
             context.DrawText(text, new Point(plot.Left - text.Width - 6, y - text.Height / 2));
         }
         double window = Math.Max(1, WindowSeconds);

@@ -190,7 +190,7 @@ public sealed class AlarmMonitor : IDisposable
                 : link.Connection == ConnectionState.Connected ? "Нет достоверных данных после ошибки чтения — сведения об авариях недоступны."
                 : "Нет связи" + (link.LastError is null ? string.Empty : $" ({link.LastError})") + " — сведения об авариях недоступны.";
             issues.Add(new DeviceAlarmIssue(device.Device.Id, device.Device.DisplayName,
-                reason, link.Connection == ConnectionState.Disconnected ? Tone.Warn : Tone.Bad));
+                reason, link.Connection == ConnectionState.Disconnected ? Tone.Warning : Tone.Danger));
         }
         // Publishes a fresh snapshot in one write, so readers of State never see a half-built
         // list.

@@ -147,7 +147,7 @@ internal sealed class ArchiveEngine : IArchiveSink, IDisposable
 	{
 		var (subject, fields) = CommandEvents.Command(item.Record, Workstation.Subject);
 		var stream = DeviceStream(item.Device);
-		stream.OnEvent(item.Record.Time, ArchiveEventKind.CommandClaimed,
+		stream.OnEvent(item.Record.Time, ArchiveEventKind.Command,
 			$"command:{++commandSequence}", subject, false, fields);
 	}
 
@@ -230,7 +230,7 @@ internal sealed class ArchiveEngine : IArchiveSink, IDisposable
 			{
 				var fields = ModuleFields(device);
 				fields["role"] = role;
-				WriteDeviceEvent(device.Id, stream, time, ArchiveEventKind.RoleChanged,
+				WriteDeviceEvent(device.Id, stream, time, ArchiveEventKind.ConnectionRoleChanged,
 					ModuleEventTexts.RoleKey(device.Serial), ModuleEventTexts.Role(label, role), false, fields);
 			}
 
@@ -328,7 +328,7 @@ internal sealed class ArchiveEngine : IArchiveSink, IDisposable
 			var fields = ModuleFields(device);
 			var counter = value.ToString(CultureInfo.InvariantCulture);
 			fields["counter"] = counter;
-			stream.OnEvent(time, ArchiveEventKind.ClockReset, ModuleEventTexts.ClockKey(device.Serial),
+			stream.OnEvent(time, ArchiveEventKind.ClockMark, ModuleEventTexts.ClockKey(device.Serial),
 				ModuleEventTexts.ClockMark(label, counter), false, fields);
 		}
 		clockCounters[device.Id] = value;
@@ -450,11 +450,11 @@ internal sealed class ArchiveEngine : IArchiveSink, IDisposable
 			// Link loss needs a previous poll with usable data. Link restoration needs a previous
 			// poll without a connection. A first poll raises neither.
 			if (before.CanUseData && !state.IsConnected)
-				yield return (ArchiveEventKind.LinkLost, linkKey,
+				yield return (ArchiveEventKind.ConnectionLost, linkKey,
 					ModuleEventTexts.LinkLost(label, state.LastError),
 					options.TriggerOnConnectionLost, ModuleFields(device));
 			if (!before.IsConnected && state.CanUseData)
-				yield return (ArchiveEventKind.LinkRestored, linkKey, ModuleEventTexts.LinkRestored(label),
+				yield return (ArchiveEventKind.ConnectionRestored, linkKey, ModuleEventTexts.LinkRestored(label),
 					options.TriggerOnConnectionRestored, ModuleFields(device));
 		}
 
@@ -522,7 +522,7 @@ internal sealed class ArchiveEngine : IArchiveSink, IDisposable
 
 		var header = new ArchiveHeader
 		{
-			Kind = ArchiveStreamKind.DetailedDevice, StreamId = deviceArchiveId, Title = title, Serial = string.IsNullOrWhiteSpace(serial) ? null : serial,
+			Kind = ArchiveStreamKind.DeviceDetail, StreamId = deviceArchiveId, Title = title, Serial = string.IsNullOrWhiteSpace(serial) ? null : serial,
 			Application = application, Workplace = workplace, Configuration = configuration, Place = device.Id,
 			DeviceType = type.Id, Profile = ArchiveProfiles.ForHeader(profile), ProfileFormat = 2, ProfileIde = profile.IdeText, ProfileFingerprint = profile.Fingerprint,
 			RegisterCount = type.RegisterCount, ByteOrder = type.ByteOrder.ToString(),
@@ -532,7 +532,7 @@ internal sealed class ArchiveEngine : IArchiveSink, IDisposable
 
 		var trendHeader = new ArchiveHeader
 		{
-			Kind = ArchiveStreamKind.MinuteDevice, StreamId = deviceArchiveId, Title = title, Serial = header.Serial,
+			Kind = ArchiveStreamKind.DeviceTrend, StreamId = deviceArchiveId, Title = title, Serial = header.Serial,
 			Application = application, Workplace = workplace, Configuration = configuration, Place = device.Id,
 			DeviceType = type.Id, ProfileIde = profile.IdeText, ProfileFingerprint = profile.Fingerprint,
 			Channels = ArchiveLayout.DeviceTrendChannels(type), ValuesSource = header.ValuesSource,
@@ -543,7 +543,7 @@ internal sealed class ArchiveEngine : IArchiveSink, IDisposable
 		var parameters = type.Parameters.Count > 0 ? new ParameterTracker(type) : null;
 		var camHeader = new ArchiveHeader
 		{
-			Kind = ArchiveStreamKind.CamDevice, StreamId = deviceArchiveId, Title = trendHeader.Title, Serial = header.Serial,
+			Kind = ArchiveStreamKind.DeviceSummary, StreamId = deviceArchiveId, Title = trendHeader.Title, Serial = header.Serial,
 			Application = application, Workplace = workplace, Configuration = configuration, Place = device.Id,
 			DeviceType = type.Id, ProfileIde = profile.IdeText, ProfileFingerprint = profile.Fingerprint,
 			Channels = trendHeader.Channels, ValuesSource = header.ValuesSource, Parameters = parameters?.Infos,
@@ -628,14 +628,14 @@ internal sealed class ArchiveEngine : IArchiveSink, IDisposable
 			};
 			var trendHeader = new ArchiveHeader
 			{
-				Kind = ArchiveStreamKind.MinuteGroup, StreamId = key, Title = item.GroupName,
+				Kind = ArchiveStreamKind.GroupTrend, StreamId = key, Title = item.GroupName,
 				Application = application, Workplace = workplace, Configuration = configuration,
 				Channels = ArchiveLayout.GroupTrendChannels(item.Kinds, item.Measurement.Kind),
 				ValuesSource = item.ValuesSource,
 			};
 			var camHeader = new ArchiveHeader
 			{
-				Kind = ArchiveStreamKind.CamGroup, StreamId = key, Title = item.GroupName,
+				Kind = ArchiveStreamKind.GroupSummary, StreamId = key, Title = item.GroupName,
 				Application = application, Workplace = workplace, Configuration = configuration,
 				Channels = trendHeader.Channels, ValuesSource = item.ValuesSource,
 				ModuleSerials = detailHeader.ModuleSerials,

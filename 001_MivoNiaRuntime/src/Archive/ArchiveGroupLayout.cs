@@ -125,5 +125,5 @@ internal sealed record ComparedBlock(MeterKind Kind, double? NominalVoltage = nu
     public static ComparedBlock Of(MeterModel meter) => new(meter.Kind, meter.Dc?.NominalVoltage);
 
     /// <summary>The alternating manifest's metrology block: nothing is counted, nothing is compared.</summary>
-    public static ComparedBlock Alternating { get; } = new(MeterKind.Alternating);
+    public static ComparedBlock Alternating { get; } = new(MeterKind.AC);
 }

@@ -34,5 +34,5 @@ internal interface IArchiveSink
     void WriteRecovered(ArchiveStream stream, int flushed, long dropped);
     void TrendEmitted(ArchiveStream stream, DateTimeOffset second, int samples,
         double[] min, double[] avg, double[] max);
-    void Chatter(ArchiveStream stream, DateTimeOffset time, IReadOnlyList<(ArchiveField Field, double Value)> fields);
+    void Chatter(ArchiveStream stream, DateTimeOffset time, IReadOnlyList<(ArchiveField Field, double Zone)> fields);
 }

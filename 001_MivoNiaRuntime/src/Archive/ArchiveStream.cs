@@ -154,13 +154,13 @@ internal sealed class ArchiveStream(string id, string root, string fileName,
         // A new file, a gap or a codec that has written nothing needs a full frame before any
         // delta.
         if (forceNext || !codec.HasWritten)
-            WriteFull(sample, ArchiveRecordKind.FullOnConnect);
+            WriteFull(sample, ArchiveRecordKind.First);
         else if (time - lastFull >= TimeSpan.FromSeconds(settings.ControlIntervalS))
             WriteFull(sample, ArchiveRecordKind.Control);
         else if (time <= FastUntil)
             WriteDelta(sample, ArchiveRecordKind.Fast, settings, exact: true);
         else
-            WriteDelta(sample, ArchiveRecordKind.Delta, settings, exact: false);
+            WriteDelta(sample, ArchiveRecordKind.Change, settings, exact: false);
     }
 
     public void OnEvent(DateTimeOffset time, ArchiveEventKind reason, string key, string text,
@@ -185,9 +185,9 @@ internal sealed class ArchiveStream(string id, string root, string fileName,
                 if (sample.Written || sample.Time < preFrom || sample.Time < lastWritten) continue;
 
                 if (forceNext || !codec.HasWritten)
-                    WriteFull(sample, ArchiveRecordKind.FullOnConnect);
+                    WriteFull(sample, ArchiveRecordKind.First);
                 else
-                    WriteDelta(sample, ArchiveRecordKind.PreEvent, settings, exact: true);
+                    WriteDelta(sample, ArchiveRecordKind.FastBefore, settings, exact: true);
             }
 
             var until = time + TimeSpan.FromSeconds(settings.PostEventS);
@@ -209,18 +209,18 @@ internal sealed class ArchiveStream(string id, string root, string fileName,
     /// <summary>Why the fast window was entered.</summary>
     private static string FastReasonText(ArchiveEventKind reason) => reason switch
     {
-        ArchiveEventKind.Switching => "переключение ступеней",
-        ArchiveEventKind.Alarm => "авария",
-        ArchiveEventKind.AlarmReset => "снятие аварии",
-        ArchiveEventKind.LinkLost => "потеря связи",
-        ArchiveEventKind.LinkRestored => "восстановление связи",
-        ArchiveEventKind.Action => "действие оператора",
-        ArchiveEventKind.CriterionStart => "сработало своё условие",
-        ArchiveEventKind.CriterionStop => "снято своё условие",
-        ArchiveEventKind.SwitchingPanelChange => "переключение аппарата",
-        ArchiveEventKind.ChangeoverAccepted => "смена уставки АВТО",
-        ArchiveEventKind.MeasuringLost => "показания измерителя не обновляются",
-        ArchiveEventKind.MeasuringRestored => "показания измерителя снова обновляются",
+        ArchiveEventKind.StepsChanged => "переключение ступеней",
+        ArchiveEventKind.AlarmRaised => "авария",
+        ArchiveEventKind.AlarmCleared => "снятие аварии",
+        ArchiveEventKind.ConnectionLost => "потеря связи",
+        ArchiveEventKind.ConnectionRestored => "восстановление связи",
+        ArchiveEventKind.OperatorAction => "действие оператора",
+        ArchiveEventKind.TriggerRaised => "сработало своё условие",
+        ArchiveEventKind.TriggerCleared => "снято своё условие",
+        ArchiveEventKind.ApparatusChanged => "переключение аппарата",
+        ArchiveEventKind.AutoSetpoint => "смена уставки АВТО",
+        ArchiveEventKind.MeterStale => "показания измерителя не обновляются",
+        ArchiveEventKind.MeterRefreshed => "показания измерителя снова обновляются",
         _ => "событие",
     };
 
@@ -377,7 +377,7 @@ internal sealed class ArchiveStream(string id, string root, string fileName,
     {
         // The codec may return nothing for this second. The sample is then left unmarked and can
         // still be sent as pre-event.
-        if (codec.Delta(kind, sample, settings, exactCompression: exact, exactTime: exact) is not var (data, full))
+        if (codec.Delta(kind, sample, settings, exact, force: exact) is not var (data, full))
             return;
 
         Mark(sample, full);
@@ -511,7 +511,7 @@ internal sealed class ArchiveStream(string id, string root, string fileName,
     {
         foreach (var (id, (text, fields)) in active)
         {
-            var data = ArchiveFormat.EncodeEvent(time, ArchiveEventKind.CriterionActive, id, text, fields);
+            var data = ArchiveFormat.EncodeEvent(time, ArchiveEventKind.Active, id, text, fields);
             writer.Append(data);
             sink.Written(time, data.Length + 8);
         }
@@ -523,10 +523,10 @@ internal sealed class ArchiveStream(string id, string root, string fileName,
         {
             // The active set is keyed by event key. A later start with the same key replaces the
             // text and fields.
-            case ArchiveEventKind.Alarm or ArchiveEventKind.LinkLost or ArchiveEventKind.CriterionStart or ArchiveEventKind.MeasuringLost:
+            case ArchiveEventKind.AlarmRaised or ArchiveEventKind.ConnectionLost or ArchiveEventKind.TriggerRaised or ArchiveEventKind.MeterStale:
                 active[item.Key] = (item.Text, item.Fields);
                 break;
-            case ArchiveEventKind.AlarmReset or ArchiveEventKind.LinkRestored or ArchiveEventKind.CriterionStop or ArchiveEventKind.MeasuringRestored:
+            case ArchiveEventKind.AlarmCleared or ArchiveEventKind.ConnectionRestored or ArchiveEventKind.TriggerCleared or ArchiveEventKind.MeterRefreshed:
                 active.Remove(item.Key);
                 break;
         }
@@ -690,7 +690,7 @@ internal sealed class ArchiveStream(string id, string root, string fileName,
 
         // The first byte of a detail record is its record kind.
         if (kind == FileKind.Detail
-         && data[0] is (byte)ArchiveRecordKind.FullOnConnect or (byte)ArchiveRecordKind.Control)
+         && data[0] is (byte)ArchiveRecordKind.First or (byte)ArchiveRecordKind.Control)
             lastQueuedFull = time;
 
         // Past the limit the oldest records go, and the gap marker says so
@@ -738,11 +738,11 @@ internal sealed class ArchiveStream(string id, string root, string fileName,
 
             // Deltas depend on a frame that may have been dropped; skip them
             // until a full record comes.
-            if (kind is ArchiveRecordKind.Delta or ArchiveRecordKind.PreEvent or ArchiveRecordKind.Fast)
+            if (kind is ArchiveRecordKind.Change or ArchiveRecordKind.FastBefore or ArchiveRecordKind.Fast)
                 return false;
 
             // The first full record after the gap gets the note before it.
-            if (kind is ArchiveRecordKind.FullOnConnect or ArchiveRecordKind.Control)
+            if (kind is ArchiveRecordKind.First or ArchiveRecordKind.Control)
             {
                 Append(FileKind.Detail, item.Time, ArchiveFormat.EncodeEvent(item.Time,
                     ArchiveEventKind.Note, "note",

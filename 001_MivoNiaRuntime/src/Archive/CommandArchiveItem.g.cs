@@ -1,15 +1,7 @@
 #nullable enable
 namespace MivoNia.Runtime.Archive
 {
-    internal sealed record CommandArchiveItem : ArchiveItem
-    {
-        public global::MivoNia.Core.Model.DeviceModel Device { get; init; }
-        public global::MivoNia.Runtime.Devices.CommandRecord Record { get; init; }
-
-        public void Deconstruct(out global::MivoNia.Core.Model.DeviceModel Device, out global::MivoNia.Runtime.Devices.CommandRecord Record)
-        {
-            Device = this.Device;
-            Record = this.Record;
-        }
-    }
+    internal sealed record CommandArchiveItem(
+        global::MivoNia.Core.Model.DeviceModel Device,
+        global::MivoNia.Runtime.Devices.CommandRecord Record) : ArchiveItem(Record.Time);
 }

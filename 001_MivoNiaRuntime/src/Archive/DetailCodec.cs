@@ -8,7 +8,7 @@ namespace MivoNia.Runtime.Archive;
 // Values the process inputs - one of the two is filled, depending on what this archive
 // stores. A device-down sample carries null Words: it is not part of what was saved.
 internal sealed class DetailSample(DateTimeOffset time, TimeSpan readDuration,
-    ushort[]? words, double?[]? values)
+    ushort[]? words, double?[]? values = null)
 {
     public DateTimeOffset Time { get; } = time;
     public TimeSpan ReadDuration { get; } = readDuration;

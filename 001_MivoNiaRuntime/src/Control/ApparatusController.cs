@@ -33,7 +33,7 @@ namespace MivoNia.Runtime.Control
         /// <summary>
         /// Fans are titled by name, all other apparatus by place.
         /// </summary>
-        public string Title => Apparatus.View == ApparatusView.CkvFan
+        public string Title => Apparatus.View == ApparatusView.Fan
             ? $"{Device.Device.Name} · {Apparatus.Name}"
             : $"{Device.Device.Name} · {Apparatus.PlaceText}";
 
@@ -88,7 +88,7 @@ namespace MivoNia.Runtime.Control
 
             // При отключении (кроме вентилятора) нагрузка секций помечается отключённой ещё
             // до команды; если команда не прошла, отметка снимается.
-            var markOff = requested == ApparatusCommand.TurnOff && Apparatus.View != ApparatusView.CkvFan;
+            var markOff = requested == ApparatusCommand.Off && Apparatus.View != ApparatusView.Fan;
             // The mark is set before the write. The catch below removes it on any failure,
             // cancellation included.
             if (markOff) MarkOff(set: true);
@@ -161,16 +161,16 @@ namespace MivoNia.Runtime.Control
                 return $"На устройстве «{Device.Device.Name}» не включено дистанционное " +
                        $"управление (сейчас: {StateTexts.ToText(state.Data.ControlMode)}).";
 
-            // Only current-kind sections count as load; sections of other kinds never block.
+            // Only active (resistive) sections count as load; sections of other kinds never block.
             if (Apparatus.BlockWhenLoaded)
             {
                 var loaded = Apparatus.Sections
-                    .Where(section => section.Kind == LoadKind.Current &&
+                    .Where(section => section.Kind == LoadKind.Active &&
                                       IsLoaded(section, state.Data))
                     .Select(section => section.Title)
                     .ToArray();
                 if (loaded.Length != 0)
-                    return Apparatus.View == ApparatusView.CkvFan
+                    return Apparatus.View == ApparatusView.Fan
                         ? "Ручное управление вентиляторами недоступно: включена нагрузка (" +
                           string.Join(", ", loaded) + ")."
                         : $"Ручное управление {Instrumental} недоступно: включена нагрузка " +
@@ -179,7 +179,7 @@ namespace MivoNia.Runtime.Control
 
             var device = state.Data.Apparatus[Apparatus.Index];
             if (device.AvailableCommand is not { } available)
-                return Apparatus.View == ApparatusView.CkvFan
+                return Apparatus.View == ApparatusView.Fan
                     ? "Ручная команда недоступна в состоянии «" + device.StateText + "»."
                     : "Команда недоступна: " + LowerFirst(device.StateText) + ".";
 
@@ -208,47 +208,47 @@ namespace MivoNia.Runtime.Control
         /// <summary>Отказ для команды, которую дистанционно подать нельзя.</summary>
         public static string ManualOnly(ApparatusView view) => view switch
         {
-            ApparatusView.CkvSwitchgear => "Включение только вручную: дистанционно КСО можно только " +
+            ApparatusView.Kso => "Включение только вручную: дистанционно КСО можно только " +
                                            "отключить (независимый расцепитель).",
-            ApparatusView.CkvFan => "Пуск только вручную: дистанционно вентилятор можно только остановить.",
+            ApparatusView.Fan => "Пуск только вручную: дистанционно вентилятор можно только остановить.",
             _ => "Включение только вручную: дистанционно автомат можно только отключить (независимый расцепитель)."
         };
 
         /// <summary>Предмет команды в тексте действия.</summary>
         private string Object => Apparatus.View switch
         {
-            ApparatusView.CkvSwitchgear => Apparatus.DisplayName,
-            ApparatusView.CkvFan => "вентилятора",
+            ApparatusView.Kso => Apparatus.DisplayName,
+            ApparatusView.Fan => "вентилятора",
             _ => "автомата " + Apparatus.Name,
         };
 
         /// <summary>Предмет команды с именем — в тексте, обращённом к оператору.</summary>
         private string NamedObject => Apparatus.View switch
         {
-            ApparatusView.CkvSwitchgear => Apparatus.DisplayName,
-            ApparatusView.CkvFan => "вентилятора «" + Apparatus.Name + "»",
+            ApparatusView.Kso => Apparatus.DisplayName,
+            ApparatusView.Fan => "вентилятора «" + Apparatus.Name + "»",
             _ => "автомата «" + Apparatus.Name + "»",
         };
 
         private string GenitiveNoun => Apparatus.View switch
         {
-            ApparatusView.CkvSwitchgear => "КСО",
-            ApparatusView.CkvFan => "вентилятора",
+            ApparatusView.Kso => "КСО",
+            ApparatusView.Fan => "вентилятора",
             _ => "автомата",
         };
 
         private string Instrumental => Apparatus.View switch
         {
-            ApparatusView.CkvSwitchgear => "КСО",
-            ApparatusView.CkvFan => "вентилятором",
+            ApparatusView.Kso => "КСО",
+            ApparatusView.Fan => "вентилятором",
             _ => "автоматом",
         };
 
         /// <summary>Для вентилятора «пуска/останова», для выключателя «включения/отключения».</summary>
         private string Genitive(ApparatusCommand command)
-            => Apparatus.View == ApparatusView.CkvFan
-                ? command == ApparatusCommand.TurnOn ? "пуска" : "останова"
-                : command == ApparatusCommand.TurnOn ? "включения" : "отключения";
+            => Apparatus.View == ApparatusView.Fan
+                ? command == ApparatusCommand.On ? "пуска" : "останова"
+                : command == ApparatusCommand.On ? "включения" : "отключения";
 
     /// <summary>Условия, которые проверяются непосредственно перед записью команды.</summary>
     private IReadOnlyList<CommandCondition> Conditions(ApparatusCommand requested)
@@ -267,12 +267,12 @@ namespace MivoNia.Runtime.Control
             list.Add(remote);
 
         if (Apparatus.BlockWhenLoaded)
-            foreach (var section in Apparatus.Sections.Where(section => section.Kind == LoadKind.Current))
+            foreach (var section in Apparatus.Sections.Where(section => section.Kind == LoadKind.Active))
                 for (var index = section.FirstStep;
                      index < section.FirstStep + section.StepCount;
                      index++)
                 {
-                    var why = Apparatus.View == ApparatusView.CkvFan
+                    var why = Apparatus.View == ApparatusView.Fan
                         ? "Ручное управление вентиляторами недоступно: включена нагрузка (" +
                           section.Title + ")."
                         : $"Ручное управление {Instrumental} недоступно: включена нагрузка " +

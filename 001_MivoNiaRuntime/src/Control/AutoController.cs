@@ -1,5 +1,4 @@
 using MivoNia.Core.Model;
-using MivoNia.Core.Snapshot;
 using MivoNia.Runtime.Devices;
 using MivoNia.Runtime.Journal;
 
@@ -33,7 +32,7 @@ public sealed class AutoController
             // load control or plain settings. A held input lock is reported only when no other
             // reason exists.
             var explicitReason = input.ExternalLock
-                                 ?? (Model.On.Write == ParameterWrite.Load
+                                 ?? (Model.On.Write == ParameterWrite.Remote
                                      ? ControlGuards.LoadControlBlock(input.Device.Device, input.Device.State)
                                      : ControlGuards.ParameterBlock(input.Device.Device, input.Device.State));
             if (explicitReason is not null) return explicitReason;
@@ -73,7 +72,7 @@ public sealed class AutoController
         input.MarkManualCommand();
         var type = input.Device.Device.Type;
         var conditions = new List<CommandCondition>();
-        if (Model.On.Write == ParameterWrite.Load) conditions.AddRange(CommandConditions.LoadControl(type));
+        if (Model.On.Write == ParameterWrite.Remote) conditions.AddRange(CommandConditions.LoadControl(type));
         // The closure reads the lock state each time it is evaluated. It fails if an external lock
         // appeared or the lease no longer holds the input.
         conditions.Add(new LocalCondition(() =>

@@ -91,7 +91,7 @@ public sealed partial class InputControl
                 [
                     new LocalCondition(() => ExternalLock),
                     new RegistersEqual(mask.Address, state.Data!.Snapshot.Words.Slice(mask.Address, mask.RegisterCount).ToArray(),
-                        message: "Маска скрытия ступеней изменилась после чтения — команда не отправлена, повторите.")
+                        null, "Маска скрытия ступеней изменилась после чтения — команда не отправлена, повторите.")
                 ]
             };
             await Device.ExecuteAsync(command, cancellationToken).ConfigureAwait(false);

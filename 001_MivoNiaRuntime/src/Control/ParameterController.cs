@@ -1,6 +1,5 @@
 using MivoNia.Core;
 using MivoNia.Core.Model;
-using MivoNia.Core.Snapshot;
 using MivoNia.Runtime.Devices;
 
 namespace MivoNia.Runtime.Control;
@@ -71,7 +70,7 @@ public sealed class ParameterController
 
         // Only load parameters take the input lock; for others the lease is null and using skips
         // disposal.
-        var input = parameter.Write == ParameterWrite.Load ? InputOf(parameter) : null;
+        var input = parameter.Write == ParameterWrite.Remote ? InputOf(parameter) : null;
         using var lease = input is null
             ? null
             : input.Lock.TryAcquire($"изменяется параметр «{parameter.Name}»")
@@ -116,7 +115,7 @@ public sealed class ParameterController
         if (parameter.Service)
             conditions.Add(new LocalCondition(() => IsLocked(parameter) ? ServiceAccess.LockedText(parameter.Name) : null));
         // Setting parameters need no load-control or input conditions.
-        if (parameter.Write != ParameterWrite.Load) return conditions;
+        if (parameter.Write != ParameterWrite.Remote) return conditions;
         conditions.AddRange(CommandConditions.LoadControl(Device.Device.Type));
         var input = InputOf(parameter);
         // A parameter whose group has no matching input gets only the common load conditions.
@@ -132,9 +131,9 @@ public sealed class ParameterController
     {
         switch (parameter.Write)
         {
-            case ParameterWrite.Read:
+            case ParameterWrite.None:
                 return $"Параметр «{parameter.Name}» только для чтения.";
-            case ParameterWrite.Setting:
+            case ParameterWrite.Any:
                 return ControlGuards.ParameterBlock(Device.Device, state);
             default:
                 if (ControlGuards.LoadControlBlock(Device.Device, state) is { } common) return common;

@@ -43,9 +43,9 @@ internal static class SwitchLoad
         // Active power is shown when positive, or when there is no reactive at all, so the text
         // never has an empty part list.
         if (activeW > 0 || (markedVar == 0 && implicitVar == 0))
-            parts.Add(Units.Power(activeW, LoadKind.ActiveW));
-        if (markedVar > 0) parts.Add(Units.Power(markedVar, LoadKind.InductiveVar) + LoadKinds.ToMark(LoadKind.InductiveVar));
-        if (implicitVar > 0) parts.Add(Units.Power(implicitVar, LoadKind.CapacitiveVar) + LoadKinds.ToMark(LoadKind.CapacitiveVar));
+            parts.Add(Units.Power(activeW, LoadKind.Active));
+        if (markedVar > 0) parts.Add(Units.Power(markedVar, LoadKind.Inductive) + LoadKinds.ToMark(LoadKind.Inductive));
+        if (implicitVar > 0) parts.Add(Units.Power(implicitVar, LoadKind.Capacitive) + LoadKinds.ToMark(LoadKind.Capacitive));
 
         // Russian plural: 1, 21 → ступень; 2–4, 22 → ступени; 5, 11–14, 112 → ступеней.
         return $"включено {count} {(count % 10 == 1 && count % 100 != 11 ? "ступень" : count % 10 is >= 2 and <= 4 && count % 100 is < 12 or > 14 ? "ступени" : "ступеней")}" +

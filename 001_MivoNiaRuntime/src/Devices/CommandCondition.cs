@@ -116,8 +116,8 @@ public static class CommandConditions
     public static CommandCondition? RemoteMode(DeviceTypeModel type)
     {
         List<ushort> allowed = [];
-        // Either the manual or the remote code allows writing.
-        if (type.Codes.TryGetCode(ControlMode.Manual, out ushort code)) allowed.Add(code);
+        // Either the remote-AUTO or the remote code allows writing, as in StateTexts.IsRemote.
+        if (type.Codes.TryGetCode(ControlMode.RemoteAuto, out ushort code)) allowed.Add(code);
         if (type.Codes.TryGetCode(ControlMode.Remote, out code)) allowed.Add(code);
         return allowed.Count == 0 ? null : new RegisterIn(type.ControlModeAddress, 0xFFFF, [.. allowed],
             "Не включено дистанционное управление.", Kind: ConditionKind.RemoteMode);
@@ -139,7 +139,7 @@ public static class CommandConditions
         var any = false;
         foreach (AlarmBitModel bit in bits)
         {
-            (int leaf, int position) = alarms.Unit == MaskUnit.Bit ? (bit.Dword, bit.Bit) : LocateGlobalBit(bit, order);
+            (int leaf, int position) = alarms.Unit == MaskUnit.Word ? (bit.Dword, bit.Bit) : LocateGlobalBit(bit, order);
             // Repeated bits OR into the same mask, and the register index must fall below
             // RegisterCount.
             words[leaf] |= (ushort)(1 << position);
@@ -195,8 +195,8 @@ public static class CommandConditions
     {
         if (!type.Codes.TryGetCode(StepState.On, out ushort on)) return null;
         // В байтовом слоте код стоит в своей половине регистра.
-        ushort expected = slot.Type == RegisterType.Int16High ? (ushort)((on & 0xFF) << 8)
-            : slot.Type == RegisterType.Int16Low ? (ushort)(on & 0xFF) : on;
+        ushort expected = slot.Type == RegisterType.ByteHigh ? (ushort)((on & 0xFF) << 8)
+            : slot.Type == RegisterType.ByteLow ? (ushort)(on & 0xFF) : on;
         // With Not set, this holds while the slot differs from the On code. For example, on 0x0001
         // in a high-byte slot is tested as 0x0100 under mask 0xFF00.
         return new RegisterIn(slot.Address, SlotMask(slot), [expected], reason, Not: true);
@@ -224,8 +224,8 @@ public static class CommandConditions
     /// <param name="slot">Слот состояния ступени.</param>
     /// <returns>Маска.</returns>
     public static ushort SlotMask(StepStateSlot slot) => slot.Type switch {
-        RegisterType.Int16Low => 0x00FF,
-        RegisterType.Int16High => 0xFF00,
+        RegisterType.ByteLow => 0x00FF,
+        RegisterType.ByteHigh => 0xFF00,
         _ => 0xFFFF,
     };
 

@@ -7,4 +7,4 @@ namespace MivoNia.Runtime.Devices;
 /// <param name="Outcome">Исход.</param>
 /// <param name="Reason">Пояснение исхода.</param>
 /// <param name="Time">Время.</param>
-public sealed record CommandRecord(DeviceCommand Command, CommandOutcome Outcome, string Reason, DateTimeOffset Time);
+public sealed record CommandRecord(DeviceCommand Command, CommandOutcome Outcome, string? Reason, DateTimeOffset Time);

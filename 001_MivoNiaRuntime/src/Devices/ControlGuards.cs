@@ -52,12 +52,12 @@ public static class ControlGuards
     /// <summary>Тон панели для состояния управления по той же проверке.</summary>
     public static Tone LoadControlTone(DeviceRuntimeState state)
     {
-        // Invalid data is checked before the role, so an observer with stale data shows Offline,
+        // Invalid data is checked before the role, so an observer with stale data shows Neutral,
         // while LoadControlBlock returns the observer text for it.
-        if (!state.IsConnected || !state.DataValid || state.Data is null) return Tone.Offline;
+        if (!state.IsConnected || !state.DataValid || state.Data is null) return Tone.Neutral;
         if (state.Role == ConnectionRole.Observer) return Tone.Warning;
-        // A connected active computer whose device is not in remote mode shows Fault.
-        return StateTexts.IsRemote(state.Data.ControlMode) ? Tone.Ok : Tone.Fault;
+        // A connected active computer whose device is not in remote mode shows Danger.
+        return StateTexts.IsRemote(state.Data.ControlMode) ? Tone.Success : Tone.Danger;
     }
 
     /// <summary>

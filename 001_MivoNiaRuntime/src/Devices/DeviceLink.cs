@@ -89,7 +89,7 @@ public interface IDeviceLink : IAsyncDisposable
     Task<ushort[]> ReadAsync(int start, int count, CancellationToken cancellationToken = default);
     Task<ushort[]> ReadFullMapAsync(CancellationToken cancellationToken = default);
 
-    string LoadText();
+    string? LoadText();
     bool HasLoad { get; }
     int PhoneOwnConnections { get; set; }
     bool PhoneHeartbeat { get; set; }

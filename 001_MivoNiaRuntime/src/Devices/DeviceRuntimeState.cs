@@ -13,7 +13,7 @@ namespace MivoNia.Runtime.Devices;
 public sealed record DeviceRuntimeState
 {
     /// <summary>Состояние связи.</summary>
-    public ConnectionState Connection { get; init; } = ConnectionState.Disabled;
+    public ConnectionState Connection { get; init; } = ConnectionState.Disconnected;
 
     /// <summary>Текст состояния для панели: «Связь установлена», «Ошибка подключения к COM» и т.п.</summary>
     public string StatusText { get; init; } = "Отключено";
@@ -27,7 +27,7 @@ public sealed record DeviceRuntimeState
     public bool DataValid { get; init; }
 
     /// <summary>Текст последней ошибки опроса.</summary>
-    public string LastError { get; init; } = "";
+    public string? LastError { get; init; }
 
     /// <summary>Момент последнего успешного чтения регистров.</summary>
     public DateTimeOffset? LastPoll { get; init; }
@@ -42,10 +42,10 @@ public sealed record DeviceRuntimeState
     public long Sequence { get; init; }
 
     /// <summary>Роль компьютера на канале: активный мастер, наблюдатель или неизвестно.</summary>
-    public ConnectionRole Role { get; init; } = ConnectionRole.Unknown;
+    public ConnectionRole Role { get; init; } = ConnectionRole.Control;
 
     /// <summary>Конечная точка связи для показа в панели (адрес TCP или порт COM); пуста, пока не сконфигурирована.</summary>
-    public string Endpoint { get; init; } = "";
+    public string? Endpoint { get; init; }
 
     /// <summary>Когда открылась связь; <c>null</c>, пока она закрыта.</summary>
     public DateTimeOffset? ConnectedSince { get; init; }

@@ -350,8 +350,8 @@ public sealed partial class ModbusLink : IDeviceLink, IAsyncDisposable
             if (outcome == CommandOutcome.Done)
             {
                 var phrase = command.DoneText ?? $"Оператор: {command.Action}.";
-                _journal.Add(JournalLevel.Normal, source,
-                    remote ? PhoneTexts.Action(phrase) : phrase, command.Target, Fields: command.Fields);
+                _journal.Add(JournalLevel.Action, source,
+                    remote ? PhoneTexts.Action(phrase) : phrase, command.Target, fields: command.Fields);
             }
             else
             {

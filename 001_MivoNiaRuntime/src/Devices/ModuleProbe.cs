@@ -53,13 +53,13 @@ public static class ModuleProbe
             if (profile is null)
             {
                 // Общий номер всё равно читается — для диагностики, когда профиля нет.
-                uint statedIde = ModuleIdentity.ReadIde(words, ByteOrder.LittleWordLowFirst);
+                uint statedIde = ModuleIdentity.ReadIde(words, ByteOrder.Order3412);
                 uint? standard = null;
                 try
                 {
                     var standardRaw = await client
                         .ReadHoldingRegistersAsync(2, 2, token).ConfigureAwait(false);
-                    uint standardValue = RegisterCodec.ToUInt32(standardRaw[0], standardRaw[1], ByteOrder.LittleWordLowFirst);
+                    uint standardValue = RegisterCodec.ToUInt32(standardRaw[0], standardRaw[1], ByteOrder.Order3412);
                     // A value of 0 means an empty register, so StandardSerial stays null.
                     if (standardValue != 0) standard = standardValue;
                 }

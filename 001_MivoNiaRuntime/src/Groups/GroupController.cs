@@ -276,7 +276,7 @@ public sealed class GroupController : IDisposable
             return await ApplySetpointAsync(0, cancellationToken).ConfigureAwait(false);
         // Reactive groups get a zero setpoint in the installed character, or in the group's first reactive one.
         var character = State.InstalledCharacter ?? (Has(LoadKind.Inductive) ? LoadKind.Inductive : LoadKind.Capacitive);
-        return await ApplySetpointAsync(new LoadSetpoint(SetpointMode.ReactivePower, 0, 0, character), cancellationToken)
+        return await ApplySetpointAsync(new LoadSetpoint(SetpointMode.ActiveReactive, 0, 0, character), cancellationToken)
             .ConfigureAwait(false);
     }
 
@@ -391,8 +391,8 @@ public sealed class GroupController : IDisposable
     internal async Task<ApplyResult> ApplyTargetAsync(
         LoadTarget target,
         string? origin,
-        LoadSetpoint? setpoint,
-        CancellationToken cancellationToken,
+        LoadSetpoint? setpoint = null,
+        CancellationToken cancellationToken = default,
         long? compensationGeneration = default,
         GroupCapture? capture = null)
     {
@@ -544,7 +544,7 @@ public sealed class GroupController : IDisposable
                 journal.Add(JournalLevel.Warning, Name, $"{prefix}: {Describe(result, HasReactive)} — не передано: {string.Join("; ", failures)}", SourceRef.Group(Id).ToString());
                 throw new ControlBlockedException("Уставка не передана: " + string.Join("; ", failures));
             }
-            journal.Add(origin == "оператор" ? JournalLevel.Operator : JournalLevel.Info, Name,
+            journal.Add(origin == "оператор" ? JournalLevel.Action : JournalLevel.Info, Name,
                 prefix + ": " + Describe(result, HasReactive) +
                 (failures.Count > 0 ? ". Не переданы: " + string.Join("; ", failures) : "."),
                 SourceRef.Group(Id).ToString(), null, SetpointFields(result));
@@ -963,7 +963,7 @@ public sealed class GroupController : IDisposable
             var block = ControlGuards.LoadControlBlock(member.Device.Device, memberState) ??
                         AutoBlock(member, data);
             return new MemberState(member, memberState.IsConnected, block is null, block,
-                ControlGuards.LoadControlTone(memberState), data, memberState.Data?.ControlMode ?? ControlMode.Internal);
+                ControlGuards.LoadControlTone(memberState), data, memberState.Data?.ControlMode ?? ControlMode.NoData);
         }).ToArray();
 
         var installed = 0L; var installedVar = 0L;
@@ -1013,7 +1013,7 @@ public sealed class GroupController : IDisposable
             .Select(member => ControlGuards.BlockingAlarmText(member.Device.Device, member.Device.State))
             .FirstOrDefault(static alarm => alarm is not null);
         string? blocked = null;
-        var tone = Tone.OK;
+        var tone = Tone.Success;
         var noLoad = false;
         // An external lock overrides every other block reason and makes the group show as not
         // controllable.
@@ -1027,7 +1027,7 @@ public sealed class GroupController : IDisposable
             blocked = automatic.Length == 0
                 ? members.FirstOrDefault(member => member.Connected)?.BlockReason ?? "Нет связи ни с одним устройством группы."
                 : "В группе нет вводов под дистанционным управлением. " + participation;
-            tone = members.Any(static member => member.BlockTone == Tone.Error) ? Tone.Error : Tone.Info;
+            tone = members.Any(static member => member.BlockTone == Tone.Danger) ? Tone.Danger : Tone.Info;
         }
         else if (!liveAuto && !members.Any(member => member.Eligible && member.Data?.AvailableCount > 0))
         {
@@ -1037,7 +1037,7 @@ public sealed class GroupController : IDisposable
             noLoad = true;
             blocked = "В группе нет доступной нагрузки — ступени недоступны или скрыты." +
                       (blockingAlarm is null ? string.Empty : $" Активна {blockingAlarm}.");
-            tone = blockingAlarm is null ? Tone.Info : Tone.Error;
+            tone = blockingAlarm is null ? Tone.Info : Tone.Danger;
         }
         return new GroupState(
             installed, availableActive, hasEligible, blocked, tone, participation, liveAuto, singleAuto, members, 0)

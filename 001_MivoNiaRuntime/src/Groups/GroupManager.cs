@@ -349,7 +349,7 @@ public sealed class MeterSource
         return reading.PhaseOrder switch
         {
             PhaseOrder.Disconnected => "измеритель помечен как отключённый",
-            PhaseOrder.Unknown => $"неизвестный код чередования фаз ({reading.PhaseCode})",
+            PhaseOrder.UnknownCode => $"неизвестный код чередования фаз ({reading.PhaseCode})",
             _ when reading.Refresh is { IsStale: true } refresh => MeterRefreshText.Stale(refresh),
             _ => null
         };

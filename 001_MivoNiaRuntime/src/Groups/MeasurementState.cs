@@ -44,9 +44,9 @@ public sealed class GroupMeasurement
     public MeasurementMode Mode { get; }
     public IReadOnlyList<MeterSource> Meters { get; }
 
-    public MeterKind Kind => Meters.Count > 0 ? Meters[0].Meter.Kind : MeterKind.Ac;
+    public MeterKind Kind => Meters.Count > 0 ? Meters[0].Meter.Kind : MeterKind.AC;
 
-    public bool IsDirectCurrent => Kind == MeterKind.DirectCurrent;
+    public bool IsDirectCurrent => Kind == MeterKind.DC;
 
     public double? NominalVoltage => configuredReference?.Meter.Dc?.NominalVoltage;
 
@@ -57,7 +57,7 @@ public sealed class GroupMeasurement
         if (Mode == MeasurementMode.None || Meters.Count == 0)
         {
             return new
-                MeasurementState(Mode, 0, 0, null, PowerValues.Empty, null, PhaseOrder.Unknown, "—", "Измерители не назначены", null);
+                MeasurementState(Mode, 0, 0, null, PowerValues.Empty, null, PhaseOrder.NoData, "—", "Измерители не назначены", null);
         }
 
         // Each device's state is read once per call and reused, so meters sharing a device are
@@ -82,7 +82,7 @@ public sealed class GroupMeasurement
         {
             // With a single meter its own reason is shown; for several, only a summary.
             var reason = Meters.Count == 1 ? "Измеритель недоступен: " + reasons[0] + "." : "Нет доступных измерителей группы.";
-            return new MeasurementState(Mode, 0, Meters.Count, null, PowerValues.Empty, null, PhaseOrder.Unknown, "—", "Нет доступных измерителей", reason);
+            return new MeasurementState(Mode, 0, Meters.Count, null, PowerValues.Empty, null, PhaseOrder.NoData, "—", "Нет доступных измерителей", reason);
         }
 
         var selectedReference = SelectReference(available);
@@ -192,14 +192,13 @@ public sealed class GroupMeasurement
             }
         }
 
-        // The CosPhi slot is overwritten with the ratio of the combined ReActive value to AcP,
-        // only when both exist and AcP exceeds 1e-6 in magnitude; otherwise the reference's CosPhi
-        // stays.
-        if (results[(int)Quantity.ReActive] is { } activeForCos
-            && results[(int)Quantity.AcP] is { } power
+        // The PF slot is overwritten with the ratio of the combined P to S, only when both exist
+        // and S exceeds 1e-6 in magnitude; otherwise the reference's PF stays.
+        if (results[(int)Quantity.P] is { } activeForCos
+            && results[(int)Quantity.S] is { } power
             && Math.Abs(power) > 1e-6)
         {
-            results[(int)Quantity.CosPhi] = activeForCos / power;
+            results[(int)Quantity.PF] = activeForCos / power;
         }
 
         return new PowerValues(results);

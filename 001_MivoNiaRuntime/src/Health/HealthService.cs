@@ -374,9 +374,9 @@ public sealed class HealthService : IAsyncDisposable
             return "ввод не входит ни в одну группу управления";
         }
 
-        // A group with meters whose measurement mode is Off is reported the same way as a group
+        // A group with meters whose measurement mode is None is reported the same way as a group
         // with no meters.
-        return group.Measurement.Meters.Count == 0 || group.Measurement.Mode == MeasurementMode.Off
+        return group.Measurement.Meters.Count == 0 || group.Measurement.Mode == MeasurementMode.None
             ? "у группы «" + group.Name + "» не назначены измерители"
             : null;
     }
@@ -1104,19 +1104,19 @@ public sealed class HealthService : IAsyncDisposable
     {
         switch (supply)
         {
-            case SupplyKind.ThreePhase:
-                return values[Quantity.Voltage1];
-            case SupplyKind.Factorized:
-                return values[Quantity.Voltage400];
+            case SupplyKind.AC1:
+                return values[Quantity.Ua];
+            case SupplyKind.DC:
+                return values[Quantity.Udc];
             default:
                 // Without a supply-specific voltage, the line voltages are averaged. Failing
                 // those, the phase average is scaled to line voltage: phases of 229, 230 and 231 V
                 // average 230 V and give about 398.4 V.
-                var linear = new[] { values[Quantity.Voltage12], values[Quantity.Voltage23], values[Quantity.Voltage31] }
+                var linear = new[] { values[Quantity.Uab], values[Quantity.Ubc], values[Quantity.Uca] }
                     .OfType<double>().ToArray();
                 return linear.Length > 0
                     ? linear.Average()
-                    : new[] { values[Quantity.Voltage1], values[Quantity.Voltage2], values[Quantity.Voltage3] }
+                    : new[] { values[Quantity.Ua], values[Quantity.Ub], values[Quantity.Uc] }
                         .OfType<double>().ToArray() is { Length: > 0 } phase
                         ? phase.Average() * Math.Sqrt(3)
                         : null;
@@ -1173,7 +1173,7 @@ public sealed class HealthService : IAsyncDisposable
                     Target(health.Device));
             }
         }
-        else if (after.Status == StepHealthStatus.InService && recovered)
+        else if (after.Status == StepHealthStatus.Normal && recovered)
         {
             journal.Add(JournalLevel.Info, health.Device.Device.Name,
                 $"Мощность ступеней: {caption} снова в норме ({percent} % номинала).",
@@ -1201,8 +1201,8 @@ public sealed class HealthService : IAsyncDisposable
 
         return summary.Status switch
         {
-            StepHealthStatus.BlownFuse => text + "; проверьте автомат и предохранители ступени",
-            StepHealthStatus.NotConfigured => text + "; проверьте номинал ступени в профиле",
+            StepHealthStatus.NoPower => text + "; проверьте автомат и предохранители ступени",
+            StepHealthStatus.Above => text + "; проверьте номинал ступени в профиле",
             _ => text
         };
     }

@@ -73,7 +73,7 @@ public sealed class EventJournal
             operatorLogger.LogInformation("{Subject} · {Source}: {Text}",
                 entry.Subject, source, text);
         }
-        else if (level is JournalLevel.Warning or JournalLevel.Error)
+        else if (level is JournalLevel.Warning or JournalLevel.Alarm)
         {
             logger.LogWarning("{Source}: {Text}", source, text);
         }

@@ -138,7 +138,7 @@ namespace MivoNia.Runtime.Trials
                 // but does not replace the recorded end.
                 if (this.earlyEnd is null)
                 {
-                    this.earlyEnd = new EarlyEnd(DischargeEnd.CellVoltage, Recorder.Elapsed, null, cell, voltageV);
+                    this.earlyEnd = new EarlyEnd(DischargeEnd.Cell, Recorder.Elapsed, null, cell, voltageV);
                 }
             }
             this.engine.AddEvent("measure", "Оператор: элемент № " + cell + " — " + TrialRunText.Volts(voltageV) + " В, предел " + CellLimit.Text + ": конец разряда по элементу.");
@@ -272,7 +272,7 @@ namespace MivoNia.Runtime.Trials
         public async Task RunAsync(PlannedStep planned, TrialStepResult result)
         {
             TrialStep step = planned.Step;
-            bool autonomy = step.Checks.HasFlag(StepChecks.BatteryAutonomy);
+            bool autonomy = step.Checks.HasFlag(StepChecks.Autonomy);
             DischargeTarget target = BatteryLoad.ForStep(passport, step, step.Level)
                 ?? throw new InvalidOperationException("Не задана нагрузка разряда.");
             double endVoltage = passport.EndVoltageV;
@@ -286,7 +286,7 @@ namespace MivoNia.Runtime.Trials
             // first.
             double limitS = autonomy ? (passport.AutonomyMinutes ?? 0) * 60 : 1.5 * ratedS;
             double expectedS = autonomy ? limitS : ratedS;
-            bool table = step.Checks.HasFlag(StepChecks.BatteryTable);
+            bool table = step.Checks.HasFlag(StepChecks.Table);
             double tableInterval = BatteryMath.TableIntervalMin(step, expectedS) * 60;
 
             string what = autonomy ? "проверка автономии" : "контрольный разряд";
@@ -386,7 +386,7 @@ namespace MivoNia.Runtime.Trials
                         if (autonomy)
                         {
                             endS = start + limitS;
-                            end = DischargeEnd.EndLimit;
+                            end = DischargeEnd.Duration;
                             break;
                         }
                         throw this.engine.Interrupt(new TrialStop(
@@ -398,7 +398,7 @@ namespace MivoNia.Runtime.Trials
                     if (this.engine.StepFinishRequested)
                     {
                         endS = now;
-                        end = DischargeEnd.EarlyStop;
+                        end = DischargeEnd.Operator;
                         break;
                     }
 
@@ -492,7 +492,7 @@ namespace MivoNia.Runtime.Trials
             // it also includes the unload time.
             DischargeStats stats = Evaluate(result, target, start, endS, end, open, autonomy, early);
             result.EndS = Recorder.Elapsed;
-            if (end is DischargeEnd.EarlyStop)
+            if (end is DischargeEnd.Operator)
             {
                 result.FinishedEarly = true;
                 result.Notes.Add("Разряд завершён оператором досрочно через " + TrialText.Duration(stats.DurationS) + ".");
@@ -507,7 +507,7 @@ namespace MivoNia.Runtime.Trials
             // point because it leaves through the catch.
             this.engine.AddEvent("step", end switch
             {
-                DischargeEnd.CellVoltage =>
+                DischargeEnd.Cell =>
                     "Разряд завершён по элементу № " + stats.EndCell + ": " + TrialRunText.Volts(stats.EndCellV ?? double.NaN) + " В через " + TrialText.Duration(stats.DurationS) + "; "
                     + "отдано " + TrialText.Number(stats.CapacityAh, 2) + " А·ч.",
                 DischargeEnd.EndVoltage when stats.EndNote is not null =>
@@ -516,7 +516,7 @@ namespace MivoNia.Runtime.Trials
                 DischargeEnd.EndVoltage =>
                     "Разряд завершён: конечное напряжение " + TrialRunText.Volts(endVoltage) + " В через " + TrialText.Duration(stats.DurationS) + "; "
                     + "отдано " + TrialText.Number(stats.CapacityAh, 2) + " А·ч.",
-                DischargeEnd.EndLimit =>
+                DischargeEnd.Duration =>
                     "Проверка автономии завершена: " + TrialText.Duration(stats.DurationS) + ", наименьшее напряжение "
                     + TrialRunText.Volts(stats.MinV) + " В; отдано " + TrialText.Number(stats.CapacityAh, 2) + " А·ч.",
                 _ => "Разряд прекращён оператором через " + TrialText.Duration(stats.DurationS) + "; отдано " + TrialText.Number(stats.CapacityAh, 2) + " А·ч.",
@@ -598,9 +598,9 @@ namespace MivoNia.Runtime.Trials
         /// </summary>
         public void Recompute(IEnumerable<TrialStepResult> steps)
         {
-            // Only by-temperature correction depends on the entered temperatures; other methods
+            // Only the RD 34 correction depends on the entered temperatures; other methods
             // leave stored results as they are.
-            if (this.passport.CorrectionMethod is not BatteryCorrection.ByTemperature)
+            if (this.passport.CorrectionMethod is not BatteryCorrection.Rd34)
             {
                 return;
             }

@@ -1,6 +1,5 @@
 using System.Collections;
 using MivoNia.Core;
-using MivoNia.Core.Emulation;
 using MivoNia.Core.Trials;
 using Microsoft.Extensions.Logging;
 
@@ -40,7 +39,7 @@ internal sealed class TrialGuards
     {
         this.passport=passport;
         this.interruption=interruption;
-        abnormalVoltage=norms.Envelope(EnvelopeQuantity.VoltageRms,true);
+        abnormalVoltage=norms.Envelope(EnvelopeQuantity.Voltage,true);
         abnormalFrequency=norms.Envelope(EnvelopeQuantity.Frequency,true);
         // Voltage reduction applies only to batteries with a valid cable line.
         batteryLine=passport.IsBattery && passport.ReductionLine is { IsValid: true }
@@ -452,6 +451,6 @@ internal sealed class TrialGuards
 
     private static string Volts(double value)
     {
-        return value.Fixed(2);
+        return TextFormat.Fixed(value,2);
     }
 }

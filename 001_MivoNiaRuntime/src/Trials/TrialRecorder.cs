@@ -175,12 +175,12 @@ internal sealed class TrialRecorder : System.IDisposable
         // Missing quantities become NaN, not null, so consumers must test for NaN.
         static double Value(double? value) => value ?? double.NaN;
         return new TrialSample(time,
-            Value(values[Quantity.S]), Value(values[Quantity.P1]), Value(values[Quantity.P2]),
-            Value(values[Quantity.P3]), Value(values[Quantity.Q1]), Value(values[Quantity.Q2]),
+            Value(values[Quantity.Uab]), Value(values[Quantity.Ubc]), Value(values[Quantity.Uca]),
+            Value(values[Quantity.Ia]), Value(values[Quantity.Ib]), Value(values[Quantity.Ic]),
             Value(values.P), Value(values.Q), Value(values.F),
-            Value(values[Quantity.I1]), Value(values[Quantity.I2]), Value(values[Quantity.I3]),
-            Value(values[Quantity.U1]), Value(values[Quantity.U2]), Value(values[Quantity.U3]),
-            Value(values[Quantity.ReactivePower]), Value(values[Quantity.ApparentPower]), Value(values[Quantity.Cosine]),
-            Value(values[Quantity.Fundamental]), Value(values[Quantity.MaskBranch]));
+            Value(values[Quantity.ThdUa]), Value(values[Quantity.ThdUb]), Value(values[Quantity.ThdUc]),
+            Value(values[Quantity.ThdIa]), Value(values[Quantity.ThdIb]), Value(values[Quantity.ThdIc]),
+            Value(values[Quantity.Ua]), Value(values[Quantity.Ub]), Value(values[Quantity.Uc]),
+            Value(values[Quantity.Udc]), Value(values[Quantity.Idc]));
     }
 }

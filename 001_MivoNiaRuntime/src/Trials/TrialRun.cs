@@ -456,7 +456,7 @@ public sealed class TrialRun : ITrialEngine
             var last = index == lastWaypoint;
             // Only the last waypoint is rated, unless the step asks for every one. Intermediate
             // waypoints are settled but not rated.
-            var evaluate = step.Checks.HasFlag(StepChecks.TransientRecovery) && (last || step.EvaluateEachStep);
+            var evaluate = step.Checks.HasFlag(StepChecks.Transient) && (last || step.EvaluateEachStep);
             var transient = await TransitionAsync(planned, result, from, to, evaluate, last);
             if (transient != null) captures.Add(transient);
             from = to;
@@ -651,9 +651,9 @@ public sealed class TrialRun : ITrialEngine
         // A start cut by the operator keeps its Measured results. Only Pass and Fail become
         // Uncertain.
         if (capture.CutByOperator)
-            indicators = indicators.Select(indicator => indicator.Verdict == TrialVerdict.Pass || indicator.Verdict == TrialVerdict.Fail
-                ? indicator with { Verdict = TrialVerdict.Uncertain, Note = "Недостоверно: запуск прерван оператором до конца профиля." }
-                : indicator);
+            indicators = indicators.Select(indicator => indicator.Verdict == TrialVerdict.Conforms || indicator.Verdict == TrialVerdict.NotConforms
+                ? indicator with { Verdict = TrialVerdict.Unreliable, Note = "Недостоверно: запуск прерван оператором до конца профиля." }
+                : indicator).ToList();
         result.Indicators.AddRange(WithDelta(indicators, new DeltaContext(norms) { StartStepS = stats.StepS }));
         result.EndS = recorder.Elapsed;
         // The peak current is turned into kW at rated voltage. For example, 500 A at 220 V gives
@@ -710,13 +710,13 @@ public sealed class TrialRun : ITrialEngine
                     }
                     break;
                 }
-                case HoldMode.Duration:
+                case HoldMode.TimeAfterSettled:
                 {
                     SetPhase("ожидание установления");
                     var settled = attempt == 0 && settledBefore is { } already ? (double?)already
                         : await SettleAsync(level, reached, step.SettleLimitS, step.Caption, finishable: true);
                     windowStart = settled ?? recorder.Elapsed;
-                    // Duration mode holds for HoldS counted from settling, not from reaching the
+                    // TimeAfterSettled holds for HoldS counted from settling, not from reaching the
                     // level.
                     windowEnd = windowStart + step.HoldS;
                     if (settled is null && StepFinishRequested)
@@ -801,7 +801,7 @@ public sealed class TrialRun : ITrialEngine
     async Task<bool> HoldUntilAsync(PlannedStep planned, Episode episode, double start, double end, int attempt)
     {
         var step = planned.Step;
-        var table = step.Checks.HasFlag(StepChecks.TableReadings);
+        var table = step.Checks.HasFlag(StepChecks.Table);
         // The table interval is at least 1 s, even when TableIntervalMin is 0.
         var interval = Math.Max(1, step.TableIntervalMin * 60.0);
         // The first row is written at the start of the hold and the last one after the loop, so a
@@ -850,11 +850,11 @@ public sealed class TrialRun : ITrialEngine
         var samples = TrialMath.ReduceToGenerator(window, passport.ReductionLine);
         var stats = samples.Count > 0 ? TrialMath.Steady(samples, passport.RatedVoltageV, passport.RatedFrequencyHz) : null;
         // Отклонения по ГОСТ — отдельным расчётом по тому же окну; нечисловые значения оставляют прежние.
-        if (stats != null && norms.Method == TransientMethod.GostR5009397)
+        if (stats != null && norms.Method == TransientMethod.Gost31540)
         {
             var gost = TrialMath.GostReadings(samples, passport.RatedVoltageV, passport.RatedFrequencyHz);
             if (gost != null)
-                stats = stats with { VoltageDeviation = double.IsFinite(gost.Value.Voltage) ? gost.Value.Voltage : stats.VoltageDeviation, FrequencyDeviation = double.IsFinite(gost.Value.Frequency) ? gost.Value.Frequency : stats.FrequencyDeviation, GostWindows = gost.Value.Windows };
+                stats = stats with { VoltageDeviation = double.IsFinite(gost.Value.UPercent) ? gost.Value.UPercent : stats.VoltageDeviation, FrequencyDeviation = double.IsFinite(gost.Value.FPercent) ? gost.Value.FPercent : stats.FrequencyDeviation, GostWindows = gost.Value.Count };
         }
         var holdS = hold.End - hold.Start;
         // The window counts as short only when the operator ended the step after settling and the
@@ -862,7 +862,7 @@ public sealed class TrialRun : ITrialEngine
         var shortWindow = hold.Early != null && !hold.Unsettled && holdS < timing.MinEarlyWindowS - 1e-9;
         if (hold.Unsettled)
         {
-            if (step.Checks.HasFlag(StepChecks.SteadyLoad))
+            if (step.Checks.HasFlag(StepChecks.Steady))
                 result.Notes.Add("Установившийся режим не оценён: шаг завершён до установления.");
         }
         else if (stats == null)
@@ -870,7 +870,7 @@ public sealed class TrialRun : ITrialEngine
 
         // Отклонение нагрузки от уровня шага: показатели режима при нём оговариваются.
         LoadDeviation? levelDeviation = null;
-        if (step.Checks.HasFlag(StepChecks.SteadyLoad) && stats != null)
+        if (step.Checks.HasFlag(StepChecks.Steady) && stats != null)
         {
             result.Steady = stats;
             var indicators = TrialEvaluator.Steady(norms, level, stats, ThdAvailable, passport).ToList();
@@ -881,7 +881,7 @@ public sealed class TrialRun : ITrialEngine
             if (held != null)
             {
                 // A missing norm value falls back to a tolerance of 5 %.
-                if (held.Verdict == TrialVerdict.Violation)
+                if (held.Verdict == TrialVerdict.OutOfTolerance)
                     levelDeviation = new LoadDeviation(target, applied, held.Value ?? 0, Math.Abs(held.Norm?.Value ?? 5), false, direct ? "А" : "кВт", TrialText.LoadToleranceClause(passport.Kind));
                 indicators.Add(held);
             }
@@ -891,8 +891,8 @@ public sealed class TrialRun : ITrialEngine
                 var windowS = stats.WindowS;
                 var note = $"Недостоверно: установившийся режим оценён по {TrialText.Duration(windowS)} — меньше {TrialText.Duration(timing.MinEarlyWindowS)} " +
                     $"(шаг завершён досрочно).";
-                indicators = indicators.Select(indicator => indicator.Verdict == TrialVerdict.Pass || indicator.Verdict == TrialVerdict.Fail
-                    ? indicator with { Verdict = TrialVerdict.Uncertain, Note = note }
+                indicators = indicators.Select(indicator => indicator.Verdict == TrialVerdict.Conforms || indicator.Verdict == TrialVerdict.NotConforms
+                    ? indicator with { Verdict = TrialVerdict.Unreliable, Note = note }
                     : indicator).ToList();
                 result.Notes.Add($"Окно оценки {TrialText.Duration(windowS)} — меньше {TrialText.Duration(timing.MinEarlyWindowS)}: показатели установившегося режима " +
                     $"недостоверны.");
@@ -918,19 +918,19 @@ public sealed class TrialRun : ITrialEngine
         if (!direct && stats != null && level < 1 && lastFullLoad is { } prior && prior.StepIndex == planned.Index - 1)
         {
             transitionDroop = TrialMath.Droop(stats.MeanF, prior.MeanF, passport.RatedFrequencyHz);
-            if (step.Checks.HasFlag(StepChecks.SteadyLoad) && !shortWindow)
+            if (step.Checks.HasFlag(StepChecks.Steady) && !shortWindow)
                 droopMeasurement = new DroopMeasurement(prior.MeanF, stats.MeanF, prior.StepIndex, prior.Caption, prior.LoadOff);
         }
         // Short windows are kept out of the cross-step points, since their statistics are marked
         // unreliable.
-        if (step.Checks.HasFlag(StepChecks.SteadyLoad) && stats != null && !shortWindow)
+        if (step.Checks.HasFlag(StepChecks.Steady) && stats != null && !shortWindow)
             steadyPoints.Add(new SteadyPoint(level, hold.Start, stats) { LoadOff = levelDeviation != null });
         // Точка полной нагрузки — для статизма на следующем шаге.
         lastFullLoad = !direct && Math.Abs(level - 100) < 1 && (stats ?? FinalStats()) is { } rated
             ? new FullLoadPoint(planned.Index, step.Caption, rated.MeanF, levelDeviation != null) : null;
 
         // Номинальные U и f при номинальной нагрузке (6.1.10–6.1.12).
-        if (ratedLoad == null && passport.Kind == TrialObjectKind.Generator && Math.Abs(level - 100) < 1
+        if (ratedLoad == null && passport.Kind == TrialObjectKind.Genset && Math.Abs(level - 100) < 1
             && (stats ?? FinalStats()) is { MeanU.Length: > 0 } loaded)
         {
             // Only the first full-load generator step sets ratedLoad. The voltage is the mean of
@@ -957,7 +957,7 @@ public sealed class TrialRun : ITrialEngine
                     : capture.CutByOperator ? "Недостоверно: шаг завершён оператором до восстановления."
                     : $"Недостоверно: нет посекундных значений для установившихся {(direct ? "U" : "U и f")} после перехода.";
                 foreach (var indicator in TransientIndicators(step.Transient, norms))
-                    result.Indicators.Add(new IndicatorResult { Indicator = indicator, Caption = $"{TrialIndicators.Caption(indicator)} — {caption}", Verdict = TrialVerdict.Uncertain, Note = why });
+                    result.Indicators.Add(new IndicatorResult { Indicator = indicator, Caption = $"{TrialIndicators.Caption(indicator)} — {caption}", Verdict = TrialVerdict.Unreliable, Note = why });
                 continue;
             }
 
@@ -992,17 +992,17 @@ public sealed class TrialRun : ITrialEngine
 
             result.Transients.Add(transient);
             EnvelopeCheck? voltageEnvelope = null, frequencyEnvelope = null;
-            if (norms.Method == TransientMethod.InternationalIec8)
+            if (norms.Method == TransientMethod.Iso8528)
             {
                 var reduced = TrialMath.ReduceToGenerator(windowSamples, passport.ReductionLine);
-                if (norms.Envelope(EnvelopeQuantity.PhaseVoltage, high: false) is { } lowerU)
+                if (norms.Envelope(EnvelopeQuantity.Voltage, abnormal: false) is { } lowerU)
                     voltageEnvelope = EnvelopeMath.Check(lowerU, reduced, transient.StartS, EnvelopeMath.PhaseVoltage, 3, false);
-                if (norms.Envelope(EnvelopeQuantity.Frequency, high: false) is { } lowerF)
+                if (norms.Envelope(EnvelopeQuantity.Frequency, abnormal: false) is { } lowerF)
                     frequencyEnvelope = EnvelopeMath.Check(lowerF, reduced, transient.StartS, EnvelopeMath.Frequency, 1, false);
             }
             else if (norms.Method == TransientMethod.DirectCurrent)
             {
-                if (norms.Envelope(EnvelopeQuantity.PhaseVoltage, high: false) is { } lower)
+                if (norms.Envelope(EnvelopeQuantity.Voltage, abnormal: false) is { } lower)
                     voltageEnvelope = EnvelopeMath.Check(lower, windowSamples, transient.StartS, EnvelopeMath.DirectVoltage, 1, true);
             }
 
@@ -1024,7 +1024,7 @@ public sealed class TrialRun : ITrialEngine
             var gapS = Description.RefreshCounted == true ? TrialMath.LargestGapS(windowSamples, capture.CommandS) : 0;
             result.Indicators.AddRange(WithDelta(Transforms(TrialEvaluator.Transient(norms, passport, context), capture.CutByOperator, transient, deviation, gapS), new DeltaContext(norms) { Transient = context }));
             // Сброс нагрузки без измеренного статизма переоценивается в конце, когда статизм станет известен.
-            if (norms.Method == TransientMethod.GostR5009397 && capture.ToPercent < capture.FromPercent
+            if (norms.Method == TransientMethod.Gost31540 && capture.ToPercent < capture.FromPercent
                 && transitionDroop == null && droopMeasurement == null)
                 loadOffs.Add(new LoadOff(result, context, capture.CutByOperator, deviation, gapS));
             // The window written to the file is the trimmed one, so it holds the same samples the
@@ -1034,10 +1034,10 @@ public sealed class TrialRun : ITrialEngine
             WriteFile(() => writer.AppendFastWindow(fastWindow));
         }
 
-        if (step.Checks.HasFlag(StepChecks.Stability) && window.Count > 0)
+        if (step.Checks.HasFlag(StepChecks.TurbineStability) && window.Count > 0)
             result.Indicators.AddRange(WithDelta(TrialEvaluator.Stability(norms, TrialMath.Stability(window)), new DeltaContext(norms)));
 
-        if (step.Checks.HasFlag(StepChecks.PowerSag) || step.LevelUnit == LevelUnit.ActivePower)
+        if (step.Checks.HasFlag(StepChecks.PowerCorrection) || step.LevelUnit == LevelUnit.RatedCorrected)
         {
             if (stats != null && !shortWindow) powerMeasuredKw = stats.MeanP;
         }
@@ -1058,10 +1058,10 @@ public sealed class TrialRun : ITrialEngine
     }
 
     /// <summary>Пропуск новых показаний измерителя в окне перехода: оценённый показатель становится недостоверным.</summary>
-    static IndicatorResult ReadingGap(IndicatorResult indicator, double gapS) => indicator.Verdict is TrialVerdict.Measured or TrialVerdict.Uncertain
+    static IndicatorResult ReadingGap(IndicatorResult indicator, double gapS) => indicator.Verdict is TrialVerdict.NotMeasured or TrialVerdict.Unreliable
         ? indicator : indicator with
         {
-            Verdict = TrialVerdict.Uncertain,
+            Verdict = TrialVerdict.Unreliable,
             Note = $"Недостоверно: пропуск новых показаний измерителя {TrialText.Number(gapS, 1)} с в окне перехода " +
                 $"(больше {TrialText.Number(0.5, 1)} с).",
         };
@@ -1071,7 +1071,7 @@ public sealed class TrialRun : ITrialEngine
     /// </summary>
     LoadDeviation? TransientDeviation(TransientCapture capture, IReadOnlyList<TrialSample> samples)
     {
-        var row = norms.Find(TrialIndicator.AffectingLoadTolerance, NormDirection.Any, StepSizeClass.Any);
+        var row = norms.Find(TrialIndicator.LoadHeld, NormDirection.Any, StepSizeClass.Other);
         if (row == null) return null;
         var ratedApparent = direct ? passport.RatedCurrentA : passport.RatedPowerKw;
         return TrialMath.StepDeviation(samples, capture.CommandS, (capture.ToPercent - capture.FromPercent) * ratedApparent / 100,
@@ -1124,17 +1124,17 @@ public sealed class TrialRun : ITrialEngine
     /// <summary>Показатель перехода, оценённый по отсчёту без восстановления, недостоверен.</summary>
     static IndicatorResult CutByOperator(IndicatorResult indicator, TransientStats stats) => indicator.Indicator switch
     {
-        TrialIndicator.VoltageRecovery or TrialIndicator.VoltageOvershoot or TrialIndicator.VoltageEnvelope
-            when stats.VoltageRecoveryS == null => indicator with { Verdict = TrialVerdict.Uncertain, Note = "Недостоверно: шаг завершён оператором до восстановления." },
-        TrialIndicator.FrequencyRecovery or TrialIndicator.FrequencyOvershoot or TrialIndicator.FrequencyEnvelope
-            when stats.FrequencyRecoveryS == null => indicator with { Verdict = TrialVerdict.Uncertain, Note = "Недостоверно: шаг завершён оператором до восстановления." },
+        TrialIndicator.VoltageRecovery or TrialIndicator.TransientVoltage or TrialIndicator.VoltageEnvelope
+            when stats.VoltageRecoveryS == null => indicator with { Verdict = TrialVerdict.Unreliable, Note = "Недостоверно: шаг завершён оператором до восстановления." },
+        TrialIndicator.FrequencyRecovery or TrialIndicator.TransientFrequency or TrialIndicator.FrequencyEnvelope
+            when stats.FrequencyRecoveryS == null => indicator with { Verdict = TrialVerdict.Unreliable, Note = "Недостоверно: шаг завершён оператором до восстановления." },
         _ => indicator,
     };
 
     /// <summary>Показатели перехода, которые оценивает метод норм.</summary>
     static IEnumerable<TrialIndicator> TransientIndicators(TransientQuantities quantities, NormSet norms)
     {
-        if (norms.Method == TransientMethod.InternationalIec8)
+        if (norms.Method == TransientMethod.Iso8528)
         {
             if (quantities.HasFlag(TransientQuantities.Voltage)) yield return TrialIndicator.VoltageEnvelope;
             if (quantities.HasFlag(TransientQuantities.Frequency)) yield return TrialIndicator.FrequencyEnvelope;
@@ -1144,27 +1144,27 @@ public sealed class TrialRun : ITrialEngine
         {
             if (!quantities.HasFlag(TransientQuantities.Voltage)) yield break;
             yield return TrialIndicator.VoltageRecovery;
-            yield return TrialIndicator.VoltageOvershoot;
-            if (norms.Envelope(EnvelopeQuantity.PhaseVoltage, high: false) != null) yield return TrialIndicator.VoltageEnvelope;
+            yield return TrialIndicator.TransientVoltage;
+            if (norms.Envelope(EnvelopeQuantity.Voltage, abnormal: false) != null) yield return TrialIndicator.VoltageEnvelope;
             yield break;
         }
         if (quantities.HasFlag(TransientQuantities.Voltage))
         {
             yield return TrialIndicator.VoltageRecovery;
-            yield return TrialIndicator.VoltageOvershoot;
+            yield return TrialIndicator.TransientVoltage;
         }
         if (quantities.HasFlag(TransientQuantities.Frequency))
         {
             yield return TrialIndicator.FrequencyRecovery;
-            yield return TrialIndicator.FrequencyOvershoot;
+            yield return TrialIndicator.TransientFrequency;
         }
     }
 
     /// <summary>Коридор восстановления напряжения в прямом токе из норм; null — если нормы задают время восстановления или коридора нет.</summary>
     (double Low, double High)? DirectRecoveryBand()
     {
-        if (norms.Find(TrialIndicator.DirectVoltageRecovery, NormDirection.Any, StepSizeClass.Any) != null) return null;
-        if (norms.Find(TrialIndicator.DirectVoltageBand, NormDirection.Any, StepSizeClass.Any) is { Limit: NormLimit.Band } band)
+        if (norms.Find(TrialIndicator.VoltageRecovery, NormDirection.Any, StepSizeClass.Other) != null) return null;
+        if (norms.Find(TrialIndicator.DcVoltage, NormDirection.Any, StepSizeClass.Other) is { Limit: NormLimit.Range } band)
             return (band.Value, band.High ?? band.Value);
         return null;
     }
@@ -1308,7 +1308,7 @@ public sealed class TrialRun : ITrialEngine
                     // general catch, records an event and also breaks to the zero setpoint.
                     using var timeout = CancellationTokenSource.CreateLinkedTokenSource(dropNow.Token);
                     timeout.CancelAfter(TimeSpan.FromSeconds(timing.ConfirmTimeoutS + 5));
-                    apply = await Group.ApplyTargetAsync(target, "испытание", capture: capture, cancellation: timeout.Token);
+                    apply = await Group.ApplyTargetAsync(target, "испытание", capture: capture, cancellationToken: timeout.Token);
                 }
                 catch (OperationCanceledException) when (dropNow.IsCancellationRequested)
                 {
@@ -1486,7 +1486,7 @@ public sealed class TrialRun : ITrialEngine
             var target = new LoadTarget(0, 0);
             // This uses its own timeout instead of stop.Token, because stop is already cancelled
             // when this runs after an interrupt. Timeout is ConfirmTimeoutS + 5 s.
-            var apply = await Group.ApplyTargetAsync(target, "испытание", capture: capture, cancellation: timeout.Token);
+            var apply = await Group.ApplyTargetAsync(target, "испытание", capture: capture, cancellationToken: timeout.Token);
             lock (sync) { currentPercent = 0; currentTarget = target; lastApply = apply; lastApplyS = recorder.Elapsed; }
             if (await WaitInstalledAsync(apply)) AddEvent("unload", RemovedText(string.Empty));
             else
@@ -1555,12 +1555,12 @@ public sealed class TrialRun : ITrialEngine
         result.Notes.Add($"Шаг прерван: {reason}.");
         result.EndS = recorder.Elapsed;
         // Пропадание напряжения на сбросе нагрузки записывается показателем.
-        if ((Volatile.Read(ref interrupt)?.VoltageLoss ?? false) && transition != null && transition.ToPercent < transition.FromPercent && norms.Has(TrialIndicator.VoltageRetention))
+        if ((Volatile.Read(ref interrupt)?.VoltageLoss ?? false) && transition != null && transition.ToPercent < transition.FromPercent && norms.Has(TrialIndicator.NoTrip))
         {
             // A drop in load while voltage is lost is recorded as VoltageRetention with value 0
             // against the lower-limit norm for that drop size.
             var caption = TrialRunText.TransitionCaption(transition.FromPercent, transition.ToPercent);
-            result.Indicators.Add(TrialEvaluator.Evaluate(TrialIndicator.VoltageRetention, $"{TrialIndicators.Caption(TrialIndicator.VoltageRetention)} — {caption}", 0, norms.Find(TrialIndicator.VoltageRetention, NormDirection.Lower, NormRow.Classify(transition.ToPercent - transition.FromPercent), null, passport.NormDrive), null));
+            result.Indicators.Add(TrialEvaluator.Evaluate(TrialIndicator.NoTrip, $"{TrialIndicators.Caption(TrialIndicator.NoTrip)} — {caption}", 0, norms.Find(TrialIndicator.NoTrip, NormDirection.Down, NormRow.Classify(transition.ToPercent - transition.FromPercent), null, passport.NormDrive), null));
         }
         lock (sync) results.Add(result);
         WriteFile(() => writer.AppendStepResult(result));
@@ -1585,8 +1585,8 @@ public sealed class TrialRun : ITrialEngine
             RatedLoad = ratedLoad,
         };
         outcome.Warnings = [.. Description.Warnings, .. warnings];
-        if (Description.Program.Steps.Any(step => step.Checks.HasFlag(StepChecks.PowerSag) || step.LevelUnit == LevelUnit.ActivePower)
-            && passport.PowerCorrection is { Method: not PowerCorrectionMethod.NoCorrection })
+        if (Description.Program.Steps.Any(step => step.Checks.HasFlag(StepChecks.PowerCorrection) || step.LevelUnit == LevelUnit.RatedCorrected)
+            && passport.PowerCorrection is { Method: not PowerCorrectionMethod.None })
         {
             outcome.Power = PowerCorrection.Compute(passport, Description.ConditionsStart, conditionsEnd, powerMeasuredKw ?? double.NaN, out var problem);
             if (problem != null) outcome.Warnings.Add("Пересчёт мощности не выполнен: " + problem);
@@ -1625,10 +1625,10 @@ public sealed class TrialRun : ITrialEngine
 
     static string OutcomeText(TrialOutcome result) => result.Kind switch
     {
-        TrialOutcomeKind.Accepted => result.HasReservations() ? "соответствует требованиям, с оговорками" : "соответствует требованиям",
-        TrialOutcomeKind.Rejected => "не соответствует требованиям",
-        TrialOutcomeKind.AffirmationOnly => "измерения выполнены, без оценки",
-        TrialOutcomeKind.Indeterminate => "соответствие не установлено",
+        TrialOutcomeKind.Conforms => result.HasReservations() ? "соответствует требованиям, с оговорками" : "соответствует требованиям",
+        TrialOutcomeKind.NotConforms => "не соответствует требованиям",
+        TrialOutcomeKind.Measured => "измерения выполнены, без оценки",
+        TrialOutcomeKind.Undetermined => "соответствие не установлено",
         _ => "прервано",
     };
 
@@ -1668,7 +1668,7 @@ public sealed class TrialRun : ITrialEngine
             // This uses stop.Token, so after any interrupt request it throws at once. The unload
             // paths after an interrupt therefore call Group.ApplyTargetAsync directly with their
             // own timeouts.
-            var apply = await Group.ApplyTargetAsync(target, "испытание", capture: capture, cancellation: stop.Token);
+            var apply = await Group.ApplyTargetAsync(target, "испытание", capture: capture, cancellationToken: stop.Token);
             lock (sync) { lastApply = apply; lastApplyS = recorder.Elapsed; }
             return apply;
         }
@@ -1928,7 +1928,7 @@ public sealed class TrialRun : ITrialEngine
         var current = episode;
         // In Stop mode any lost step ends the trial with a gradual unload. No compensation is
         // tried.
-        if (interruption.Dropout == DropoutEpisode.Stop)
+        if (interruption.Dropout == DropoutEpisode.Interrupt)
             throw Interrupt(new TrialStop("выбыли ступени: " + string.Join("; ", loss.Steps), TrialUnload.Gradual, false, false));
         LoadTarget target;
         double level;

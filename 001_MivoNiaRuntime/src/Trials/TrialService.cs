@@ -253,7 +253,7 @@ public sealed class TrialService : IAsyncDisposable
 
         if (request.FanSupply is null)
             result.Issues.Add(new PreflightIssue(true, FanSupplyMissing));
-        else if (request.FanSupply == FanSupply.StandSource)
+        else if (request.FanSupply == FanSupply.TestedSource)
             result.Issues.Add(new PreflightIssue(false, "Вентиляторы нагрузочного комплекса питаются от испытуемого источника: их мощность входит в измеренную нагрузку — на холостом ходу установка нагружена вентиляторами, переходы «→ 0 %» — не до нуля. В протоколе будет указана фактическая нагрузка таких режимов."));
 
         if (request.Passport.IsBattery && !request.ChargerDisconnected)
@@ -370,10 +370,10 @@ public sealed class TrialService : IAsyncDisposable
         // Without live data, only the rated-power comparison is made.
         if (!measurement.HasData) return issues;
         // линейные напряжения; нет их — фазные
-        var stepVoltages = new[] { measurement.Sec1[Quantity.U12], measurement.Sec1[Quantity.U23], measurement.Sec1[Quantity.U31] }
+        var stepVoltages = new[] { measurement.Sec1[Quantity.Uab], measurement.Sec1[Quantity.Ubc], measurement.Sec1[Quantity.Uca] }
             .Where(value => value is > 0 && double.IsFinite(value!.Value)).Select(value => value!.Value).ToArray();
         if (stepVoltages.Length == 0)
-            stepVoltages = new[] { measurement.Sec1[Quantity.U1], measurement.Sec1[Quantity.U2], measurement.Sec1[Quantity.U3] }
+            stepVoltages = new[] { measurement.Sec1[Quantity.Ua], measurement.Sec1[Quantity.Ub], measurement.Sec1[Quantity.Uc] }
                 .Where(value => value is > 0 && double.IsFinite(value!.Value)).Select(value => value!.Value).ToArray();
         // Compared by the average of the valid voltages. Example: rated 400 V and an average of
         // 355 V gives −0.11, which blocks.
@@ -470,11 +470,11 @@ public sealed class TrialService : IAsyncDisposable
                 ChargerDisconnected = request.Passport.IsBattery ? request.ChargerDisconnected : null,
                 BatteryTemperatureC = request.Passport.IsBattery ? request.BatteryTemperatureC : null,
                 CellVoltagesBefore = request.Passport.IsBattery && CellVoltages.Any(request.CellVoltagesBefore) ? request.CellVoltagesBefore.ToList() : null,
-                PriorDroop = request.Norms.Method == TransientMethod.PriorDroop ? TrialArchive.FindDroop(Root, request.Passport, now, PriorDroopAge) : null,
+                PriorDroop = request.Norms.Method == TransientMethod.Gost31540 ? TrialArchive.FindDroop(Root, request.Passport, now, PriorDroopAge) : null,
                 Program = request.Program.Clone(),
                 Norms = request.Norms.Clone(),
                 Interruption = interruption,
-                UseCorrectedRating = request.Program.Steps.Any(step => step.LevelUnit == LevelUnit.CorrectedKilowatts),
+                UseCorrectedRating = request.Program.Steps.Any(step => step.LevelUnit == LevelUnit.RatedCorrected),
                 ConditionsStart = request.ConditionsStart?.Clone(),
                 Equipment = request.Equipment.Select(item => item.Clone()).ToList(),
                 Tester = request.Tester?.Clone(),
@@ -696,7 +696,7 @@ public sealed class TrialService : IAsyncDisposable
     {
         problem = null;
         // коэффициент нужен только ступеням в пересчитанных киловаттах
-        var hasCorrectedSteps = request.Program.Steps.Any(step => step.LevelUnit == LevelUnit.CorrectedKilowatts);
+        var hasCorrectedSteps = request.Program.Steps.Any(step => step.LevelUnit == LevelUnit.RatedCorrected);
         // Alpha is computed only with corrected-kW steps, a correction method other than None, and
         // start conditions given.
         if (!hasCorrectedSteps || request.Passport.PowerCorrection is not { Method: not PowerCorrectionMethod.None } || request.ConditionsStart is null)

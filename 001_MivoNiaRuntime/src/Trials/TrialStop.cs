@@ -1,4 +1,3 @@
-using MivoNia.Core.Instruments;
 using MivoNia.Core.Trials;
 using Microsoft.Extensions.Logging;
 

@@ -172,7 +172,3 @@ public sealed record ArchiveParameterInfo(string Key, string Title, string Group
         return value.ToString(Math.Abs(value) >= 1_000_000 ? "0.#" : "0.######", resolved);
     }
 }
-/// <summary>
-/// Блок потока.
-/// </summary>
-public sealed record ArchiveBlock(int Type, int DataId, int Start, int Count);

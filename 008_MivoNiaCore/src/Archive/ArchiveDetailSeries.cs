@@ -76,7 +76,7 @@ public static partial class ArchiveDetailSeries
         private sealed record Part(LoadInputModel? Input, MeterModel? Meter, double?[] Values);
 
         private DeviceDecoderState(DeviceTypeModel type, ArchiveHeader header,
-            Part[] parts, (string, int, int)[] columns)
+            Part[] parts, (string Key, int Part, int Channel)[] columns)
         {
             this.type = type; this.header = header; this.parts = parts; this.columns = columns;
             depends = new ulong[type.RegisterCount];
@@ -197,7 +197,7 @@ public static partial class ArchiveDetailSeries
                             if (current.Input is { } input)
                             {
                                 var (powerP, powerQ) = DeviceDecoder.OnPower(type, input, map);
-                                ArchiveLayout.WriteInputTrend(input, powerP, powerQ, current.Values);
+                                ArchiveLayout.WriteInputTrend(input, powerP, powerQ, current.Values, 0);
                             }
                             else if (current.Meter is { } meter)
                             {
@@ -205,7 +205,7 @@ public static partial class ArchiveDetailSeries
                                 // meter needs them.
                                 var meterAlarms = meter.Dc is null ? [] : alarms ??= DeviceDecoder.AlarmWords(type, snapshot);
                                 ArchiveLayout.WriteMeterTrend(meter,
-                                    DeviceDecoder.Meter(type, meter, snapshot, meterAlarms), current.Values);
+                                    DeviceDecoder.Meter(type, meter, snapshot, meterAlarms, null), current.Values, 0);
                             }
                         }
                 }

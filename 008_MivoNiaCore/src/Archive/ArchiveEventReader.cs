@@ -136,7 +136,7 @@ public static class ArchiveEventReader
             if (end > stream.Length) break;
             var kind = (ArchiveRecordKind)length[4];
             // Frames of other kinds are stepped over without reading or checking their body.
-            if (kind is ArchiveRecordKind.Event or ArchiveRecordKind.FieldEvent)
+            if (kind is ArchiveRecordKind.Event or ArchiveRecordKind.KeyedEvent)
             {
                 var body = new byte[bodyLength];
                 var checksum = new byte[4];

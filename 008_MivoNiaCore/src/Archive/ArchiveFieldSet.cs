@@ -93,10 +93,12 @@ public abstract class ArchiveFieldSet
 
     /// <summary>
     /// Changed fields, grouped into contiguous runs, so the bytes of unchanged neighbours are never written.
-    /// Runs no further apart than the join gap merge.
+    /// Runs no further apart than the join gap merge: the values that fit in one run header
+    /// (<see cref="ArchiveFormat.RunHeaderSize"/> bytes) cost no more to write than the header.
     /// </summary>
-    public List<(int Start, int Width)> Runs(IReadOnlyList<int> changed, int joinGap)
+    public List<(int Start, int Width)> Runs(IReadOnlyList<int> changed, int bytesPerValue)
     {
+        var joinGap = ArchiveFormat.RunHeaderSize / bytesPerValue;
         // An empty list of changed fields gives no runs.
         var ranges = changed
             .Select(index => (Start: Fields[index].Start, Width: Fields[index].Width))

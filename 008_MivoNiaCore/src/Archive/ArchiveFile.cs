@@ -140,6 +140,35 @@ public sealed class ArchiveFileReader : IDisposable
     public long ValidLength { get; private set; }
     public long FileLength => stream.Length;
 
+    // The file is shared with its writer, so a file that is still growing can be read. A header that
+    // is not whole or not valid throws InvalidDataException.
+    public static ArchiveFileReader Open(string path)
+    {
+        var stream = new FileStream(path, FileMode.Open, FileAccess.Read, FileShare.ReadWrite | FileShare.Delete, 64 * 1024);
+        try
+        {
+            var start = new byte[(int)Math.Min(stream.Length, 64 * 1024)];
+            int read = stream.Read(start);
+            var status = ArchiveFrames.ReadHeader(start.AsSpan(0, read), out var header, out int dataStart, out string error);
+            if (status == ArchiveHeaderStatus.NeedMore && dataStart > read && dataStart <= stream.Length)
+            {
+                // A header longer than the first read: read it whole once more.
+                start = new byte[dataStart];
+                stream.Position = 0;
+                stream.ReadExactly(start);
+                status = ArchiveFrames.ReadHeader(start, out header, out dataStart, out error);
+            }
+            if (status != ArchiveHeaderStatus.Ok)
+                throw new InvalidDataException(status == ArchiveHeaderStatus.Invalid ? error : "Заголовок архива не дописан.");
+            return new ArchiveFileReader(stream, header, dataStart);
+        }
+        catch
+        {
+            stream.Dispose();
+            throw;
+        }
+    }
+
     public IEnumerable<ArchiveRecord> ReadRecords() => ReadRecordsAt(DataStart);
 
     // Records from `from - margin` on: an interval of the trace opens on its own value, not on

@@ -2,8 +2,6 @@ namespace MivoNia.Core.Archive;
 
 using MivoNia.Core.Model;
 using System.Buffers.Binary;
-using Validator;
-using Maths;
 
 /// <summary>Каркас файла архива: префикс, заголовок <see cref="MivoNia.Core.Model.ArchiveHeader" /> с контрольной суммой,
 /// затем чанки, каждый из которых состоит из длины, записи и контрольной суммы.</summary>

@@ -134,7 +134,7 @@ public static partial class ArchiveSummaryReader
             // Skips outdated headers, other streams (compared ignoring case) and any kind that is
             // not a summary.
             if (header is not { IsCurrent: true } || !header.StreamId.Equals(streamId, StringComparison.OrdinalIgnoreCase) ||
-                header.Kind is not (ArchiveStreamKind.RegistersSummary or ArchiveStreamKind.GroupSummary)) continue;
+                header.Kind is not (ArchiveStreamKind.DeviceSummary or ArchiveStreamKind.GroupSummary)) continue;
             // Records reads the whole file into a list when this tuple is produced, so the file is
             // closed before its records are used.
             yield return (header, Records(path, cancellationToken), files.IsWriting(path));

@@ -50,6 +50,9 @@ public enum ArchiveEventKind : byte
     /// <summary>Метка часов: счётчик времени ПЛК.</summary>
     ClockMark = 19,
     ClockCorrected = 20,
+    /// <summary>Служебные отметки начала и конца записи: в журнал событий не попадают (ArchiveEventReader.IsService).</summary>
+    ArchiveStarted = 21,
+    ArchiveStopped = 22,
 }
 
 /// <summary>Результат разбора первой строки.</summary>

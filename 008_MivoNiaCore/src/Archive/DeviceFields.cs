@@ -204,7 +204,7 @@ public sealed class DeviceFields : ArchiveFieldSet
             return field;
 
         bool integer = register.Type is RegisterType.I16 or RegisterType.U16 or RegisterType.I32 or RegisterType.U32
-            or RegisterType.I64 or RegisterType.U64 or RegisterType.Bitmask or RegisterType.Enum;
+            or RegisterType.Bits16 or RegisterType.Bits32 or RegisterType.ByteLow or RegisterType.ByteHigh;
         // An integer type with a whole scale changes in whole units only, so every change is
         // written.
         bool whole = integer && Math.Abs(register.Scale - Math.Round(register.Scale)) < 1e-12;

@@ -68,6 +68,25 @@ public sealed class FieldEvents
         return items.Select(item => new ArchiveEventRecord(time, header.StreamId, header.Title, item.Reason, item.Key, item.Text, item.Fields)).ToList();
     }
 
+    /// <summary>
+    /// The fields of a FieldsChanged event, as <see cref="Decode"/> reads them: each range as its
+    /// decimal start address and its words in hex, separated by spaces, and the mark if there is one.
+    /// </summary>
+    public static IReadOnlyDictionary<string, string> Encode(ReadOnlySpan<ushort> words,
+        IEnumerable<(int Address, int Count)> ranges, string? mark = null)
+    {
+        var fields = new Dictionary<string, string>(StringComparer.Ordinal);
+        foreach (var (address, count) in ranges)
+        {
+            var text = new System.Text.StringBuilder(count * 5);
+            foreach (var word in words.Slice(address, count))
+                text.Append(text.Length == 0 ? "" : " ").Append(word.ToString("X4", CultureInfo.InvariantCulture));
+            fields[address.ToString(CultureInfo.InvariantCulture)] = text.ToString();
+        }
+        if (mark is not null) fields["mark"] = mark;
+        return fields;
+    }
+
     /// <summary>Places <c>address=Hex</c> fields on a fresh register map of the given size.</summary>
     public static ushort[] Map(int registerCount, IReadOnlyDictionary<string, string> fields)
     {

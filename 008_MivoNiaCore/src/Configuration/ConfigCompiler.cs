@@ -204,7 +204,7 @@ public static class ConfigCompiler
 				ParameterRoles.TryParseWrite(parameter.Write, out var write);
 				ParameterRoles.TryParse(parameter.Role, out var role);
 				var enumParameter = type == ParameterType.Code;
-				var writable = write != ParameterWrite.Never;
+				var writable = write != ParameterWrite.None;
 				// A code parameter always gets scale 1, no decimals and no limits. Min and max are
 				// kept only for writable numeric parameters, and Index only for the auto setpoint
 				// role.

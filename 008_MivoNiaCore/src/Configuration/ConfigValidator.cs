@@ -1620,7 +1620,7 @@ public static partial class ConfigValidator
             else if (viewKnown && view != ApparatusView.Fan && references.Count > 1)
             {
                 // Only fans may stand at several places.
-                report.Error(placePath, view == ApparatusView.Control
+                report.Error(placePath, view == ApparatusView.Kso
                     ? owner + ": у КСО одно место — ввод или секция, которую она питает."
                     : owner + ": у автомата одно место — ввод или секция, на которой он стоит.");
             }
@@ -1649,7 +1649,7 @@ public static partial class ConfigValidator
             if (item.Command is CommandDto command)
             {
                 // With an unknown view, command texts are taken as for a Device.
-                CheckCommand(commandPath, owner, viewKnown ? view : ApparatusView.Device, command, report);
+                CheckCommand(commandPath, owner, viewKnown ? view : ApparatusView.Breaker, command, report);
             }
 
             var events = item.Events;
@@ -2183,7 +2183,7 @@ public static partial class ConfigValidator
             if (item.Command is CommandDto command && command.Addr is int address)
             {
                 var caption = string.IsNullOrWhiteSpace(item.Name) ? ConfigPath.Item(item.Id, number) : item.Name.Trim();
-                var view = ApparatusViews.TryParse(item.View, out var parsed) ? parsed : ApparatusView.Device;
+                var view = ApparatusViews.TryParse(item.View, out var parsed) ? parsed : ApparatusView.Breaker;
                 var owner = ApparatusViews.Owner(view, caption);
                 var path = ConfigPath.Join(DeviceTypeLayout.ApparatusPath(typePath, item, number), "command");
                 var current = number;

@@ -30,8 +30,8 @@ public sealed class DeviceTypeLayout
         layout.AddControl(Root, dto.Control);
 
         var inputs = dto.Inputs ?? new();
-        // If the byte order is missing or cannot be parsed, the word-low-byte-first order is used.
-        var byteOrder = ByteOrderText.TryParse(dto.ByteOrder, out var parsed) ? parsed : ByteOrder.WordLowByteFirst;
+        // If the byte order is missing or cannot be parsed, the word-low-first order (3412) is used.
+        var byteOrder = ByteOrderText.TryParse(dto.ByteOrder, out var parsed) ? parsed : ByteOrder.Order3412;
         for (var index = 0; index < inputs.Count; index++) { layout.AddInput(Root, inputs[index], index, byteOrder); }
 
         var meters = dto.Meters ?? new();

@@ -106,7 +106,7 @@ public static class HealthMath
     /// of the reactive power set for it.
     /// </summary>
     public static double Expected(LoadInputModel input, int step) =>
-        input.StepKinds[step] == LoadKind.Ideal ? input.StepActiveW[step] / 1000.0 : Math.Abs(input.StepReactiveVar[step]) / 1000.0;
+        input.StepKinds[step] == LoadKind.Active ? input.StepActiveW[step] / 1000.0 : Math.Abs(input.StepReactiveVar[step]) / 1000.0;
 
     /// <summary>The sign linking a measured change to a switch.</summary>
     public static int Sign(LoadKind kind, bool switchedOn) => (switchedOn ? 1 : -1) * (kind == LoadKind.Capacitive ? -1 : 1);

@@ -149,7 +149,7 @@ public sealed class ApparatusModel
     /// and a name that already starts with "КСО", keep the name as it is.
     /// </summary>
     public string DisplayName =>
-        View != ApparatusView.KsoSwitch || Name.StartsWith("КСО", StringComparison.OrdinalIgnoreCase)
+        View != ApparatusView.Kso || Name.StartsWith("КСО", StringComparison.OrdinalIgnoreCase)
             ? Name
             : "КСО «" + Name + "»";
 

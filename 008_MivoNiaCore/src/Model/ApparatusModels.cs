@@ -1,10 +1,6 @@
 using System.Text.Json.Serialization;
 using MivoNia.Core.Codes;
-using MivoNia.Core.Compilation;
-using MivoNia.Core.Extensions;
 using MivoNia.Core.Registers;
-using MivoNia.Core.Signals;
-using MivoNia.Core.Units;
 using static System.Linq.Enumerable;
 
 namespace MivoNia.Core.Model;

@@ -68,11 +68,11 @@ public sealed class DcMeterModel
 
     /// <summary>The type a battery's reading is declared with: six registers at zero.</summary>
     public static MeterTypeModel MeterType { get; } = new(
-        Id: "shch01p", Name: "Щ01П", SizeRegisters: DcMeterModel.Size,
-        Block: new MeterBlockModel("sec1", Offset: 0, RegisterType.F32, [
+        id: "shch01p", name: "Щ01П", size: DcMeterModel.Size, wiringOffset: null, phaseOrderOffset: null,
+        sec1: new MeterBlockModel("sec1", offset: 0, RegisterType.F32, [
             new(Quantity.Udc, VoltageOffset, 1),
             new(Quantity.Idc, CurrentOffset, 1),
-            new(Quantity.P, PowerOffset, 1)]));
+            new(Quantity.P, PowerOffset, 1)]), fast: null);
 
     internal DcMeterModel(LoadInputModel input, double nominalVoltage,
         AlarmBitModel voltmeter, IReadOnlyList<AlarmBitModel> ammeters)

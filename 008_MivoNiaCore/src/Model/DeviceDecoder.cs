@@ -129,11 +129,11 @@ public static class DeviceDecoder
             // A quantity whose link is down is cleared to null, so it reads as missing instead of
             // showing a number.
             if (!links.Voltmeter)
-                values[(int)Quantity.DcVoltageSec2] = null;
+                values[(int)Quantity.Udc] = null;
             if (!links.AmmetersOnline)
-                values[(int)Quantity.DcCurrentSec2] = null;
+                values[(int)Quantity.Idc] = null;
             if (!links.AllOnline)
-                values[(int)Quantity.DcVoltageSec3] = null;
+                values[(int)Quantity.P] = null;
             return new MeterReading(PhaseOrder.UnknownCode, null, null, null, new PowerValues(values), null, links);
         }
         var order1Raw = meterType.PhaseOrderOffset is { } orderOff
@@ -168,7 +168,7 @@ public static class DeviceDecoder
             wiringRaw,
             DecodeBlock(snapshot, meter.Address, meterType.Sec1, order, thd),
             meterType.Fast is { } fast ? DecodeBlock(snapshot, meter.Address, fast, order, thd) : null,
-            Refresh: refresh);
+            refresh: refresh);
     }
 
     /// <summary>

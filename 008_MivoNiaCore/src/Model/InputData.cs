@@ -76,10 +76,10 @@ public sealed class InputData
 				AvailableCount++;
 			}
 			else if (!hidden[j] && step.State is not (
-				StepState.Unknown or StepState.Hidden
+				StepState.NoData or StepState.Hidden
 			))
 			{
-				// Only visible, unavailable steps count as faults. Steps in the Unknown or Hidden
+				// Only visible, unavailable steps count as faults. Steps in the NoData or Hidden
 				// state never do.
 				FaultCount++;
 			}

@@ -67,6 +67,9 @@ public sealed class MeterModel
         ? new AddressRange(address, thd.Size)
         : null;
 
+    /// <summary>Передаёт ли измеритель гармоники: у типа есть блок гармоник и задан его адрес.</summary>
+    public bool HasThd => ThdAddress is not null;
+
     /// <summary>Есть ли у измерителя счётчик обновления. Измеритель оперативного тока его не имеет.</summary>
     public bool HasRefresh => Dc is null && Type.Refresh is not null;
 
@@ -84,7 +87,7 @@ public sealed class MeterTypeModel
 {
     internal MeterTypeModel(
         string id, string name, int size, int? wiringOffset, int? phaseOrderOffset,
-        MeterBlockModel sec1, MeterBlockModel fast, MeterBlockModel? thd = null, MeterRefreshModel? refresh = null)
+        MeterBlockModel sec1, MeterBlockModel? fast, MeterBlockModel? thd = null, MeterRefreshModel? refresh = null)
     {
         Id = id;
         Name = name;
@@ -114,8 +117,8 @@ public sealed class MeterTypeModel
     /// <summary>Блок односекундных значений.</summary>
     public MeterBlockModel Sec1 { get; }
 
-    /// <summary>Блок быстрых значений.</summary>
-    public MeterBlockModel Fast { get; }
+    /// <summary>Блок быстрых значений; null у измерителя без него (измеритель оперативного тока).</summary>
+    public MeterBlockModel? Fast { get; }
 
     /// <summary>Блок гармоник; null у измерителя без него.</summary>
     public MeterBlockModel? Thd { get; }

@@ -4,8 +4,6 @@ public enum ApparatusEvents { None, Position, State }
 
 public enum ApparatusView { Kso, Breaker, Fan }
 
-public enum LoadKind { Active, Inductive, Capacitive }
-
 public enum MaskUnit { Dword, Word }
 
 public enum MeterKind { AC, DC }

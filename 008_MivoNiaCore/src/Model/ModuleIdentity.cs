@@ -46,7 +46,7 @@ public static class ModuleIdentity
         // A value running past the read words yields null instead of an out-of-range exception.
         if (register.Address < 0 || register.Address + register.Width > words.Length)
             return null;
-        return register.Type == RegisterType.Word
+        return register.Type == RegisterType.U16
             ? words[register.Address]
             : RegisterCodec.ToUInt32(words[register.Address], words[register.Address + 1], order);
     }
@@ -56,7 +56,7 @@ public static class ModuleIdentity
     {
         if (counter.Address < 0 || counter.Address + counter.Width > words.Length)
             return null;
-        return counter.Type == RegisterType.Word
+        return counter.Type == RegisterType.U16
             ? words[counter.Address]
             : RegisterCodec.ToUInt32(words[counter.Address], words[counter.Address + 1], order);
     }

@@ -31,5 +31,5 @@ public sealed record StepChange(int Input, int Step, StepState Before, StepState
     /// <summary>
     /// Whether <paramref name="state"/> lies beyond the switcher's regular states.
     /// </summary>
-    public static bool IsFault(StepState state) => state > StepState.Swinging;
+    public static bool IsFault(StepState state) => state > StepState.Hidden;
 }

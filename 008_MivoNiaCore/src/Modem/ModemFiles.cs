@@ -78,7 +78,7 @@ public static class ModemFiles
         ReadOnlySpan<ushort> words, IEnumerable<PlanRange> ranges, string? mark = null)
     {
         // The event key is filled the same way as Label, with an empty label slot.
-        return ArchiveFormat.EncodeEvent(time, ArchiveEventKind.Fields,
+        return ArchiveFormat.EncodeEvent(time, ArchiveEventKind.FieldsChanged,
             Fill(plan.Texts.FieldsKey, string.Empty, serial), string.Empty,
             FieldEvents.Encode(words, ranges.Select(range => (range.Address, range.Count)), mark));
     }

@@ -52,7 +52,7 @@ public static class ModulePlanCalculator
         for (var index = 0; index < values.Length; index++)
         {
             var channel = plan.Channels[index];
-            if (channel.Kind == PlanChannelKind.Total)
+            if (channel.Kind == PlanChannelKind.Load)
             {
                 // Summed step load is divided by 1000, so steps of 1500 and 2500 that are on give
                 // 4.0.

@@ -1,10 +1,7 @@
 using System.Text.Json;
 using System.Text.Json.Serialization;
 using MivoNia.Core.Archive;
-using MivoNia.Core.Framing;
 using MivoNia.Core.Registers;
-using MivoNia.Core.Rs485;
-using MivoNia.Core.Vocabulary;
 
 namespace MivoNia.Core.Modem;
 

@@ -1,4 +1,3 @@
-using MivoNia.Core.Json;
 using MivoNia.Core.Model;
 
 namespace MivoNia.Core.Site;

@@ -1,5 +1,4 @@
 using System.Text.Json.Serialization;
-using MivoNia.Core.Json;
 using MivoNia.Core.Model;
 
 namespace MivoNia.Core.Site;

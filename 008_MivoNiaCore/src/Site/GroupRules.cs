@@ -193,8 +193,8 @@ public static class GroupRules
     /// тока этого ввода, если он есть.</summary>
     public static IReadOnlyList<MeterModel> MetersOf(DeviceModel device, LoadInputModel input)
         => input.Supply != SupplyKind.DC
-            ? device.Type.Meters.Where(meter => meter.Kind == MeterKind.Ac && meter.Inputs.Contains(input)).ToArray()
-            : device.Type.DcMeterOf(input) is MeterModel meter ? [meter] : [];
+            ? device.Type.Meters.Where(meter => meter.Kind == MeterKind.AC && meter.Inputs.Contains(input)).ToArray()
+            : device.Type.DcMeterOf(input) is MeterModel meter ? [meter] : Array.Empty<MeterModel>();
 
     /// <summary>Измерения группы по умолчанию по её измерителям: один измеритель —
     /// режим одного измерителя, несколько — сумма, опорный — первый измеритель;

@@ -205,15 +205,15 @@ public static class BuiltInNorms
                    "(приложение А), запуск двигателя — п. 5.2.2.4. Ненормальная огибающая рис. 11 — граница прерывания испытания. " +
                    "Точность стабилизации, провал и выброс, время восстановления, ток ограничения — справочно (числа ТУ — свой набор).",
         };
-        // With Between, value is the lower bound and max the upper, so the steady row here is
+        // With Range, value is the lower bound and max the upper, so the steady row here is
         // 27–29.4 V. The start rows read entries 0 and 1 of DcMath.GostStartDips, so that table
         // needs at least two entries or Build throws. The start-voltage floor is the level of
         // entry 0.
         set.Rows =
         [
-            Row(TrialIndicator.DcSteadyRange, NormLimit.Between, 27, "ГОСТ Р 54073-2017, п. 4.5", max: 29.4),
-            Row(TrialIndicator.TransientRange, NormLimit.Required, 1, "ГОСТ Р 54073-2017, рис. 9, приложение А"),
-            Row(TrialIndicator.StartVoltage, NormLimit.AtLeast, DcMath.GostStartDips[0].Item1, "ГОСТ Р 54073-2017, п. 5.2.2.4"),
+            Row(TrialIndicator.DcVoltage, NormLimit.Range, 27, "ГОСТ Р 54073-2017, п. 4.5", max: 29.4),
+            Row(TrialIndicator.VoltageEnvelope, NormLimit.Required, 1, "ГОСТ Р 54073-2017, рис. 9, приложение А"),
+            Row(TrialIndicator.StartMinVoltage, NormLimit.AtLeast, DcMath.GostStartDips[0].Item1, "ГОСТ Р 54073-2017, п. 5.2.2.4"),
             StartRow(TrialIndicator.StartDip, DcMath.GostStartDips[0].Item1, DcMath.GostStartDips[0].Item2),
             StartRow(TrialIndicator.StartDip, DcMath.GostStartDips[1].Item1, DcMath.GostStartDips[1].Item2),
             StartRow(TrialIndicator.StartRecovery, DcMath.GostStartRecovery.Item1, DcMath.GostStartRecovery.Item2),
@@ -292,12 +292,12 @@ public static class BuiltInNorms
                    (knob > 1.5 ? " Для 230/400 В напряжения ×2 (табл. 1, примечание 2)." : string.Empty);
         set.Rows =
         [
-            Row(TrialIndicator.SteadyRange, NormLimit.Between, 113d * knob, "ГОСТ Р 54073-2017, п. 4.5", max: 119d * knob),
-            Row(TrialIndicator.FrequencyRange, NormLimit.Between, 380, "ГОСТ Р 54073-2017, табл. 1", max: 420),
-            Row(TrialIndicator.PhaseUnbalance, NormLimit.AtMost, 3d * knob, "ГОСТ Р 54073-2017, табл. 1"),
-            Row(TrialIndicator.DistortionFactor, NormLimit.AtMost, 5, "ГОСТ Р 54073-2017, табл. 1 (первичные источники, линейная симметричная нагрузка)"),
-            Row(TrialIndicator.TransientRange, NormLimit.Required, 1, "ГОСТ Р 54073-2017, рис. 4, приложение А"),
-            Row(TrialIndicator.TransientFrequencyRange, NormLimit.Required, 1, "ГОСТ Р 54073-2017, рис. 5"),
+            Row(TrialIndicator.PhaseVoltage, NormLimit.Range, 113d * knob, "ГОСТ Р 54073-2017, п. 4.5", max: 119d * knob),
+            Row(TrialIndicator.FrequencyValue, NormLimit.Range, 380, "ГОСТ Р 54073-2017, табл. 1", max: 420),
+            Row(TrialIndicator.PhaseVoltageUnbalance, NormLimit.AtMost, 3d * knob, "ГОСТ Р 54073-2017, табл. 1"),
+            Row(TrialIndicator.VoltageThdLoad, NormLimit.AtMost, 5, "ГОСТ Р 54073-2017, табл. 1 (первичные источники, линейная симметричная нагрузка)"),
+            Row(TrialIndicator.VoltageEnvelope, NormLimit.Required, 1, "ГОСТ Р 54073-2017, рис. 4, приложение А"),
+            Row(TrialIndicator.FrequencyEnvelope, NormLimit.Required, 1, "ГОСТ Р 54073-2017, рис. 5"),
             Row(TrialIndicator.LoadHeld, NormLimit.Within, 5, OwnLoadHeldReference),
         ];
         // Only the voltage envelopes go through Scaled(knob). The frequency envelopes are the same
@@ -616,7 +616,7 @@ public static class BuiltInNorms
     }
 
     /// <summary>
-    /// Droop Between 4 and 5 is stored as Value 4 and High 5. LoadRejectionHeld receives
+    /// Droop Range 4 to 5 is stored as Value 4 and High 5. NoTrip receives
     /// NormDirection.Down by position, as the direction argument.
     /// </summary>
     private static NormSet Turbine()
@@ -632,11 +632,11 @@ public static class BuiltInNorms
             Note = "Переходные отклонения, время восстановления и ступени наброса — по ТУ: свой набор на основе этого.",
             Rows =
             [
-                Row(TrialIndicator.Droop, NormLimit.Between, 4, "ГОСТ 29328-92, 2.2.7", max: 5),
-                Row(TrialIndicator.LoadRejectionHeld, NormLimit.Required, 1, "ГОСТ 29328-92, 2.2.6", NormDirection.Down),
-                Row(TrialIndicator.FrequencyStability, NormLimit.Within, 1, "ГОСТ Р 52782-2007, табл. 9"),
-                Row(TrialIndicator.FrequencyDeviation, NormLimit.Within, 2, "ГОСТ Р 52782-2007, табл. 9"),
-                Row(TrialIndicator.VoltageStability, NormLimit.Within, 1, "ГОСТ Р 52782-2007, табл. 9"),
+                Row(TrialIndicator.Droop, NormLimit.Range, 4, "ГОСТ 29328-92, 2.2.7", max: 5),
+                Row(TrialIndicator.NoTrip, NormLimit.Required, 1, "ГОСТ 29328-92, 2.2.6", NormDirection.Down),
+                Row(TrialIndicator.StabilityFrequency, NormLimit.Within, 1, "ГОСТ Р 52782-2007, табл. 9"),
+                Row(TrialIndicator.SteadyFrequency, NormLimit.Within, 2, "ГОСТ Р 52782-2007, табл. 9"),
+                Row(TrialIndicator.SteadyVoltage, NormLimit.Within, 1, "ГОСТ Р 52782-2007, табл. 9"),
                 Row(TrialIndicator.LoadHeld, NormLimit.Within, 5, LoadHeldReference),
             ],
         };
@@ -644,7 +644,7 @@ public static class BuiltInNorms
     }
 
     /// <summary>
-    /// max becomes High, and only Between rows in this file pass it. from and to become a load band
+    /// max becomes High, and only Range rows in this file pass it. from and to become a load band
     /// in percent and stay null for rows with no band. direction, size and drive default to Any.
     /// </summary>
     private static NormRow Row(

@@ -18,7 +18,7 @@ public readonly record struct DischargeTarget(bool ConstantPower, double Value)
     public double PowerKw => ConstantPower ? Value : double.NaN;
 
     /// <summary>«25,0 А» или «500,00 кВт».</summary>
-    public string Text => ConstantPower ? $"{Value.Number(2)} кВт" : $"{Value.Number(1)} А";
+    public string Text => ConstantPower ? $"{TextFormat.Number(Value, 2)} кВт" : $"{TextFormat.Number(Value, 1)} А";
 
     /// <summary>Единица значения.</summary>
     public string Unit => ConstantPower ? "кВт" : "А";
@@ -128,7 +128,7 @@ public sealed record CellLimit(double VoltageV, string? Source)
     /// A null Source means the battery type is set in the passport, and its end voltage is used as
     /// given.
     /// </summary>
-    public string Text => $"{VoltageV.Fixed(2)} В ({Source ?? "по инструкции изготовителя"})";
+    public string Text => $"{TextFormat.Fixed(VoltageV, 2)} В ({Source ?? "по инструкции изготовителя"})";
 }
 
 /// <summary>
@@ -165,7 +165,7 @@ public sealed record DischargeStats
 
     /// <summary>Разряд дошёл до остановки или до границы элемента.</summary>
     [JsonIgnore]
-    public bool ReachedEnd => End is DischargeEnd.Stop or DischargeEnd.Cell;
+    public bool ReachedEnd => End is DischargeEnd.EndVoltage or DischargeEnd.Cell;
 
     /// <summary>Напряжение на остановке, В.</summary>
     public double EndVoltageV { get; init; } = double.NaN;

@@ -115,6 +115,10 @@ public sealed record SteadyStats
     /// (null when unavailable).</summary>
     public double? UdcLastMinute { get; init; }
 
+    /// <summary>A DC steady point: the window carried DC-bus voltage.</summary>
+    [JsonIgnore]
+    public bool Direct => MeanUdc is not null;
+
     /// <summary>The worst (greatest) per-phase steady-window THD, %.</summary>
     [JsonIgnore]
     public double MaxThdU => MeanThdU.Where(finite => double.IsFinite(finite)).DefaultIfEmpty(double.NaN).Max();

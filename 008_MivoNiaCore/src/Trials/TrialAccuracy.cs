@@ -149,9 +149,9 @@ public sealed class TrialAccuracy
         NormRow? row = item.Norm;
         bool Near(double number) => row.Margin(number) is { } margin && margin <= delta + Tolerance;
 
-        // Only results judged Met or NotMet are flagged. Near is called only after this check, so
+        // Only results judged Conforms or NotConforms are flagged. Near is called only after this check, so
         // row is never null there.
-        if (row is null || item.Verdict is not (TrialVerdict.Met or TrialVerdict.NotMet)
+        if (row is null || item.Verdict is not (TrialVerdict.Conforms or TrialVerdict.NotConforms)
             || item.Value is not { } value) return false;
         return Near(value) || item.ValueHigh is { } high && Near(high);
     }
@@ -269,7 +269,7 @@ public sealed class TrialAccuracy
                 => context.Discharge is { } stats ? CapacityAh(stats) : null,
 
             TrialIndicator.BatteryCapacity
-                => context.Discharge is { Mode: DischargeMode.Constant } stats
+                => context.Discharge is { Mode: DischargeMode.ConstantCurrent } stats
                     && item.Value is { } value
                     && CapacityAh(stats) is { } capacity
                     && stats.CapacityAh > Tolerance
@@ -295,7 +295,7 @@ public sealed class TrialAccuracy
 
         return method switch
         {
-            TransientMethod.Iso => 2,
+            TransientMethod.Iso8528 => 2,
             TransientMethod.Gost31540 => transient.MeasuredDroopPercent is not null ? 3 : 1,
             _ => 1,
         };
@@ -338,7 +338,7 @@ public sealed class TrialAccuracy
             || Of(MeasuredQuantity.DcCurrent, current) is not { } currentError) return null;
 
         // At a constant current only the current error counts.
-        if (stats.Mode == DischargeMode.Constant) return currentError / current * 100;
+        if (stats.Mode == DischargeMode.ConstantCurrent) return currentError / current * 100;
 
         // The mean voltage is derived from power and current: 12 kW at 50 A gives 240 V.
         double voltage = stats.MeanPowerKw * 1000 / current;

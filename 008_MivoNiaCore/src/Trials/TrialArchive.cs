@@ -187,7 +187,7 @@ public static partial class TrialArchive
                 entries.Add(new TrialArchiveEntry(file, description.ProtocolNumber, description.Started,
                     description.Passport.Name, description.Program.Name,
                     outcome?.Kind, outcome?.InterruptReason, content.Complete, content.Problem)
-                { WithReservations = outcome is { Kind: TrialOutcomeKind.Completed } && outcome.HasReservations() });
+                { WithReservations = outcome is { Kind: TrialOutcomeKind.Conforms } && outcome.HasReservations() });
             }
             catch (Exception ex) when (ex is IOException or UnauthorizedAccessException or InvalidDataException) { }
         }

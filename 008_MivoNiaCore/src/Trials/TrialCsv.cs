@@ -1,5 +1,4 @@
 using System.Globalization;
-using MivoNia.Core.Validation;
 using System.Text;
 
 namespace MivoNia.Core.Trials;
@@ -211,8 +210,8 @@ public static class TrialCsv
             line.Append(Field(stepName)).Append(';').Append(TextFormat.CsvDateTime(Local(row.Time, zone), false))
                 .Append(';').Append(Number(row.TimeS));
             var sample = cable is null
-                ? row.Values
-                : TrialMath.ReduceToGenerator(row.Values, cable.ResistanceOhm, cable.ReactanceOhm);
+                ? row.Values.GetValueOrDefault()
+                : TrialMath.ReduceToGenerator(row.Values.GetValueOrDefault(), cable.ResistanceOhm, cable.ReactanceOhm);
             AppendSample(line, sample, columns);
             writer.WriteLine(line.ToString());
         }

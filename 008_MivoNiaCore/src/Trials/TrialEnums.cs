@@ -12,8 +12,9 @@ public enum AerodromeSourceKind { DieselUnit, StaticConverter }
 [JsonConverter(typeof(JsonStringEnumConverter<BatteryCorrection>))]
 public enum BatteryCorrection { Iec, Rd34 }
 
+/// <summary>None — the type is not given; it comes last, so 0 stays LeadAcidVented.</summary>
 [JsonConverter(typeof(JsonStringEnumConverter<BatteryKind>))]
-public enum BatteryKind { LeadAcidVented, LeadAcidVrla, NickelCadmium, LithiumIon }
+public enum BatteryKind { LeadAcidVented, LeadAcidVrla, NickelCadmium, LithiumIon, None }
 
 [JsonConverter(typeof(JsonStringEnumConverter<CableMaterial>))]
 public enum CableMaterial { Copper, Aluminium }

@@ -289,7 +289,7 @@ public static partial class TrialEvaluator
         // maximum.
         double? from = stats.InitialUdc, extreme = up ? stats.MinUdc : stats.MaxUdc;
         double deviation = TrialMath.GostDeviation(extreme ?? double.NaN,
-            from ?? double.NaN, increase: up, setpoint);
+            from ?? double.NaN, up: up, setpoint);
         // The explanation is built only when both voltages are finite.
         string? direct = !double.IsFinite(from ?? double.NaN)
             || !double.IsFinite(extreme ?? double.NaN)
@@ -439,6 +439,10 @@ public static partial class TrialEvaluator
         }
         return results;
     }
+
+    private static bool IsStartDip(NormRow row) => row.Indicator == TrialIndicator.StartDip && row.Level is not null;
+
+    private static bool IsStartRecovery(NormRow row) => row.Indicator == TrialIndicator.StartRecovery && row.Level is not null;
 
     /// <summary>Переходные процессы при набросе и сбросе нагрузки.</summary>
     public static List<IndicatorResult> Transient(
@@ -1099,11 +1103,11 @@ public static partial class TrialEvaluator
             $"Интеграл измеренного тока за {duration}; "
             + $"средний ток {Amps(stats.MeanCurrentA)} А, "
             + $"энергия {TrialText.Number(stats.EnergyKwh, 2)} кВт·ч."));
-        list.Add(Evaluate(TrialIndicator.DischargeAccuracy,
+        list.Add(Evaluate(TrialIndicator.DischargeDeviation,
             constantPower ? "Отклонение мощности разряда от заданной"
                 : "Отклонение тока разряда от заданного",
             stats.MeanDeviationPercent,
-            norms.Find(TrialIndicator.DischargeAccuracy,
+            norms.Find(TrialIndicator.DischargeDeviation,
                 NormDirection.Any, StepSizeClass.Other, null),
             $"Задано {stats.TargetText}; среднее отклонение за разряд без первых "
             + $"{TrialText.Number(LoadCreditCapPercent, 3)} с, наибольшее — "

@@ -1,5 +1,6 @@
 using System.Buffers.Binary;
 using System.IO.Compression;
+using System.Security.Cryptography;
 using System.Text.Json;
 using MivoNia.Core.Archive;
 
@@ -7,6 +8,113 @@ namespace MivoNia.Core.Trials;
 
 public static class TrialFileReader
 {
+    /// <summary>
+    /// Читает файл испытания (.lqtest или ещё пишущийся .writing) раздел за разделом до конца или
+    /// до первого повреждения. Неизвестный формат или версия — <see cref="InvalidDataException"/>.
+    /// </summary>
+    /// <remarks>
+    /// A damaged or cut-off section ends the reading: what came before stays in the content,
+    /// <see cref="TrialFileContent.Problem"/> says what went wrong and
+    /// <see cref="TrialFileContent.ValidLength"/> is the end of the last intact section, where
+    /// recovery resumes writing. The file is complete when its checksum section matches the
+    /// SHA-256 of everything before it.
+    /// </remarks>
+    public static TrialFileContent Read(string path)
+    {
+        var content = new TrialFileContent();
+        // The writer keeps its file open for writing, so a running trial is read with ReadWrite
+        // sharing.
+        using FileStream stream = new(path, FileMode.Open, FileAccess.Read,
+            FileShare.ReadWrite | FileShare.Delete);
+        byte[] prefix = new byte[TrialFileFormat.PrefixLength];
+        if (!ReadExactly(stream, prefix) || !prefix.AsSpan(0, 4).SequenceEqual(TrialFileFormat.Magic))
+        {
+            throw new InvalidDataException("Файл не является файлом испытания.");
+        }
+
+        ushort version = BinaryPrimitives.ReadUInt16LittleEndian(prefix.AsSpan(4));
+        if (version is 0 or > TrialFileFormat.Version)
+        {
+            throw new InvalidDataException($"Версия файла испытания {version} не поддерживается.");
+        }
+
+        using var hash = IncrementalHash.CreateHash(HashAlgorithmName.SHA256);
+        hash.AppendData(prefix);
+        content.ValidLength = prefix.Length;
+        byte[] header = new byte[TrialFileFormat.SectionHeaderLength];
+        for (int number = 1; ; number++)
+        {
+            if (!ReadExactly(stream, header))
+            {
+                // Nothing at all after the last section is a plain end; a few bytes are a header
+                // cut off by a crash.
+                if (stream.Position > content.ValidLength)
+                {
+                    content.Problem = $"Файл оборван на заголовке раздела {number}.";
+                }
+
+                break;
+            }
+
+            var kind = (TrialSectionKind)BinaryPrimitives.ReadUInt16LittleEndian(header);
+            ushort flags = BinaryPrimitives.ReadUInt16LittleEndian(header.AsSpan(2));
+            int length = BinaryPrimitives.ReadInt32LittleEndian(header.AsSpan(4));
+            if (length < 0 || length > TrialFileFormat.MaxSectionBytes)
+            {
+                content.Problem = $"Раздел {number}: неверная длина {length}.";
+                break;
+            }
+
+            byte[] payload = new byte[length];
+            byte[] crc = new byte[4];
+            if (!ReadExactly(stream, payload) || !ReadExactly(stream, crc))
+            {
+                content.Problem = $"Файл оборван на разделе {number}.";
+                break;
+            }
+
+            if (BinaryPrimitives.ReadUInt32LittleEndian(crc) != Crc32.Compute(payload))
+            {
+                content.Problem = $"Раздел {number}: CRC не совпадает — данные повреждены.";
+                break;
+            }
+
+            if (kind == TrialSectionKind.Checksum)
+            {
+                // The checksum section is not hashed itself and closes the file.
+                byte[] total = hash.GetHashAndReset();
+                content.Checksum = Convert.ToHexString(payload);
+                content.Complete = payload.AsSpan().SequenceEqual(total);
+                if (!content.Complete)
+                {
+                    content.Problem = "Контрольная сумма файла не совпадает: файл изменён после завершения.";
+                }
+
+                content.ValidLength = stream.Position;
+                break;
+            }
+
+            try
+            {
+                byte[] data = (flags & TrialFileFormat.Compressed) != 0 ? Inflate(payload) : payload;
+                Apply(content, kind, data, version);
+            }
+            catch (Exception exception) when (exception is InvalidDataException or JsonException
+                                                  or ArgumentOutOfRangeException)
+            {
+                content.Problem = $"Раздел {number} не прочитан: {exception.Message}";
+                break;
+            }
+
+            hash.AppendData(header);
+            hash.AppendData(payload);
+            hash.AppendData(crc);
+            content.ValidLength = stream.Position;
+        }
+
+        return content;
+    }
+
     /// <summary>
     /// Kinds not listed here, including Checksum, are ignored. The file version is passed on to the
     /// sample decoder.

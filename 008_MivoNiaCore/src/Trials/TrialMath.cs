@@ -601,10 +601,8 @@ public static class TrialMath
             double dropDc = 2.0 * resistanceOhm * sample.Idc;
             double generatorDc = sample.Udc + dropDc;
             // TrialSample is a value type, so this edits a copy and the input stays unchanged.
-            var reducedDc = sample;
-            reducedDc.Udc = generatorDc;
             // Power is recomputed from the corrected voltage, in kW.
-            reducedDc.P = generatorDc * sample.Idc / 1000.0;
+            var reducedDc = sample with { Udc = generatorDc, P = generatorDc * sample.Idc / 1000.0 };
             return reducedDc;
         }
         double current = sample.MeanCurrent;
@@ -617,10 +615,8 @@ public static class TrialMath
         // line.
         double phaseDrop = current * (resistanceOhm * sample.P / apparent + reactanceOhm * sample.Q / apparent);
         double lineDrop = Math.Sqrt(3.0) * phaseDrop;
-        var generator = sample.WithVoltages(sample.Uab + lineDrop, sample.Ubc + lineDrop, sample.Uca + lineDrop);
-        generator.Ua = sample.Ua + phaseDrop;
-        generator.Ub = sample.Ub + phaseDrop;
-        generator.Uc = sample.Uc + phaseDrop;
+        var generator = sample.WithVoltages(sample.Uab + lineDrop, sample.Ubc + lineDrop, sample.Uca + lineDrop)
+            with { Ua = sample.Ua + phaseDrop, Ub = sample.Ub + phaseDrop, Uc = sample.Uc + phaseDrop };
         return generator;
     }
 

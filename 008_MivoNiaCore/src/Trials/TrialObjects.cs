@@ -299,7 +299,7 @@ public sealed class GensetPassport
     /// <summary>Действующий метод приведения — по РД 34.50.502-91 только у открытых свинцово-кислотных батарей.</summary>
     [JsonIgnore]
     public BatteryCorrection CorrectionMethod =>
-        BatteryKind == BatteryKind.WetSealed && BatteryCorrection == BatteryCorrection.Rd34
+        BatteryKind == BatteryKind.LeadAcidVented && BatteryCorrection == BatteryCorrection.Rd34
             ? BatteryCorrection.Rd34
             : BatteryCorrection.Iec;
 
@@ -672,7 +672,7 @@ public sealed class GensetPassport
         // The else-if means the 20 °C rule is reported only once the battery type is acceptable.
         // CorrectionMethod still falls back to Iec for a mismatched type.
         if (BatteryCorrection == BatteryCorrection.Rd34
-            && BatteryKind != BatteryKind.WetSealed)
+            && BatteryKind != BatteryKind.LeadAcidVented)
             problems.Add("Приведение по РД 34.50.502-91 — только у открытых свинцово-кислотных батарей.");
         else if (BatteryCorrection == BatteryCorrection.Rd34
                  && Math.Abs(ReferenceTemperatureC - 20d) > 1e-9)

@@ -47,7 +47,7 @@ public sealed class TrialOutcome
     /// „gemessen", unbekannt, ein Bezugswert, ein angerechneter Kennwert
     /// oder ein genormter, aber nicht gemessener Kennwert.</summary>
     public bool HasReservations()
-        => AllIndicators().Any(item => item.Verdict is TrialVerdict.Measured or TrialVerdict.Unknown
+        => AllIndicators().Any(item => item.Verdict is TrialVerdict.NoNorm or TrialVerdict.Unreliable
                                        || item.Credited || item.LoadReference)
            || NotMeasuredNormed().Any();
 

@@ -1,5 +1,4 @@
 using MivoNia.Core.Model;
-using MivoNia.Core.Norms;
 
 namespace MivoNia.Core.Trials;
 
@@ -21,10 +20,10 @@ public static class TrialPreflight
         bool gasTurbine = passport.Drive == DriveKind.GasTurbine;
         double required = gasTurbine ? 0.2 : 0.5;
         var offenders = new List<string>();
-        // This selects every kind whose enum value is not above Transformer. Reordering
-        // EquipmentKind changes which items are graded.
+        // This selects every kind whose enum value is not above VoltageTransformer: the meter and
+        // both transformers. Reordering EquipmentKind changes which items are graded.
         foreach (TrialEquipment item in equipment.Where(item =>
-                     item.Kind <= EquipmentKind.Transformer))
+                     item.Kind <= EquipmentKind.VoltageTransformer))
         {
             string name = string.IsNullOrWhiteSpace(item.Name) ? "без наименования" : item.Name.Trim();
             if (string.IsNullOrWhiteSpace(item.AccuracyClass)) offenders.Add(
@@ -83,7 +82,7 @@ public static class TrialPreflight
 
         if (program.ObjectKind != passport.Kind)
             Error($"Программа — для {TrialObjectKinds.Plural(program.ObjectKind)}, а в паспорте {TrialObjectKinds.Caption(passport.Kind)}.");
-        else if (passport.Kind == TrialObjectKind.Set && !program.SuitsDrive(passport.Drive))
+        else if (passport.Kind == TrialObjectKind.Genset && !program.SuitsDrive(passport.Drive))
             Error("Программа не подходит для привода установки.");
         if (!program.AllowsNormSet(norms))
             Error($"Набор норм «{norms.Name}» не предусмотрен этой программой.");
@@ -263,7 +262,7 @@ public static class TrialPreflight
         }
 
         if (capacitiveUsed) Warning("Ёмкостная нагрузка — проверьте допустимый опережающий cos φ генератора.");
-        if (passport.Line is null && passport.Kind == TrialObjectKind.Set)
+        if (passport.Line is null && passport.Kind == TrialObjectKind.Genset)
             Warning("Линия до нагрузки не задана — напряжение оценивается на нагрузке.");
         if (passport.IsAerodrome
             && norms.Envelopes.Any(envelope => !envelope.Abnormal)
@@ -281,7 +280,7 @@ public static class TrialPreflight
 
         EquipmentWarnings(equipment, today, Warning);
         // Accuracy-class rules are applied to generator sets only.
-        if (passport.Kind == TrialObjectKind.Set
+        if (passport.Kind == TrialObjectKind.Genset
             && AccuracyWarning(passport, equipment) is { } gostWarning) Warning(gostWarning);
         return result;
     }
@@ -299,7 +298,7 @@ public static class TrialPreflight
             else if (instrument.ExpiresSoon(today, 30))
                 warning($"{name}: {verification} истекает {instrument.ValidUntil:dd.MM.yyyy}.");
             List<string> plainErrors = instrument.Errors
-                .Where(error => error.Form == ErrorForm.Reduced && error.Quantity != ErrorQuantity.Additional
+                .Where(error => error.Form == ErrorForm.Reduced && error.Quantity != MeasuredQuantity.Voltage
                                 && error.Normalizing is not > 0.0)
                 .Select(error => InstrumentError.Symbol(error.Quantity)).Distinct().ToList();
             if (plainErrors.Count > 0)

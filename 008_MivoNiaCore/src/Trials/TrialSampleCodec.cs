@@ -27,4 +27,48 @@ public static class TrialSampleCodec
 
         return data;
     }
+
+    /// <summary>
+    /// The inverse of <see cref="Encode"/>. Version 2 files carry the channel count after the
+    /// sample count; version 1 files hold the count alone and the first
+    /// <see cref="TrialSample.LegacyValueCount"/> channels. Channels missing from the file read as
+    /// NaN, and channels beyond <see cref="TrialSample.ValueCount"/> are dropped.
+    /// </summary>
+    public static List<TrialSample> Decode(ReadOnlySpan<byte> data, ushort version)
+    {
+        int headerLength = version >= 2 ? 8 : 4;
+        if (data.Length < headerLength)
+        {
+            throw new InvalidDataException("раздел отсчётов короче заголовка.");
+        }
+
+        int count = BinaryPrimitives.ReadInt32LittleEndian(data);
+        int channels = version >= 2
+            ? BinaryPrimitives.ReadInt32LittleEndian(data[4..])
+            : TrialSample.LegacyValueCount;
+        // The size is computed in long, so a huge count cannot overflow into a passing check.
+        if (count < 0 || channels < 0
+            || headerLength + (long)count * (8 + 4L * channels) > data.Length)
+        {
+            throw new InvalidDataException("неверное число отсчётов или каналов.");
+        }
+
+        var samples = new List<TrialSample>(count);
+        Span<double> values = stackalloc double[Math.Min(channels, TrialSample.ValueCount)];
+        int offset = headerLength;
+        for (int index = 0; index < count; index++)
+        {
+            double timeS = BinaryPrimitives.ReadDoubleLittleEndian(data[offset..]);
+            offset += 8;
+            for (int i = 0; i < values.Length; i++)
+            {
+                values[i] = BinaryPrimitives.ReadSingleLittleEndian(data[(offset + 4 * i)..]);
+            }
+
+            offset += 4 * channels;
+            samples.Add(TrialSample.FromValues(timeS, values));
+        }
+
+        return samples;
+    }
 }

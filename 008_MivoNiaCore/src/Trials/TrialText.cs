@@ -1,5 +1,4 @@
 using System.Linq;
-using MivoNia.Core.Formatting;
 
 namespace MivoNia.Core.Trials
 {

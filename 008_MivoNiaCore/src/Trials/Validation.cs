@@ -4,15 +4,6 @@ using System.Text.Json.Serialization;
 namespace MivoNia.Core.Trials;
 
 /// <summary>
-/// Эксплуатационная величина для изолированной огибающей нормативного контура.
-/// </summary>
-public enum EnvelopeQuantity
-{
-    DcVoltage,
-    Frequency,
-}
-
-/// <summary>
 /// Верхняя и нижняя границы нормативной огибающей в одном нормализованном моменте.
 /// </summary>
 public sealed class EnvelopePoint
@@ -36,7 +27,7 @@ public sealed class NormEnvelope
     public string Reference { get; set; } = string.Empty;
 
     /// <summary>Что показывает контур: напряжение или частоту.</summary>
-    public EnvelopeQuantity Quantity { get; set; } = EnvelopeQuantity.DcVoltage;
+    public EnvelopeQuantity Quantity { get; set; } = EnvelopeQuantity.Voltage;
 
     /// <summary>Ненормальная работа (границы носят условный характер и строку
     /// «ненормальная работа» выводят отдельным признаком).</summary>
