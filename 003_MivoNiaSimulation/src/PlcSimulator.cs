@@ -1178,7 +1178,7 @@ public sealed class PlcSimulator : IAsyncDisposable
                 if (auto is null || auto.On.Address < start || auto.On.Address > end) continue;
                 double? word = Number(auto.On);
                 bool on = word is not null and not 0;
-                // The mode changes only between Auto and AutoRemote. Any other mode stays as it
+                // The mode changes only between Remote and RemoteAuto. Any other mode stays as it
                 // is.
                 if (on && mode == ControlMode.Remote) mode = ControlMode.RemoteAuto;
                 if (!on && mode == ControlMode.RemoteAuto) mode = ControlMode.Remote;
@@ -1556,7 +1556,10 @@ public sealed class PlcSimulator : IAsyncDisposable
                     WriteU32(counter, input.Counters[step]);
             }
             var measured = model.Auto?.SourceLoad;
-            if (measured is not null) SetInitial(measured, input.ExternalKw + input.MeasuredKw);
+            // Rounded to the register's resolution: SetInitial leaves the register as it was for a value
+            // that needs rounding.
+            if (measured is not null)
+                SetInitial(measured, Math.Round((input.ExternalKw + input.MeasuredKw) / measured.Scale) * measured.Scale);
         }
     }
 

@@ -4,7 +4,6 @@ using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Threading;
 using MivoNia.Modbus;
-using MivoNia.Presentation.Layout;
 using Microsoft.Extensions.DependencyInjection;
 using Microsoft.Extensions.Hosting;
 using Microsoft.Extensions.Logging;
@@ -12,6 +11,9 @@ using MivoNia.App.Demo;
 using MivoNia.App.Services;
 using MivoNia.App.ViewModels.Shell;
 using MivoNia.Runtime;
+using MivoNia.Runtime.Archive;
+using MivoNia.Runtime.Journal;
+using MivoNia.Runtime.Trials;
 using MivoNia.Simulation;
 using MivoNia.Wpf;
 using MivoNia.Wpf.Diagnostics;
@@ -31,9 +33,9 @@ public partial class App : System.Windows.Application
     /// </summary>
     public async Task<MainViewModel> BootstrapAsync(string[] args)
     {
-        // The process must never open a network connection of its own. Set before any
+        // The demo process must never open a network connection of its own. Set before any
         // ModbusClient exists.
-        ModbusConnector.DisableNetwork();
+        if (ProgramInfo.IsDemoEdition) ModbusConnector.DisableNetwork();
 
         // Short-lived re-registration process (it is granted the elevation this one
         // is not). It must run before single-instance detection.
@@ -58,20 +60,21 @@ public partial class App : System.Windows.Application
             // scheme window, which this module opens on its own.
             Resources.MergedDictionaries.Add(new ResourceDictionary
             {
-                Source = new Uri("pack://application:,,,/MivoNia.Demo;component/Demo/SchemeViews.xaml")
+                Source = new Uri("pack://application:,,,/Demo/SchemeViews.xaml")
             });
 
-            var module = DemoStart.Choose(args);
+            // The full edition has no module picker: it runs the data folder of the arguments.
+            var module = ProgramInfo.IsDemoEdition ? DemoStart.Choose(args) : null;
             // No module chosen means nothing to run, so the process ends with the default exit
             // code.
-            if (module == null)
+            if (module == null && ProgramInfo.IsDemoEdition)
             {
                 Shutdown();
                 return null!;
             }
-            demoModule = module.Module;
-            startupArgs = module.Arguments;
-            paths = module.Paths;
+            demoModule = module?.Module;
+            startupArgs = module?.Arguments ?? args;
+            paths = module?.Paths ?? AppPaths.FromArguments(args);
         }
         catch (Exception exception) when (exception is IOException or UnauthorizedAccessException)
         {
@@ -161,7 +164,7 @@ public partial class App : System.Windows.Application
             BindingErrorListener.Attach();
         }
         // Every installed module runs the scenario (the options stay per module).
-        var demoProblem = DemoData.Prepare(paths, demoModule);
+        var demoProblem = demoModule is null ? null : DemoData.Prepare(paths, demoModule);
         if (demoProblem != null)
         {
             Log.Error("Демо-версия не запущена: {Problem}", demoProblem);
@@ -190,12 +193,11 @@ public partial class App : System.Windows.Application
         // running object that still has no sockets) — tasks.md §27.35 #10.
         var (model, session, site) = LoadSite(paths);
 
-        var demoSettings = DemoSettings.Read(paths.SettingsDirectory);
-
         // The demo site runs before the host is built. The runtime is given its simulated network
-        // as the connector, so every Modbus exchange goes to the simulation.
-        demo = DemoSite.Start(model, site.Site, demoSettings);
-        var connector = demo.Network;
+        // as the connector, so every Modbus exchange goes to the simulation; the full edition
+        // talks Modbus TCP to the real modules.
+        demo = demoModule is null ? null : DemoSite.Start(model, site.Site, DemoSettings.Read(paths.SettingsDirectory));
+        ModbusConnector connector = demo is null ? ModbusConnector.Tcp : demo.Network;
 
         // DisableDefaults leaves out the default configuration sources and logging providers. With
         // ClearProviders and AddSerilog, every ILogger goes to Serilog only.
@@ -250,20 +252,25 @@ public partial class App : System.Windows.Application
             catch (Exception exception) { Log.Error(exception, "Не удалось сохранить положение окон при перезапуске"); }
             // The shutdown handler starts the fresh process and ends this one; it
             // runs through the same close-and-flush path as a normal exit.
-            Shutdown();
+            _ = ShutdownAsync();
         };
         builder.Services.AddSingleton(restart);
-        builder.Services.AddSingleton(demoModule);
-        // This factory runs on the first resolve. Attach happens before the runtime is
-        // constructed, so the runtime never sees an empty module map.
-        builder.Services.AddSingleton<MivoNiaRuntime>(services =>
+        if (demoModule is not null) builder.Services.AddSingleton(demoModule);
+        // The cloud (upload, updates, profiles) is only for the full edition.
+        else builder.Services.AddSingleton(services => new CloudService(paths, site,
+            text => services.GetRequiredService<MivoNiaRuntime>().Journal.Add(JournalLevel.Info, "Облако", text)));
+        // This factory runs on the first resolve. The runtime gets the site already loaded and
+        // the data folder's files for groups, archive and trials.
+        builder.Services.AddSingleton<MivoNiaRuntime>(services => new MivoNiaRuntime(model, new RuntimeOptions
         {
-            // Start IN the demo — the window binds to the object, and an object
-            // whose first task finds nothing installed would already have planned
-            // around the wrong machine.
-            demo.Attach(services.GetRequiredService<ModuleMap>());
-            return new MivoNiaRuntime(builder.Configuration, services.GetRequiredService<ModuleMap>(), connector);
-        });
+            Site = site.Site,
+            SiteFile = paths.SiteFile,
+            GroupsFile = paths.GroupsFile,
+            Connector = connector,
+            Archive = new ArchiveOptions(paths.ArchiveDirectory, paths.ArchiveSettingsFile, AppInfo.Product),
+            Trials = new TrialOptions(paths.TestsDirectory, paths.TrialProgramsFile, paths.TrialDirectoryFile,
+                paths.TrialSettingsFile, AppInfo.Product, session.Fingerprint) { Demo = ProgramInfo.IsDemoEdition },
+        }, services.GetRequiredService<ILoggerFactory>()));
         builder.Services.AddSingleton<UiClock>();
         builder.Services.AddSingleton<DialogService>();
         builder.Services.AddSingleton<PanelHostService>();
@@ -278,16 +285,17 @@ public partial class App : System.Windows.Application
         // Site notes, problems and rejected profiles go to the journal only after runtime.Start,
         // so the operator sees them in the journal.
         foreach (var note in site.Notes)
-            runtime.Journal.Add(Runtime.Journal.JournalLevel.Important, "Состав объекта", note);
+            runtime.Journal.Add(JournalLevel.Warning, "Состав объекта", note);
         foreach (var problem in site.Problems)
-            runtime.Journal.Add(Runtime.Journal.JournalLevel.Important, "Состав объекта", problem.Text);
+            runtime.Journal.Add(JournalLevel.Warning, "Состав объекта", problem.Text);
         foreach (var file in site.Profiles.Where(item => !item.Accepted))
-            runtime.Journal.Add(Runtime.Journal.JournalLevel.Important, "Состав объекта",
+            runtime.Journal.Add(JournalLevel.Warning, "Состав объекта",
                 $"Профиль {Path.GetFileName(file.File)} не принят: {file.Problem}.");
         clock = host.Services.GetRequiredService<UiClock>();
         panels = host.Services.GetRequiredService<PanelHostService>();
         var dialogs = host.Services.GetRequiredService<DialogService>();
         var viewModel = host.Services.GetRequiredService<MainViewModel>();
+        host.Services.GetService<CloudService>()?.Start();
         // The configuration host is the owner of the ONLY settings session (task 1).
         dialogs.SetMainHost(viewModel);
         mainWindow = new Views.MainWindow { DataContext = viewModel };
@@ -298,9 +306,9 @@ public partial class App : System.Windows.Application
         // resized under it and lays out at a phantom extent past the display.
         RestorePlacement(mainWindow, uiStore.Settings.MainWindow);
         mainWindow.Closing += OnMainWindowClosing;
-        // SaveAndCloseAll also runs in ShutdownAsync and in the restart handler, so it must
-        // tolerate repeated calls.
-        mainWindow.Closed += (_, _) => panels?.SaveAndCloseAll();
+        // Closing the main window ends the program (ShutdownMode is explicit). SaveAndCloseAll runs
+        // in ShutdownAsync and in the restart handler, so it must tolerate repeated calls.
+        mainWindow.Closed += async (_, _) => await ShutdownAsync();
         MainWindow = mainWindow;
         // Visible only once it is fully placed, so the displayed state IS the final state.
         mainWindow.Show();
@@ -317,7 +325,7 @@ public partial class App : System.Windows.Application
         var previous = CrashReporter.PreviousCrash;
         if (previous != null)
         {
-            runtime.Journal.Add(Runtime.Journal.JournalLevel.Important, "Система",
+            runtime.Journal.Add(JournalLevel.Warning, "Система",
                 previous.Split(Environment.NewLine, StringSplitOptions.None)[0]);
             if (AppPaths.Argument(args, "--snapshot") == null)
             {
@@ -338,6 +346,28 @@ public partial class App : System.Windows.Application
         }
 
         return viewModel;
+    }
+
+    /// <summary>The guided tour over the main window (first start, or from «О программе»).</summary>
+    private static void ShowTour(Window window) => DemoTour.Start(window, (MainViewModel)window.DataContext);
+
+    /// <summary>
+    /// The --snapshot run: the tour's own shots with --snapshot-tour, otherwise one shot of the main
+    /// window; then the program closes. The scenario shots (setpoint, reactive, trial, aerodrome, DC,
+    /// battery) belong to the snapshot driver of App.2.cs/App.3.cs, which is not in this build.
+    /// </summary>
+    private async Task RunSnapshotsAsync(MainViewModel viewModel, string directory, string? setpoint, string? reactive,
+        bool trial, bool aerodrome, bool direct, bool battery, bool tour)
+    {
+        Directory.CreateDirectory(directory);
+        // The window publishes its real layout size only a while after it is shown.
+        await Task.Delay(2500);
+        if (tour) await DemoTour.SnapshotAsync(mainWindow!, viewModel, directory);
+        else VisualSnapshot.SavePng(mainWindow!, Path.Combine(directory, "01-main.png"));
+        if (setpoint is not null || reactive is not null || trial || aerodrome || direct || battery)
+            Log.Warning("Снимки сценариев в этой сборке не снимаются; сняты только {Shots}", tour ? "снимки тура" : "главное окно");
+        closeConfirmed = true;
+        mainWindow!.Close();
     }
 
     /// <summary>

@@ -88,7 +88,7 @@ namespace MivoNia.App
             MainViewModel? viewModel;
             try
             {
-                viewModel = await StartAsync(args);
+                viewModel = await BootstrapAsync(args);
             }
             catch (Exception exception)
             {
@@ -222,7 +222,7 @@ namespace MivoNia.App
                         ? ("Есть профиль без подписи — его принимает только отладочная сборка, производственная не загрузит.",
                            Tone.Warning)
                         : ("Профили модулей подписаны (ключ " + string.Join(", ", keys) + ").",
-                           Tone.Ok);
+                           Tone.Success);
             // Unsigned profiles are flagged for debug only outside the demo edition, because demo
             // profiles are unsigned by design.
             return (model, new ConfigSession

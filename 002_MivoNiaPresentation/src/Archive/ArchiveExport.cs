@@ -407,7 +407,7 @@ public static class ArchiveExport
         {
             token.ThrowIfCancellationRequested();
             // Gap events put the stream title in front of their text.
-            string text = entry.Reason == ArchiveEventKind.Gap ? entry.StreamTitle + ": " + entry.Text : entry.Text;
+            string text = entry.Reason == ArchiveEventKind.Note ? entry.StreamTitle + ": " + entry.Text : entry.Text;
             writer.WriteLine(string.Join(';', [ TextFormat.CsvDateTime(ArchiveTime.Local(entry.Time, zone), false), Csv(entry.StreamTitle), Kind(entry.Reason), Csv(text) ]));
         }
         // The count leaves out the column row.
@@ -417,21 +417,21 @@ public static class ArchiveExport
     /// <summary>What an event of the journal falls under.</summary>
     public static string Kind(ArchiveEventKind reason) => reason switch
     {
-        ArchiveEventKind.Stepped => "Ступени",
-        ArchiveEventKind.Device => "Аппарат",
-        ArchiveEventKind.Auto => "АВТО",
-        ArchiveEventKind.Fault => "Авария",
-        ArchiveEventKind.FaultCleared => "Авария снята",
-        ArchiveEventKind.Down => "Связь потеряна",
-        ArchiveEventKind.Up => "Связь установлена",
-        ArchiveEventKind.Operator => "Оператор",
-        ArchiveEventKind.ConditionEntered => "Условие сработало",
-        ArchiveEventKind.ConditionLeft => "Условие снято",
-        ArchiveEventKind.Persists => "Продолжается",
-        ArchiveEventKind.Plc => "Команда ПЛК",
-        ArchiveEventKind.ReadRole => "Роль подключения",
-        ArchiveEventKind.StaleBegan => "Показания не обновляются",
-        ArchiveEventKind.StaleEnded => "Показания обновляются",
+        ArchiveEventKind.StepsChanged => "Ступени",
+        ArchiveEventKind.ApparatusChanged => "Аппарат",
+        ArchiveEventKind.AutoSetpoint => "АВТО",
+        ArchiveEventKind.AlarmRaised => "Авария",
+        ArchiveEventKind.AlarmCleared => "Авария снята",
+        ArchiveEventKind.ConnectionLost => "Связь потеряна",
+        ArchiveEventKind.ConnectionRestored => "Связь установлена",
+        ArchiveEventKind.OperatorAction => "Оператор",
+        ArchiveEventKind.TriggerRaised => "Условие сработало",
+        ArchiveEventKind.TriggerCleared => "Условие снято",
+        ArchiveEventKind.Active => "Продолжается",
+        ArchiveEventKind.Command => "Команда ПЛК",
+        ArchiveEventKind.ConnectionRoleChanged => "Роль подключения",
+        ArchiveEventKind.MeterStale => "Показания не обновляются",
+        ArchiveEventKind.MeterRefreshed => "Показания обновляются",
         _ => "Отметка",
     };
 
@@ -440,7 +440,7 @@ public static class ArchiveExport
         => [ .. parameters.Select(parameter =>
     {
         // Only lists of meters and devices depend on the header the records were written with.
-        if (parameter.Kind is not (ArchiveParameterKind.Meters or ArchiveParameterKind.Devices))
+        if (parameter.Kind is not (ArchiveParameterKind.OnlineFlags))
         {
             return parameter;
         }
@@ -465,10 +465,10 @@ public static class ArchiveExport
         // one of these prefixes, compared ordinally.
         return kind switch
         {
-            ArchiveEventKind.Down => "нет связи",
-            ArchiveEventKind.Gap when text.StartsWith("Нет данных", StringComparison.Ordinal) => "нет данных",
-            ArchiveEventKind.Gap when text.StartsWith("Запись завершена", StringComparison.Ordinal) => "запись завершена",
-            ArchiveEventKind.Gap when text.StartsWith("Группа изменена", StringComparison.Ordinal) => "группа изменена",
+            ArchiveEventKind.ConnectionLost => "нет связи",
+            ArchiveEventKind.Note when text.StartsWith("Нет данных", StringComparison.Ordinal) => "нет данных",
+            ArchiveEventKind.Note when text.StartsWith("Запись завершена", StringComparison.Ordinal) => "запись завершена",
+            ArchiveEventKind.Note when text.StartsWith("Группа изменена", StringComparison.Ordinal) => "группа изменена",
             _ => null,
         };
     }

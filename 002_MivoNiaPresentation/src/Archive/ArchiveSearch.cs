@@ -216,7 +216,7 @@ public static class ArchiveSearch
         ArchiveHeader? header = null;
         ArchiveParameter resolved = target;
         var single = ArchiveDetailReader.IsSingle(target);
-        var order = ByteOrder.LowWordFirst;
+        var order = ByteOrder.Order3412;
         DateTimeOffset? runStart = null;
         var runBefore = false;
         double worst = double.NaN;
@@ -233,7 +233,7 @@ public static class ArchiveSearch
                 header = item.Header;
                 order = ArchiveDetailReader.ByteOrderOf(header);
                 // For these kinds the channel is looked up by the target's key in each header.
-                resolved = target is { Kind: ArchiveParameterKind.MotorControlWord or ArchiveParameterKind.MotorStatusWord }
+                resolved = target is { Kind: ArchiveParameterKind.Channel or ArchiveParameterKind.OnlineFlags }
                     ? target with { Channel = header.Channels.FindIndex(channel => channel.Key == target.Key) is var channelOfHost and >= 0 ? channelOfHost : int.MaxValue }
                     : target;
             }

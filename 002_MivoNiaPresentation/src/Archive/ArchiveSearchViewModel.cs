@@ -1,5 +1,4 @@
 using System;
-using MivoNia.Services;
 
 namespace MivoNia.Presentation.Archive;
 

@@ -25,24 +25,24 @@ public static class ArchiveTimeline
     public const int CommandsLane = 6;
 
     /// <summary>
-    /// Kinds not listed here, including LinkLost, WatcherStalled and RecordingChanged, fall to
+    /// Kinds not listed here, including ConnectionLost, MeterStale and Note, fall to
     /// LinkLane. FoundLane is never returned by this method.
     /// </summary>
     public static int LaneOf(ArchiveEventKind reason) => reason switch
     {
-        ArchiveEventKind.WatchRaised or ArchiveEventKind.WatchCleared => AlarmsLane,
-        ArchiveEventKind.TriggerFired or ArchiveEventKind.TriggerCleared => TriggersLane,
-        ArchiveEventKind.StepStarted or ArchiveEventKind.StepDeactivated or ArchiveEventKind.StepSucceeded => StepsLane,
-        ArchiveEventKind.OperatorActed => OperatorLane,
+        ArchiveEventKind.AlarmRaised or ArchiveEventKind.AlarmCleared => AlarmsLane,
+        ArchiveEventKind.TriggerRaised or ArchiveEventKind.TriggerCleared => TriggersLane,
+        ArchiveEventKind.StepsChanged => StepsLane,
+        ArchiveEventKind.OperatorAction => OperatorLane,
         // Будущие команды внешней системы — своя полоса, а не действия программы.
-        ArchiveEventKind.ExternalCommandSent => CommandsLane,
+        ArchiveEventKind.Command => CommandsLane,
         // Связь, рабочие места и прочие внутренние события программы.
         _ => LinkLane,
     };
 
     /// <summary>
     /// Startup records use this instead of LaneOf, which would put them on LinkLane, so that a
-    /// later WatchCleared or TriggerCleared finds the same (lane, key) entry.
+    /// later AlarmCleared or TriggerCleared finds the same (lane, key) entry.
     /// </summary>
     public static int LaneOfKey(string key) => key.StartsWith("alarm:", StringComparison.Ordinal)
         ? AlarmsLane : key.StartsWith("trigger:", StringComparison.Ordinal) ? TriggersLane : LinkLane;
@@ -66,11 +66,11 @@ public static class ArchiveTimeline
             var time = record.Time;
             // The stream-title prefix applies only to marks made from this record. Closed
             // intervals take their text from the raise record's Text.
-            var text = record.Reason == ArchiveEventKind.RecordingChanged ? record.StreamTitle + ": " + record.Text : record.Text;
+            var text = record.Reason == ArchiveEventKind.Note ? record.StreamTitle + ": " + record.Text : record.Text;
             switch (record.Reason)
             {
-                case ArchiveEventKind.WatchRaised or ArchiveEventKind.LinkLost:
-                case ArchiveEventKind.TriggerFired or ArchiveEventKind.WatcherStalled:
+                case ArchiveEventKind.AlarmRaised or ArchiveEventKind.ConnectionLost:
+                case ArchiveEventKind.TriggerRaised or ArchiveEventKind.MeterStale:
                 {
                     var lane = LaneOf(record.Reason);
                     // The lane is part of the key, so equal keys on different lanes stay separate
@@ -89,13 +89,13 @@ public static class ArchiveTimeline
 
                 // TryAdd keeps an interval already open for this key, and the startup state then
                 // adds nothing.
-                case ArchiveEventKind.WatchRaisedStartup:
+                case ArchiveEventKind.Active:
                     // Состояние на момент запуска — открытый интервал до правого края.
                     opened.TryAdd((LaneOfKey(record.Key), KeyOf(record)), (record, true));
                     break;
 
-                case ArchiveEventKind.WatchCleared or ArchiveEventKind.LinkRestored:
-                case ArchiveEventKind.TriggerCleared or ArchiveEventKind.WatcherRestored:
+                case ArchiveEventKind.AlarmCleared or ArchiveEventKind.ConnectionRestored:
+                case ArchiveEventKind.TriggerCleared or ArchiveEventKind.MeterRefreshed:
                 {
                     var lane = LaneOf(record.Reason);
                     var key = (lane, KeyOf(record));
@@ -108,9 +108,9 @@ public static class ArchiveTimeline
                     }
                     else
                     {
-                        // With no open raise, a restore becomes a point event, while WatchCleared
+                        // With no open raise, a restore becomes a point event, while AlarmCleared
                         // or TriggerCleared becomes an interval from the range start.
-                        var stillGone = record.Reason is ArchiveEventKind.LinkRestored or ArchiveEventKind.WatcherRestored;
+                        var stillGone = record.Reason is ArchiveEventKind.ConnectionRestored or ArchiveEventKind.MeterRefreshed;
                         marks.Add((record, stillGone
                             ? new ArchiveMark(lane, time, null, text)
                             // Окончание без возникновения — интервал с открытым началом до него.
@@ -120,7 +120,7 @@ public static class ArchiveTimeline
                     break;
                 }
 
-                case ArchiveEventKind.RecordingChanged:
+                case ArchiveEventKind.Note:
                     // Запись или группа потока сменилась: всё, что ещё открыто в этом потоке,
                     // закрывается меткой времени этого события, иначе полоса не закроется никогда.
                     if (record.Text.StartsWith("Запись", StringComparison.Ordinal)
@@ -174,8 +174,8 @@ public static class ArchiveTimeline
             ArchiveEventKind.TriggerCleared when cleared.Text.TrimEnd('.') is var restored
                 && restored.LastIndexOf(" — ", StringComparison.Ordinal) is var at and >= 0
                 => "→ " + restored[(at + 3)..],
-            ArchiveEventKind.LinkRestored => "→ связь установлена",
-            ArchiveEventKind.WatcherRestored => "→ снова обновляются",
+            ArchiveEventKind.ConnectionRestored => "→ связь установлена",
+            ArchiveEventKind.MeterRefreshed => "→ снова обновляются",
             _ => "→ снята",
         };
     }

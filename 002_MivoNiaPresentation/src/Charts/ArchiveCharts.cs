@@ -4,36 +4,6 @@ using MivoNia.Presentation.Archive;
 
 namespace MivoNia.Presentation.Charts;
 
-public sealed record ChannelOption(string Key, string Part, string Title, string Unit)
-{
-    public ArchiveParameterInfo? Parameter { get; init; }
-}
-
-public sealed record SourceSegment(
-    DateTimeOffset From, DateTimeOffset To, string Workplace, bool Outside, string? Stream = null);
-
-public sealed record ChartPick(int Window, string Key, bool Hidden)
-{
-    /// <summary>
-    /// Serialised pick. For example, window 2 hiding default "p" gives "2:-p". Picks reads the same
-    /// "N:±id" form back.
-    /// </summary>
-    public string Token => $"{Window}:{(Hidden ? '-' : '+')}{Key}";
-}
-
-public sealed record ViewScope(IReadOnlyList<(DateTime From, DateTime To)>? Windows)
-{
-    public bool Technical { get; init; }
-
-    public static readonly ViewScope All = new(Windows: null);
-
-    /// <summary>
-    /// Windows are half-open and compared in UTC. A null list admits every time.
-    /// </summary>
-    public bool Contains(DateTimeOffset time)
-        => Windows == null || Windows.Any(window => window.From <= time.UtcDateTime && time.UtcDateTime < window.To);
-}
-
 public sealed class ArchiveCharts
 {
     /// <summary>
@@ -173,7 +143,7 @@ public sealed class ArchiveCharts
     /// none matches.
     /// </summary>
     public static ArchiveHeader? Header(IEnumerable<string> summaries,
-        ArchiveStreamKind kind = ArchiveStreamKind.Measurements)
+        ArchiveStreamKind kind = ArchiveStreamKind.DeviceSummary)
         => summaries.Select(ArchiveTrendReader.Header)
             .FirstOrDefault(header => header is { IsCurrent: true } && header.Kind == kind);
 
@@ -372,8 +342,7 @@ public sealed class ArchiveCharts
                 var start = read.FindLastIndex(point => point.Time < segment.From);
                 if (start >= 0 && read[start].HasValue && (picked.Count == 0 || picked[0].Time > segment.From))
                 {
-                    var boundary = read[start];
-                    boundary.Time = segment.From;
+                    var boundary = read[start] with { Time = segment.From };
                     picked.Insert(0, boundary);
                 }
                 return picked;
@@ -521,8 +490,7 @@ public sealed class ArchiveCharts
             if (index > 0 && previous.HasValue
                 && records[index].Time - previous.Time > TimeSpan.FromMilliseconds(1))
             {
-                var held = previous;
-                held.Time = records[index].Time.AddMilliseconds(-1);
+                var held = previous with { Time = records[index].Time.AddMilliseconds(-1) };
                 result.Add(held);
             }
             result.Add(records[index]);
@@ -965,7 +933,7 @@ public sealed class ArchiveCharts
             // segments keep only events from their own start.
             var start = index == 0 ? segment.From - PairingLookBack : segment.From;
             records.AddRange(ArchiveEventReader.Read(list, start, segment.To, token)
-                .Where(item => item.Reason != ArchiveEventKind.Technical
+                .Where(item => !ArchiveEventReader.IsService(item.Reason)
                     && (index == 0 ? item.Time < segment.To : item.Time >= segment.From)));
         }
         var timeline = ArchiveTimeline.Build(ArchiveEventReader.Distinct(records), from, to);
@@ -1009,11 +977,11 @@ public sealed class ArchiveCharts
             return 4;
         return mark.Lane switch
         {
-            ArchiveLane.Stage => 0,
-            ArchiveLane.Emergency => 1,
-            ArchiveLane.Condition => 2,
-            ArchiveLane.Operator => 3,
-            ArchiveLane.Link => 5,
+            ArchiveTimeline.StepsLane => 0,
+            ArchiveTimeline.AlarmsLane => 1,
+            ArchiveTimeline.TriggersLane => 2,
+            ArchiveTimeline.OperatorLane => 3,
+            ArchiveTimeline.LinkLane => 5,
             _ => -1
         };
     }

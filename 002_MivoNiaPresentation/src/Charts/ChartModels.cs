@@ -9,7 +9,7 @@ public sealed record ChartLine(string Name, string Color, bool Dash, bool Step,
 {
     public string Unit { get; init; } = string.Empty;
 
-    public IReadOnlyList<string>? Codes { get; init; }
+    public IReadOnlyDictionary<string, string>? Codes { get; init; }
 
     /// <summary>
     /// Set only for parameters without codes.
@@ -23,6 +23,8 @@ public sealed record ChartLine(string Name, string Color, bool Dash, bool Step,
     /// </summary>
     public string? Hide { get; init; }
 
+    // Not part of the serialized panel contract.
+    [System.Text.Json.Serialization.JsonIgnore]
     public bool Thinned { get; init; }
 }
 

@@ -34,11 +34,11 @@ public static class StepLooks
         StepState state = step?.State ?? StepState.NoData;
         // Pending replaces only the text; tone below still comes from the reported state.
         string text = pending is { } on ? (on ? "Включается…" : "Отключается…") : StateTexts.ToText(state);
-        // Disabled, On, Off and Wait apply only to the four normal states, with NoData giving
-        // Wait. Any other state stays Fault even when hidden by the operator.
+        // None (hidden), Success (on), Neutral (off) and Info (no data) apply only to the four normal
+        // states. Any other state stays Danger even when hidden by the operator.
         Tone tone = state is StepState.NoData or StepState.Off or StepState.On or StepState.Hidden
-            ? hidden || state == StepState.Hidden ? Tone.Disabled : state == StepState.On ? Tone.On : state == StepState.Off ? Tone.Off : Tone.Wait
-            : Tone.Fault;
+            ? hidden || state == StepState.Hidden ? Tone.None : state == StepState.On ? Tone.Success : state == StepState.Off ? Tone.Neutral : Tone.Info
+            : Tone.Danger;
         // Tooltip priority is hidden, then pending, then state. A pending command on a hidden step
         // still shows the hidden hint.
         string toolTip = hidden

@@ -29,9 +29,9 @@ public static class TrialLooks
 
     public static Tone ToneOf(TrialVerdict verdict) => verdict switch
     {
-        TrialVerdict.Passed => Tone.Good,
-        TrialVerdict.Failed => Tone.Bad,
-        TrialVerdict.Unreliable or TrialVerdict.OutsideTolerance => Tone.Warn,
+        TrialVerdict.Conforms => Tone.Success,
+        TrialVerdict.NotConforms => Tone.Danger,
+        TrialVerdict.Unreliable or TrialVerdict.OutOfTolerance => Tone.Warning,
         _ => Tone.Neutral,
     };
 
@@ -58,12 +58,12 @@ public static class TrialLooks
                 $"Номинал с поправкой {TrialText.Number(power.RatedCorrectedKw, 1)} кВт."));
         }
         (string summary, Tone tone) = Summary(outcome.Cross, false);
-        IndicatorResult droop = outcome.Cross.FirstOrDefault(item => item.Indicator == TrialIndicator.DroopPercent);
+        IndicatorResult droop = outcome.Cross.FirstOrDefault(item => item.Indicator == TrialIndicator.Droop);
         // Droop is preferred whenever it has a value. Otherwise the compression-voltage indicator
         // is used, and it may be missing or empty.
         IndicatorResult chosen = droop is { Value: not null }
             ? droop
-            : outcome.Cross.FirstOrDefault(item => item.Indicator == TrialIndicator.CompressionVoltage);
+            : outcome.Cross.FirstOrDefault(item => item.Indicator == TrialIndicator.VoltageAllPoints);
         string headline = droop is { Value: not null }
             ? "статизм " + TrialText.Value(droop)
             : chosen is { Value: not null }
@@ -82,6 +82,42 @@ public static class TrialLooks
     }
 
     /// <summary>
+    /// Строка шага в таблице результатов: переходные и установившиеся величины по столбцам
+    /// (у батареи и источника постоянного тока — их показатели под теми же столбцами), вывод
+    /// по показателям шага, строки показателей и пометки.
+    /// </summary>
+    public static TrialResultRow Row(int number, TrialStepResult result)
+    {
+        (string summary, Tone tone) = Summary(result.Indicators, result.Notes.Count > 0);
+        string steadyF = Cell(result, TrialIndicator.SteadyFrequency, TrialIndicator.FrequencyValue,
+            TrialIndicator.DcSetpointDeviation);
+        // «δf / β»: the frequency band follows the steady deviation when the step measured both.
+        string band = Cell(result, TrialIndicator.FrequencyBand);
+        if (band.Length > 0)
+            steadyF = steadyF.Length > 0 ? steadyF + " / " + band : band;
+        // A battery step has no frequency: the column shows the voltage at the end of discharge.
+        if (steadyF.Length == 0 && result.Discharge is { } discharge && double.IsFinite(discharge.EndVoltageV))
+            steadyF = TrialText.Number(discharge.EndVoltageV, 1);
+        return new TrialResultRow(
+            number.ToString(System.Globalization.CultureInfo.InvariantCulture), result.Caption,
+            Cell(result, TrialIndicator.TransientVoltage, TrialIndicator.BatteryCapacity),
+            Cell(result, TrialIndicator.VoltageRecovery, TrialIndicator.BatteryCapacityAh),
+            Cell(result, TrialIndicator.TransientFrequency, TrialIndicator.CurrentLimit, TrialIndicator.DischargeTime),
+            Cell(result, TrialIndicator.FrequencyRecovery, TrialIndicator.DischargeDeviation),
+            Cell(result, TrialIndicator.SteadyVoltage, TrialIndicator.PhaseVoltage, TrialIndicator.DcVoltage,
+                TrialIndicator.BatteryMinVoltage),
+            steadyF, summary, tone, result.Indicators.Select(Line).ToList(), result.Notes,
+            result.StepIndex, result.StartS, result.EndS);
+    }
+
+    // The first indicator of the step among the column's kinds, compact (the header names the
+    // unit); empty when the step has none of them.
+    private static string Cell(TrialStepResult result, params TrialIndicator[] kinds)
+        => result.Indicators.FirstOrDefault(item => kinds.Contains(item.Indicator)) is { } found
+            ? TrialText.Value(found, compact: true)
+            : string.Empty;
+
+    /// <summary>
     /// Сводный вывод по показателям: сначала несоблюдение, затем нагрузка вне допуска, затем
     /// недостоверность, затем соответствие; без показателей — «выполнен», с отсылкой к пометкам,
     /// если они были.
@@ -90,20 +126,20 @@ public static class TrialLooks
     {
         // The order decides precedence: one Failed outweighs any number of Passed. Indicators
         // whose verdicts are none of these four give «справочно».
-        if (indicators.Any(item => item.Verdict == TrialVerdict.Failed))
-            return ("не соответствует", Tone.Bad);
-        if (indicators.Any(item => item.Verdict == TrialVerdict.OutsideTolerance))
-            return ("справочно: нагрузка вне допуска", Tone.Warn);
+        if (indicators.Any(item => item.Verdict == TrialVerdict.NotConforms))
+            return ("не соответствует", Tone.Danger);
+        if (indicators.Any(item => item.Verdict == TrialVerdict.OutOfTolerance))
+            return ("справочно: нагрузка вне допуска", Tone.Warning);
         if (indicators.Any(item => item.Verdict == TrialVerdict.Unreliable))
-            return ("недостоверно", Tone.Warn);
-        if (indicators.Any(item => item.Verdict == TrialVerdict.Passed))
-            return ("соответствует", Tone.Good);
+            return ("недостоверно", Tone.Warning);
+        if (indicators.Any(item => item.Verdict == TrialVerdict.Conforms))
+            return ("соответствует", Tone.Success);
         if (indicators.Count > 0)
             return ("справочно", Tone.Neutral);
         return (hasNotes ? "выполнен, см. пометки" : "выполнен", Tone.Neutral);
     }
 
-    private static string Short(IndicatorResult result) => TrialText.Value(result, allowEmpty: true);
+    private static string Short(IndicatorResult result) => TrialText.Value(result);
 
     /// <summary>
     /// Очерёдность шагов по плану: выполненные, текущий и ожидающие; после прерывания
@@ -127,7 +163,7 @@ public static class TrialLooks
                 ? string.Empty
                 : TrialProgramText.StepLevel(
                     planned.Step,
-                    planned.Step.LevelUnit == LevelUnit.Preset
+                    planned.Step.LevelUnit == LevelUnit.CurrentLimitPercent
                         ? TrialProgramText.Level(planned.Step)
                         : TrialText.Number(planned.LevelPercent, 1) + " %");
             // Results are matched to plan positions by index. When there are fewer results than
@@ -142,9 +178,9 @@ public static class TrialLooks
                 // Failed or Warning.
                 bool aborted = finished.Notes.Any(item => item.StartsWith("Шаг прерван", StringComparison.Ordinal));
                 (string _, Tone tone) = Summary(finished.Indicators, false);
-                state = aborted ? TrialStepState.Aborted
-                    : tone == Tone.Bad ? TrialStepState.Failed
-                    : tone == Tone.Warn ? TrialStepState.Warning
+                state = aborted ? TrialStepState.Interrupted
+                    : tone == Tone.Danger ? TrialStepState.Failed
+                    : tone == Tone.Warning ? TrialStepState.Warning
                     : TrialStepState.Done;
                 List<string> details = new();
                 if (finished.FinishedEarly)
@@ -184,9 +220,9 @@ public static class TrialLooks
                 // Same abort and tone rules as the plan-based overload.
                 bool aborted = finished.Notes.Any(item => item.StartsWith("Шаг прерван", StringComparison.Ordinal));
                 (string _, Tone tone) = Summary(finished.Indicators, false);
-                state = aborted ? TrialStepState.Aborted
-                    : tone == Tone.Bad ? TrialStepState.Failed
-                    : tone == Tone.Warn ? TrialStepState.Warning
+                state = aborted ? TrialStepState.Interrupted
+                    : tone == Tone.Danger ? TrialStepState.Failed
+                    : tone == Tone.Warning ? TrialStepState.Warning
                     : TrialStepState.Done;
                 if (finished.FinishedEarly)
                     details.Add("завершён досрочно");
@@ -208,10 +244,10 @@ public static class TrialLooks
         // Event kinds not listed here are shown in a neutral tone.
         Tone tone = item.Kind switch
         {
-            "dropout" or "interrupt" or "alarm" or "link" => Tone.Bad,
-            "warning" or "skip" or "repeat" => Tone.Warn,
-            "unload" or "compensation" or "operator" => Tone.Attention,
-            "end" => Tone.Good,
+            "dropout" or "interrupt" or "alarm" or "link" => Tone.Danger,
+            "warning" or "skip" or "repeat" => Tone.Warning,
+            "unload" or "compensation" or "operator" => Tone.Info,
+            "end" => Tone.Success,
             _ => Tone.Neutral,
         };
         return new TrialEventLine(Elapsed(item.TimeS), TrialText.EventKind(item.Kind), item.Text, tone);
@@ -241,7 +277,7 @@ public static class TrialLooks
     /// Итоговый вывод по прогону — текст и тон. <paramref name="kind"/> передаётся
     /// в оговорку о нагрузке.
     /// </summary>
-    public static (string Text, Tone Tone) Outcome(TrialOutcome outcome, TrialObjectKind kind = TrialObjectKind.Motor)
+    public static (string Text, Tone Tone) Outcome(TrialOutcome outcome, TrialObjectKind kind = TrialObjectKind.Genset)
     {
         List<string> Reservations(TrialOutcome item)
         {
@@ -263,40 +299,40 @@ public static class TrialLooks
 
         switch (outcome.Kind)
         {
-            case TrialOutcomeKind.Passed:
+            case TrialOutcomeKind.Conforms:
             {
                 List<string> reservations = Reservations(outcome);
                 return reservations.Count == 0
-                    ? ("Итог: соответствует требованиям.", Tone.Good)
-                    : ("Итог: соответствует требованиям, с оговорками — " + string.Join("; ", reservations) + ".", Tone.Good);
+                    ? ("Итог: соответствует требованиям.", Tone.Success)
+                    : ("Итог: соответствует требованиям, с оговорками — " + string.Join("; ", reservations) + ".", Tone.Success);
             }
-            case TrialOutcomeKind.CheckedOnly:
-                return ("Итог: измерения выполнены — набор «без норм», соответствие не оценивалось.", Tone.Attention);
-            case TrialOutcomeKind.NotAssessed:
+            case TrialOutcomeKind.Measured:
+                return ("Итог: измерения выполнены — набор «без норм», соответствие не оценивалось.", Tone.Info);
+            case TrialOutcomeKind.Undetermined:
             {
                 // ни один из нормированных не подтверждён — отказ от ложного «соответствует».
                 List<string> reservations = Reservations(outcome);
                 return ("Итог: соответствие не установлено — ни один нормированный показатель не подтверждён"
                         + (reservations.Count == 0 ? "." : ": " + string.Join("; ", reservations) + "."),
-                    Tone.Warn);
+                    Tone.Warning);
             }
-            case TrialOutcomeKind.Failed:
+            case TrialOutcomeKind.NotConforms:
             {
                 var failures = outcome.Steps
                     .SelectMany(step => step.Indicators
-                        .Where(item => item.Verdict == TrialVerdict.Failed)
+                        .Where(item => item.Verdict == TrialVerdict.NotConforms)
                         .Select(item => $"шаг {step.StepIndex + 1}: {FailureText(item)}"))
-                    .Concat(outcome.Cross.Where(item => item.Verdict == TrialVerdict.Failed)
+                    .Concat(outcome.Cross.Where(item => item.Verdict == TrialVerdict.NotConforms)
                         .Select(item => "по нескольким шагам: " + FailureText(item)))
                     .ToList();
                 // At most three failures are spelled out. For example, five failures give three
                 // items followed by "; и ещё 2".
                 string shown = string.Join("; ", failures.Take(3)) + (failures.Count > 3 ? $"; и ещё {failures.Count - 3}" : string.Empty);
-                return ("Итог: не соответствует требованиям — " + shown + ".", Tone.Bad);
+                return ("Итог: не соответствует требованиям — " + shown + ".", Tone.Danger);
             }
             // Every other outcome kind is reported as an interruption with its reason.
             default:
-                return ("Итог: прервано — " + outcome.InterruptReason + ".", Tone.Warn);
+                return ("Итог: прервано — " + outcome.InterruptReason + ".", Tone.Warning);
         }
     }
 
@@ -314,14 +350,14 @@ public static class TrialLooks
         if (missing > 0)
             reservations.Add($"не измерено нормированных показателей: {missing}");
         // A load note alone makes the comment read «с оговорками» with nothing after it, since it
-        // adds no counted item. The note is always checked for the Motor kind here.
-        bool hasReservation = unreliable > 0 || missing > 0 || TrialText.LoadOffNote(outcome, TrialObjectKind.Motor) != null;
+        // adds no counted item. The note is always checked for the Genset kind here.
+        bool hasReservation = unreliable > 0 || missing > 0 || TrialText.LoadOffNote(outcome, TrialObjectKind.Genset) != null;
         return outcome.Kind switch
         {
-            TrialOutcomeKind.Passed => hasReservation ? "с оговорками" + (reservations.Count > 0 ? " — " + string.Join("; ", reservations) : string.Empty) : string.Empty,
-            TrialOutcomeKind.Failed => $"показателей вне нормы: {outcome.Failures().Count()}",
-            TrialOutcomeKind.CheckedOnly => "набор «без норм» — соответствие не оценивалось",
-            TrialOutcomeKind.NotAssessed => "ни один нормированный показатель не подтверждён",
+            TrialOutcomeKind.Conforms => hasReservation ? "с оговорками" + (reservations.Count > 0 ? " — " + string.Join("; ", reservations) : string.Empty) : string.Empty,
+            TrialOutcomeKind.NotConforms => $"показателей вне нормы: {outcome.Failures().Count()}",
+            TrialOutcomeKind.Measured => "набор «без норм» — соответствие не оценивалось",
+            TrialOutcomeKind.Undetermined => "ни один нормированный показатель не подтверждён",
             _ => outcome.InterruptReason?.TrimEnd('.') ?? string.Empty,
         };
     }

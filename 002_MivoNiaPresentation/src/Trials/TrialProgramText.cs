@@ -21,7 +21,7 @@ public static class TrialProgramText
             return "из паспорта";
         }
 
-        if (step.Checks.HasFlag(StepChecks.BatteryControl))
+        if (step.Checks.HasFlag(StepChecks.Discharge))
         {
             // Battery control shows the level as a percent of mode, whatever LevelUnit says.
             return $"{TrialText.Number(step.Level, 3)} % режима";
@@ -29,8 +29,8 @@ public static class TrialProgramText
 
         string text = step.LevelUnit switch
         {
-            LevelUnit.KwCalculation => $"{TrialText.Number(step.Level, 3)} кВт",
-            LevelUnit.CorrectedPercent => $"{TrialText.Number(step.Level, 3)} % с поправкой",
+            LevelUnit.Kilowatt => $"{TrialText.Number(step.Level, 3)} кВт",
+            LevelUnit.RatedCorrected => $"{TrialText.Number(step.Level, 3)} % с поправкой",
             LevelUnit.CurrentLimitPercent => $"{TrialText.Number(step.Level, 3)} % тока ограничения",
             _ => $"{TrialText.Number(step.Level, 3)} %",
         };
@@ -50,7 +50,7 @@ public static class TrialProgramText
     {
         // Engine start wins over both battery flags here. It keeps the caller's level text and
         // only appends the profile note.
-        if (step.Checks.HasFlag(StepChecks.CheckStart))
+        if (step.Checks.HasFlag(StepChecks.EngineStart))
         {
             return $"{level} · запуск по профилю паспорта";
         }
@@ -59,7 +59,7 @@ public static class TrialProgramText
         // precision 1 instead of the 3 used in Level.
         return step.Checks.HasFlag(StepChecks.Autonomy)
             ? "нагрузка и время — из паспорта"
-            : step.Checks.HasFlag(StepChecks.BatteryControl)
+            : step.Checks.HasFlag(StepChecks.Discharge)
                 ? $"{TrialText.Number(step.Level, 1)} % режима разряда"
                 : level;
     }
@@ -71,8 +71,8 @@ public static class TrialProgramText
     /// <returns>Текст.</returns>
     public static string PowerFactor(PowerFactorSpec spec) => spec.Mode switch
     {
-        MivoNia.Core.Trials.PowerFactorMode.AsNominal => "номинальный (инд.)",
-        MivoNia.Core.Trials.PowerFactorMode.Fixed => TrialText.Number(spec.Value, 3) + " " + (spec.Character == MivoNia.Core.Model.LoadKind.Capacitive ? "(C)" : "(L)"),
+        MivoNia.Core.Trials.PowerFactorMode.Rated => "номинальный (инд.)",
+        MivoNia.Core.Trials.PowerFactorMode.Custom => TrialText.Number(spec.Value, 3) + " " + (spec.Character == MivoNia.Core.Model.LoadKind.Capacitive ? "(C)" : "(L)"),
         _ => "1",
     };
 
@@ -92,7 +92,7 @@ public static class TrialProgramText
         string text = step.Approach switch
         {
             StepApproach.Jump => "скачком",
-            StepApproach.ManufacturersStages => step.EvaluateEachStep ? "ступенями, каждая — переход" : "ступенями изготовителя",
+            StepApproach.ManufacturerSteps => step.EvaluateEachStep ? "ступенями, каждая — переход" : "ступенями изготовителя",
             _ => step.EvaluateEachStep ? "авто, каждая ступень — переход" : "авто",
         };
         return text;
@@ -107,7 +107,7 @@ public static class TrialProgramText
     {
         // Here battery control is tested before autonomy, the reverse of Level. With both flags
         // set, Hold reads "to final voltage".
-        if (step.Checks.HasFlag(StepChecks.BatteryControl))
+        if (step.Checks.HasFlag(StepChecks.Discharge))
         {
             return "до конечного напряжения";
         }
@@ -121,7 +121,7 @@ public static class TrialProgramText
         return step.Hold switch
         {
             HoldMode.UntilSettled => "до установления (≤ " + Duration(step.SettleLimitS) + ")",
-            HoldMode.StabilizationPlusHold => Duration(step.HoldS) + " после установления",
+            HoldMode.TimeAfterSettled => Duration(step.HoldS) + " после установления",
             _ => Duration(step.HoldS),
         };
     }
@@ -140,7 +140,7 @@ public static class TrialProgramText
             flags.Add(step.Transient switch { TransientQuantities.Voltage => "переход U", TransientQuantities.Frequency => "переход f", _ => "переход" });
         }
 
-        if (step.Checks.HasFlag(StepChecks.BatteryControl))
+        if (step.Checks.HasFlag(StepChecks.Discharge))
         {
             flags.Add("контрольный разряд");
         }
@@ -150,33 +150,33 @@ public static class TrialProgramText
             flags.Add("проверка автономии");
         }
 
-        if (step.Checks.HasFlag(StepChecks.SteadyState))
+        if (step.Checks.HasFlag(StepChecks.Steady))
         {
             flags.Add("установившийся");
         }
 
-        if (step.Checks.HasFlag(StepChecks.ConditionTable))
+        if (step.Checks.HasFlag(StepChecks.Table))
         {
             // An interval of zero or less means the table follows the step duration.
             flags.Add(step.TableIntervalMin > 0 ? "таблица " + TrialText.Number(step.TableIntervalMin, 3) + " мин" : "таблица по длительности");
         }
 
-        if (step.Checks.HasFlag(StepChecks.PowerConverted))
+        if (step.Checks.HasFlag(StepChecks.PowerCorrection))
         {
             flags.Add("мощность с пересчётом");
         }
 
-        if (step.Checks.HasFlag(StepChecks.GasTurbineStability))
+        if (step.Checks.HasFlag(StepChecks.TurbineStability))
         {
             flags.Add("стабильность ГТУ");
         }
 
-        if (step.Checks.HasFlag(StepChecks.CurrentLimiting))
+        if (step.Checks.HasFlag(StepChecks.CurrentLimit))
         {
             flags.Add("ограничение тока");
         }
 
-        if (step.Checks.HasFlag(StepChecks.CheckStart))
+        if (step.Checks.HasFlag(StepChecks.EngineStart))
         {
             flags.Add("запуск двигателя");
         }
@@ -189,7 +189,7 @@ public static class TrialProgramText
     /// </summary>
     /// <param name="step">Ступень.</param>
     /// <returns>true — ветви привязаны к напряжению батареи.</returns>
-    private static bool IsBattery(TrialStep step) => (step.Checks & (StepChecks.BatteryControl | StepChecks.Autonomy)) != 0;
+    private static bool IsBattery(TrialStep step) => (step.Checks & (StepChecks.Discharge | StepChecks.Autonomy)) != 0;
 
     /// <summary>
     /// Длительность: секунды до двух минут, минуты до двух часов, иначе часы.

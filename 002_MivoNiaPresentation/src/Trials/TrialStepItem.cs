@@ -34,9 +34,9 @@ public sealed record TrialStepItem(
     public Tone Tone => State switch
     {
         TrialStepState.Current => Tone.Accent,
-        TrialStepState.Done => Tone.Pass,
+        TrialStepState.Done => Tone.Success,
         TrialStepState.Warning => Tone.Warning,
-        TrialStepState.Failed or TrialStepState.Interrupted => Tone.Fail,
+        TrialStepState.Failed or TrialStepState.Interrupted => Tone.Danger,
         _ => Tone.Neutral
     };
 

@@ -18,7 +18,7 @@ public sealed partial class OverlayDialog(
     public string ConfirmText { get; } = confirmText;
     public string CancelText { get; } = cancelText;
     public Tone Tone { get; } = tone;
-    public bool IsDanger => Tone == Tone.Bad;
+    public bool IsDanger => Tone == Tone.Danger;
     public bool ConfirmIsSafe { get; } = confirmIsSafe;
     public bool IsDangerConfirm => IsDanger && !ConfirmIsSafe;
     /// <summary>
@@ -80,11 +80,11 @@ public sealed class DialogService
     /// </summary>
     public async Task<bool> ConfirmAsync(string title, string message, string confirmText = "Подтвердить", bool danger = false, string cancelText = "Отмена")
     {
-        return await ShowAsync(new OverlayDialog(title, message, confirmText, cancelText, danger ? Tone.Bad : Tone.Good)) == DialogChoice.Confirm;
+        return await ShowAsync(new OverlayDialog(title, message, confirmText, cancelText, danger ? Tone.Danger : Tone.Success)) == DialogChoice.Confirm;
     }
     public Task<DialogChoice> ChooseAsync(string title, string message, string confirmText, string alternativeText, bool danger = true, string cancelText = "Отмена", bool safeConfirm = false)
     {
-        return ShowAsync(new OverlayDialog(title, message, confirmText, cancelText, danger ? Tone.Bad : Tone.Good, alternativeText, safeConfirm));
+        return ShowAsync(new OverlayDialog(title, message, confirmText, cancelText, danger ? Tone.Danger : Tone.Success, alternativeText, safeConfirm));
     }
     public Task InformAsync(string title, string message, Tone tone = Tone.Accent)
     {
@@ -92,7 +92,7 @@ public sealed class DialogService
     }
     public async Task<bool> AskPasswordAsync(string title, string message, string confirmText, Func<string, Task<string?>> check)
     {
-        return await ShowAsync(new OverlayDialog(title, message, confirmText, "Отмена", Tone.Good, passwordCheck: check)) == DialogChoice.Confirm;
+        return await ShowAsync(new OverlayDialog(title, message, confirmText, "Отмена", Tone.Success, passwordCheck: check)) == DialogChoice.Confirm;
     }
     public string? SaveFile(string filter, string fileName, string title = "Сохранить")
     {

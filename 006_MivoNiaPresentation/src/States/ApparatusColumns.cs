@@ -17,7 +17,9 @@ public sealed record ApparatusColumns(
     /// <summary>Reproduces the grid's column-visibility conditions over the given rows.</summary>
     public static ApparatusColumns Of(ApparatusView view, IReadOnlyList<ApparatusModel> items) =>
         new(
-            view != ApparatusView.Low,
+            // Every Core view (KSO, breaker, fan) reports a position; the Low view this excluded
+            // exists in no model.
+            true,
             items.Any(static item => item.Earthing is not null),
             items.Any(static item => item.Value("voltage") is not null),
             items.Any(static item => item.Value("current") is not null),

@@ -71,7 +71,7 @@ public static class ApparatusLooks
                 PositionTone = ApparatusTexts.PositionTone(position),
                 Position = position,
                 Earthed = data.Earthed,
-                Switching = position is ApparatusPosition.Rising or ApparatusPosition.Falling,
+                Switching = position is ApparatusPosition.SwitchingOn or ApparatusPosition.SwitchingOff,
                 StateText = data.StateText,
                 Tone = FanTexts.ToneOf(data),
                 StatusText = status,
@@ -103,7 +103,7 @@ public static class ApparatusLooks
 
         // Without an available command the position decides: on or rising offers Off.
         var command = apparatus.AvailableCommand
-                      ?? (data?.Position is ApparatusPosition.On or ApparatusPosition.Rising
+                      ?? (data?.Position is ApparatusPosition.On or ApparatusPosition.SwitchingOn
                           ? ApparatusCommand.Off : ApparatusCommand.On);
         // CanCommand needs a real AvailableCommand. The fallback from the position only labels the
         // button and the hint, so with no available command nothing can be sent.
@@ -132,7 +132,7 @@ public static class ApparatusLooks
         // A fan's title is the controller title alone, without the model name.
         return model.View switch
         {
-            ApparatusView.Switch when IsStandardKind(model) => "Автомат " + model.Name + " — " + apparatus.Title,
+            ApparatusView.Breaker when IsStandardKind(model) => "Автомат " + model.Name + " — " + apparatus.Title,
             ApparatusView.Fan => apparatus.Title,
             _ => model.Name + " — " + apparatus.Title,
         };
@@ -186,8 +186,8 @@ public static class ApparatusLooks
         {
             (earthing, earthingTone) = data?.Earthed switch
             {
-                true => ("заземлена", Tone.Attention),
-                false => ("отключено", Tone.Normal),
+                true => ("заземлена", Tone.Info),
+                false => ("отключено", Tone.None),
                 _ => ("—", Tone.Neutral),
             };
             universal.Add($"Заземление — бит {model.Earthing.Bit.DisplayCode}.");
@@ -225,7 +225,7 @@ public static class ApparatusLooks
     // A standard breaker of one place is marked as incoming or sectional; a fan shows what it serves.
     public static string TablePlace(ApparatusModel model) => model.View switch
     {
-        ApparatusView.Switch when IsStandardKind(model) && model.Places.Count == 1
+        ApparatusView.Breaker when IsStandardKind(model) && model.Places.Count == 1
             => model.Section == null ? "вводной · " + model.PlaceText : "секционный · " + model.PlaceText,
         ApparatusView.Fan => model.ServedText,
         _ => model.PlaceText,
@@ -244,14 +244,14 @@ public static class ApparatusLooks
             ? "АППАРАТ"
             : view switch
             {
-                ApparatusView.Cell => "ЯЧЕЙКА",
+                ApparatusView.Kso => "ЯЧЕЙКА",
                 ApparatusView.Fan => "ВЕНТИЛЯТОР",
                 _ => "АВТОМАТ",
             };
 
     public static string PlaceHeader(ApparatusView view) => view switch
     {
-        ApparatusView.Cell => "ПИТАЕТ",
+        ApparatusView.Kso => "ПИТАЕТ",
         ApparatusView.Fan => "ОБСЛУЖИВАЕТ",
         _ => "МЕСТО",
     };
@@ -285,30 +285,30 @@ public static class ApparatusLooks
         var model = apparatus.Apparatus;
         return model.View switch
         {
-            ApparatusView.Cell => model.DisplayName,
+            ApparatusView.Kso => model.DisplayName,
             ApparatusView.Fan when IsStandardKind(model) => "вентилятор «" + apparatus.Title + "»",
-            ApparatusView.Switch when IsStandardKind(model) => "автомат " + model.Name,
+            ApparatusView.Breaker when IsStandardKind(model) => "автомат " + model.Name,
             _ => "«" + model.Name + "»",
         };
     }
 
     private static string NoAlarmsText(ApparatusModel model) => model.View switch
     {
-        ApparatusView.Cell => "Аварий КСО нет",
+        ApparatusView.Kso => "Аварий КСО нет",
         ApparatusView.Fan => "Аварий вентилятора нет",
         _ => IsStandardKind(model) ? "Аварий автомата нет" : "Аварий нет",
     };
 
     private static string Genitive(ApparatusModel model) => model.View switch
     {
-        ApparatusView.Cell => "КСО",
+        ApparatusView.Kso => "КСО",
         ApparatusView.Fan => "вентилятором",
         _ => IsStandardKind(model) ? "автоматом" : "«" + model.Name + "»",
     };
 
     private static string CommandHint(ApparatusModel model, ApparatusCommand command) => model.View switch
     {
-        ApparatusView.Cell => ApparatusViews.CommandText(model.View, command) + " " + model.DisplayName,
+        ApparatusView.Kso => ApparatusViews.CommandText(model.View, command) + " " + model.DisplayName,
         ApparatusView.Fan => command == ApparatusCommand.Off ? "Остановить вентилятор" : "Запустить вентилятор",
         _ => IsStandardKind(model)
             ? ApparatusViews.CommandText(model.View, command) + " автомат"
@@ -327,23 +327,23 @@ public static class ApparatusTexts
     // The position's colour: off, on, switching in between, or unknown.
     public static Tone PositionTone(ApparatusPosition position) => position switch
     {
-        ApparatusPosition.On => Tone.Alarm,
-        ApparatusPosition.Off => Tone.Good,
-        ApparatusPosition.Rising or ApparatusPosition.Falling => Tone.Warning,
+        ApparatusPosition.On => Tone.Danger,
+        ApparatusPosition.Off => Tone.Success,
+        ApparatusPosition.SwitchingOn or ApparatusPosition.SwitchingOff => Tone.Warning,
         _ => Tone.Neutral,
     };
 
     public static (string Text, Tone Tone) Status(ApparatusData data)
     {
         var text = data.StatusText;
-        // Only failure, emergency and starting colour the status. Every other status reads as
+        // Only alarm, locked and info colour the status. Every other status reads as
         // normal.
         var tone = data.Status switch
         {
-            ApparatusStatus.Failure => Tone.Alarm,
-            ApparatusStatus.Emergency => Tone.Attention,
-            ApparatusStatus.Starting => Tone.Warning,
-            _ => Tone.Normal,
+            ApparatusStatus.Alarm => Tone.Danger,
+            ApparatusStatus.Locked => Tone.Info,
+            ApparatusStatus.Info => Tone.Warning,
+            _ => Tone.None,
         };
         return (text, tone);
     }
@@ -351,8 +351,8 @@ public static class ApparatusTexts
     // Sort order: the cells, then the breakers, then fans.
     public static int Rank(ApparatusView view) => view switch
     {
-        ApparatusView.Cell => 0,
-        ApparatusView.Switch => 1,
+        ApparatusView.Kso => 0,
+        ApparatusView.Breaker => 1,
         _ => 2,
     };
 }
@@ -363,17 +363,17 @@ public static class FanTexts
     // a stopped one is normal, anything else is an alarm.
     public static Tone ToneOf(ApparatusData? data) => data is null ? Tone.Neutral : data.Status switch
     {
-        ApparatusStatus.Starting => Tone.Warning,
-        ApparatusStatus.Emergency => Tone.Attention,
+        ApparatusStatus.Info => Tone.Warning,
+        ApparatusStatus.Locked => Tone.Info,
         ApparatusStatus.Normal when data.Position is ApparatusPosition.On
-            or ApparatusPosition.Falling => Tone.Good,
-        ApparatusStatus.Normal when data.Position is ApparatusPosition.Off => Tone.Normal,
-        _ => Tone.Alarm,
+            or ApparatusPosition.SwitchingOff => Tone.Success,
+        ApparatusStatus.Normal when data.Position is ApparatusPosition.Off => Tone.None,
+        _ => Tone.Danger,
     };
 
     // The countdown shown while a switched-on fan is starting.
     public static double? Remain(ApparatusData? data) =>
-        data is { Status: ApparatusStatus.Starting, Position: ApparatusPosition.On }
+        data is { Status: ApparatusStatus.Info, Position: ApparatusPosition.On }
             ? data.ValueOf("remain")
             : null;
 }

@@ -19,26 +19,26 @@ public static class CloudLooks
         // Failed and any unlisted state fall through to the generic upload-error text.
         var look = status.State switch
         {
-            Cloud.Client.CloudState.Off => new TextLook("Облако: не подключено", Tone.Ready),
-            Cloud.Client.CloudState.Sent => new TextLook("Облако: выгружено", Tone.FinishedAll),
-            Cloud.Client.CloudState.Backlog => new TextLook(status.QueuedBytes > 0
+            Cloud.Client.CloudState.NotConnected => new TextLook("Облако: не подключено", Tone.Neutral),
+            Cloud.Client.CloudState.Uploaded => new TextLook("Облако: выгружено", Tone.Success),
+            Cloud.Client.CloudState.Queued => new TextLook(status.QueuedBytes > 0
                 ? "Облако: в очереди " + ArchiveService.FormatBytes(status.QueuedBytes)
-                : "Облако: выгружается", Tone.Waiting),
-            Cloud.Client.CloudState.Offline => new TextLook("Облако: нет интернета", Tone.CaptionWarning),
-            Cloud.Client.CloudState.NotAccepted => new TextLook(status.RefusedModules.Count == 1
+                : "Облако: выгружается", Tone.Info),
+            Cloud.Client.CloudState.Offline => new TextLook("Облако: нет интернета", Tone.Warning),
+            Cloud.Client.CloudState.Refused => new TextLook(status.RefusedModules.Count == 1
                 ? $"Облако не принимает данные модуля №{status.RefusedModules[0]} от этой учётки"
                 : "Облако не принимает данные модулей "
                   + string.Join(", ", status.RefusedModules.Select(serial => $"№{serial}")) + " от этой учётки",
-                Tone.AlarmText),
-            Cloud.Client.CloudState.LoginLost => new TextLook("Облако: войдите снова", Tone.AlarmText),
-            Cloud.Client.CloudState.Held => new TextLook("Облако ждёт подтверждения: " + string.Join(", ", status.Held), Tone.CaptionWarning),
-            _ => new TextLook("Облако: ошибка выгрузки", Tone.CaptionWarning),
+                Tone.Danger),
+            Cloud.Client.CloudState.SignInAgain => new TextLook("Облако: войдите снова", Tone.Danger),
+            Cloud.Client.CloudState.Held => new TextLook("Облако ждёт подтверждения: " + string.Join(", ", status.Held), Tone.Warning),
+            _ => new TextLook("Облако: ошибка выгрузки", Tone.Warning),
         };
-        // The drift suffix is added only in Sent and Backlog, the states where uploads actually go
-        // through. It also replaces the state's tone with CaptionWarning. Other states keep their
+        // The drift suffix is added only in Uploaded and Queued, the states where uploads actually go
+        // through. It also replaces the state's tone with Warning. Other states keep their
         // own text and tone.
-        return status.ClockDifference != TimeSpan.Zero && status.State is Cloud.Client.CloudState.Sent or Cloud.Client.CloudState.Backlog
-            ? new(look.Text + " · часы расходятся", Tone.CaptionWarning) : look;
+        return status.ClockDifference != TimeSpan.Zero && status.State is Cloud.Client.CloudState.Uploaded or Cloud.Client.CloudState.Queued
+            ? new(look.Text + " · часы расходятся", Tone.Warning) : look;
     }
 
     /// <summary>
@@ -77,20 +77,20 @@ public static class CloudLooks
         // and clock drift appended below.
         var text = status.State switch
         {
-            Cloud.Client.CloudState.Off => "Программа не входила в облако: архивы и испытания остаются только на этом компьютере.",
+            Cloud.Client.CloudState.NotConnected => "Программа не входила в облако: архивы и испытания остаются только на этом компьютере.",
             Cloud.Client.CloudState.Offline => "Облако недоступно — данные копятся на диске и уйдут, когда появится интернет.",
-            Cloud.Client.CloudState.NotAccepted => "Данные этих модулей облако от этой учётки не принимает (модуль не в её аренде или вне дат аренды) — войдите учёткой, которой они видны; повтор — через сутки.",
-            Cloud.Client.CloudState.LoginLost => "Ключ этого ноутбука облако больше не принимает — войдите в облако снова.",
+            Cloud.Client.CloudState.Refused => "Данные этих модулей облако от этой учётки не принимает (модуль не в её аренде или вне дат аренды) — войдите учёткой, которой они видны; повтор — через сутки.",
+            Cloud.Client.CloudState.SignInAgain => "Ключ этого ноутбука облако больше не принимает — войдите в облако снова.",
             Cloud.Client.CloudState.Held => "Данных за сутки больше порога облака — приём остановлен до подтверждения сотрудником MIVONIA. Данные остаются на компьютере, остальное выгружается. Архив раздувают частые быстрые окна — «Настройки → Запись архива».",
             _ => string.Empty,
         };
         //Последний ответ облака как есть — обычно там и есть настоящая причина.
         if (!string.IsNullOrWhiteSpace(status.Error)
-            && status.State is Cloud.Client.CloudState.Offline or Cloud.Client.CloudState.LoginLost or Cloud.Client.CloudState.Failed)
+            && status.State is Cloud.Client.CloudState.Offline or Cloud.Client.CloudState.SignInAgain or Cloud.Client.CloudState.Error)
             text = text.Length == 0 ? status.Error.Trim() : text + " " + status.Error.Trim();
 
-        // Drift is never reported while the state is Off.
-        if (status.State != Cloud.Client.CloudState.Off && Clock(status.ClockDifference) is { Length: > 0 } drift)
+        // Drift is never reported while the state is NotConnected.
+        if (status.State != Cloud.Client.CloudState.NotConnected && Clock(status.ClockDifference) is { Length: > 0 } drift)
             text = text.Length == 0 ? drift : text + " " + drift;
         return text;
     }
@@ -100,8 +100,8 @@ public static class CloudLooks
     /// </summary>
     public static string Detail(Cloud.Client.CloudStatus status, Func<DateTime, string> formatTime)
     {
-        // When Off, only the advice and the login hint are shown, without queue or last upload.
-        if (status.State == Cloud.Client.CloudState.Off)
+        // When NotConnected, only the advice and the login hint are shown, without queue or last upload.
+        if (status.State == Cloud.Client.CloudState.NotConnected)
             return Advice(status) + " Войти — «Настройки → Облако».";
 
         // This uses the same threshold as Queue, so an empty queue is never shown with a file
@@ -143,19 +143,19 @@ public static class GroupLooks
         // The checks are ordered by priority. No link outranks a running trial, which outranks a
         // control block.
         if (connected == 0)
-            return new TextLook("нет связи", Tone.AlarmText);
+            return new TextLook("нет связи", Tone.Danger);
 
         if (trialRunning)
-            return new TextLook("идёт испытание", Tone.BurgundyText);
+            return new TextLook("идёт испытание", Tone.Accent);
 
         if (!state.CanControl)
             return new TextLook("управление недоступно", state.BlockTone);
 
         // The group is ready only when every member is connected and there is no non-remote
-        // warning. In auto mode the word is left empty but the tone stays FinishedAll.
+        // warning. In auto mode the word is left empty but the tone stays Success.
         return state.NonRemoteWarning is null && connected >= state.Members.Count
-            ? new TextLook(state.IsAutoMode ? string.Empty : "готова", Tone.FinishedAll)
-            : new TextLook("частично", Tone.CaptionWarning);
+            ? new TextLook(state.IsAutoMode ? string.Empty : "готова", Tone.Success)
+            : new TextLook("частично", Tone.Warning);
     }
 
     /// <summary>
@@ -165,10 +165,10 @@ public static class GroupLooks
         hasData ? order.ToText() : "—",
         order switch
         {
-            Core.Codes.PhaseOrder.DirectLost => Tone.FinishedAll,
-            Core.Codes.PhaseOrder.Reverse => Tone.CaptionWarning,
-            Core.Codes.PhaseOrder.Unset => Tone.Ready,
-            _ => Tone.AlarmText,
+            Core.Codes.PhaseOrder.Abc => Tone.Success,
+            Core.Codes.PhaseOrder.Cba => Tone.Warning,
+            Core.Codes.PhaseOrder.NoData => Tone.Neutral,
+            _ => Tone.Danger,
         });
 
     /// <summary>
@@ -176,9 +176,9 @@ public static class GroupLooks
     /// </summary>
     public static TextLook Instrument(bool? online, AlarmBitModel bit) => online switch
     {
-        true => new("на связи", Tone.FinishedAll),
-        false => new($"нет связи (авария {bit.DisplayCode})", Tone.AlarmText),
-        _ => new("нет данных", Tone.Ready),
+        true => new("на связи", Tone.Success),
+        false => new($"нет связи (авария {bit.DisplayCode})", Tone.Danger),
+        _ => new("нет данных", Tone.Neutral),
     };
 }
 
@@ -189,10 +189,10 @@ public static class JournalLooks
     /// </summary>
     public static Tone ToneOf(JournalLevel level) => level switch
     {
-        JournalLevel.Error => Tone.AlarmText,
-        JournalLevel.Warning => Tone.CaptionWarning,
-        JournalLevel.Debug => Tone.BurgundyText,
-        _ => Tone.Ready,
+        JournalLevel.Alarm => Tone.Danger,
+        JournalLevel.Warning => Tone.Warning,
+        JournalLevel.Service => Tone.Accent,
+        _ => Tone.Neutral,
     };
 }
 

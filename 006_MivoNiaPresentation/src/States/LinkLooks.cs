@@ -23,37 +23,37 @@ public static class LinkLooks
     public static TextLook Connection(DeviceRuntimeState state)
     {
         // Arm order sets priority: an identity problem outranks a busy control port, which
-        // outranks observer and shared links. The Offline arm checks the length before indexing
+        // outranks observer and shared links. The Waiting arm checks the length before indexing
         // and lowercases the first letter, so "Timeout" reads "Нет связи · timeout".
         string text = state switch
         {
             { Identity: { } who } => IdentityWord(who.Problem),
             { ControlBusy: true } => "Порт управления занят",
             { IsObserver: true, DataValid: true } => "Наблюдение через общий порт",
-            { IsConnected: true, Role: ConnectionRole.Shared, DataValid: true } => "Связь через общий порт",
+            { IsConnected: true, Role: ConnectionRole.Phone, DataValid: true } => "Связь через общий порт",
             _ => state.Connection switch
             {
                 ConnectionState.Connected when !state.DataValid => "Подключено, данные недостоверны",
-                ConnectionState.Lost => "Нет связи",
-                ConnectionState.Offline when state.StatusText.Length > 0 => $"Нет связи · {char.ToLowerInvariant(state.StatusText[0])}{state.StatusText[1..]}",
-                ConnectionState.Offline => "Нет связи",
+                ConnectionState.Error => "Нет связи",
+                ConnectionState.Waiting when state.StatusText.Length > 0 => $"Нет связи · {char.ToLowerInvariant(state.StatusText[0])}{state.StatusText[1..]}",
+                ConnectionState.Waiting => "Нет связи",
                 _ => state.StatusText,
             },
         };
 
         // Tone is chosen apart from the text. A connected observer with valid data therefore shows
-        // the observer text but takes Busy from the connection state.
+        // the observer text but takes Info from the connection state.
         Tone tone = state switch
         {
-            { Identity: not null } => Tone.Bad,
-            { ControlBusy: true } => Tone.Warn,
+            { Identity: not null } => Tone.Danger,
+            { ControlBusy: true } => Tone.Warning,
             _ => state.Connection switch
             {
-                ConnectionState.Connected when !state.DataValid => Tone.Warn,
-                ConnectionState.Connected when state.IsObserver => Tone.Busy,
-                ConnectionState.Connected => Tone.Ok,
-                ConnectionState.Connecting => Tone.Busy,
-                ConnectionState.Offline or ConnectionState.Lost => Tone.Bad,
+                ConnectionState.Connected when !state.DataValid => Tone.Warning,
+                ConnectionState.Connected when state.IsObserver => Tone.Info,
+                ConnectionState.Connected => Tone.Success,
+                ConnectionState.Connecting => Tone.Info,
+                ConnectionState.Waiting or ConnectionState.Error => Tone.Danger,
                 _ => Tone.Neutral,
             },
         };
@@ -62,14 +62,14 @@ public static class LinkLooks
 
     public static TextLook Composition(DeviceRuntimeState state) => state switch
     {
-        { Identity: { } who } => new(who.Text, Tone.Bad),
-        { ControlBusy: true } => new("Порт управления занят другим клиентом", Tone.Warn),
-        { IsObserver: true } => new("Наблюдение через общий порт", Tone.Busy),
-        { IsConnected: true, Role: ConnectionRole.Shared } => new("Телефон через общий порт", Tone.Busy),
-        { IsConnected: true } => new("На связи, управление", Tone.Ok),
+        { Identity: { } who } => new(who.Text, Tone.Danger),
+        { ControlBusy: true } => new("Порт управления занят другим клиентом", Tone.Warning),
+        { IsObserver: true } => new("Наблюдение через общий порт", Tone.Info),
+        { IsConnected: true, Role: ConnectionRole.Phone } => new("Телефон через общий порт", Tone.Info),
+        { IsConnected: true } => new("На связи, управление", Tone.Success),
         { Connection: ConnectionState.Disconnected } => new("Отключено", Tone.Neutral),
-        { Connection: ConnectionState.Connecting } => new("Подключение…", Tone.Busy),
-        _ => new("Нет связи", Tone.Bad),
+        { Connection: ConnectionState.Connecting } => new("Подключение…", Tone.Info),
+        _ => new("Нет связи", Tone.Danger),
     };
 
     public static TextLook ControlMode(DeviceRuntimeState state)
@@ -77,10 +77,10 @@ public static class LinkLooks
         // The default ControlMode stands for "no data". It is used whenever data can't be used,
         // and also when the module reports that value itself.
         ControlMode mode = state.CanUseData ? state.Data.ControlMode : default;
-        // Remote modes are Ok, no data is Neutral, and any other mode is Warn.
+        // Remote modes are Success, no data is Neutral, and any other mode is Warning.
         return new(
             mode == default ? "режим: нет данных" : "режим: " + StateTexts.ToText(mode),
-            StateTexts.IsRemote(mode) ? Tone.Ok : mode == default ? Tone.Neutral : Tone.Warn);
+            StateTexts.IsRemote(mode) ? Tone.Success : mode == default ? Tone.Neutral : Tone.Warning);
     }
 
     /// <summary>
@@ -91,19 +91,19 @@ public static class LinkLooks
     {
         string serial = device.Serial;
         // Identity checks come before the connection check, so a connected module with a wrong
-        // serial still shows Bad. The claimed number uses the type's serial format when there is
+        // serial still shows Danger. The claimed number uses the type's serial format when there is
         // one, otherwise invariant digits.
         if (state.Identity is { Problem: IdentityProblem.WrongSerial, Serial: { } claimed })
             return new(
                 $"№{serial} по составу — модуль сообщает №{device.Type.Serial?.Format(claimed) ?? claimed.ToString(System.Globalization.CultureInfo.InvariantCulture)}",
-                Tone.Bad);
-        if (state.Identity is { Problem: IdentityProblem.AnotherProject, Ide: { } foreign })
-            return new($"№{serial} по составу — модуль другого проекта ({ModuleIdentity.FormatIde(foreign)})", Tone.Bad);
+                Tone.Danger);
+        if (state.Identity is { Problem: IdentityProblem.WrongProfile, Ide: { } foreign })
+            return new($"№{serial} по составу — модуль другого проекта ({ModuleIdentity.FormatIde(foreign)})", Tone.Danger);
         if (state.Identity is { Problem: IdentityProblem.NoSerial })
-            return new($"№{serial} по составу — модуль номер не сообщает", Tone.Bad);
+            return new($"№{serial} по составу — модуль номер не сообщает", Tone.Danger);
         if (state.IsConnected)
-            return new($"№{serial}, подтверждён ПЛК", Tone.Ok);
-        return new($"№{serial} по составу объекта — проверяется при подключении", Tone.Muted);
+            return new($"№{serial}, подтверждён ПЛК", Tone.Success);
+        return new($"№{serial} по составу объекта — проверяется при подключении", Tone.None);
     }
 
     /// <summary>
@@ -112,7 +112,7 @@ public static class LinkLooks
     public static string AcceptCaption(DeviceModel device, DeviceRuntimeState state)
         => state.Identity is { Problem: IdentityProblem.WrongSerial, Serial: { } serial }
             ? "Принять №" + (device.Type.Serial?.Format(serial) ?? serial.ToString(System.Globalization.CultureInfo.InvariantCulture))
-            : state.Identity is { Problem: IdentityProblem.AnotherProject, Ide: { } ide }
+            : state.Identity is { Problem: IdentityProblem.WrongProfile, Ide: { } ide }
                 ? "Принять модуль проекта " + ModuleIdentity.FormatIde(ide)
                 : "Принять модуль";
 
@@ -124,7 +124,7 @@ public static class LinkLooks
         if (ports is null)
             return new(
                 "Порта управления нет — испытания недоступны (прошивка без спецпорта: управление через единственный порт).",
-                Tone.Warn, string.Empty, false, string.Empty);
+                Tone.Warning, string.Empty, false, string.Empty);
 
         int? control = null;
         int? shared = null;
@@ -139,10 +139,10 @@ public static class LinkLooks
 
         (string line, Tone tone) controlLine = state switch
         {
-            { IsConnected: true, Role: ConnectionRole.Control } => ($"Порт управления {settings.Port} — управление (эта программа)", Tone.Ok),
-            { IsObserver: true } when control > 0 => ($"Порт управления {settings.Port} — занят другим клиентом", Tone.Warn),
-            { IsObserver: true } when control == 0 => ($"Порт управления {settings.Port} — свободен: можно взять управление", Tone.Busy),
-            { ControlBusy: true } => ($"Порт управления {settings.Port} — занят другим клиентом", Tone.Warn),
+            { IsConnected: true, Role: ConnectionRole.Control } => ($"Порт управления {settings.Port} — управление (эта программа)", Tone.Success),
+            { IsObserver: true } when control > 0 => ($"Порт управления {settings.Port} — занят другим клиентом", Tone.Warning),
+            { IsObserver: true } when control == 0 => ($"Порт управления {settings.Port} — свободен: можно взять управление", Tone.Info),
+            { ControlBusy: true } => ($"Порт управления {settings.Port} — занят другим клиентом", Tone.Warning),
             _ => ($"Порт управления {settings.Port}", Tone.Neutral),
         };
         string sharedText = shared is { } n
@@ -174,7 +174,7 @@ public static class LinkLooks
         string by = state.Role switch
         {
             ConnectionRole.Observer => "общий порт, наблюдение",
-            ConnectionRole.Shared => "общий порт, телефон",
+            ConnectionRole.Phone => "общий порт, телефон",
             _ => hasPorts ? "порт управления" : "единственный порт",
         };
         string since = state.ConnectedSince is { } at ? " · с " + at.ToString("HH:mm:ss", System.Globalization.CultureInfo.CurrentCulture) : string.Empty;
@@ -192,7 +192,7 @@ public static class LinkLooks
             : alarms.Count == 0 ? "Активных аварий нет."
             : string.Join(System.Environment.NewLine, alarms.Select(alarm => alarm.DisplayCode + " "
                 + alarm.Text + (alarm.Blocking ? " — блокирующая" : string.Empty))),
-        !state.CanUseData ? Tone.Neutral : alarms.Count == 0 ? Tone.Ok : Tone.Bad);
+        !state.CanUseData ? Tone.Neutral : alarms.Count == 0 ? Tone.Success : Tone.Danger);
 
     /// <summary>
     /// Результат пробного запроса по выбранному адресу: модуль ответил (и какой) или нет.
@@ -202,17 +202,17 @@ public static class LinkLooks
         // No IDE means no answer. The probe's own error text, when present, replaces the generic
         // one.
         if (result.Ide is null)
-            return new(result.Error ?? endpoint + " не отвечает.", Tone.Bad);
+            return new(result.Error ?? endpoint + " не отвечает.", Tone.Danger);
         // The serial is compared only when both the profile and the serial came back. Otherwise
         // the probe error follows "отвечает, но:".
         if (result.Profile is { } profile && result.Serial is { } serial)
         {
             string number = device.Type.Serial?.Format(serial) ?? serial.ToString(System.Globalization.CultureInfo.InvariantCulture);
             return ModuleIdentity.SameSerial(device.Serial, serial)
-                ? new(endpoint + " отвечает: модуль №" + number + ", профиль подходит — можно подключаться.", Tone.Ok)
-                : new($"{endpoint} отвечает, но это модуль №{number}, а в составе на этом месте — №{device.Serial}. Проверьте адрес.", Tone.Warn);
+                ? new(endpoint + " отвечает: модуль №" + number + ", профиль подходит — можно подключаться.", Tone.Success)
+                : new($"{endpoint} отвечает, но это модуль №{number}, а в составе на этом месте — №{device.Serial}. Проверьте адрес.", Tone.Warning);
         }
-        return new(endpoint + " отвечает, но: " + result.Error, Tone.Warn);
+        return new(endpoint + " отвечает, но: " + result.Error, Tone.Warning);
     }
 
     /// <summary>
@@ -220,7 +220,7 @@ public static class LinkLooks
     /// </summary>
     public static string IdentityWord(IdentityProblem problem) => problem switch
     {
-        IdentityProblem.AnotherProject => "Профиль не подходит",
+        IdentityProblem.WrongProfile => "Профиль не подходит",
         IdentityProblem.NoSerial => "Нет заводского номера",
         _ => "Чужой модуль",
     };
@@ -232,7 +232,7 @@ public static class StatusLooks
     /// <summary>
     /// Offline counts only modules that had a session and lost usable data. Modules never connected
     /// are neither online nor offline. Example: with 3 modules, 2 online and 1 never connected,
-    /// this gives "Связь: 2 из 3" in Neutral. An empty collection gives "Связь: 0 из 0" in Ok.
+    /// this gives "Связь: 2 из 3" in Neutral. An empty collection gives "Связь: 0 из 0" in Success.
     /// </summary>
     public static TextLook Devices(IReadOnlyCollection<DeviceRuntimeState> states)
     {
@@ -242,49 +242,49 @@ public static class StatusLooks
         int observing = states.Count(state => state.IsObserver);
         // The observer summary replaces the link count only while no module has lost its link.
         if (observing > 0 && offline == 0)
-            return new(capabilities == 1 ? "Наблюдение" : $"Наблюдение: {observing} из {capabilities}", Tone.Busy);
+            return new(capabilities == 1 ? "Наблюдение" : $"Наблюдение: {observing} из {capabilities}", Tone.Info);
         return new(
             capabilities == 1 ? online == 1 ? "Связь есть" : "Нет связи" : $"Связь: {online} из {capabilities}",
-            offline > 0 ? online == 0 ? Tone.Bad : Tone.Warn : online == capabilities ? Tone.Ok : Tone.Neutral);
+            offline > 0 ? online == 0 ? Tone.Danger : Tone.Warning : online == capabilities ? Tone.Success : Tone.Neutral);
     }
 
     /// <summary>
-    /// Any alarm count is Bad, whatever online is. Zero alarms with nothing online reads as no
+    /// Any alarm count is Danger, whatever online is. Zero alarms with nothing online reads as no
     /// data, not as all clear.
     /// </summary>
     public static TextLook Alarms(int count, int online) => count > 0
-        ? new($"Аварии: {count}", Tone.Bad)
-        : new(online != 0 ? "Аварий нет" : "Аварии: нет данных", online != 0 ? Tone.Ok : Tone.Neutral);
+        ? new($"Аварии: {count}", Tone.Danger)
+        : new(online != 0 ? "Аварий нет" : "Аварии: нет данных", online != 0 ? Tone.Success : Tone.Neutral);
 
     /// <summary>
-    /// Fast recording overrides both the health text and the tone. LowSpace shows the status's own
+    /// Fast recording overrides both the health text and the tone. Warning shows the status's own
     /// text only when a lag is set.
     /// </summary>
     public static TextLook Archive(ArchiveStatus status, bool fast) => new(
         fast ? "Архив: быстрая запись"
         : status.Health switch
         {
-            ArchiveHealth.Saving => "Архив пишет",
-            ArchiveHealth.LowSpace when status.Lag is not null => status.Text,
-            ArchiveHealth.LowSpace => "Архив: мало места",
-            ArchiveHealth.Fault => status.Text,
-            ArchiveHealth.WaitingConnection => "Архив: ждёт связи",
+            ArchiveHealth.Writing => "Архив пишет",
+            ArchiveHealth.Warning when status.Lag is not null => status.Text,
+            ArchiveHealth.Warning => "Архив: мало места",
+            ArchiveHealth.Error => status.Text,
+            ArchiveHealth.NoLink => "Архив: ждёт связи",
             _ => "Архив: ждёт данных",
         },
-        fast ? Tone.Busy : status.Health switch
+        fast ? Tone.Info : status.Health switch
         {
-            ArchiveHealth.Saving => Tone.Ok,
-            ArchiveHealth.LowSpace => Tone.Warn,
-            ArchiveHealth.Fault => Tone.Bad,
+            ArchiveHealth.Writing => Tone.Success,
+            ArchiveHealth.Warning => Tone.Warning,
+            ArchiveHealth.Error => Tone.Danger,
             _ => Tone.Neutral,
         });
 
     /// <summary>
-    /// Windows show only while the archive is saving. A null list counts as empty, and windows
+    /// Windows show only while the archive is writing. A null list counts as empty, and windows
     /// whose Until is not after now are dropped.
     /// </summary>
     public static IReadOnlyList<ArchiveFastWindow> FastWindows(ArchiveStatus status, System.DateTimeOffset now)
-        => status.Health == ArchiveHealth.Saving
+        => status.Health == ArchiveHealth.Writing
         ? (status.Fast ?? System.Array.Empty<ArchiveFastWindow>()).Where(window => window.Until > now).ToArray()
         : System.Array.Empty<ArchiveFastWindow>();
 

@@ -40,9 +40,9 @@ public static class QuickSetpointText
         return mode switch
         {
             // P и cosφ.
-            SetpointMode.Quick => (Fmt.Kw(value.Kw) + " кВт", PowerFactor(target, mark)),
+            SetpointMode.ActivePowerFactor => (Fmt.Kw(value.Kw) + " кВт", PowerFactor(target, mark)),
             // Полная мощность S и cosφ.
-            SetpointMode.Apparent => (Fmt.Kw(target.ApparentVa / 1000.0) + " кВА",
+            SetpointMode.ApparentPowerFactor => (Fmt.Kw(target.ApparentVa / 1000.0) + " кВА",
                 PowerFactor(target, mark)),
             _ => (Fmt.Kw(value.Kw) + " кВт", Fmt.Kw(Math.Abs(value.Kvar)) + " квар" + mark)
         };
@@ -66,12 +66,12 @@ public static class QuickSetpointText
     }
 
     /// <summary>
-    /// The sign of Kvar picks the load kind: −30 kvar becomes 30 kvar Producing, while zero or
-    /// positive counts as Consuming.
+    /// The sign of Kvar picks the load kind: −30 kvar becomes 30 kvar Capacitive, while zero or
+    /// positive counts as Inductive.
     /// </summary>
     public static LoadSetpoint ToSetpoint(QuickSetpointValue value) =>
         new(SetpointMode.ActiveReactive, value.Kw, Math.Abs(value.Kvar),
-            value.Kvar < 0 ? LoadKind.Producing : LoadKind.Consuming);
+            value.Kvar < 0 ? LoadKind.Capacitive : LoadKind.Inductive);
 
     /// <summary>
     /// Converts kW and kvar to whole W and var, e.g. 12.3456 kW to 12346 W.

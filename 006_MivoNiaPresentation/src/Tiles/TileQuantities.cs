@@ -27,11 +27,11 @@ public static class TileQuantities
         _ when StateTexts.TryParseQuantity(key, out var quantity) =>
             quantity switch
             {
-                Quantity.VoltsA or Quantity.VoltsB or Quantity.VoltsC =>
+                Quantity.Ua or Quantity.Ub or Quantity.Uc =>
                     StateTexts.ToCaption(quantity) + " Фазное напряжение",
-                Quantity.VoltsAb or Quantity.VoltsBc or Quantity.VoltsCa =>
+                Quantity.Uab or Quantity.Ubc or Quantity.Uca =>
                     StateTexts.ToCaption(quantity) + " Линейное напряжение",
-                Quantity.AmpsA or Quantity.AmpsB or Quantity.AmpsC =>
+                Quantity.Ia or Quantity.Ib or Quantity.Ic =>
                     StateTexts.ToCaption(quantity) + " Ток",
                 _ => StateTexts.ToCaption(quantity)
             },

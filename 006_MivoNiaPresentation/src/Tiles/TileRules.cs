@@ -29,7 +29,7 @@ public static class TileRules
     private static readonly string[] AcValueQuantities = [
         "p", "q", "s", "pf", "f", "u", "i", "uA", "uB", "uC", "uAB", "uBC", "uCA", "iA", "iB", "iC"];
     private static readonly string[] DcValueQuantities = [
-        "p", StateTexts.ToKey(Quantity.DirectVoltage), StateTexts.ToKey(Quantity.DirectCurrent)];
+        "p", StateTexts.ToKey(Quantity.Udc), StateTexts.ToKey(Quantity.Idc)];
 
     public static string ApparatusVariant(ApparatusView view, bool compact) =>
         view switch { ApparatusView.Kso => compact ? "kso-compact" : "kso", ApparatusView.Fan => "fan", _ => "breaker" };

@@ -69,6 +69,16 @@ public sealed class TrialProgram
         return clone;
     }
 
+    /// <summary>Своя копия программы: новый идентификатор и название, не готовая.</summary>
+    public TrialProgram CopyAsCustom(string id, string name)
+    {
+        TrialProgram copy = Clone();
+        copy.Id = id;
+        copy.Name = name;
+        copy.BuiltIn = false;
+        return copy;
+    }
+
     /// <summary>Ошибки, из-за которых программу нельзя сохранить и запустить.</summary>
     public IReadOnlyList<string> Problems()
     {

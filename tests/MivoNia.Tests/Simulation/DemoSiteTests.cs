@@ -23,9 +23,13 @@ public class DemoSiteTests
         return (site, Assert.Single(site.Model.Devices), DemoSettings.Read(settings));
     }
 
-    /// <summary>Registers 0…249 as one absolute-address array.</summary>
-    private static async Task<ushort[]> SnapshotAsync(ModbusClient client) =>
-        [.. await client.ReadHoldingRegistersAsync(0, 125), .. await client.ReadHoldingRegistersAsync(125, 125)];
+    /// <summary>Registers 0…499 (all of nm250's) as one absolute-address array.</summary>
+    private static async Task<ushort[]> SnapshotAsync(ModbusClient client)
+    {
+        var words = new List<ushort>();
+        for (var start = 0; start < 500; start += 125) words.AddRange(await client.ReadHoldingRegistersAsync(start, 125));
+        return [.. words];
+    }
 
     private static double Meter(ushort[] words, DeviceModel device, Quantity quantity)
     {
@@ -64,19 +68,22 @@ public class DemoSiteTests
         // Step 7 is the 100 kW step.
         var input = device.Type.Inputs[0];
         await client.WriteRegistersAsync(input.Mask.Address, Mask(device, command: true, 6));
+        double SourceLoad() => input.Auto!.SourceLoad!.Read(words, device.Type.ByteOrder)!.Value;
         var deadline = DateTime.UtcNow + TimeSpan.FromSeconds(10);
         do
         {
             await Task.Delay(100);
             words = await SnapshotAsync(client);
-        } while ((Step(words, device, 6) != StepState.On || Meter(words, device, Quantity.P) is < 94 or > 106)
-                 && DateTime.UtcNow < deadline);
+        } while ((Step(words, device, 6) != StepState.On || Meter(words, device, Quantity.P) is < 94 or > 106
+                  || SourceLoad() < 134) && DateTime.UtcNow < deadline);
 
         Assert.Equal(StepState.On, Step(words, device, 6));
         Assert.Equal(StepState.Off, Step(words, device, 5));
         Assert.InRange(Meter(words, device, Quantity.P), 94, 106);
         // Under load the droop brings the frequency towards 50 Hz; the command bit is cleared in the register.
         Assert.InRange(Meter(words, device, Quantity.F), 50.3, 51.3);
+        // AUTO's "load on the source": demo.json's 40 kW external consumer plus the steps.
+        Assert.InRange(SourceLoad(), 134, 146);
         var stored = StepMask.Decode(words.AsSpan(input.Mask.Address, input.Mask.RegisterCount), input.Mask, device.Type.ByteOrder);
         Assert.Equal([true, false], [StepMask.IsSet(stored, input.StepBits[6]), StepMask.IsSet(stored, input.Mask.CommandBitIndex!.Value)]);
     }

@@ -202,7 +202,7 @@ public sealed partial class AlarmsPanelViewModel : PanelViewModel
             "Сброс аварий",
             "Команда сброса зафиксированных аварий будет отправлена всем подключённым устройствам, для которых она задана. "
             + "Аварии, условие которых сохраняется, останутся активными.",
-            "Сбросить", destructive: true);
+            "Сбросить", danger: true);
         // On cancel nothing is sent and the current message stays as it was.
         if (!accepted)
         {
@@ -222,7 +222,7 @@ public sealed partial class AlarmsPanelViewModel : PanelViewModel
         catch (global::System.Exception error)
         {
             // The exception is not rethrown; its text is shown beside the command.
-            Message.Show(error.Message, MivoNia.Core.Tone.Error);
+            Message.Show(error.Message, MivoNia.Core.Tone.Danger);
         }
         finally
         {
@@ -269,7 +269,7 @@ public sealed partial class AlarmsSectionViewModel : ObservableObject
         {
             // Only switching to the journal tab refreshes it; returning to the active tab does
             // nothing here.
-            Journal.Refresh(snap: true);
+            Journal.Refresh(visible: true);
         }
     }
 }

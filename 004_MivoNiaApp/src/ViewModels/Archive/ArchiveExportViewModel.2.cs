@@ -249,7 +249,7 @@ public sealed partial class ArchiveExportViewModel : ObservableObject
         }
         catch (Exception ex) when (ex is IOException or System.ComponentModel.Win32Exception or InvalidOperationException)
         {
-            Message.Show("Не удалось открыть: " + ex.Message, Tone.Negative);
+            Message.Show("Не удалось открыть: " + ex.Message, Tone.Danger);
         }
     }
 
@@ -308,13 +308,13 @@ public sealed partial class ArchiveExportViewModel : ObservableObject
         // nothing to write. ExportCustomerTo rebuilds them from the streams as they are then.
         if (CustomerColumns(out _).Length == 0)
         {
-            Message.Show("В архиве нет групп с измерениями — выгружать нечего.", Tone.Negative);
+            Message.Show("В архиве нет групп с измерениями — выгружать нечего.", Tone.Danger);
             return;
         }
 
         if (!ArchiveTime.TryRange(FromText, ToText, out DateTime from, out DateTime to, out string error))
         {
-            Message.Show(error, Tone.Negative);
+            Message.Show(error, Tone.Danger);
             return;
         }
 
@@ -324,7 +324,7 @@ public sealed partial class ArchiveExportViewModel : ObservableObject
         // ticks / 600,000,000 = 1,440 rows.
         if ((to - from).Ticks / bucket.Ticks > MaxRows)
         {
-            Message.Show($"Больше {MaxRows:N0} строк — Excel не откроет файл целиком. Выберите шаг больше или интервал короче.", Tone.Negative);
+            Message.Show($"Больше {MaxRows:N0} строк — Excel не откроет файл целиком. Выберите шаг больше или интервал короче.", Tone.Danger);
             return;
         }
 
@@ -629,18 +629,18 @@ public sealed partial class ArchiveExportViewModel : ObservableObject
             .Select(source => (source.Stream, Parameters: source.Items
                 .Where(item => item.IsChecked)
                 .Select(item => item.Parameter)
-                .OrderBy(parameter => parameter.Kind is ArchiveParameterKind.Holding or ArchiveParameterKind.Input ? parameter.Address : 0)
+                .OrderBy(parameter => parameter.Kind is ArchiveParameterKind.Register or ArchiveParameterKind.RawWord ? parameter.Address : 0)
                 .ToArray()))
             .Where(item => item.Parameters.Length > 0)];
         if (!ArchiveTime.TryRange(FromText, ToText, out from, out to, out string error))
         {
-            Message.Show(error, Tone.Negative);
+            Message.Show(error, Tone.Danger);
             return false;
         }
 
         if (selection.Length == 0)
         {
-            Message.Show("Отметьте источники и параметры для выгрузки.", Tone.Negative);
+            Message.Show("Отметьте источники и параметры для выгрузки.", Tone.Danger);
             return false;
         }
 
@@ -694,13 +694,13 @@ public sealed partial class ArchiveExportViewModel : ObservableObject
         {
             Message.Show(owner.Charts.AllSeries.Any()
                 ? "На графиках только параметры — у них нет статистики; выгрузите их записями «как есть»."
-                : "На графиках нет величин — выгружаются величины, стоящие на графиках.", Tone.Negative);
+                : "На графиках нет величин — выгружаются величины, стоящие на графиках.", Tone.Danger);
             return;
         }
 
         if (!ArchiveTime.TryRange(FromText, ToText, out DateTime from, out DateTime to, out string error))
         {
-            Message.Show(error, Tone.Negative);
+            Message.Show(error, Tone.Danger);
             return;
         }
 
@@ -709,7 +709,7 @@ public sealed partial class ArchiveExportViewModel : ObservableObject
         // are refused.
         if ((to - from).Ticks / bucket.Ticks > MaxRows)
         {
-            Message.Show($"Больше {MaxRows:N0} строк — Excel не откроет файл целиком. Выберите шаг больше или интервал короче.", Tone.Negative);
+            Message.Show($"Больше {MaxRows:N0} строк — Excel не откроет файл целиком. Выберите шаг больше или интервал короче.", Tone.Danger);
             return;
         }
 
@@ -746,7 +746,7 @@ public sealed partial class ArchiveExportViewModel : ObservableObject
 
         if (!ArchiveTime.TryRange(FromText, ToText, out DateTime from, out DateTime to, out string error))
         {
-            Message.Show(error, Tone.Negative);
+            Message.Show(error, Tone.Danger);
             return;
         }
 
@@ -799,7 +799,7 @@ public sealed partial class ArchiveExportViewModel : ObservableObject
                         TryDelete(path);
                     }
 
-                    Message.Show("Выгрузка остановлена.", Tone.Caution);
+                    Message.Show("Выгрузка остановлена.", Tone.Warning);
                     return;
                 }
 
@@ -807,11 +807,11 @@ public sealed partial class ArchiveExportViewModel : ObservableObject
                 {
                     // GetBaseException unwraps the AggregateException, so the message shown is the
                     // one from the work itself.
-                    Message.Show("Не удалось выгрузить: " + exception.GetBaseException().Message, Tone.Error);
+                    Message.Show("Не удалось выгрузить: " + exception.GetBaseException().Message, Tone.Danger);
                     return;
                 }
 
-                Message.Show(task.Result, Tone.Positive);
+                Message.Show(task.Result, Tone.Success);
                 // LastTarget changes only on success. A cancelled or failed export keeps the
                 // previous target.
                 LastTarget = path ?? folder;

@@ -57,10 +57,10 @@ public sealed partial class ArchiveSearchViewModel : ObservableObject, IDisposab
     [ObservableProperty] private string parameterBit = "0";
 
     /// <summary>Нужно ли сравниваемое значение параметра.</summary>
-    public bool NeedsValue => Match.Value is RecordMatch.Less or RecordMatch.Greater or RecordMatch.OutRange or RecordMatch.Equal or RecordMatch.NotEqual;
+    public bool NeedsValue => Match.Value is RecordMatch.Below or RecordMatch.Above or RecordMatch.Outside or RecordMatch.Equal or RecordMatch.NotEqual;
 
     /// <summary>Нужна ли верхняя граница диапазона.</summary>
-    public bool NeedsHigh => Match.Value is RecordMatch.OutRange;
+    public bool NeedsHigh => Match.Value is RecordMatch.Outside;
 
     /// <summary>Нужен ли номер бита.</summary>
     public bool NeedsBit => Match.Value is RecordMatch.BitSet or RecordMatch.BitClear;
@@ -136,9 +136,9 @@ public sealed partial class ArchiveSearchViewModel : ObservableObject, IDisposab
     /// <summary>Условия поиска по записанным уставкам и параметрам.</summary>
     public static IReadOnlyList<RecordMatchOption> Matches { get; } =
     [
-        new(RecordMatch.Less, "меньше"),
-        new(RecordMatch.Greater, "больше"),
-        new(RecordMatch.OutRange, "вне диапазона"),
+        new(RecordMatch.Below, "меньше"),
+        new(RecordMatch.Above, "больше"),
+        new(RecordMatch.Outside, "вне диапазона"),
         new(RecordMatch.Equal, "равно"),
         new(RecordMatch.NotEqual, "не равно"),
         new(RecordMatch.Changed, "изменилось"),
@@ -169,7 +169,7 @@ public sealed partial class ArchiveSearchViewModel : ObservableObject, IDisposab
 
     /// <summary>Величина цепочки фильтров.</summary>
     [ObservableProperty, NotifyPropertyChangedFor(nameof(IsThreePhase), nameof(Unit))]
-    private TriggerOption<TriggerQuantity> quantity = TriggerRowViewModel.Quantities.First(item => item.Value == TriggerQuantity.Power);
+    private TriggerOption<TriggerQuantity> quantity = TriggerRowViewModel.Quantities.First(item => item.Value == TriggerQuantity.P);
 
     /// <summary>Варианты частей выбранной сущности.</summary>
     [ObservableProperty] private IReadOnlyList<SearchPartOption> parts = Array.Empty<SearchPartOption>();
@@ -191,7 +191,7 @@ public sealed partial class ArchiveSearchViewModel : ObservableObject, IDisposab
     private TriggerOption<TriggerCondition> condition = TriggerRowViewModel.Conditions[0];
 
     /// <summary>Диапазонное условие — нужна верхняя граница.</summary>
-    public bool IsRange => Condition.Value == TriggerCondition.Range;
+    public bool IsRange => Condition.Value == TriggerCondition.Outside;
 
     /// <summary>Порог.</summary>
     [ObservableProperty] private string threshold = "380";
@@ -230,7 +230,7 @@ public sealed partial class ArchiveSearchViewModel : ObservableObject, IDisposab
 
         owner.Charts.PropertyChanged += (_, e) =>
         {
-            if (e.PropertyName != nameof(ArchiveChartsViewModel.Sources)) return;
+            if (e.PropertyName != nameof(GraphsSectionViewModel.Sources)) return;
             OnPropertyChanged(nameof(Sources));
             // The selection is matched by StreamId after the list is rebuilt, falling back to the
             // first source.
@@ -311,7 +311,7 @@ public sealed partial class ArchiveSearchViewModel : ObservableObject, IDisposab
             cancellation.Dispose();
             if (task.IsCanceled) { Status = "Поиск остановлен."; return; }
             // GetBaseException unwraps the AggregateException to the real error.
-            if (task.Exception is { } failure) { Status = string.Empty; Message.Show("Поиск не выполнен: " + failure.GetBaseException().Message, Tone.Critical); return; }
+            if (task.Exception is { } failure) { Status = string.Empty; Message.Show("Поиск не выполнен: " + failure.GetBaseException().Message, Tone.Danger); return; }
             (List<ArchiveSearchResult> found, bool truncated) = task.Result;
             foreach (ArchiveSearchResult result in found) Results.Add(result);
             Status = found.Count == 0 ? "Ничего не найдено."
@@ -384,7 +384,7 @@ public sealed partial class ArchiveSearchViewModel : ObservableObject, IDisposab
         // A bit-field parameter needs a bit condition. A code parameter cannot be compared with
         // less or greater, so it switches to equality.
         if (value.IsBits && !NeedsBit) Match = Matches.First(option => option.Value is RecordMatch.BitSet);
-        else if (value.IsCode && Match.Value is RecordMatch.Less or RecordMatch.Greater)
+        else if (value.IsCode && Match.Value is RecordMatch.Below or RecordMatch.Above)
             Match = Matches.First(option => option.Value is RecordMatch.Equal);
     }
 

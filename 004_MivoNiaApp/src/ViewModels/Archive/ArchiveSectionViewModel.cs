@@ -7,13 +7,11 @@ using MivoNia.App.Services;
 using MivoNia.App.ViewModels.Graphs;
 using MivoNia.Core;
 using MivoNia.Core.Archive;
-using MivoNia.Core.Hardware;
 using MivoNia.Presentation.Archive;
 using MivoNia.Reports;
 using MivoNia.Runtime;
 using MivoNia.Runtime.Devices;
 using MivoNia.Runtime.Groups;
-using MivoNia.Wpf.Charts;
 using MivoNia.Wpf.Controls;
 
 namespace MivoNia.App.ViewModels.Archive;
@@ -108,7 +106,7 @@ public sealed partial class ArchiveSectionViewModel : ObservableObject, IDisposa
         this.store = store;
         root = runtime.Archive?.Directory;
         // Follow the chart's visible range (zoom, drag, wheel) — that decides the period
-        Charts = new(runtime, store, dialogs, isArchive: true);
+        Charts = new(runtime, store, dialogs, forArchive: true);
         Charts.PropertyChanged += (_, e) =>
         {
             // This only marks the events stale. The actual read waits for the next Tick.
@@ -196,7 +194,7 @@ public sealed partial class ArchiveSectionViewModel : ObservableObject, IDisposa
         Streams = ArchiveDetailReader.Streams(root, first, last)
             .Select(header =>
             {
-                var group = header.Kind == ArchiveStreamKind.Group;
+                var group = header.Kind == ArchiveStreamKind.GroupDetail;
                 // Matched ignoring case. A stream missing from the live devices and groups keeps
                 // its title with a note.
                 var title = current.Contains(header.StreamId)
@@ -243,7 +241,7 @@ public sealed partial class ArchiveSectionViewModel : ObservableObject, IDisposa
                 // Meter and input channels get true only when their stream has more than one
                 // distinct header of that kind. Every other channel gets false. The declared
                 // parameters follow the channels.
-                return new GraphSourceItem(header.StreamId, header.Title, header.Kind == ArchiveStreamKind.Indications,
+                return new GraphSourceItem(header.StreamId, header.Title, header.Kind == ArchiveStreamKind.GroupSummary,
                     channels.Select(channel => new GraphChannelItem(
                             channel.Key, channel.Header, channel.Label, channel.Unit,
                             channel.Key.StartsWith("meter:", StringComparison.Ordinal) ? meters

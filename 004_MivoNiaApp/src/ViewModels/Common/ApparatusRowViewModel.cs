@@ -47,9 +47,9 @@ public sealed partial class ApparatusRowViewModel : ObservableObject
         Control.Refresh();
         // This local hides the field, so this.apparatus below still means the controller.
         ApparatusModel apparatus = this.apparatus.Apparatus;
-        // Isolators keep the older state cell: StateText and Tone, with Control's opacity. All
+        // KSO cells (isolators) keep the older state cell: StateText and Tone, with Control's opacity. All
         // other views use the Status texts at full opacity.
-        if (apparatus.View != ApparatusView.Isolator)
+        if (apparatus.View != ApparatusView.Kso)
         {
             (StateCellText, StateCellTone, StateCellToolTip, StateCellOpacity) =
                 (Control.StatusText, Control.StatusTone, Control.StatusToolTip, 1.0);

@@ -106,9 +106,9 @@ public sealed partial class ApparatusViewModel : ObservableObject
 
         BreakerDraw = look.Position switch
         {
-            ApparatusPosition.Отключено => SwitchDrawState.Off,
-            ApparatusPosition.Включено => SwitchDrawState.On,
-            ApparatusPosition.Промежуточное or ApparatusPosition.Неисправность => SwitchDrawState.Fault,
+            ApparatusPosition.Off => SwitchDrawState.Open,
+            ApparatusPosition.On => SwitchDrawState.Closed,
+            ApparatusPosition.SwitchingOn or ApparatusPosition.SwitchingOff => SwitchDrawState.Moving,
             _ => SwitchDrawState.Unknown,
         };
         // Without data, an apparatus with earthing shows it as unknown and one without shows none.
@@ -116,7 +116,7 @@ public sealed partial class ApparatusViewModel : ObservableObject
         EarthingDraw = !look.HasData
             ? (HasEarthing ? SwitchDrawState.Unknown : SwitchDrawState.None)
             : look.Earthed is null ? SwitchDrawState.None
-            : look.Earthed == true ? SwitchDrawState.On : SwitchDrawState.Off;
+            : look.Earthed == true ? SwitchDrawState.Closed : SwitchDrawState.Open;
         // Blink phase advances only while switching, because && skips the increment otherwise.
         // Counts 0–4 of every ten refreshes are drawn bright and 5–9 dimmed, so with refreshes at
         // a steady rate it blinks at one tenth of that rate.
@@ -146,7 +146,7 @@ public sealed partial class ApparatusViewModel : ObservableObject
         if (apparatus.AvailableCommand is not { } command) return;
 
         // Only closing asks about load, and only when the model requires it.
-        var underLoad = command == ApparatusCommand.Включить && Model.ConfirmUnderLoad;
+        var underLoad = command == ApparatusCommand.On && Model.ConfirmUnderLoad;
         var load = underLoad ? apparatus.LoadText() : null;
         if (!await AskAsync(load is null
                 ? ApparatusLooks.Confirm(apparatus, command)

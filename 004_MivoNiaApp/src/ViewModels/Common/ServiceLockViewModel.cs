@@ -67,7 +67,7 @@ public sealed partial class ServiceLockViewModel : ObservableObject
     public static async Task<bool> AskAsync(ParameterController controller, DialogService? dialogs)
     {
         // When the service is already open, the password is not asked again.
-        if (controller.Service.IsOpen)
+        if (controller.Service.OpenUntil is not null)
         {
             return true;
         }

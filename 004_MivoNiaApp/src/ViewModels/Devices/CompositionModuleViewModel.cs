@@ -40,7 +40,7 @@ public sealed partial class CompositionModuleViewModel : ObservableObject
         SerialText = "№" + module.Serial;
         ProfileText = profile?.Caption
             ?? "профиль " + module.Profile + " не принят";
-        ProfileTone = profile is null ? Tone.Bad : Tone.Good;
+        ProfileTone = profile is null ? Tone.Danger : Tone.Success;
         // Ports are null when the profile is unknown or its device type has none.
         DeviceNetworkSettings network =
             module.Network(profile?.DeviceType.Ports);
@@ -79,16 +79,16 @@ public sealed partial class CompositionModuleViewModel : ObservableObject
             // A note takes priority over a live device; without either, the row reads as not
             // loaded in a muted tone.
             StatusText = note ?? "Не загружен";
-            StatusTone = note is null ? Tone.Muted : noteTone;
+            StatusTone = note is null ? Tone.Neutral : noteTone;
             CanAccept = false;
             return;
         }
         DeviceRuntimeState state = Device.State;
         (StatusText, StatusTone) = LinkLooks.Composition(state);
-        // Acceptance is offered only when identity was read and either matches or differs only by
-        // serial; a missing identity leaves it off.
+        // Acceptance is offered only when identity was read and the module differs by serial or
+        // reports another project; a missing identity leaves it off.
         CanAccept = state.Identity?.Problem
-            is IdentityProblem.SerialMismatch or IdentityProblem.Match;
+            is IdentityProblem.WrongSerial or IdentityProblem.WrongProfile;
         // Only updated while a device is present, so the caption keeps its last value when the row
         // falls back to a note.
         AcceptText = LinkLooks.AcceptCaption(Device.Device, state);

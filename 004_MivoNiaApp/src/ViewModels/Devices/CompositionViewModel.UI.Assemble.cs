@@ -11,7 +11,6 @@ using MivoNia.Core.Configuration;
 using MivoNia.Core.Model;
 using MivoNia.Core.Signing;
 using MivoNia.Core.Site;
-using MivoNia.Core.Tools;
 using MivoNia.Modbus;
 using MivoNia.Runtime;
 using MivoNia.Runtime.Devices;
@@ -36,14 +35,14 @@ public sealed partial class CompositionViewModel
 		if (result.Problems.Count > 0)
 		{
 			await dialogs.InformAsync("Комплекс не собран", string.Join(Environment.NewLine, result.Problems.Select(problem => problem.Text)),
-				Tone.Warn);
+				Tone.Warning);
 			return;
 		}
 
 		var complex = ComplexRules.Build(result.Model, out var reason);
 		if (complex is null)
 		{
-			await dialogs.InformAsync("Комплекс не собран", reason ?? "Группу собрать не удалось.", Tone.Warn);
+			await dialogs.InformAsync("Комплекс не собран", reason ?? "Группу собрать не удалось.", Tone.Warning);
 			return;
 		}
 		// Only the first group is described and confirmed.
@@ -51,8 +50,8 @@ public sealed partial class CompositionViewModel
 		// An unparseable mode is shown the same as no measurement.
 		var mode  = MeasurementModes.TryParse(group.Measurement.Mode, out var measurement) ? measurement switch
 		{
-			MeasurementMode.Separate   => $"сумма {TextFormat.Count(group.Measurement.Meters.Count, "измерителя", "измерителей", "измерителей")}",
-			MeasurementMode.PerPhase   => "один измеритель",
+			MeasurementMode.Sum        => $"сумма {TextFormat.Count(group.Measurement.Meters.Count, "измерителя", "измерителей", "измерителей")}",
+			MeasurementMode.Single     => "один измеритель",
 			_                          => "без измерений",
 		} : "без измерений";
 

@@ -7,13 +7,13 @@ using System.Runtime.CompilerServices;
 using System.Threading;
 using System.Threading.Tasks;
 using CommunityToolkit.Mvvm.Input;
+using MivoNia.Cloud.Client;
 using MivoNia.App.Services;
 using MivoNia.Core;
 using MivoNia.Core.Configuration;
 using MivoNia.Core.Model;
 using MivoNia.Core.Signing;
 using MivoNia.Core.Site;
-using MivoNia.Core.Tools;
 using MivoNia.Modbus;
 using MivoNia.Runtime.Devices;
 using MivoNia.Runtime.Journal;
@@ -221,7 +221,7 @@ public sealed partial class CompositionViewModel
 		if (!loaded.IsLoaded)
 		{
 			await dialogs.InformAsync("Профиль не добавлен", "Файл не является профилем MIVONIA или содержит ошибки:\n" + loaded.Report.ToText(8),
-				Tone.Bad);
+				Tone.Danger);
 			return false;
 		}
 		var profile = loaded.Profile!;
@@ -230,7 +230,7 @@ public sealed partial class CompositionViewModel
 		var problem = SiteLoader.SignatureProblem(loaded.Signature, allowUnsigned);
 		if (problem is not null)
 		{
-			await dialogs.InformAsync("Профиль не добавлен", $"Профиль «{profile.Caption}» не принят: {problem}.", Tone.Bad);
+			await dialogs.InformAsync("Профиль не добавлен", $"Профиль «{profile.Caption}» не принят: {problem}.", Tone.Danger);
 			return false;
 		}
 
@@ -250,7 +250,7 @@ public sealed partial class CompositionViewModel
 		try { ProfileFiles.Install(paths.ProfilesDirectory, profile.Ide, profile.Name, await File.ReadAllBytesAsync(source), sameProject.Select(item => item.File), DateTime.Now); }
 		catch (Exception exception) when (exception is IOException or UnauthorizedAccessException)
 		{
-			await dialogs.InformAsync("Профиль не добавлен", "Не удалось скопировать файл: " + exception.Message, Tone.Bad);
+			await dialogs.InformAsync("Профиль не добавлен", "Не удалось скопировать файл: " + exception.Message, Tone.Danger);
 			return false;
 		}
 		runtime.Journal.Add(JournalLevel.Info, "Состав объекта", $"Оператор: добавлен профиль {profile.Caption}.");
@@ -321,6 +321,49 @@ public sealed partial class CompositionViewModel
 
 	internal sealed record CloudProfileOutcome(bool Installed, string Text, Tone Tone);
 
+	// Запрашивает в публичном каталоге облака профиль проекта `ide` по заводскому номеру модуля и ставит его в
+	// каталог профилей, как «Добавить профиль из файла». `have` — отпечаток своего профиля: тот же в облаке не
+	// скачивается. Null — облака нет или запрос отменён.
+	internal async Task<CloudProfileOutcome?> CloudProfileAsync(uint ide, string serial, string? have = null, CancellationToken token = default)
+	{
+		if (cloud is null) return null;
+		PublicProfileResponse answer;
+		try { answer = await cloud.PublicProfileAsync(new PublicProfileRequest(serial, ModuleIdentity.FormatIde(ide), have), token); }
+		catch (OperationCanceledException) when (token.IsCancellationRequested) { return null; }
+		catch (CloudException exception)
+		{
+			return new(false, exception.IsNetwork ? "облако недоступно" : exception.Message.TrimEnd('.'), Tone.Warning);
+		}
+		if (answer.Unchanged) return new(false, "в облаке тот же профиль", Tone.Neutral);
+
+		byte[] content;
+		try { content = Convert.FromBase64String(answer.File); }
+		catch (FormatException) { return new(false, "облако прислало повреждённый файл", Tone.Danger); }
+		// The same checks as for a file added by hand: a valid container, an accepted signature and the asked project.
+		var loaded = ProfileLoader.Load(content, TrustedSigningKeys.Production, answer.FileName);
+		if (!loaded.IsLoaded) return new(false, "профиль из облака не принят: " + loaded.Report.ToText(3), Tone.Danger);
+		if (SiteLoader.SignatureProblem(loaded.Signature, allowUnsigned) is { } problem)
+			return new(false, "профиль из облака не принят: " + problem, Tone.Danger);
+		var profile = loaded.Profile!;
+		if (profile.Ide != ide) return new(false, "профиль из облака — другого проекта ПЛК", Tone.Danger);
+
+		try
+		{
+			ProfileFiles.Install(paths.ProfilesDirectory, profile.Ide, profile.Name, content,
+			                     profileFiles.Where(item => item.Result.Profile?.Ide == profile.Ide).Select(item => item.File), DateTime.Now);
+		}
+		catch (Exception exception) when (exception is IOException or UnauthorizedAccessException)
+		{
+			return new(false, "профиль не записан: " + exception.Message, Tone.Danger);
+		}
+		runtime.Journal.Add(JournalLevel.Info, "Состав объекта", $"Оператор: профиль {profile.Caption} получен из облака.");
+		profilesChanged = true;
+		RefreshProfiles();
+		RebuildModules();
+		UpdateDirty();
+		return new(true, $"профиль {profile.Caption} получен из облака", Tone.Success);
+	}
+
 	[RelayCommand(CanExecute = nameof(CanEdit))]
 	private async Task RemoveProfileAsync(ProfileRowViewModel? row)
 	{
@@ -337,7 +380,7 @@ public sealed partial class CompositionViewModel
 		try { ProfileFiles.Remove(row.File); }
 		catch (Exception exception) when (exception is IOException or UnauthorizedAccessException)
 		{
-			await dialogs.InformAsync("Профиль не удалён", exception.Message, Tone.Bad);
+			await dialogs.InformAsync("Профиль не удалён", exception.Message, Tone.Danger);
 			return;
 		}
 		runtime.Journal.Add(JournalLevel.Info, "Состав объекта", $"Оператор: удалён профиль {row.Caption}.");

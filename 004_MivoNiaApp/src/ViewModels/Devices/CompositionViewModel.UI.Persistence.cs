@@ -34,7 +34,7 @@ public sealed partial class CompositionViewModel
 		var savedProfile = module.Profile;
 		string? make;
 		string text;
-		if (identity.Problem == IdentityProblem.SerialMismatch && identity.Serial is { } serial)
+		if (identity.Problem == IdentityProblem.WrongSerial && identity.Serial is { } serial)
 		{
 			// The serial is formatted by the device type when it defines a format, otherwise as
 			// plain decimal. 1234 gives "1234".
@@ -42,18 +42,18 @@ public sealed partial class CompositionViewModel
 			// Checked before any change, so two composition entries never share a serial.
 			if (Duplicate(module, serial) is { } front)
 			{
-				await dialogs.InformAsync("Модуль уже в составе", $"Модуль №{make} уже есть в составе — «{front.Name}». Проверьте адреса модулей.", Tone.Warn);
+				await dialogs.InformAsync("Модуль уже в составе", $"Модуль №{make} уже есть в составе — «{front.Name}». Проверьте адреса модулей.", Tone.Warning);
 				return;
 			}
 			module.Serial = make;
 			text = $"На месте «{module.Name}» теперь модуль №{make} (был №{device.Device.Serial}). Группы и настройки остаются, архив пишется по новому номеру.";
 		}
-		else if (identity.Problem == IdentityProblem.UnknownProfile)
+		else if (identity.Problem == IdentityProblem.WrongProfile)
 		{
 			var profile = AcceptedProfiles.FirstOrDefault(item => item.Ide == identity.Ide);
 			if (profile is null)
 			{
-				await dialogs.InformAsync("Нет профиля", $"Профиля для проекта {ModuleIdentity.FormatIde(identity.Ide)} нет — запросите его у производителя и добавьте файлом («Добавить профиль из файла…» в «Составе объекта»).", Tone.Warn);
+				await dialogs.InformAsync("Нет профиля", $"Профиля для проекта {ModuleIdentity.FormatIde(identity.Ide)} нет — запросите его у производителя и добавьте файлом («Добавить профиль из файла…» в «Составе объекта»).", Tone.Warning);
 				return;
 			}
 			// Заводской номер читается из модуля по новому профилю.
@@ -64,7 +64,7 @@ public sealed partial class CompositionViewModel
 			make = probe.Serial is { } read ? profile.DeviceType.Serial?.Format(read) : null;
 			if (probe.Serial is { } taken && Duplicate(module, taken) is { } other)
 			{
-				await dialogs.InformAsync("Модуль уже в составе", $"Модуль №{make} уже есть в составе — «{other.Name}». Проверьте адреса модулей.", Tone.Warn);
+				await dialogs.InformAsync("Модуль уже в составе", $"Модуль №{make} уже есть в составе — «{other.Name}». Проверьте адреса модулей.", Tone.Warning);
 				return;
 			}
 			module.Profile = profile.IdeText;
@@ -130,7 +130,7 @@ public sealed partial class CompositionViewModel
 		{
 			var text = "Состав не записан: " + exception.Message;
 			Message     = text;
-			MessageTone = Tone.Bad;
+			MessageTone = Tone.Danger;
 			return false;
 		}
 
@@ -190,18 +190,18 @@ public sealed partial class CompositionViewModel
 				if (file.Result.Signature.State != SignatureState.Valid)
 				{
 					text = "Без подписи — принимает только отладочная сборка";
-					tone = Tone.Warn;
+					tone = Tone.Warning;
 				}
 				else
 				{
 					text = "Подписан, ключ " + file.Result.Signature.KeyId;
-					tone = Tone.Ok;
+					tone = Tone.Success;
 				}
 			}
 			else
 			{
 				text = "Не принят: " + file.Problem;
-				tone = Tone.Bad;
+				tone = Tone.Danger;
 			}
 			// A rejected file carries no profile, so its UsedBy stays empty and its removal is not
 			// blocked.
@@ -226,7 +226,7 @@ public sealed partial class CompositionViewModel
 			var device   = runtime.FindDevice(module.Id);
 			(string? Text, Tone Tone) status = known is null
 				? ("Новый — заработает после перезапуска", Tone.Info)
-				: !edited ? problem is null ? device is null ? ("Не загружен — перезапустите программу", Tone.Warn) : (null, Tone.Idle) : (problem.Text, Tone.Bad)
+				: !edited ? problem is null ? device is null ? ("Не загружен — перезапустите программу", Tone.Warning) : (null, Tone.Neutral) : (problem.Text, Tone.Danger)
 				: ("Изменён — изменения после перезапуска", Tone.Info);
 
 			// The status is one of these: new → Info; unchanged with a load problem → Bad with its

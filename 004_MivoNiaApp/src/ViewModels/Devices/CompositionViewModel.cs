@@ -98,12 +98,12 @@ public sealed partial class CompositionViewModel : ObservableObject
 	/// </summary>
 	private (string Text, Tone Tone) Summary()
 	{
-		if (IsDirty) return ("изменён — нужен перезапуск", Tone.Warn);
-		if (Modules.Count == 0) return ("модулей нет — добавьте", Tone.Warn);
+		if (IsDirty) return ("изменён — нужен перезапуск", Tone.Warning);
+		if (Modules.Count == 0) return ("модулей нет — добавьте", Tone.Warning);
 
-		var attention = Modules.Count(row => row.StatusTone == Tone.Bad);
+		var attention = Modules.Count(row => row.StatusTone == Tone.Danger);
 		return attention > 0
-			? ($"требуют внимания: {attention} из {Modules.Count}", Tone.Bad)
+			? ($"требуют внимания: {attention} из {Modules.Count}", Tone.Danger)
 			: ($"модулей: {Modules.Count}", Tone.Neutral);
 	}
 

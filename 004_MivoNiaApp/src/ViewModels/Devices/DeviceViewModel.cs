@@ -208,9 +208,9 @@ public sealed partial class DeviceViewModel : ObservableObject
     public string Composition =>
         $"Вводов: {device.Device.Type.Inputs.Count}" +
         (device.Device.Type.Inputs.Any(input => input.HasSections) ? $" (секций: {device.Device.Type.Inputs.Sum(input => input.HasSections ? input.Sections.Count : 0)})" : string.Empty) +
-        $" · измерителей: {device.Device.Type.Meters.Count} · вентиляторов: {Count(ApparatusView.Fans)}" +
-        (Count(ApparatusView.Breakers) > 0 ? $" · автоматов: {Count(ApparatusView.Breakers)}" : string.Empty) +
-        (Count(ApparatusView.Switchboards) > 0 ? $" · КСО: {Count(ApparatusView.Switchboards)}" : string.Empty) +
+        $" · измерителей: {device.Device.Type.Meters.Count} · вентиляторов: {Count(ApparatusView.Fan)}" +
+        (Count(ApparatusView.Breaker) > 0 ? $" · автоматов: {Count(ApparatusView.Breaker)}" : string.Empty) +
+        (Count(ApparatusView.Kso) > 0 ? $" · КСО: {Count(ApparatusView.Kso)}" : string.Empty) +
         (device.Device.Type.Parameters.Count(parameter => parameter.IsPlain) > 0
             ? $" · параметров: {device.Device.Type.Parameters.Count(parameter => parameter.IsPlain)}"
             : string.Empty);
@@ -307,7 +307,7 @@ public sealed partial class DeviceViewModel : ObservableObject
     private void Connect()
     {
         // The operator action is journaled before the link call.
-        runtime.Journal.Add(JournalLevel.User, device.Device.Name, "Оператор: подключение.", SourceRef.Device(Id).ToString());
+        runtime.Journal.Add(JournalLevel.Action, device.Device.Name, "Оператор: подключение.", SourceRef.Device(Id).ToString());
         // A false left from an earlier choice is cleared to null before connecting. A true value
         // is left as it is.
         if (device.ObserveWhenBusy == false) device.ObserveWhenBusy = null;
@@ -320,7 +320,7 @@ public sealed partial class DeviceViewModel : ObservableObject
         // This repeats the HasPorts check, so the command does nothing on a module without
         // separate ports even if it is invoked directly.
         if (!HasPorts) return;
-        runtime.Journal.Add(JournalLevel.User, device.Device.Name, "Оператор: подключение наблюдателем.", SourceRef.Device(Id).ToString());
+        runtime.Journal.Add(JournalLevel.Action, device.Device.Name, "Оператор: подключение наблюдателем.", SourceRef.Device(Id).ToString());
         // This is set before Observe is called, so the link already carries the observer choice
         // when the session starts.
         device.ObserveWhenBusy = true;
@@ -330,21 +330,21 @@ public sealed partial class DeviceViewModel : ObservableObject
     [RelayCommand]
     private void TakeControl()
     {
-        runtime.Journal.Add(JournalLevel.User, device.Device.Name, "Оператор: взять управление.", SourceRef.Device(Id).ToString());
+        runtime.Journal.Add(JournalLevel.Action, device.Device.Name, "Оператор: взять управление.", SourceRef.Device(Id).ToString());
         device.TakeControl();
     }
 
     [RelayCommand]
     private void RetryNow()
     {
-        runtime.Journal.Add(JournalLevel.User, device.Device.Name, "Оператор: переподключить сейчас.", SourceRef.Device(Id).ToString());
+        runtime.Journal.Add(JournalLevel.Action, device.Device.Name, "Оператор: переподключить сейчас.", SourceRef.Device(Id).ToString());
         device.RetryNow();
     }
 
     [RelayCommand]
     private void StopAttempts()
     {
-        runtime.Journal.Add(JournalLevel.User, device.Device.Name, "Оператор: остановить попытки подключения.", SourceRef.Device(Id).ToString());
+        runtime.Journal.Add(JournalLevel.Action, device.Device.Name, "Оператор: остановить попытки подключения.", SourceRef.Device(Id).ToString());
         device.Disconnect();
     }
     /// <summary>
@@ -395,10 +395,10 @@ public sealed partial class DeviceViewModel : ObservableObject
                 "Отключиться", cancelText: "Отмена")
             : await dialogs.ConfirmAsync($"{Name}: модуль под нагрузкой", $"Сейчас {load}. После отключения программа перестанет видеть модуль и управлять им — снять нагрузку из программы " +
                 $"будет нельзя до нового подключения. {UnderLoad.HeartbeatLine([device])}",
-                "Отключиться под нагрузкой", destructive: true, cancelText: "Отмена");
+                "Отключиться под нагрузкой", danger: true, cancelText: "Отмена");
         // On cancel, nothing is journaled and the link stays open.
         if (!confirmed) return;
-        runtime.Journal.Add(JournalLevel.User, device.Device.Name,
+        runtime.Journal.Add(JournalLevel.Action, device.Device.Name,
             load is null ? "Оператор: отключение." : $"Оператор: отключение под нагрузкой ({load}).", SourceRef.Device(Id).ToString());
         device.Disconnect();
     }
@@ -408,11 +408,11 @@ public sealed partial class DeviceViewModel : ObservableObject
         var state = device.State;
         IsConnected = state.IsConnected;
         IsBusy = state.Connection == ConnectionState.Connecting;
-        IsWaiting = state.Connection == ConnectionState.WaitingReconnect;
+        IsWaiting = state.Connection == ConnectionState.Waiting;
         // The address is editable only while no session is open or being opened. WaitingReconnect
         // counts as editable. This value also drives ShowObserve, ShowConnect, CanEditAddress and
         // ProbeCommand.
-        CanEditEndpoint = state.Connection is ConnectionState.Disconnected or ConnectionState.Failed or ConnectionState.WaitingReconnect;
+        CanEditEndpoint = state.Connection is ConnectionState.Disconnected or ConnectionState.Error or ConnectionState.Waiting;
         IsObserver = state.IsObserver;
         (ConnectionText, ConnectionTone) = LinkLooks.Connection(state);
         (ControlModeText, ControlModeTone) = LinkLooks.ControlMode(state);
@@ -512,9 +512,9 @@ public sealed partial class DeviceViewModel : ObservableObject
     private void RefreshIdentity(DeviceRuntimeState state)
     {
         (SerialText, SerialTone) = LinkLooks.Serial(device.Device, state);
-        // Accepting is offered only when a composition was given and the identity problem is Other
-        // or Changed. Other problems, or no problem, leave it off.
-        CanAccept = composition is not null && state.Identity is { Problem: IdentityProblem.Other or IdentityProblem.Changed };
+        // Accepting is offered only when a composition was given and the identity problem is
+        // WrongProfile or WrongSerial. Other problems, or no problem, leave it off.
+        CanAccept = composition is not null && state.Identity is { Problem: IdentityProblem.WrongProfile or IdentityProblem.WrongSerial };
         AcceptText = LinkLooks.AcceptCaption(device.Device, state);
     }
 

@@ -6,9 +6,7 @@ using MivoNia.Core;
 using MivoNia.Core.Configuration;
 using MivoNia.Core.Model;
 using MivoNia.Core.Site;
-using MivoNia.Presentation.Workbench;
 using MivoNia.Runtime.Devices;
-using MivoNia.Runtime.Loads;
 using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;
 
@@ -109,6 +107,65 @@ internal static class FoundModules
             draft.Modules.Add(module);
         }
         return draft;
+    }
+
+    /// <summary>
+    /// Строки таблицы поиска: ответившие адреса в порядке поиска (модуль, найденный по нескольким адресам, —
+    /// один раз), затем модули состава, которых поиск не нашёл. Отметить можно модуль с принятым профилем и
+    /// прочитанным заводским номером; занятый другой программой порт управления отметку снимает.
+    /// </summary>
+    internal static List<FoundModuleViewModel> Rows(SiteDocument working, IReadOnlySet<string> online, IReadOnlyList<ScanHit> hits,
+        IReadOnlyList<ModuleProfile> profiles, Func<ScanHit, bool> busyElsewhere,
+        IReadOnlyDictionary<string, (string Text, Tone Tone)>? notes, bool hasCloud)
+    {
+        var rows = new List<FoundModuleViewModel>();
+        var seen = new HashSet<(uint Ide, uint Serial)>();
+        var matched = new HashSet<SiteModule>();
+        foreach (var hit in hits)
+        {
+            var probe = hit.Probe;
+            (string Text, Tone Tone)? note = notes is not null && notes.TryGetValue(hit.Endpoint.Text, out var found) ? found : null;
+            if (probe.Profile is not { } profile)
+            {
+                // A module without an accepted profile can be completed from the cloud by its plate serial.
+                var model = probe.Ide is { } unknown ? "проект " + ModuleIdentity.FormatIde(unknown) : "—";
+                rows.Add(new FoundModuleViewModel("Модуль без профиля", "—", model, hit.Endpoint.Text,
+                    note?.Text ?? probe.Error ?? "Модуль не опознан.", note?.Tone ?? (probe.Ide is null ? Tone.Danger : Tone.Warning),
+                    false, false, true, null, null, hit.Endpoint)
+                {
+                    Ide = probe.Ide,
+                    CanFetch = hasCloud && probe.Ide is not null,
+                });
+                continue;
+            }
+
+            var existing = probe.Serial is { } number
+                ? working.Modules.FirstOrDefault(module => ModuleIdentity.SameSerial(module.Serial, number))
+                : working.Modules.FirstOrDefault(module => Address(module, profile) == hit.Endpoint.Text);
+            if (probe.Serial is { } serial && !seen.Add((profile.Ide, serial))) continue;
+            if (existing is not null) matched.Add(existing);
+
+            var serialText = probe.Serial is { } read ? "№" + (profile.DeviceType.Serial?.Format(read) ?? read.ToString(System.Globalization.CultureInfo.InvariantCulture)) : "—";
+            var busy = busyElsewhere(hit);
+            var (text, tone) = note
+                ?? (probe.Serial is null ? (probe.Error ?? "Заводской номер не прочитан.", Tone.Warning)
+                    : busy ? ("Порт управления занят другой программой — подключиться можно наблюдателем", Tone.Warning)
+                    : existing is not null ? (online.Contains(existing.Id) ? "В составе, на связи" : $"В составе: «{existing.Name}»", Tone.Info)
+                    : ("Новый модуль", Tone.Success));
+            rows.Add(new FoundModuleViewModel(existing?.Name ?? profile.Name + " " + serialText, serialText, profile.Name, hit.Endpoint.Text,
+                text, tone, probe.Serial is not null, !busy, true, existing, profile, hit.Endpoint));
+        }
+
+        foreach (var module in working.Modules.Where(module => !matched.Contains(module)))
+        {
+            // Modules on line were not searched (their addresses are taken by the program) and stay checked.
+            var profile = ModuleIdentity.TryParseIde(module.Profile, out var ide) ? profiles.FirstOrDefault(item => item.Ide == ide) : null;
+            var isOnline = online.Contains(module.Id);
+            rows.Add(new FoundModuleViewModel(module.Name, "№" + module.Serial, ModelText(profile, module), Address(module, profile),
+                isOnline ? "В составе, на связи" : "В составе, не найден поиском", isOnline ? Tone.Info : Tone.Warning,
+                profile is not null, isOnline, false, module, profile, null));
+        }
+        return rows;
     }
 
     internal static void ApplyEndpoint(SiteModule module, ScanEndpoint endpoint, ModulePortsModel? ports)

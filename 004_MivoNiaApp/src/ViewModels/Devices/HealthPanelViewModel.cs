@@ -105,7 +105,7 @@ public sealed partial class HealthPanelViewModel : ObservableObject
         // Refresh runs whatever ResetStep returns, but the success message appears only when it
         // returns true.
         if (runtime.Health.ResetStep(device, view.Input, view.Step))
-            Message.Show($"Статистика ступени {view.Input.StepNumber(view.Step)} ({title}) сброшена — оценка начнётся заново.", Tone.Ok, 10);
+            Message.Show($"Статистика ступени {view.Input.StepNumber(view.Step)} ({title}) сброшена — оценка начнётся заново.", Tone.Success, 10);
         Refresh();
     }
 
@@ -118,11 +118,11 @@ public sealed partial class HealthPanelViewModel : ObservableObject
         try
         {
             runtime.Health.ExportCsv(device, path);
-            Message.Show($"Выгружено: {path}", Tone.Ok, 10);
+            Message.Show($"Выгружено: {path}", Tone.Success, 10);
         }
         catch (Exception ex) when (ex is IOException or UnauthorizedAccessException)
         {
-            Message.Show($"Не удалось выгрузить: {ex.Message}", Tone.Bad, 10);
+            Message.Show($"Не удалось выгрузить: {ex.Message}", Tone.Danger, 10);
         }
     }
 }

@@ -60,10 +60,10 @@ public sealed class HealthRowViewModel
         StatusToolTip = summary.Status switch
         {
             StepHealthStatus.Normal => "В пределах допуска секции " + tolerance.Text + " (по медиане трёх последних измерений).",
-            StepHealthStatus.BelowTolerance => summary.Dropped
+            StepHealthStatus.Reduced => summary.Dropped
                 ? "Мощность заметно ниже, чем ступень давала раньше: возможно, перегорела часть элементов (ТЭНов)."
                 : "Мощность ниже допуска секции " + tolerance.Text + ": возможно, часть элементов (ТЭНов) не работает. Работать можно; сообщите в сервис, чтобы ступень не включалась — «Схема» → правый щелчок по ступени → «Скрыть ступень».",
-            StepHealthStatus.NotConsuming => "Ступень почти не потребляет: проверьте автомат и предохранители ступени, контактор.",
+            StepHealthStatus.NoPower => "Ступень почти не потребляет: проверьте автомат и предохранители ступени, контактор.",
             StepHealthStatus.Above => "Мощность выше допуска секции " + tolerance.Text + ": проверьте номинал ступени в профиле.",
             _ => "Измерений пока нет.",
         };
@@ -98,7 +98,7 @@ public sealed class HealthRowViewModel
     public string StepText { get; }
     public string NominalText { get; }
     public string LastText { get; } = "—";
-    public Tone LastTone { get; } = Tone.Framed;
+    public Tone LastTone { get; } = Tone.Neutral;
     public string MeanText { get; } = "—";
     public string MeasuredText { get; } = "—";
     public string StatusText { get; }
@@ -114,14 +114,14 @@ public sealed class HealthRowViewModel
     public string ToolTip { get; }
 
     /// <summary>
-    /// Statuses not listed, such as no measurements yet, get the framed tone.
+    /// Statuses not listed, such as no measurements yet, get the neutral tone.
     /// </summary>
     public static Tone ToneOf(StepHealthStatus status) => status switch
     {
-        StepHealthStatus.Normal => Tone.Good,
-        StepHealthStatus.BelowTolerance or StepHealthStatus.Above => Tone.Bad,
-        StepHealthStatus.NotConsuming => Tone.Warning,
-        _ => Tone.Framed,
+        StepHealthStatus.Normal => Tone.Success,
+        StepHealthStatus.Reduced or StepHealthStatus.Above => Tone.Danger,
+        StepHealthStatus.NoPower => Tone.Warning,
+        _ => Tone.Neutral,
     };
 
     /// <summary>
@@ -134,5 +134,5 @@ public sealed class HealthRowViewModel
     /// <summary>
     /// The ratio is a fraction: 0.95 is shown as 95 %.
     /// </summary>
-    private static string Percent(double ratio) => (ratio * 100d).Fixed() + " %";
+    private static string Percent(double ratio) => TextFormat.Fixed(ratio * 100d, 0, Culture) + " %";
 }

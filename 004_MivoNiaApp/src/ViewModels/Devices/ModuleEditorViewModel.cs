@@ -163,7 +163,7 @@ public sealed partial class ModuleEditorViewModel : ObservableObject
                 if (fetched is null || !fetched.Installed)
                 {
                     ProbeText = $"Профиля проекта {ModuleIdentity.FormatIde(unknownIde)} нет — {fetched?.Text}.";
-                    ProbeTone = Tone.Problem;
+                    ProbeTone = Tone.Warning;
 
                     return;
                 }
@@ -178,7 +178,7 @@ public sealed partial class ModuleEditorViewModel : ObservableObject
             if (result.Profile is not { } profile)
             {
                 ProbeText = result.Error ?? "Модуль не опознан.";
-                ProbeTone = Tone.Problem;
+                ProbeTone = Tone.Warning;
 
                 return;
             }
@@ -247,7 +247,7 @@ public sealed partial class ModuleEditorViewModel : ObservableObject
                 else
                 {
                     ProbeText = $"{tail}, заводской №{Serial}.";
-                    ProbeTone = Tone.Good;
+                    ProbeTone = Tone.Success;
                 }
             }
             else

@@ -116,11 +116,11 @@ public sealed partial class ParametersPanelViewModel : ObservableObject
             ParameterSetCsv.Write(
                 file, device.DisplayName, DateTime.Now,
                 Groups.SelectMany(group => group.Rows.Select(row => row.ToSetRow(group.Title))));
-            Message.Show($"Выгружено: {file}", Tone.Ok);
+            Message.Show($"Выгружено: {file}", Tone.Success);
         }
         catch (Exception exception) when (exception is IOException or UnauthorizedAccessException)
         {
-            Message.Show($"Не удалось выгрузить: {exception.Message}", Tone.Error);
+            Message.Show($"Не удалось выгрузить: {exception.Message}", Tone.Danger);
         }
     }
 
@@ -142,7 +142,7 @@ public sealed partial class ParametersPanelViewModel : ObservableObject
         catch (Exception exception) when (exception
             is IOException or UnauthorizedAccessException or InvalidDataException)
         {
-            Message.Show($"Набор не прочитан: {exception.Message}", Tone.Error);
+            Message.Show($"Набор не прочитан: {exception.Message}", Tone.Danger);
         }
     }
 
@@ -180,7 +180,7 @@ public sealed partial class ParametersPanelViewModel : ObservableObject
         CompareText = $"Сравнение с набором «{caption}»: отличаются {differs} из {rows.Length}"
             + (missing > 0 ? $", в наборе нет {missing}" : string.Empty) + ".";
         // The tone depends only on differing rows; missing ones alone leave it Ok.
-        CompareTone = differs > 0 ? Tone.Warning : Tone.Ok;
+        CompareTone = differs > 0 ? Tone.Warning : Tone.Success;
     }
 
     internal void SaveExpanded()

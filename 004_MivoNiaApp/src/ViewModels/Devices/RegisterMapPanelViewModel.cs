@@ -156,7 +156,7 @@ public sealed partial class RegisterMapPanelViewModel : ObservableObject
         // Alarm registers are decoded through the alarm table instead of a plain bit list.
         if (AlarmWord(descriptor, type) is { } alarmWord && type.Alarms is { } alarms)
         {
-            var bits = descriptor.Type == RegisterType.Word ? words[row.Address]
+            var bits = descriptor.Width == 1 ? words[row.Address]
                 : RegisterCodec.ToUInt32(words[row.Address], words[row.Address + 1], order);
             // Only the first WordBits bits are looked up; e.g. bit 3 of word 1 gives alarms.Get(1,
             // 3).
@@ -170,17 +170,17 @@ public sealed partial class RegisterMapPanelViewModel : ObservableObject
         }
         // State and code kinds read one word, or a byte for byte types, and use it as the code.
         var raw = (ushort)RegisterCodec.ReadNumber(words, row.Address,
-            RegisterTypes.IsByte(descriptor.Type) ? descriptor.Type : RegisterType.Uint16, order);
+            RegisterTypes.IsByte(descriptor.Type) ? descriptor.Type : RegisterType.U16, order);
         row.ValueText = descriptor.Kind switch
         {
-            ValueKind.Step => $"{StateTexts.ToText(codes.Step(raw))} ({raw})",
-            ValueKind.Enum => $"{codes.Find(descriptor.Enum)?.TextOf(raw) ?? "неописанный код"} ({raw})",
-            ValueKind.Control => $"{StateTexts.ToText(codes.Control(raw))} ({raw})",
-            ValueKind.Phase => $"{StateTexts.ToText(codes.Phase(raw))} ({raw})",
-            ValueKind.Wiring => $"{codes.WiringName(raw) ?? "неизвестная схема"} ({raw})",
-            ValueKind.Bits => descriptor.Type == RegisterType.Word ? Bits(words[row.Address], 16)
+            ValueKind.StepCode => $"{StateTexts.ToText(codes.Step(raw))} ({raw})",
+            ValueKind.EnumCode => $"{codes.Find(descriptor.Enum)?.TextOf(raw) ?? "неописанный код"} ({raw})",
+            ValueKind.ControlCode => $"{StateTexts.ToText(codes.Control(raw))} ({raw})",
+            ValueKind.PhaseCode => $"{StateTexts.ToText(codes.Phase(raw))} ({raw})",
+            ValueKind.WiringCode => $"{codes.WiringName(raw) ?? "неизвестная схема"} ({raw})",
+            ValueKind.Bits => descriptor.Width == 1 ? Bits(words[row.Address], 16)
                 : Bits(RegisterCodec.ToUInt32(words[row.Address], words[row.Address + 1], order), 32),
-            ValueKind.Ide => ModuleIdentity.FormatIde(RegisterCodec.ToUInt32(words[row.Address], words[row.Address + 1], order)),
+            ValueKind.Identifier => ModuleIdentity.FormatIde(RegisterCodec.ToUInt32(words[row.Address], words[row.Address + 1], order)),
             _ => Number(RegisterCodec.ReadNumber(words, row.Address, descriptor.Type, order) * descriptor.Scale),
         };
     }

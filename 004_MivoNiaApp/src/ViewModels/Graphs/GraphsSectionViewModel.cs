@@ -10,9 +10,6 @@ using MivoNia.App.ViewModels.Common;
 using MivoNia.Core;
 using MivoNia.Core.Archive;
 using MivoNia.Core.Codes;
-using MivoNia.Core.Devices;
-using MivoNia.Core.Groups;
-using MivoNia.Core.Serialization;
 using MivoNia.Runtime;
 using MivoNia.Runtime.Archive;
 using MivoNia.Wpf;
@@ -296,7 +293,7 @@ public sealed partial class GraphsSectionViewModel : PanelViewModel
         try
         {
             VisualSnapshot.SavePng(element, path);
-            Message.Show("Сохранено: " + path, Tone.Good);
+            Message.Show("Сохранено: " + path, Tone.Success);
         }
         catch (Exception ex) when (ex is IOException or UnauthorizedAccessException)
         {
@@ -533,13 +530,13 @@ public sealed partial class GraphsSectionViewModel : PanelViewModel
             Panels.Add(new ChartPanelViewModel(this));
             return;
         }
-        // Напряжение — межфазное, если такой канал есть, иначе фазное.
+        // Напряжение — межфазное, если такой канал есть, иначе постоянного тока.
         var hasReactive = group.Channels.Any(channel => channel.Key == "installedQ");
         var voltage = group.Channels.Any(channel => channel.Key.EndsWith(":uLine", StringComparison.Ordinal))
             ? "uLine"
-            : StateTexts.ToKey(Quantity.Voltage);
+            : StateTexts.ToKey(Quantity.Udc);
         // Третья величина — частота.
-        var third = group.Channels.Any(channel => channel.Key.EndsWith(":f", StringComparison.Ordinal)) ? "f" : StateTexts.ToKey(Quantity.Frequency);
+        var third = group.Channels.Any(channel => channel.Key.EndsWith(":f", StringComparison.Ordinal)) ? "f" : StateTexts.ToKey(Quantity.F);
         // Каналы, которых у источника нет, пропускаются.
         string[][] panes = group.IsGroup
             ? hasReactive

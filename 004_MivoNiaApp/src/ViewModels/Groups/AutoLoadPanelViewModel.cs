@@ -49,7 +49,7 @@ public sealed partial class AutoLoadPanelViewModel : PanelViewModel
 
     /// <summary>Тон пометки состояния АВТО.</summary>
     [ObservableProperty]
-    public partial Tone AutoTone { get; set; } = Tone.Muted;
+    public partial Tone AutoTone { get; set; } = Tone.Neutral;
 
     /// <summary>Какая уставка действует сейчас; пусто, если уставка одна.</summary>
     [ObservableProperty]
@@ -76,11 +76,11 @@ public sealed partial class AutoLoadPanelViewModel : PanelViewModel
             .Select((parameter, index) => new AutoSetpointRowViewModel(index + 1, new ParameterRowViewModel(_parameters, parameter, dialogs: dialogs)))
             .ToArray();
 
-        // Excludes the On switch, which AutoSwitch handles, measurement and harmonics roles, and
+        // Excludes the On switch, which AutoSwitch handles, the source-load measurement, and
         // anything already shown as a measure.
         Parameters = _parameters is null ? [] : model.Group.Parameters
             .Where(parameter => parameter != model.On
-                && parameter.Role is not (ParameterRole.Measurement or ParameterRole.Harmonics)
+                && parameter.Role is not ParameterRole.SourceLoad
                 && !IsMeasure(parameter))
             .Select(parameter => new ParameterRowViewModel(_parameters, parameter, dialogs: dialogs))
             .ToArray();
@@ -92,10 +92,9 @@ public sealed partial class AutoLoadPanelViewModel : PanelViewModel
         Refresh();
     }
 
-    // Измерение — параметр только для чтения, не код и не гармоники.
+    // Измерение — параметр только для чтения, не код.
     private static bool IsMeasure(ParameterModel parameter) => !parameter.Writable
-        && !parameter.IsCode
-        && parameter.Role is not ParameterRole.Harmonics;
+        && !parameter.IsCode;
 
     /// <summary>Название ввода.</summary>
     public string InputTitle => _input.Title;
@@ -178,7 +177,7 @@ public sealed partial class AutoLoadPanelViewModel : PanelViewModel
         // No data is shown as off.
         var isOn = data?.IsOn ?? false;
         AutoText = isOn ? "Режим АВТО включён: нагрузкой управляет ПЛК." : "Режим АВТО отключён.";
-        AutoTone = isOn ? Tone.Info : Tone.Muted;
+        AutoTone = isOn ? Tone.Info : Tone.Neutral;
 
         Message.Expire();
     }

@@ -4,6 +4,7 @@ using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;
 using MivoNia.App.ViewModels.Common;
 using MivoNia.App.Services;
+using MivoNia.Core;
 using MivoNia.Presentation;
 using MivoNia.Runtime.Control;
 using MivoNia.Runtime.Groups;
@@ -95,7 +96,7 @@ public sealed partial class AutoSwitchViewModel : ObservableObject
             $"Ступенями ввода «{_input.Title}» будет управлять ПЛК, поддерживая на источнике нагрузку {TargetText()}. " +
             "Ручное задание и компенсация на время режима АВТО отключаются.",
             "Включить АВТО",
-            destructive: false))
+            danger: false))
         {
             // IsOn has not changed; the notification alone makes the bound toggle re-read it.
             OnPropertyChanged(nameof(IsOn));
@@ -118,12 +119,12 @@ public sealed partial class AutoSwitchViewModel : ObservableObject
             }
 
             Message.Show(enable ? "Команда включения режима АВТО передана." : "Команда отключения режима АВТО передана.",
-                Tone.Good,
+                Tone.Success,
                 10);
         }
         catch (Exception ex)
         {
-            Message.Show("Не удалось изменить режим АВТО: " + ex.Message, Tone.Bad, 15);
+            Message.Show("Не удалось изменить режим АВТО: " + ex.Message, Tone.Danger, 15);
         }
         finally
         {

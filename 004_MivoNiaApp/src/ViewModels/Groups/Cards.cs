@@ -40,10 +40,10 @@ public sealed partial class MeasurementCell(Quantity quantity) : ObservableObjec
         // in is ignored.
         switch (Quantity)
         {
-            case Quantity.Cos:
+            case Quantity.PF:
                 Number.Show(value, decimals: 2);
                 return;
-            case Quantity.Frequency:
+            case Quantity.F:
                 Number.Show(value, decimals: 3);
                 return;
         }
@@ -61,12 +61,12 @@ public sealed partial class MeasurementCell(Quantity quantity) : ObservableObjec
     /// <summary>Ключ множителя из <see cref="GroupUnits"/> для плитки, если единица выбирается.</summary>
     private static string? ThousandsKey(Quantity quantity) => quantity switch
     {
-        Quantity.VoltageA or Quantity.VoltageB or Quantity.VoltageC
-            or Quantity.VoltageAb or Quantity.VoltageBc or Quantity.VoltageCa or Quantity.Voltage => "u",
-        Quantity.CurrentA or Quantity.CurrentB or Quantity.CurrentC or Quantity.Current => "i",
-        Quantity.TotalActivePower => "p",
-        Quantity.ReactivePower => "q",
-        Quantity.ApparentPower => "s",
+        Quantity.Ua or Quantity.Ub or Quantity.Uc
+            or Quantity.Uab or Quantity.Ubc or Quantity.Uca or Quantity.Udc => "u",
+        Quantity.Ia or Quantity.Ib or Quantity.Ic or Quantity.Idc => "i",
+        Quantity.P => "p",
+        Quantity.Q => "q",
+        Quantity.S => "s",
         _ => null,
     };
 }
@@ -85,7 +85,7 @@ public sealed partial class DcMeterCardViewModel : ObservableObject
         dc = meter.Meter.Dc;
 
         // Refresh addresses these tiles by position: 0 voltage, 1 current, 2 active power.
-        Values = [new MeasurementCell(Quantity.Voltage), new MeasurementCell(Quantity.Current), new MeasurementCell(Quantity.TotalActivePower)];
+        Values = [new MeasurementCell(Quantity.Udc), new MeasurementCell(Quantity.Idc), new MeasurementCell(Quantity.P)];
 
         // Slot 0 is always the voltmeter and the ammeters follow in dc.Ammeters order, which is
         // what Refresh relies on when it offsets ammeter indexes by one.
@@ -106,8 +106,8 @@ public sealed partial class DcMeterCardViewModel : ObservableObject
         DeviceRuntimeState state = meter.Device.State;
         PowerValues? values = meter.ValuesOf(state);
         // The voltage scale is the nominal voltage, and the current tile has no scale.
-        Values[0].Show(values?[Quantity.Voltage], units, dc.NominalVoltage);
-        Values[1].Show(values?[Quantity.Current], units);
+        Values[0].Show(values?[Quantity.Udc], units, dc.NominalVoltage);
+        Values[1].Show(values?[Quantity.Idc], units);
         Values[2].Show(values?.P, units, powerScale);
 
         // Link states are read only when values exist. Otherwise every instrument gets a null link
@@ -133,5 +133,5 @@ public sealed partial class DcInstrumentViewModel(string name) : ObservableObjec
 {
     public string Name { get; } = name;
     [ObservableProperty] private string stateText = "—";
-    [ObservableProperty] private Tone tone = Tone.Inactive;
+    [ObservableProperty] private Tone tone = Tone.Neutral;
 }

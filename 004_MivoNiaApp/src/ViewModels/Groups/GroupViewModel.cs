@@ -7,6 +7,7 @@ using MivoNia.App.ViewModels.Trials;
 using MivoNia.Core;
 using MivoNia.Core.Model;
 using MivoNia.Presentation;
+using MivoNia.Presentation.States;
 using MivoNia.Runtime;
 using MivoNia.Runtime.Control;
 using MivoNia.Runtime.Groups;
@@ -43,7 +44,7 @@ public sealed partial class GroupViewModel : ObservableObject, IDisposable
 
     /// <summary>Tone of the reverse-power/emergency notice, if any.</summary>
     [ObservableProperty]
-    private Tone statusTone = Tone.Inactive;
+    private Tone statusTone = Tone.Neutral;
 
     [ObservableProperty]
     private string statusText = string.Empty;
@@ -76,12 +77,12 @@ public sealed partial class GroupViewModel : ObservableObject, IDisposable
     public GroupViewModel(GroupController group, MivoNiaRuntime runtime, Services.DialogService dialogs, Services.UiSettingsStore store, Services.AppearanceSettings appearance, System.Func<System.Collections.Generic.IEnumerable<GroupChoice>> groups, TrialHub? trials = null)
     {
         Group = group;
+        this.trials = trials;
         Units = new GroupUnits(store, group.Id);
-        // Matches ids case-insensitively. Configured member ids with no apparatus are dropped, and
-        // the array keeps the apparatus order rather than the order of MemberIds.
+        // The group's apparatus are those that serve one of its inputs; the array keeps the
+        // apparatus order rather than the order of the members.
         var members = runtime.Apparatus
-            .Where(a => System.Linq.Enumerable.Contains(group.MemberIds,
-                a.Config.Id, System.StringComparer.OrdinalIgnoreCase))
+            .Where(a => a.Inputs.Any(input => group.Members.Contains(input)))
             .ToArray();
 
         // The auto-switch trigger and its panel exist only for a group that
@@ -215,11 +216,11 @@ public sealed partial class GroupViewModel : ObservableObject, IDisposable
     {
         // Load is refreshed on every pass, even when hidden; only measurements are refreshed
         // unthrottled.
-        Load.Refresh(throttled: true);
+        Load.Refresh(tick: true);
         if (visible || Steps.IsDetached)
             Steps.Refresh();
         if (visible || Measurements.IsDetached)
-            Measurements.Refresh(throttled: false);
+            Measurements.Refresh(force: true);
         if (AutoLoad != null && (visible || AutoLoad.IsDetached))
             AutoLoad.Refresh();
     }
@@ -235,6 +236,44 @@ public sealed partial class GroupViewModel : ObservableObject, IDisposable
     /// The digit clock shared by every shown number.
     /// </summary>
     private readonly DigitsClock digits = new();
+
+    private readonly TrialHub? trials;
+
+    /// <summary>
+    /// Fills the view fields from the group state on every pass; the numbers follow at most once
+    /// per DigitsInterval unless forced.
+    /// </summary>
+    public void Refresh(bool force = false)
+    {
+        var state = Group.State;
+        (StatusText, StatusTone) = GroupLooks.Status(state, trials?.RunningFor(Id) is not null);
+        IsAuto = state.IsAutoMode;
+        // The share of the rated power that is switched on: the nav gauge of the console.
+        var ratedW = System.Math.Max(Group.NominalW, Group.MaxActiveW);
+        LoadFraction = ratedW > 0 ? (double)state.InstalledW / ratedW : null;
+        PowerUnit = Units.Unit("p");
+        ReactiveUnit = Units.Unit("q");
+        var measurement = Load.LastMeasurement ?? Group.Measurement.Compute();
+        var reactive = measurement.HasData ? measurement.Sec1.Q : null;
+        HasReactiveActual = HasReactive && reactive is not null;
+        ReactiveInstalledMark = MarkOf(state.InstalledVar / 1000d);
+        ReactiveActualMark = reactive is { } q ? MarkOf(q) : string.Empty;
+        // The source is the load the AUTO mode holds on the feeding source, in its own unit.
+        var source = Group.Auto?.Model.SourceLoad;
+        HasSource = source is not null;
+        var sourceInKw = source is null || source.Unit is not { Length: > 0 } unit || unit == "кВт";
+        SourceUnit = sourceInKw ? PowerUnit : source!.Unit;
+        if (!digits.Due(force)) return;
+        var factor = Units.Factor;
+        var scale = ratedW / 1000d / factor;
+        Installed.Show(state.InstalledW / 1000d / factor, scale);
+        Actual.Show(measurement.HasData ? measurement.Sec1.P / factor : null, scale);
+        Available.Show(state.AvailableW / 1000d / factor, scale);
+        ReactiveInstalled.Show(System.Math.Abs(state.InstalledVar) / 1000d / factor);
+        ReactiveActual.Show(reactive is { } kvar ? System.Math.Abs(kvar) / factor : null);
+        var sourceLoad = HasSource ? state.AutoData?.SourceLoad : null;
+        Source.Show(sourceInKw ? sourceLoad / factor : sourceLoad);
+    }
 
     /// <summary>KVAR string for a direct reactive reading, else empty.</summary>
     internal static string MarkOf(double kvar)

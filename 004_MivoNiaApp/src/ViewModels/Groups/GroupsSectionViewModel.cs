@@ -5,7 +5,6 @@ using MivoNia.Runtime;
 using MivoNia.App.Services;
 using MivoNia.App.ViewModels.Common;
 using MivoNia.App.ViewModels.Trials;
-using MivoNia.Presentation.Desktop;
 using MivoNia.Presentation.Trials;
 
 namespace MivoNia.App.ViewModels.Groups;
@@ -78,7 +77,7 @@ public sealed partial class GroupsSectionViewModel : ObservableObject {
     // Every group is refreshed; only the selected group's panels get the (potentially heavy) per-panel update.
     public void Tick(bool sectionVisible) {
         foreach (var group in Groups) {
-            group.Refresh(musterIfDue: false);
+            group.Refresh(force: false);
             group.RefreshPanels(sectionVisible && ReferenceEquals(group, SelectedGroup));
         }
     }
@@ -92,7 +91,7 @@ public sealed partial class GroupsSectionViewModel : ObservableObject {
 
     public void ShowPanels() {
         foreach (var group in Groups) {
-            group.SelectedTab = GroupsTab.Panels;
+            group.SelectedTab = GroupViewModel.PanelTab;
         }
     }
 }

@@ -24,7 +24,7 @@ public sealed partial class InputStepsViewModel : ObservableObject
 
     [ObservableProperty] private string summary = string.Empty;
     [ObservableProperty] private string status = string.Empty;
-    [ObservableProperty] private Tone statusTone = Tone.Off;
+    [ObservableProperty] private Tone statusTone = Tone.Neutral;
     public StatusMessage Message { get; } = new();
     [ObservableProperty, NotifyPropertyChangedFor(nameof(HasHidden))] private string hiddenText = string.Empty;
 
@@ -34,7 +34,8 @@ public sealed partial class InputStepsViewModel : ObservableObject
         this.dialogs = dialogs;
         var model = input.Input;
         Steps = [.. Enumerable.Range(0, model.StepCount)
-            .Select(index => new StepTileViewModel(input, index, item => ToggleAsync(item), (item, hidden) => SetHiddenAsync(item, hidden))) ];
+            .Select(index => new StepTileViewModel(this, index, model.StepNumber(index), model.NominalText(index),
+                model.StepKinds[index].ToMark(), model.StepCounterAddresses[index] is not null)) ];
         // One view model per controller is shared by Columns, Shared, every section and
         // AllApparatus, so the refresh loop updates each panel once. A duplicate controller in the
         // list makes ToDictionary throw.
@@ -82,7 +83,7 @@ public sealed partial class InputStepsViewModel : ObservableObject
         + $" · {input.Input.StepCount} ступ." + (input.Input.HasSections ? $" · секций: {input.Input.Sections.Count}" : string.Empty);
 
     internal static string NominalText(LoadInputModel model) =>
-        string.Join(", ", model.Kinds.Select(kind => kind == LoadKind.ActivePower
+        string.Join(", ", model.Kinds.Select(kind => kind == LoadKind.Active
             ? Fmt.Kw(model.NominalPowerW) + " кВт"
             : Fmt.Kw(model.NominalReactiveVar(kind)) + " " + LoadKinds.UnitWithMark(kind)).DefaultIfEmpty("0 кВт"));
 
@@ -147,9 +148,9 @@ public sealed partial class InputStepsViewModel : ObservableObject
         // Priority is control block, then AUTO, then busy lock. CanToggle above requires all three
         // to be clear.
         if (blocked is not null) { Status = blocked; StatusTone = ControlToneOf(state); }
-        else if (automatic) { Status = "Включён режим АВТО — ступенями управляет ПЛК."; StatusTone = Tone.Information; }
+        else if (automatic) { Status = "Включён режим АВТО — ступенями управляет ПЛК."; StatusTone = Tone.Info; }
         else if (reason is not null) { Status = "Ввод занят: " + reason + "."; StatusTone = Tone.Warning; }
-        else { Status = string.Empty; StatusTone = Tone.Off; }
+        else { Status = string.Empty; StatusTone = Tone.Neutral; }
 
         Summary = ok
             ? (input.Input.HasReactive ? $"Включено {Fmt.Kw(data!.OnActiveW)} кВт, {Fmt.Reactive(data.OnReactiveVar / 1000d)} · доступно {Available(data)}"
@@ -173,7 +174,7 @@ public sealed partial class InputStepsViewModel : ObservableObject
     }
 
     /// <summary>Доступный резерв по видам нагрузки через запятую.</summary>
-    private string Available(InputData data) => string.Join(", ", input.Input.Kinds.Select(kind => kind == LoadKind.ActivePower
+    private string Available(InputData data) => string.Join(", ", input.Input.Kinds.Select(kind => kind == LoadKind.Active
         ? Fmt.Kw(data.AvailableActiveW) + " кВт"
         : Fmt.Kw(data.AvailableReactiveVar(kind)) + " " + LoadKinds.UnitWithMark(kind)));
 
@@ -186,7 +187,7 @@ public sealed partial class InputStepsViewModel : ObservableObject
         }
         catch (Exception exception)
         {
-            Message.Show(exception.Message, Tone.Critical, 10);
+            Message.Show(exception.Message, Tone.Danger, 10);
         }
     }
 
@@ -208,7 +209,7 @@ public sealed partial class InputStepsViewModel : ObservableObject
             }
             await input.SetStepHiddenAsync(tile.Index, hidden);
         }
-        catch (Exception exception) { Message.Show(exception.Message, Tone.Critical, 10); }
+        catch (Exception exception) { Message.Show(exception.Message, Tone.Danger, 10); }
     }
 
     private static Tone ControlToneOf(DeviceRuntimeState state) => ControlGuards.LoadControlTone(state);

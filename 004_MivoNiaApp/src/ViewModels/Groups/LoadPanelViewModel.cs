@@ -10,10 +10,9 @@ using MivoNia.Core.Model;
 using MivoNia.Core.Site;
 using MivoNia.Core.Steps;
 using MivoNia.Presentation;
-using MivoNia.Presentation.Faceplate;
-using MivoNia.Presentation.Measurements;
 using MivoNia.Presentation.States;
 using MivoNia.Presentation.Tiles;
+using MivoNia.Runtime.Archive;
 using MivoNia.Runtime.Control;
 using MivoNia.Runtime.Groups;
 using MivoNia.App.ViewModels.Groups.Tiles;
@@ -62,7 +61,10 @@ public sealed partial class LoadPanelViewModel : PanelViewModel
     DateTimeOffset? autoEndedAt;
 
     public LoadPanelViewModel(GroupController group, DialogService dialogs, AppearanceSettings appearance,
-        TrialHub? trials = null)
+        Func<IEnumerable<GroupChoice>> groups, IReadOnlyList<ApparatusController> apparatus,
+        ArchiveService? archive, TrialHub? trials, AutoSwitchViewModel? autoSwitch,
+        IReadOnlyList<ParameterController>? parameters)
+        : base($"group:{group.Id}:load", $"{group.Name} — нагрузка")
     {
         this.group = group;
         this.dialogs = dialogs;
@@ -89,16 +91,14 @@ public sealed partial class LoadPanelViewModel : PanelViewModel
         GaugeMaximum = group.MaxActiveW / 1000d;
         ActualCaption = HasReactive ? "instalado" : "факт";
         UpdateMeasurements(group.Measurement.Compute());
-        // Direct-current groups have no AUTO switch; every use goes through ?.
-        AutoSwitch = IsDirectCurrent ? null : new AutoSwitchViewModel(group, dialogs);
-        Tiles = new TileDashboardViewModel(group, new ActiveOnlyProfile(this));
-        // This is deferred until the dispatcher is idle, so the border text takes ActualText as it
-        // stands then and not at construction.
-        Dispatcher.BeginInvoke(() => Tiles.SetBorderText(ActualCaption + " " + ActualText + " кВт"),
-            System.Windows.Threading.DispatcherPriority.ApplicationIdle);
-        Message = new StatusMessage(_ => Refresh());
-        if (dialogs is not null) Message.OnError += text => dialogs.InfoAsync("Ошибка ПЛК", text);
-        if (trials is not null) trials.OnChanged += () => Refresh();
+        // A group without an AUTO input has no AUTO switch (the group view passes null); every use
+        // goes through ?.
+        AutoSwitch = autoSwitch;
+        Message = new StatusMessage();
+        Tiles = new TileDashboardViewModel(this, group, appearance, groups, apparatus, dialogs, archive, parameters);
+        // The setpoint mode chosen last time for this group; the field titles follow the mode.
+        if (SetpointModes.TryParse(appearance.SetpointMode(group.Id), out var mode)) Mode = mode;
+        UpdateModeTexts();
     }
 
     public string GroupName => group.Name;
@@ -386,20 +386,20 @@ public sealed partial class LoadPanelViewModel : PanelViewModel
     /// </summary>
     public bool IsModePq
     {
-        get => Mode == SetpointMode.PQ;
-        set { if (value) Mode = SetpointMode.PQ; }
+        get => Mode == SetpointMode.ActiveReactive;
+        set { if (value) Mode = SetpointMode.ActiveReactive; }
     }
 
     public bool IsModePcos
     {
-        get => Mode == SetpointMode.AparentCos;
-        set { if (value) Mode = SetpointMode.AparentCos; }
+        get => Mode == SetpointMode.ActivePowerFactor;
+        set { if (value) Mode = SetpointMode.ActivePowerFactor; }
     }
 
     public bool IsModeScos
     {
-        get => Mode == SetpointMode.AparentS;
-        set { if (value) Mode = SetpointMode.AparentS; }
+        get => Mode == SetpointMode.ApparentPowerFactor;
+        set { if (value) Mode = SetpointMode.ApparentPowerFactor; }
     }
 
     [ObservableProperty, NotifyPropertyChangedFor(nameof(IsInductive))]
@@ -556,7 +556,7 @@ public sealed partial class LoadPanelViewModel : PanelViewModel
         }
         catch (Exception error)
         {
-            Message.Show("Нагрузка не снята: " + error.Message, Tone.Failure, 15);
+            Message.Show("Нагрузка не снята: " + error.Message, Tone.Danger, 15);
         }
         finally
         {
@@ -597,7 +597,7 @@ public sealed partial class LoadPanelViewModel : PanelViewModel
             return;
         }
         var result = await NextAsync(LoadSetpoint.Active(start),
-            SetpointField.Power, direction, step, 0,
+            SetpointField.First, direction, step, 0,
             group.Settings.MaxSetpointKw, "P");
         if (result is not null) await ApplyValueAsync(result.First);
     }
@@ -624,7 +624,7 @@ public sealed partial class LoadPanelViewModel : PanelViewModel
         }
         catch (Exception error)
         {
-            Message.Show("Уставка не передана: " + error.Message, Tone.Failure, 15);
+            Message.Show("Уставка не передана: " + error.Message, Tone.Danger, 15);
         }
         finally
         {
@@ -661,7 +661,7 @@ public sealed partial class LoadPanelViewModel : PanelViewModel
                 var setpoint = auto.ActiveSetpoint;
                 // Integer setpoints are rounded to a multiple of Scale. Example: Scale 0.5 turns
                 // 12.3 into 12.5. The message shows the rounded value that was written.
-                var value = setpoint.Type == ParameterType.REAL
+                var value = setpoint.Type == ParameterType.F32
                     ? valueKw
                     : Math.Round(valueKw / setpoint.Scale) * setpoint.Scale;
                 await group.WriteAutoSetpointAsync(value);
@@ -675,7 +675,7 @@ public sealed partial class LoadPanelViewModel : PanelViewModel
         }
         catch (Exception error)
         {
-            Message.Show("Уставка не передана: " + error.Message, Tone.Failure, 15);
+            Message.Show("Уставка не передана: " + error.Message, Tone.Danger, 15);
         }
         finally
         {
@@ -688,7 +688,7 @@ public sealed partial class LoadPanelViewModel : PanelViewModel
     /// <summary>
     /// S is taken as it is displayed, so arrows start from the shown number; P is taken raw.
     /// </summary>
-    double CurrentFirst => Mode == SetpointMode.AparentS
+    double CurrentFirst => Mode == SetpointMode.ApparentPowerFactor
         ? Fmt.KwShown(group.State.Installed.ApparentVa / 1000d)
         : group.State.Installed.ActiveW / 1000d;
 
@@ -696,7 +696,7 @@ public sealed partial class LoadPanelViewModel : PanelViewModel
     /// Q is a magnitude because the character is carried separately. cos φ defaults to 1 when there
     /// is no power factor.
     /// </summary>
-    double CurrentSecond => Mode == SetpointMode.PQ
+    double CurrentSecond => Mode == SetpointMode.ActiveReactive
         ? Math.Abs(group.State.Installed.ReactiveVar) / 1000d
         : Math.Round(group.State.Installed.PowerFactor ?? 1, 3);
 
@@ -710,7 +710,7 @@ public sealed partial class LoadPanelViewModel : PanelViewModel
         }
         if (!Fmt.TryParseNumber(SecondDraft, out var second))
         {
-            Message.Show(Mode == SetpointMode.PQ ? "Введите число: Q, квар." : "Введите число: cos φ (0…1).",
+            Message.Show(Mode == SetpointMode.ActiveReactive ? "Введите число: Q, квар." : "Введите число: cos φ (0…1).",
                 Tone.Warning);
             return;
         }
@@ -743,11 +743,11 @@ public sealed partial class LoadPanelViewModel : PanelViewModel
         double maximum;
         if (!first)
         {
-            if (Mode != SetpointMode.PQ)
+            if (Mode != SetpointMode.ActiveReactive)
             {
                 step = 0.01;
                 // In P-and-cos mode cos φ may not go below 0.01; in S mode it may reach 0.
-                minimum = Mode == SetpointMode.AparentCos ? 0.01 : 0;
+                minimum = Mode == SetpointMode.ActivePowerFactor ? 0.01 : 0;
                 maximum = 1;
             }
             else
@@ -762,11 +762,11 @@ public sealed partial class LoadPanelViewModel : PanelViewModel
         {
             step = Math.Max(0.001, settings.StepKw);
             // Without a kVA limit, S is limited by the kW maximum.
-            maximum = Mode == SetpointMode.AparentS ? settings.MaxSetpointKva ?? settings.MaxSetpointKw : settings.MaxSetpointKw;
+            maximum = Mode == SetpointMode.ApparentPowerFactor ? settings.MaxSetpointKva ?? settings.MaxSetpointKw : settings.MaxSetpointKw;
             minimum = 0;
         }
         var start = new LoadSetpoint(Mode, firstValue, secondValue, Character);
-        var next = await NextAsync(start, first ? SetpointField.Power : SetpointField.Second,
+        var next = await NextAsync(start, first ? SetpointField.First : SetpointField.Second,
             direction, step, minimum, maximum, first ? FirstTitle : SecondTitle);
         if (next is not null) await ApplySetpointAsync(next);
     }
@@ -791,7 +791,7 @@ public sealed partial class LoadPanelViewModel : PanelViewModel
         }
         catch (Exception error)
         {
-            Message.Show("Уставка не передана: " + error.Message, Tone.Failure, 15);
+            Message.Show("Уставка не передана: " + error.Message, Tone.Danger, 15);
         }
         finally
         {
@@ -816,12 +816,12 @@ public sealed partial class LoadPanelViewModel : PanelViewModel
     {
         (FirstTitle, FirstUnit) = Mode switch
         {
-            SetpointMode.AparentS => ("S", "кВА"),
+            SetpointMode.ApparentPowerFactor => ("S", "кВА"),
             _ => ("P", "кВт")
         };
         (SecondTitle, SecondUnit) = Mode switch
         {
-            SetpointMode.PQ => ("Q", LoadKinds.UnitWithMark(Character)),
+            SetpointMode.ActiveReactive => ("Q", LoadKinds.UnitWithMark(Character)),
             _ => ("cos φ", string.Empty)
         };
     }
@@ -950,7 +950,7 @@ public sealed partial class LoadPanelViewModel : PanelViewModel
         try
         {
             if (!IsEditingFirst) FirstDraft = Fmt.Kw(CurrentFirst);
-            if (!IsEditingSecond) SecondDraft = Mode == SetpointMode.PQ
+            if (!IsEditingSecond) SecondDraft = Mode == SetpointMode.ActiveReactive
                 ? Fmt.Kw(CurrentSecond)
                 : CurrentSecond.ToString("0.00#");
         }

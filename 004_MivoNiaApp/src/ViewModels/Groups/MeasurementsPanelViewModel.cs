@@ -66,20 +66,20 @@ public sealed partial class MeasurementsPanelViewModel : PanelViewModel
         // rewrites the store nor triggers a Restart.
         selectedSource = Sources.FirstOrDefault(source => source.Key == saved) ?? Sources.FirstOrDefault();
 
-        Voltages = [new MeasurementCell(Quantity.VoltageU1), new MeasurementCell(Quantity.VoltageU2), new MeasurementCell(Quantity.VoltageU3),
-            new MeasurementCell(Quantity.VoltageUl12), new MeasurementCell(Quantity.VoltageUl23), new MeasurementCell(Quantity.VoltageUl31)];
-        Currents = [new MeasurementCell(Quantity.CurrentI1), new MeasurementCell(Quantity.CurrentI2), new MeasurementCell(Quantity.CurrentI3)];
-        Powers = [new MeasurementCell(Quantity.PowerP), new MeasurementCell(Quantity.PowerQ), new MeasurementCell(Quantity.PowerS),
-            new MeasurementCell(Quantity.PowerFrequency), new MeasurementCell(Quantity.PowerFactor)];
+        Voltages = [new MeasurementCell(Quantity.Ua), new MeasurementCell(Quantity.Ub), new MeasurementCell(Quantity.Uc),
+            new MeasurementCell(Quantity.Uab), new MeasurementCell(Quantity.Ubc), new MeasurementCell(Quantity.Uca)];
+        Currents = [new MeasurementCell(Quantity.Ia), new MeasurementCell(Quantity.Ib), new MeasurementCell(Quantity.Ic)];
+        Powers = [new MeasurementCell(Quantity.P), new MeasurementCell(Quantity.Q), new MeasurementCell(Quantity.S),
+            new MeasurementCell(Quantity.F), new MeasurementCell(Quantity.PF)];
         // THD блоком: напряжения отдельно, токи отдельно
         Thd = MeterQuantities.Thd.Select(quantity => new MeasurementCell(quantity)).ToArray();
-        ThdVoltages = Thd.Where(cell => cell.Quantity is Quantity.ThdU1 or Quantity.ThdU2 or Quantity.ThdU3).ToArray();
+        ThdVoltages = Thd.Where(cell => cell.Quantity is Quantity.ThdUa or Quantity.ThdUb or Quantity.ThdUc).ToArray();
         ThdCurrents = Thd.Except(ThdVoltages).ToArray();
 
         DcMeters = IsDirectCurrent
             ? group.Measurement.Meters.Select(meter => new DcMeterCardViewModel(meter, units)).ToArray()
             : [];
-        DcTotal = [new MeasurementCell(Quantity.DcVoltageU), new MeasurementCell(Quantity.DcCurrentI), new MeasurementCell(Quantity.PowerP)];
+        DcTotal = [new MeasurementCell(Quantity.Udc), new MeasurementCell(Quantity.Idc), new MeasurementCell(Quantity.P)];
         // This call comes last because Refresh reads every cell list, DcMeters and DcTotal
         // assigned above.
         Refresh();
@@ -178,7 +178,7 @@ public sealed partial class MeasurementsPanelViewModel : PanelViewModel
             wiring = reading?.WiringText ?? "—";
             SourceText = meter.Title;
             Warning = unavailable is null ? string.Empty : $"Измеритель «{meter.Meter.Name}» недоступен: {unavailable}.";
-            WarningTone = Tone.Alarm;
+            WarningTone = Tone.Danger;
             // An unavailable meter may still have a stale reading. Its values are blanked and
             // WiringText becomes "—", but phase order still comes from that reading.
             if (!HasData)
@@ -198,7 +198,7 @@ public sealed partial class MeasurementsPanelViewModel : PanelViewModel
             wiring = state.WiringText;
             SourceText = state.SourceText;
             Warning = state.Warning ?? string.Empty;
-            WarningTone = state.HasData ? Tone.Warn : Tone.Alarm;
+            WarningTone = state.HasData ? Tone.Warning : Tone.Danger;
             ShowThd = group.Measurement.Meters.Any(item => item.Meter.HasThd);
             // No caption is shown with a single meter. With several, the caption names the
             // reference meter, or says that it sends no THD. It stays empty when there is no
@@ -218,7 +218,7 @@ public sealed partial class MeasurementsPanelViewModel : PanelViewModel
         foreach (MeasurementCell cell in Powers)
         {
             double? value = sec1[cell.Quantity];
-            if (cell.Quantity == Quantity.PowerFactor)
+            if (cell.Quantity == Quantity.PF)
             {
                 // Power factor is never scaled. Its mark is derived from the value together with
                 // the signs of P and Q.
@@ -227,7 +227,7 @@ public sealed partial class MeasurementsPanelViewModel : PanelViewModel
             else
             {
                 // Only P, Q and S take the power display multiplier; frequency is shown as is.
-                cell.Show(value, Units, cell.Quantity is Quantity.PowerP or Quantity.PowerQ or Quantity.PowerS ? scale : null);
+                cell.Show(value, Units, cell.Quantity is Quantity.P or Quantity.Q or Quantity.S ? scale : null);
             }
         }
         // While THD is hidden its cells are not updated and keep their last numbers until Restart
@@ -251,7 +251,7 @@ public sealed partial class MeasurementsPanelViewModel : PanelViewModel
         // With one DC meter there is nothing to attribute, so the source caption is left empty.
         SourceText = DcMeters.Count > 1 ? state.SourceText : string.Empty;
         Warning = state.Warning ?? string.Empty;
-        WarningTone = state.HasData ? Tone.Warn : Tone.Alarm;
+        WarningTone = state.HasData ? Tone.Warning : Tone.Danger;
 
         double scale = powerScale();
         foreach (DcMeterCardViewModel card in DcMeters)
@@ -261,8 +261,8 @@ public sealed partial class MeasurementsPanelViewModel : PanelViewModel
         PowerValues sec1 = state.Sec1;
         // The indexes follow the constructor order of DcTotal: 0 is voltage, 1 is current, 2 is
         // power. Voltage also gets the group nominal voltage.
-        DcTotal[0].Show(sec1[Quantity.DcVoltageU], Units, group.Measurement.NominalVoltage);
-        DcTotal[1].Show(sec1[Quantity.DcCurrentI], Units);
+        DcTotal[0].Show(sec1[Quantity.Udc], Units, group.Measurement.NominalVoltage);
+        DcTotal[1].Show(sec1[Quantity.Idc], Units);
         DcTotal[2].Show(sec1.P, Units, scale);
     }
 
@@ -284,11 +284,11 @@ public sealed partial class MeasurementsPanelViewModel : PanelViewModel
     [ObservableProperty] private bool hasData;
     [ObservableProperty] private bool showThd;
     [ObservableProperty] private string phaseText = "—";
-    [ObservableProperty] private Tone phaseTone = Tone.Inactive;
+    [ObservableProperty] private Tone phaseTone = Tone.Neutral;
     [ObservableProperty] private string wiringText = "—";
     [ObservableProperty] private string sourceText = string.Empty;
     [ObservableProperty] private string warning = string.Empty;
-    [ObservableProperty] private Tone warningTone = Tone.Warn;
+    [ObservableProperty] private Tone warningTone = Tone.Warning;
     [ObservableProperty] private string thdCaption = string.Empty;
 
     partial void OnSelectedSourceChanged(MeasurementSourceOption? value)

@@ -2,7 +2,6 @@ using CommunityToolkit.Mvvm.ComponentModel;
 using MivoNia.App.ViewModels.Common;
 using MivoNia.Core;
 using MivoNia.Core.Model;
-using MivoNia.Core.Runtime;
 
 namespace MivoNia.App.ViewModels.Groups;
 

@@ -154,13 +154,13 @@ public sealed partial class ArchiveSettingsViewModel : ObservableObject
         if (archive is null) return;
         var status = archive.Status;
         StatusText = status.Text;
-        // A busy archive is shown as success. Any other health value that is not listed gets the
+        // A writing archive is shown as success. Any other health value that is not listed gets the
         // neutral tone.
         StatusTone = status.Health switch
         {
-            ArchiveHealth.Busy => Tone.Success,
-            ArchiveHealth.Low => Tone.Caution,
-            ArchiveHealth.Error => Tone.Alarm,
+            ArchiveHealth.Writing => Tone.Success,
+            ArchiveHealth.Warning => Tone.Warning,
+            ArchiveHealth.Error => Tone.Danger,
             _ => Tone.Neutral,
         };
         StatusDetail = status.Detail ?? string.Empty;
@@ -191,7 +191,7 @@ public sealed partial class ArchiveSettingsViewModel : ObservableObject
         {
             if (!field.TryGet(out double value, out string problem))
             {
-                Message.Show(problem, Tone.Caution, 10);
+                Message.Show(problem, Tone.Warning, 10);
                 return;
             }
             values[field] = value;
@@ -203,7 +203,7 @@ public sealed partial class ArchiveSettingsViewModel : ObservableObject
             var trigger = Triggers[i].ToTrigger(i + 1, out string problem);
             if (trigger is null)
             {
-                Message.Show(problem, Tone.Caution, 10);
+                Message.Show(problem, Tone.Warning, 10);
                 return;
             }
             triggers.Add(trigger);
@@ -282,7 +282,7 @@ public sealed partial class ArchiveSettingsViewModel : ObservableObject
         {
             // Only I/O, access and process-start failures become a message. Any other exception
             // still propagates.
-            Message.Show("Не удалось открыть папку архива: " + ex.Message, Tone.Caution, 10);
+            Message.Show("Не удалось открыть папку архива: " + ex.Message, Tone.Warning, 10);
         }
     }
 

@@ -5,6 +5,7 @@ using MivoNia.App.Services;
 using MivoNia.Cloud.Client;
 using MivoNia.Core;
 using MivoNia.Presentation.States;
+using Site = MivoNia.Core.Site;
 
 namespace MivoNia.App.ViewModels.Settings;
 
@@ -146,7 +147,7 @@ public sealed partial class CloudSettingsViewModel : ObservableObject
 
         IsBusy = true;
         Message = "Вход в облако…";
-        MessageTone = Tone.Muted;
+        MessageTone = Tone.Neutral;
         try
         {
             // The code is sent only after the cloud has asked for it; otherwise null is passed.
@@ -170,7 +171,7 @@ public sealed partial class CloudSettingsViewModel : ObservableObject
             Code = string.Empty;
             string text = exception.IsNetwork ? "Облако недоступно: проверьте адрес и интернет. " + exception.Message : exception.Message;
             Message = text;
-            MessageTone = Tone.Error;
+            MessageTone = Tone.Danger;
         }
         finally
         {
@@ -187,7 +188,7 @@ public sealed partial class CloudSettingsViewModel : ObservableObject
         if (!await dialogs.ConfirmAsync(
             "Выйти из облака",
             "Ключ этого ноутбука удалится и будет отозван в облаке; выгрузка остановится. Архивы и испытания на диске останутся. Войти снова можно в любой момент — выгрузка продолжится с места.",
-            confirmText: "Выйти из облака", destructive: true, cancelText: "Отмена"))
+            confirmText: "Выйти из облака", danger: true, cancelText: "Отмена"))
             return;
 
         // A non-null result is shown as a warning; null means the sign-out went through cleanly.
@@ -211,7 +212,7 @@ public sealed partial class CloudSettingsViewModel : ObservableObject
     {
         cloud.UploadNow();
         Message = "Выгрузка запущена.";
-        MessageTone = Tone.Muted;
+        MessageTone = Tone.Neutral;
     }
 
     [RelayCommand]
@@ -247,7 +248,7 @@ public sealed partial class CloudSettingsViewModel : ObservableObject
         catch (CloudException exception)
         {
             Message = exception.Message;
-            MessageTone = Tone.Error;
+            MessageTone = Tone.Danger;
         }
 
         Refresh();
@@ -262,7 +263,7 @@ public sealed partial class CloudSettingsViewModel : ObservableObject
             if (error != null)
             {
                 Message = error;
-                MessageTone = Tone.Error;
+                MessageTone = Tone.Danger;
                 return;
             }
 
@@ -274,7 +275,7 @@ public sealed partial class CloudSettingsViewModel : ObservableObject
         catch (CloudException exception)
         {
             Message = exception.Message;
-            MessageTone = Tone.Error;
+            MessageTone = Tone.Danger;
         }
 
         Refresh();
@@ -286,7 +287,7 @@ public sealed partial class CloudSettingsViewModel : ObservableObject
         if (!await UnderLoad.ConfirmRestartAsync(runtime, dialogs, "Перезапустить программу", "Программа закроется и запустится снова с новым профилем; компенсации и команд в это время не будет.", "Перезапустить"))
             return;
         // The restart is written to the journal before it is requested.
-        runtime.Journal.Add(MivoNia.Runtime.Journal.JournalLevel.Security, "Облако", "Оператор: перезапуск программы с новым профилем из облака.");
+        runtime.Journal.Add(MivoNia.Runtime.Journal.JournalLevel.Action, "Облако", "Оператор: перезапуск программы с новым профилем из облака.");
         restart.Request(false);
     }
 

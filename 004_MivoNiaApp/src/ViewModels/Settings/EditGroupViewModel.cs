@@ -30,7 +30,7 @@ public sealed partial class EditGroupViewModel : ObservableObject
         { IsSelected = definition.Inputs.Any(reference => reference.Matches(device.Id, input.Id)) }))];
         Meters = [.. model.Devices.SelectMany(device => device.Type.Meters.Select(meter => new MeterOption(
             device.Id, meter.Id, device.DisplayName + " · " + meter.Name +
-                                 (meter.Kind == MeterKind.DirectCurrent ? " (Щ01П, постоянный ток)" : string.Empty))
+                                 (meter.Kind == MeterKind.DC ? " (Щ01П, постоянный ток)" : string.Empty))
         { IsSelected = definition.Measurement.Meters.Any(item =>
               item.Device.Equals(device.Id, StringComparison.OrdinalIgnoreCase) &&
               item.Meter.Equals(meter.Id, StringComparison.OrdinalIgnoreCase)) }))];
@@ -127,7 +127,7 @@ public sealed partial class EditGroupViewModel : ObservableObject
         if (activeStepsKw <= 0d)
         {
             MaxSetpointNote = string.Empty;
-            MaxSetpointTone = Tone.Good;
+            MaxSetpointTone = Tone.Success;
             return;
         }
         // If the setpoint cannot be parsed, the else branch runs and shows the total with a good
@@ -144,7 +144,7 @@ public sealed partial class EditGroupViewModel : ObservableObject
         else
         {
             MaxSetpointNote = "Все активные ступени с коэффициентами — " + ceiling + " кВт.";
-            MaxSetpointTone = Tone.Good;
+            MaxSetpointTone = Tone.Success;
         }
     }
 
@@ -156,12 +156,12 @@ public sealed partial class EditGroupViewModel : ObservableObject
     {
         var meters = SelectedMeters;
         // The reference is saved only if its meter is still selected. A null policy or mode falls
-        // back to the Asap key or "none".
+        // back to the Nearest key or "none".
         var definition = new GroupDefinition
         {
             Id = Id,
             Name = Name.Trim(),
-            Policy = Policy?.Key ?? SelectionPolicies.ToKey(SelectionPolicy.Asap),
+            Policy = Policy?.Key ?? SelectionPolicies.ToKey(SelectionPolicy.Nearest),
             Inputs = [.. Inputs.Where(input => input.IsSelected)
                                .Select(input => new InputRef { Device = input.Device, Input = input.Input })],
             Measurement = new GroupMeasurementDefinition
@@ -260,7 +260,7 @@ public sealed partial class EditGroupViewModel : ObservableObject
     private string maxSetpointNote = string.Empty;
 
     [ObservableProperty]
-    private Tone maxSetpointTone = Tone.Good;
+    private Tone maxSetpointTone = Tone.Success;
 
     /// <remarks>Модель — источник входов и счётчиков.</remarks>
     private readonly SystemModel model;

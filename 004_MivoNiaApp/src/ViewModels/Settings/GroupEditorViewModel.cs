@@ -262,7 +262,7 @@ public sealed partial class GroupEditorViewModel : ObservableObject
                 $"{caption}: модули под нагрузкой",
                 $"{what} Последняя уставка групп забудется.\n\n" +
                 $"Под нагрузкой: {string.Join("; ", lines)}. Нагрузка останется включённой как есть, под управлением ПЛК.",
-                $"{confirm} под нагрузкой", destructive: true);
+                $"{confirm} под нагрузкой", danger: true);
         }
 
         return await dialogs.ConfirmAsync(
@@ -313,7 +313,7 @@ public sealed partial class GroupEditorViewModel : ObservableObject
         }
         catch (Exception exception)
         {
-            Message.Show(exception.Message, MivoNia.Core.Tone.Error, 15);
+            Message.Show(exception.Message, MivoNia.Core.Tone.Danger, 15);
         }
     }
 
@@ -327,7 +327,7 @@ public sealed partial class GroupEditorViewModel : ObservableObject
 
         if (!await dialogs.ConfirmAsync(
                 "Удалить профиль?", $"Профиль «{ProfileName}» будет удалён без возможности восстановления.", "Удалить",
-                destructive: true))
+                danger: true))
         {
             return;
         }
@@ -343,7 +343,7 @@ public sealed partial class GroupEditorViewModel : ObservableObject
         }
         catch (Exception exception)
         {
-            Message.Show(exception.Message, MivoNia.Core.Tone.Error, 15);
+            Message.Show(exception.Message, MivoNia.Core.Tone.Danger, 15);
         }
     }
 

@@ -115,7 +115,7 @@ public sealed partial class SettingsSectionViewModel : ObservableObject
         if (!await dialogs.ConfirmAsync("Выбрать другой модуль?",
             "Программа перезапустится и откроет окно выбора модуля.", "Выбрать", false))
             return;
-        restart.Request(showModuleChoice: true);
+        restart.Request(chooseModule: true);
     }
 
     /// <summary>Убирает метку: при следующем запуске демо-модуль распакуется заново.</summary>
@@ -130,7 +130,7 @@ public sealed partial class SettingsSectionViewModel : ObservableObject
         // Only the presence of the file matters, so it is left empty. It is written before the
         // restart, so the next start finds it.
         File.WriteAllText(paths.DemoResetMarker, string.Empty);
-        restart.Request(showModuleChoice: false);
+        restart.Request(chooseModule: false);
     }
 
     /// <summary>Обновляет на виде облака программы: есть ли новая версия. Зовётся при открытии вкладки

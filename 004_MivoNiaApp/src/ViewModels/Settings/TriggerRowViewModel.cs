@@ -77,7 +77,7 @@ public sealed partial class TriggerRowViewModel : ObservableObject
     public bool IsThreePhase => TriggerMath.IsThreePhase(Quantity.Value);
 
     /// <summary>Условие задано диапазоном.</summary>
-    public bool IsRange => Condition.Value == TriggerCondition.Range;
+    public bool IsRange => Condition.Value == TriggerCondition.Outside;
 
     /// <summary>Единица текущей величины.</summary>
     public string Unit => TriggerMath.Unit(Quantity.Value);
@@ -105,8 +105,8 @@ public sealed partial class TriggerRowViewModel : ObservableObject
             return null;
         }
 
-        // Outside Range the parsed value is never used, so a failed parse here is ignored; in
-        // Range it has already parsed above.
+        // Without a range (Outside) the parsed value is never used, so a failed parse here is
+        // ignored; with one it has already parsed above.
         Fmt.TryParseNumber(High, out double high);
         // The upper bound must be strictly greater, so upper 5 with lower 5 is rejected.
         if (IsRange && high <= threshold)

@@ -31,10 +31,10 @@ public sealed record FeedItem(
     /// </summary>
     public static string IconOf(JournalLevel level) => level switch
     {
-        JournalLevel.Error => "\uE783",       //  Error
-        JournalLevel.Warn => "\uE7BA",        //  Warning
-        JournalLevel.Success => "\uE77B",
-        JournalLevel.Debug => "\uE713",       //  Settings
+        JournalLevel.Alarm => "\uE783",       //  Error
+        JournalLevel.Warning => "\uE7BA",        //  Warning
+        JournalLevel.Action => "\uE77B",
+        JournalLevel.Service => "\uE713",       //  Settings
         _ => "\uE946",                        //  Info
     };
 }

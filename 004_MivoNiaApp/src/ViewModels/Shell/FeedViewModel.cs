@@ -11,7 +11,7 @@ public sealed partial class FeedViewModel : ObservableObject
     private const int Capacity = 300;
     private readonly EventJournal journal;
     /// <summary>
-    /// Id of the last entry read, including skipped Debug entries, so they are not fetched again.
+    /// Id of the last entry read, including skipped service entries, so they are not fetched again.
     /// </summary>
     private long lastId;
 
@@ -34,7 +34,7 @@ public sealed partial class FeedViewModel : ObservableObject
             lastId = entry.Id;
             // Inserting at index 0 puts later entries above earlier ones. The oldest beyond
             // Capacity are then trimmed from the end.
-            if (entry.Level != JournalLevel.Debug) Items.Insert(0, FeedItem.From(entry));
+            if (entry.Level != JournalLevel.Service) Items.Insert(0, FeedItem.From(entry));
         }
         while (Items.Count > Capacity) Items.RemoveAt(Items.Count - 1);
         Latest = Items.FirstOrDefault();

@@ -69,7 +69,7 @@ public sealed partial class MainViewModel : ObservableObject, IOverlayHost
     private string alarmsText = "Аварий нет";
 
     [ObservableProperty]
-    private Tone alarmsTone = Tone.Ok;
+    private Tone alarmsTone = Tone.Success;
 
     [ObservableProperty]
     private string alarmsIcon = OkIcon;
@@ -192,7 +192,7 @@ public sealed partial class MainViewModel : ObservableObject, IOverlayHost
             OpenGroupSettings = OpenGroupEditor,
         };
         Devices = new DevicesSectionViewModel(runtime, dialogs, store,
-            new CompositionViewModel(paths, runtime, dialogs, restart, site, allowProfile: true, cloud));
+            new CompositionViewModel(paths, runtime, dialogs, restart, site, allowUnsigned: true, cloud));
         Alarms = new AlarmsPanelViewModel(runtime, dialogs);
         Alarms.Navigate = OpenTargetKey;
         panels.Register(Alarms);
@@ -372,7 +372,7 @@ public sealed partial class MainViewModel : ObservableObject, IOverlayHost
             case SourceKind.Group:
                 Groups.Select(source.Id);
                 // The tab is switched only if Select actually produced a selected group.
-                if (Groups.SelectedGroup is { } group) group.SelectedTab = GroupViewModel.TabMeasurements;
+                if (Groups.SelectedGroup is { } group) group.SelectedTab = GroupViewModel.MeasurementsTab;
                 CurrentSection = ConsoleKey;
                 break;
             case SourceKind.Alarm:
@@ -387,7 +387,7 @@ public sealed partial class MainViewModel : ObservableObject, IOverlayHost
                 Devices.Select(source.Id);
                 // The health tab is opened only for a device that has one.
                 if (Devices.SelectedDevice is { HasHealth: true } cabinet)
-                    cabinet.SelectedTab = DevicePresentation.TabHealth;
+                    cabinet.SelectedTab = DeviceViewModel.HealthTab;
                 CurrentSection = EquipmentKey;
                 break;
             case SourceKind.Network:
@@ -561,7 +561,7 @@ public sealed partial class MainViewModel : ObservableObject, IOverlayHost
             if (tickErrors.TryGetValue(section, out var last) && now - last < TimeSpan.FromMinutes(10)) return;
             tickErrors[section] = now;
             Serilog.Log.Error(exception, "Ошибка обновления раздела {Section}", section);
-            runtime.Journal.Add(JournalLevel.Error, "Программа",
+            runtime.Journal.Add(JournalLevel.Warning, "Программа",
                 $"Ошибка обновления «{section}»: {exception.Message} "
                 + "Остальные разделы работают; подробности — в журнале работы.");
         }
@@ -742,8 +742,8 @@ public sealed partial class MainViewModel : ObservableObject, IOverlayHost
         alarms.Count = alarmCount;
         // A zero or negative count clears the badge.
         alarms.Badge = alarmCount <= 0 ? string.Empty : alarmCount.ToString();
-        alarms.BadgeTone = alarmCount <= 0 ? Tone.Warning : Tone.Alarm;
-        alarms.IconTone = alarmCount > 0 ? Tone.Alarm : Tone.Muted;
+        alarms.BadgeTone = alarmCount <= 0 ? Tone.Warning : Tone.Danger;
+        alarms.IconTone = alarmCount > 0 ? Tone.Danger : Tone.Neutral;
 
         var trials = Section(TrialsKey);
         var run = runtime.Trials?.Current;
@@ -754,7 +754,7 @@ public sealed partial class MainViewModel : ObservableObject, IOverlayHost
             // of dividing by zero.
             var step = Math.Max(1, run.Progress.StepNumber);
             trials.Badge = $"{step}/{run.Progress.StepCount}";
-            trials.BadgeTone = Tone.Running;
+            trials.BadgeTone = Tone.Accent;
             trials.Progress = run.Progress.StepCount == 0 ? 0 : (step - 1.0) / run.Progress.StepCount;
         }
         else
@@ -764,13 +764,13 @@ public sealed partial class MainViewModel : ObservableObject, IOverlayHost
         }
 
         Section(ChartsKey).Dot = IsArchiveFast ? Tone.Info
-            : ArchiveTone == Tone.Alarm ? Tone.Alarm : Tone.Muted;
+            : ArchiveTone == Tone.Danger ? Tone.Danger : Tone.Neutral;
 
         var equipment = Section(EquipmentKey);
         // With no module online, the lamp stays red only if the device tone is already alarm and
         // is otherwise muted. With modules online, any active alarm turns it red.
-        equipment.Lamp = online == 0 ? (DevicesTone == Tone.Alarm ? Tone.Alarm : Tone.Muted)
-            : alarmCount > 0 ? Tone.Alarm : DevicesTone;
+        equipment.Lamp = online == 0 ? (DevicesTone == Tone.Danger ? Tone.Danger : Tone.Neutral)
+            : alarmCount > 0 ? Tone.Danger : DevicesTone;
         // The badge is shown only when some modules are offline. For example, 2 of 3 online gives
         // "2/3".
         equipment.Badge = online >= total ? string.Empty : $"{online}/{total}";

@@ -16,6 +16,7 @@ public sealed partial class SectionItem(string key, string title, NavIcon icon, 
     /// Null progress reads as 0 for bindings that need a number.
     /// </summary>
     public double ProgressValue => Progress ?? 0;
+    public bool HasProgress => Progress is not null;
     /// <summary>
     /// Zero and negative counts both mean no count.
     /// </summary>
@@ -32,7 +33,7 @@ public sealed partial class SectionItem(string key, string title, NavIcon icon, 
     public partial int Count { get; set; }
 
     [ObservableProperty]
-    [NotifyPropertyChangedFor("HasProgress")]
+    [NotifyPropertyChangedFor(nameof(HasProgress))]
     [NotifyPropertyChangedFor(nameof(ProgressValue))]
     public partial double? Progress { get; set; }
 

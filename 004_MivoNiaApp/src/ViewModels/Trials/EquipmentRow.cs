@@ -175,9 +175,9 @@ public sealed partial class EquipmentRow : ObservableObject
             DateOnly today = DateOnly.FromDateTime(DateTime.Today);
             if (equipment.Expired(today))
             {
-                return Tone.Bad;
+                return Tone.Danger;
             }
-            return equipment.ExpiresSoon(today, 30) ? Tone.Degraded : Tone.Neutral;
+            return equipment.ExpiresSoon(today, 30) ? Tone.Warning : Tone.Neutral;
         }
     }
 

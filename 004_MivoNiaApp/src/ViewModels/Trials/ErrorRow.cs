@@ -68,13 +68,13 @@ public sealed partial class ErrorRow : ObservableObject
             }
 
             var settings = new[] { (Normalizing, "нормирующее значение"), (FromValue, "«от»"), (NominalHz, "номинальная частота") };
-            foreach ((var text, var field) in settings)
+            foreach ((var text, var name) in settings)
             {
                 // A blank optional field passes, but a filled one must be strictly positive. Only
                 // the first bad field is reported.
                 if (text.Trim().Length > 0 && Number(text) is not > 0)
                 {
-                    return $"{field} «{text.Trim()}» — введите число больше нуля";
+                    return $"{name} «{text.Trim()}» — введите число больше нуля";
                 }
             }
 

@@ -83,14 +83,14 @@ public sealed partial class NormSetsViewModel : ObservableObject
                 "Удалить набор норм",
                 "Удалить свой набор «" + item.Title + "»? Прошлые испытания с "
                 + "ним не изменятся (нормы хранятся в файле испытания).",
-                "Удалить", isDestructive: true))
+                "Удалить", danger: true))
             return;
         TrialProgramsDocument document = service.Programs;
         document.DeleteNormSet(item.Id);
         service.SavePrograms(document);
         Reload();
         Changed?.Invoke();
-        Message.Show("Набор норм удалён.", Tone.Ok);
+        Message.Show("Набор норм удалён.", Tone.Success);
     }
 
     [RelayCommand]
@@ -105,7 +105,7 @@ public sealed partial class NormSetsViewModel : ObservableObject
         {
             // Show at most eight errors; nothing is saved.
             Message.Show(string.Join(Environment.NewLine, errors.Take(8)),
-                Tone.Error, 20);
+                Tone.Danger, 20);
             return;
         }
         Save(service.Programs, set, "Набор норм сохранён.");
@@ -123,13 +123,13 @@ public sealed partial class NormSetsViewModel : ObservableObject
         }
         catch (InvalidOperationException exception)
         {
-            Message.Show(exception.Message, Tone.Error, 20);
+            Message.Show(exception.Message, Tone.Danger, 20);
             return;
         }
         // Reselecting the saved id replaces the editor with one built from the stored copy.
         Reload(set.Id);
         Changed?.Invoke();
-        Message.Show(message, Tone.Ok);
+        Message.Show(message, Tone.Success);
     }
 
     public void Tick() => Message.Expire();

@@ -98,7 +98,7 @@ public sealed partial class PassportEditorViewModel : ObservableObject
         BatteryKindOptions = BatteryKinds.All
             .Select(kind => new TrialOption(kind.ToString(), BatteryKinds.Caption(kind))).ToArray();
         selectedBatteryKind = BatteryKindOptions[0];
-        CorrectionOptions = new[] { BatteryCorrection.None, BatteryCorrection.Rd34 }
+        CorrectionOptions = new[] { BatteryCorrection.Iec, BatteryCorrection.Rd34 }
             .Select(method => new TrialOption(method.ToString(), BatteryKinds.CorrectionCaption(method)))
             .ToArray();
         selectedCorrection = CorrectionOptions[0];
@@ -305,9 +305,9 @@ public sealed partial class PassportEditorViewModel : ObservableObject
     /// absent (ГОСТ 53165 5.2) or its own characteristics (ГОСТ Р 58829 6.6).</summary>
     public bool CorrectsTemperature => BatteryKinds.CorrectsTemperature(BatteryKindValue);
 
-    /// <summary>Whether the chosen kind applies РД 34.50.502 4.5.8 (VRLA only): obsolete and
+    /// <summary>Whether the chosen kind applies РД 34.50.502 4.5.8 (open lead-acid only, as GensetPassport.CorrectionMethod): obsolete and
     /// outside the reference conditions of 20 °C (ГОСТ 53165, clause 7).</summary>
-    public bool ShowCorrection => BatteryKindValue == BatteryKind.Vrla;
+    public bool ShowCorrection => BatteryKindValue == BatteryKind.LeadAcidVented;
 
     /// <summary>Whether the temperature to which the capacity is brought is chosen: only a
     /// correction that takes it from the table applies one.</summary>
@@ -331,7 +331,7 @@ public sealed partial class PassportEditorViewModel : ObservableObject
         {
             Kind = TrialObjectKind.Battery,
             BatteryKind = BatteryKindValue,
-            BatteryCorrection = IsRd ? BatteryCorrection.Rd34 : BatteryCorrection.None,
+            BatteryCorrection = IsRd ? BatteryCorrection.Rd34 : BatteryCorrection.Iec,
             DischargeHours = parsed && hours > 0 ? hours : BatteryKinds.Defaults(BatteryKindValue).Hours,
             ReferenceTemperatureC = IsRd
                 ? 20.0
@@ -365,12 +365,12 @@ public sealed partial class PassportEditorViewModel : ObservableObject
     /// recommendation for the chosen kind.</summary>
     public string EndCellVoltageHint => BatteryKindValue switch
     {
-        BatteryKind.Flooded =>
+        BatteryKind.LeadAcidVrla =>
             "Конечное напряжение разряда на элемент — по данным изготовителя для выбранного режима; по ГОСТ Р МЭК "
             + "60896-21-2013, 6.11.3: 10 ч — 1,80 В, 8 ч — 1,75 В, 3 ч — 1,70 В, 1 ч и 0,25 ч — 1,60 В",
-        BatteryKind.NiCd =>
+        BatteryKind.NickelCadmium =>
             "Конечное напряжение разряда на элемент — по данным изготовителя; при разряде 0,2·It по ГОСТ Р МЭК 60623-2019, табл. 5 — 1,0 В",
-        BatteryKind.LiIon =>
+        BatteryKind.LithiumIon =>
             "Конечное напряжение разряда на элемент — заявленное изготовителем (ГОСТ Р МЭК 62620-2016, 6.2)",
         _ => "Конечное напряжение разряда на элемент — по данным изготовителя для выбранного режима; при разряде "
              + "от 10 до 3 ч — 1,80 В (ГОСТ Р МЭК 60896-11-2015, 7.2)",
@@ -620,7 +620,7 @@ public sealed partial class PassportEditorViewModel : ObservableObject
             SelectedReferenceTemperature = ReferenceTemperatures.FirstOrDefault(option =>
                 option.Id == TrialText.Number(battery ? passport.ReferenceTemperatureC : defaults.ReferenceC, 3)) ?? ReferenceTemperatures[0];
             SelectedCorrection = CorrectionOptions.First(option =>
-                option.Id == (battery ? passport.BatteryCorrection : BatteryCorrection.None).ToString());
+                option.Id == (battery ? passport.BatteryCorrection : BatteryCorrection.Iec).ToString());
             SelectedDischargeMode = DischargeModeOptions.First(option =>
                 option.Id == passport.DischargeMode.ToString());
             PowerPerCell = passport.PowerPerCellW is { } watts ? TrialText.Number(watts, 3) : string.Empty;
@@ -802,7 +802,7 @@ public sealed partial class PassportEditorViewModel : ObservableObject
             ReferenceTemperatureC = IsRd
                 ? 20.0
                 : double.Parse(SelectedReferenceTemperature.Id, System.Globalization.CultureInfo.CurrentCulture),
-            BatteryCorrection = IsRd ? BatteryCorrection.Rd34 : BatteryCorrection.None,
+            BatteryCorrection = IsRd ? BatteryCorrection.Rd34 : BatteryCorrection.Iec,
             DischargeMode = Enum.Parse<DischargeMode>(SelectedDischargeMode.Id),
             RatedPowerFactor = 1.0,
             MaxStepUpPercent = 100.0,

@@ -43,7 +43,7 @@ public sealed partial class ProgramOptionEditor : ObservableObject
         // Only the per-standard mode maps to the rated choice; a custom or missing factor shows as
         // the first choice.
         editor.SelectedPowerFactor = option.PowerFactor is not null
-            && option.PowerFactor.Mode == PowerFactorMode.PerGost
+            && option.PowerFactor.Mode == PowerFactorMode.Rated
             ? PowerFactors[1]
             : PowerFactors[0];
         // A custom factor has no choice of its own in the list; it is kept and written back
@@ -60,7 +60,7 @@ public sealed partial class ProgramOptionEditor : ObservableObject
         Key = Key,
         Caption = Caption.Trim(),
         PowerFactor = SelectedPowerFactor.Id == "Rated"
-            ? new PowerFactorSpec { Mode = PowerFactorMode.PerGost }
+            ? new PowerFactorSpec { Mode = PowerFactorMode.Rated }
             : customFactor?.Clone(),
     };
 }

@@ -52,7 +52,7 @@ public sealed partial class StepEditorViewModel : ObservableObject
     /// <summary>Доступные виды записи для шага — только описанные в паспорте.</summary>
     public IReadOnlyList<TrialOption> OptionChoices { get; init; } = [];
     /// <summary>Характер нагрузки шага.</summary>
-    public PowerFactorEditor PowerFactor { get; } = new(general: true);
+    public PowerFactorEditor PowerFactor { get; } = new(inheritable: true);
     [ObservableProperty] private bool hasPowerFactor = true;
 
     [ObservableProperty][NotifyPropertyChangedFor(nameof(Summary))] private int number;
@@ -129,7 +129,7 @@ public sealed partial class StepEditorViewModel : ObservableObject
         editor.CheckSteady = step.Checks.HasFlag(StepChecks.Steady);
         editor.CheckTable = step.Checks.HasFlag(StepChecks.Table);
         editor.CheckPowerCorrection = step.Checks.HasFlag(StepChecks.PowerCorrection);
-        editor.CheckStability = step.Checks.HasFlag(StepChecks.Stability);
+        editor.CheckStability = step.Checks.HasFlag(StepChecks.TurbineStability);
         editor.CheckCurrentLimit = step.Checks.HasFlag(StepChecks.CurrentLimit);
         editor.CheckEngineStart = step.Checks.HasFlag(StepChecks.EngineStart);
         editor.CheckDischarge = step.Checks.HasFlag(StepChecks.Discharge);
@@ -173,7 +173,7 @@ public sealed partial class StepEditorViewModel : ObservableObject
             if (CheckTransient) checks |= StepChecks.Transient;
             if (CheckSteady) checks |= StepChecks.Steady;
             if (CheckPowerCorrection) checks |= StepChecks.PowerCorrection;
-            if (CheckStability) checks |= StepChecks.Stability;
+            if (CheckStability) checks |= StepChecks.TurbineStability;
             if (CheckCurrentLimit) checks |= StepChecks.CurrentLimit;
             if (CheckEngineStart) checks |= StepChecks.EngineStart;
         }

@@ -75,8 +75,8 @@ public sealed partial class TrialArchiveViewModel : ObservableObject
                 // завершено".
                 var (outcome, tone) = entry.Outcome switch
                 {
-                    TrialOutcomeKind.Met => (entry.WithReservations ? "соответствует, с оговорками" : "соответствует", Tone.Success),
-                    TrialOutcomeKind.NotMet => ("не соответствует", Tone.Danger),
+                    TrialOutcomeKind.Conforms => (entry.WithReservations ? "соответствует, с оговорками" : "соответствует", Tone.Success),
+                    TrialOutcomeKind.NotConforms => ("не соответствует", Tone.Danger),
                     TrialOutcomeKind.Interrupted => ($"прервано: {entry.InterruptReason}", Tone.Warning),
                     TrialOutcomeKind.Measured => ("измерения выполнены", Tone.Accent),
                     TrialOutcomeKind.Undetermined => ("соответствие не установлено", Tone.Warning),

@@ -111,7 +111,7 @@ public sealed partial class TrialDirectoryViewModel : ObservableObject
         foreach (NamedPowerCorrection item in document.CorrectionTables)
         {
             CorrectionItem row = new() { Name = item.Name };
-            row.Editor.Load(item.Spec, DriveKind.Indirect);
+            row.Editor.Load(item.Spec, DriveKind.Diesel);
             Corrections.Add(row);
         }
         SelectedCorrection = Corrections.FirstOrDefault();
@@ -127,7 +127,7 @@ public sealed partial class TrialDirectoryViewModel : ObservableObject
         GensetPassport passport = Passport.ToPassport(out List<string> errors);
         if (errors.Count > 0)
         {
-            Message.Show(string.Join(Environment.NewLine, errors.Take(8)), Core.Tone.Error, 20);
+            Message.Show(string.Join(Environment.NewLine, errors.Take(8)), Core.Tone.Danger, 20);
             return;
         }
         if (isNew)
@@ -170,7 +170,7 @@ public sealed partial class TrialDirectoryViewModel : ObservableObject
     [RelayCommand] private void AddCorrection()
     {
         CorrectionItem row = new() { Name = "Таблица изготовителя" };
-        row.Editor.Load(new() { Method = PowerCorrectionMethod.Table }, DriveKind.Indirect);
+        row.Editor.Load(new() { Method = PowerCorrectionMethod.ManufacturerTable }, DriveKind.Diesel);
         Corrections.Add(row);
         SelectedCorrection = row;
     }
@@ -212,7 +212,7 @@ public sealed partial class TrialDirectoryViewModel : ObservableObject
             errors.Add($"«{row.Name}»: дата «{row.ValidUntil}» — введите в виде дд.мм.гггг.");
         errors.AddRange(Equipment.SelectMany(row => row.ErrorProblems).Select(problem => problem + "."));
         // Only the first eight messages are shown.
-        if (errors.Count > 0) { Message.Show(string.Join(Environment.NewLine, errors.Take(8)), Core.Tone.Error, 20); return false; }
+        if (errors.Count > 0) { Message.Show(string.Join(Environment.NewLine, errors.Take(8)), Core.Tone.Danger, 20); return false; }
 
         TrialDirectoryDocument document = new()
         {
@@ -227,7 +227,7 @@ public sealed partial class TrialDirectoryViewModel : ObservableObject
         try { service.SaveDirectory(document); }
         catch (Exception ex) when (ex is IOException or UnauthorizedAccessException)
         {
-            Message.Show("Справочники не сохранены: " + ex.Message, Core.Tone.Error, 20); return false;
+            Message.Show("Справочники не сохранены: " + ex.Message, Core.Tone.Danger, 20); return false;
         }
         // Reload rebuilds every option and selects the first one. So the previous Id is remembered
         // and selected again. After deleting index 2 of three units, Id "2" no longer exists, so
@@ -237,7 +237,7 @@ public sealed partial class TrialDirectoryViewModel : ObservableObject
         SelectedUnit = Units.FirstOrDefault(option => option.Id == selected) ?? Units.FirstOrDefault();
         // Listeners are notified only after a successful write and reload.
         Changed?.Invoke();
-        Message.Show(message, Core.Tone.Ok, 10);
+        Message.Show(message, Core.Tone.Success, 10);
         return true;
     }
 

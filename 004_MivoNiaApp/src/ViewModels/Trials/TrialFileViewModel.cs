@@ -4,6 +4,7 @@ using MivoNia.Presentation.Trials;
 using MivoNia.Reports.Protocol;
 using MivoNia.Wpf.Controls;
 using CommunityToolkit.Mvvm.ComponentModel;
+using System.Collections.ObjectModel;
 using System.Globalization;
 
 namespace MivoNia.App.ViewModels.Trials;
@@ -17,7 +18,7 @@ public sealed partial class TrialFileViewModel : TrialViewBase
     private readonly TrialFileContent content;
     private readonly DateTime started;
     [ObservableProperty] private string checksumText = string.Empty;
-    [ObservableProperty] private Tone checksumTone = Tone.Tertiary;
+    [ObservableProperty] private Tone checksumTone = Tone.Neutral;
     [ObservableProperty] private string? checksumFull;
     private readonly bool ready;
 
@@ -31,7 +32,7 @@ public sealed partial class TrialFileViewModel : TrialViewBase
         Direct = description.Passport.IsDirectCurrent;
         Battery = description.Passport.IsBattery;
         BatteryPower = Battery
-            && description.Passport.DischargeMode == DischargeMode.PowerOfStationService;
+            && description.Passport.DischargeMode == DischargeMode.ConstantPower;
         BatteryEndVoltage = Battery ? description.Passport.EndVoltageV : 0d;
         TrialOutcome? outcome = content.Completion?.Outcome;
         (OutcomeText, OutcomeTone) = outcome is null
@@ -79,7 +80,7 @@ public sealed partial class TrialFileViewModel : TrialViewBase
             window.Caption == "запуск двигателя"
                 ? $"запуск двигателя: шаг {window.StepIndex + 1}"
                 : $"переход: шаг {window.StepIndex + 1}, {window.Caption}")));
-        ChartOptions = new ObservableList<TrialOption>(options);
+        ChartOptions = new ObservableCollection<TrialOption>(options);
         SelectedChartOption = ChartOptions[0];
     }
 
@@ -129,9 +130,9 @@ public sealed partial class TrialFileViewModel : TrialViewBase
     {
         (string text, Tone tone, string? full) = file is { Complete: true, Checksum: { } sum }
             ? ($"Данные целы: контрольная сумма SHA-256 совпадает ({TrialFileFormat.Short(sum)}…).",
-                Tone.Positive, $"SHA-256: {sum}")
+                Tone.Success, $"SHA-256: {sum}")
             : file is { Checksum: { } wrong }
-                ? (file.Problem ?? "Контрольная сумма не совпадает.", Tone.Negative,
+                ? (file.Problem ?? "Контрольная сумма не совпадает.", Tone.Danger,
                     $"SHA-256 в файле: {wrong}")
                 : (file.Problem ?? "Файл не завершён: контрольной суммы нет.", Tone.Warning, null);
         ChecksumText = text;
@@ -214,7 +215,7 @@ public sealed partial class TrialFileViewModel : TrialViewBase
         bool start = window.Caption == "запуск двигателя";
         // The droop found in the finished outcome wins over the droop recorded before the trial.
         double? droop = content.Completion?.Outcome.Cross.FirstOrDefault(
-            item => item.Indicator == TrialIndicator.VoltageRegulationDroop)?.Value
+            item => item.Indicator == TrialIndicator.Droop)?.Value
             ?? description.PriorDroop?.Percent;
         (double? faHigh, double? faLow) = start
             ? (null, null)

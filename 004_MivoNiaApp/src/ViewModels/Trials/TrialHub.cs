@@ -126,7 +126,7 @@ public sealed partial class TrialHub : ObservableObject
             "Остановить испытание", message,
             alternative ? "Остановить, снять плавно" : "Остановить испытание",
             alternative ? "Сбросить сразу" : string.Empty,
-            secondaryClosesOnly: true, cancel: "Отмена", destructive: alternative);
+            danger: alternative, cancelText: "Отмена");
         // Any other choice, such as Отмена, leaves the run untouched.
         if (choice == DialogChoice.Confirm)
         {
@@ -135,7 +135,7 @@ public sealed partial class TrialHub : ObservableObject
         else if (choice == DialogChoice.Alternative)
         {
             // FSP10: резкий сброс.
-            run.Stop(sharp: true);
+            run.Stop(immediate: true);
         }
     }
 
@@ -211,7 +211,7 @@ public sealed partial class TrialHub : ObservableObject
         if (await dialogs.ConfirmAsync(
             "Сбросить нагрузку сразу",
             $"Нагрузка снимается плавно: осталось ступеней — {remaining}. Сбросить всю оставшуюся нагрузку одним шагом? Для установки это резкий сброс.",
-            "Сбросить сразу", destructive: true))
+            "Сбросить сразу", danger: true))
         {
             run.DropNow();
         }
@@ -236,7 +236,7 @@ public sealed partial class TrialHub : ObservableObject
         if (run.Discharge is { } discharge)
         {
             if (await dialogs.ConfirmAsync("Завершить разряд досрочно", FinishDischargeText(discharge),
-                "Завершить разряд", destructive: true))
+                "Завершить разряд", danger: true))
             {
                 run.FinishStep();
             }
@@ -249,7 +249,7 @@ public sealed partial class TrialHub : ObservableObject
         if (await dialogs.ConfirmAsync("Завершить шаг досрочно",
             $"Завершить шаг {progress.StepNumber} «{progress.StepCaption}» и перейти к следующему? {detail} " +
             "Нагрузка останется на уровне шага. В результатах и протоколе — пометка «шаг завершён оператором досрочно».",
-            "Завершить шаг", destructive: danger))
+            "Завершить шаг", danger: danger))
         {
             run.FinishStep();
         }
@@ -367,7 +367,7 @@ public sealed partial class TrialHub : ObservableObject
             Issued = issued,
             FirstIssued = firstIssued,
             Methodology = methodology,
-            Issuer = new ProtocolIssuer(ProtocolPlace.Embedded, AppInfo.Product),
+            Issuer = new ProtocolIssuer(ProtocolPlace.Program, AppInfo.Product),
         };
         // Anything not ending in .docx is written as PDF.
         var docx = path.EndsWith(".docx", StringComparison.OrdinalIgnoreCase);
@@ -473,7 +473,7 @@ public sealed partial class TrialHub : ObservableObject
                 $"{string.Join(", ", pending.ModuleNames.Select(name => "«" + name + "»"))} " +
                 $"восстановлена, нагрузка испытания на {(pending.ModuleNames.Count == 1 ? "нём" : "них")} осталась. " +
                 $"Снять всю нагрузку группы «{pending.GroupName}» одним шагом (уставка 0)?",
-                "Снять нагрузку", destructive: true))
+                "Снять нагрузку", danger: true))
         {
             return;
         }

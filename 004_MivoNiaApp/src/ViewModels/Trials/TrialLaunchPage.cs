@@ -28,7 +28,7 @@ public sealed partial class TrialLaunchPage(int index, string title) : Observabl
     {
         (Mark, MarkTone) = problems.Any(problem => problem.Error) ? (Error, Tone.Danger)
             : problems.Count > 0 ? (Warning, Tone.Warning)
-            : (Ok, Tone.Ok);
+            : (Ok, Tone.Success);
         // Each problem goes on its own line, in the given order. A page with no problems gets a
         // text rather than null.
         Issues = problems.Count == 0 ? "Всё заполнено." : string.Join(Environment.NewLine, problems.Select(problem => problem.Text));

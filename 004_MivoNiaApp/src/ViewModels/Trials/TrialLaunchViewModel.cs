@@ -10,10 +10,8 @@ using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;
 using MivoNia.App.ViewModels.Common;
 using MivoNia.Core;
-using MivoNia.Core.Profiles.UnitInfo;
 using MivoNia.Core.Trials;
 using MivoNia.Presentation;
-using MivoNia.Presentation.Common;
 using MivoNia.Presentation.Trials;
 using MivoNia.Runtime.Control;
 using MivoNia.Runtime.Groups;
@@ -106,8 +104,8 @@ public sealed partial class TrialLaunchViewModel : ObservableObject
         };
         FanSupplyOptions =
         [
-            new FanSupplyChoice(Core.Trials.FanSupply.DeviceSource, OnFanSupplySelected),
-            new FanSupplyChoice(Core.Trials.FanSupply.External, OnFanSupplySelected),
+            new FanSupplyChoice(Core.Trials.FanSupply.TestedSource, OnFanSupplySelected),
+            new FanSupplyChoice(Core.Trials.FanSupply.SeparateNetwork, OnFanSupplySelected),
         ];
         if (service.Settings.FanSupply is { } remembered
             && FanSupplyOptions.FirstOrDefault(choice => choice.Supply == remembered) is { } rememberedChoice)
@@ -377,7 +375,7 @@ public sealed partial class TrialLaunchViewModel : ObservableObject
             .Select(item => new CellVoltageItem(
                 $"№ {item.Item1}",
                 TextFormat.Fixed(item.Item2, decimals),
-                endCellV is { } end && item.Item2 < end - 1e-9 ? Tone.Warning : Tone.Normal))
+                endCellV is { } end && item.Item2 < end - 1e-9 ? Tone.Warning : Tone.None))
             .ToList();
     }
 
@@ -519,7 +517,7 @@ public sealed partial class TrialLaunchViewModel : ObservableObject
             if (page.Index > visitedUpTo || (page.Index == lastPage && Issues.Count == 0) || (fresh && page.Index == SelectedPage))
                 page.Clear();
             else if (page.Index == lastPage)
-                page.Set(Issues.Where(issue => issue.Tone != Tone.Success).Select(issue => (issue.Text, issue.Tone == Tone.Error)).ToArray());
+                page.Set(Issues.Where(issue => issue.Tone != Tone.Success).Select(issue => (issue.Text, issue.Tone == Tone.Danger)).ToArray());
             else
                 page.Set(pageProblems.Where(problem => problem.Page == page.Index)
                     .Select(problem => (problem.Text, problem.Error)).ToArray());
@@ -531,7 +529,7 @@ public sealed partial class TrialLaunchViewModel : ObservableObject
             : pageProblems.Where(problem => problem.Page == SelectedPage && !ports.Contains(problem.Text))
                 .Select(problem => new TrialIssueLine(problem.Text,
                     !problem.Error ? Tone.Warning
-                        : fresh && Fresh(problem.Text) ? Tone.Dimmed : Tone.Error)
+                        : fresh && Fresh(problem.Text) ? Tone.Neutral : Tone.Danger)
                 {
                     ActionText = canRemoveLoad && problem.Text.StartsWith("Перед испытанием снимите нагрузку группы", StringComparison.Ordinal)
                         ? "Снять нагрузку группы" : null,
@@ -584,7 +582,7 @@ public sealed partial class TrialLaunchViewModel : ObservableObject
         }
         catch (Exception exception)
         {
-            Message.Show("Нагрузка не снята: " + exception.Message, Tone.Error, 15);
+            Message.Show("Нагрузка не снята: " + exception.Message, Tone.Danger, 15);
         }
         // Marks are refreshed after both success and failure, so the load warning follows the
         // group state.
@@ -629,7 +627,7 @@ public sealed partial class TrialLaunchViewModel : ObservableObject
             }
             if (FanSupply is null)
                 problems.Add((0, "Укажите, откуда питаются вентиляторы нагрузочного комплекса.", true));
-            else if (FanSupply == Core.Trials.FanSupply.DeviceSource)
+            else if (FanSupply == Core.Trials.FanSupply.TestedSource)
                 // Замечание, не ошибка: мощность вентиляторов входит в измеренную нагрузку.
                 problems.Add((0, "Вентиляторы нагрузочного комплекса питаются от испытуемого источника: их мощность входит в измеренную нагрузку — на холостом ходу установка нагружена вентиляторами, переходы «→ 0 %» — не до нуля. В протоколе будет указана фактическая нагрузка таких режимов.", false));
 
@@ -677,7 +675,7 @@ public sealed partial class TrialLaunchViewModel : ObservableObject
                 // Battery temperature is required only when the program has a capacity step.
                 if (string.IsNullOrWhiteSpace(BatteryTemperature) && SelectedProgram is not null
                     && programs.FindProgram(SelectedProgram.Id) is { } batteryProgram
-                    && batteryProgram.Steps.Any(step => step.Checks.HasFlag(StepChecks.Capacity)))
+                    && batteryProgram.Steps.Any(step => step.Checks.HasFlag(StepChecks.Discharge)))
                     problems.Add((3, TrialPreflight.MissingBatteryTemperature(Passport.BatteryRules()), true));
             }
 
@@ -685,7 +683,7 @@ public sealed partial class TrialLaunchViewModel : ObservableObject
             if (conditions is null && conditionProblems.Count == 0 && SelectedProgram is not null)
             {
                 var stepCheck = programs.FindProgram(SelectedProgram.Id);
-                if (stepCheck is not null && stepCheck.Steps.Any(step => step.Checks.HasFlag(StepChecks.NormalConditions) || step.LevelUnit == LevelUnit.CosPhi))
+                if (stepCheck is not null && stepCheck.Steps.Any(step => step.Checks.HasFlag(StepChecks.PowerCorrection) || step.LevelUnit == LevelUnit.RatedCorrected))
                     problems.Add((3, "Программа пересчитывает мощность к нормальным условиям — введите условия.", false));
             }
 
@@ -939,7 +937,7 @@ public sealed partial class TrialLaunchViewModel : ObservableObject
         // when there is no request to pass to the service check.
         var request = BuildRequest(out var problems);
         foreach (var text in problems)
-            Issues.Add(new TrialIssueLine(text, Tone.Error));
+            Issues.Add(new TrialIssueLine(text, Tone.Danger));
         if (request is null)
         {
             IsChecked = false;
@@ -948,7 +946,7 @@ public sealed partial class TrialLaunchViewModel : ObservableObject
         }
         var result = service.Check(request);
         foreach (var issue in result.Issues)
-            Issues.Add(new TrialIssueLine(issue.Text, issue.Error ? Tone.Error : Tone.Warning));
+            Issues.Add(new TrialIssueLine(issue.Text, issue.Error ? Tone.Danger : Tone.Warning));
         // Remarks from the pages are added once each, skipping texts already listed. Per-page gap
         // lines are left out because the next step adds one combined gap line.
         foreach (var (_, text, error) in PageProblems().Where(problem => !problem.Error && !problem.Text.StartsWith(ProtocolGapsPrefix, StringComparison.Ordinal)))
@@ -977,7 +975,7 @@ public sealed partial class TrialLaunchViewModel : ObservableObject
         if (!IsChecked)
         {
             SelectedPage = Pages.Count - 1;
-            Message.Show("Запуск невозможен — см. ошибки проверки.", Tone.Error, 10);
+            Message.Show("Запуск невозможен — см. ошибки проверки.", Tone.Danger, 10);
             return;
         }
         var request = BuildRequest(out _)!;
@@ -1000,7 +998,7 @@ public sealed partial class TrialLaunchViewModel : ObservableObject
         }
         catch (Exception exception) when (exception is InvalidOperationException or IOException or UnauthorizedAccessException)
         {
-            Message.Show("Испытание не начато: " + exception.Message, Tone.Error, 20);
+            Message.Show("Испытание не начато: " + exception.Message, Tone.Danger, 20);
         }
     }
 
@@ -1289,7 +1287,7 @@ public sealed partial class TrialLaunchViewModel : ObservableObject
         var program = SelectedProgram is null ? null : programs.FindProgram(SelectedProgram.Id);
         // This uses the same criterion as the conditions remark in PageProblems, and the two must
         // agree.
-        bool corrects = program is not null && program.Steps.Any(step => step.Checks.HasFlag(StepChecks.NormalConditions) || step.LevelUnit == LevelUnit.CosPhi);
+        bool corrects = program is not null && program.Steps.Any(step => step.Checks.HasFlag(StepChecks.PowerCorrection) || step.LevelUnit == LevelUnit.RatedCorrected);
         ConditionsHint = corrects
             ? "Программа пересчитывает мощность к нормальным условиям: если в паспорте задан способ пересчёта, условия обязательны. Условия в конце прогона вводятся в «Ходе испытания»."
             : "Условия необязательны: войдут в протокол, если введены. Каждый раз — пустые.";
@@ -1337,8 +1335,8 @@ public sealed partial class TrialLaunchViewModel : ObservableObject
         var method = set.Method switch
         {
             TransientMethod.Gost31540 => "ГОСТ 31540",
-            TransientMethod.Envelopes => "огибающие ГОСТ Р 54073 (приложение А)",
-            TransientMethod.DcStep => "постоянный ток: провал и выброс, возврат в полосу, огибающая (приложение А)",
+            TransientMethod.Gost54073 => "огибающие ГОСТ Р 54073 (приложение А)",
+            TransientMethod.DirectCurrent => "постоянный ток: провал и выброс, возврат в полосу, огибающая (приложение А)",
             TransientMethod.Battery => "аккумуляторная батарея: ёмкость и автономия, переходов нет",
             _ => "ГОСТ ISO 8528-5",
         };
@@ -1365,23 +1363,23 @@ public sealed partial class TrialLaunchViewModel : ObservableObject
     internal static string KeyNorms(NormSet set)
     {
         var parts = new List<string>();
-        Describe(TrialIndicator.DeltaU, "δU");
-        Describe(TrialIndicator.TimeU, "tU");
-        Describe(TrialIndicator.DeltaF, "δf");
-        Describe(TrialIndicator.TimeF, "tf");
-        Describe(TrialIndicator.VoltageSteady, "U уст.");
-        Describe(TrialIndicator.FrequencySteady, "f уст.");
-        Describe(TrialIndicator.Voltage, "U");
-        Describe(TrialIndicator.DeltaUSteady, "δU уст.");
-        Describe(TrialIndicator.FastBlock, "I огр, % I ном");
-        string[] start = set.Rows.Where(row => row.Indicator == TrialIndicator.Start)
-            .Select(row => $"{(row.Indicator == TrialIndicator.Undervoltage ? "ниже" : "до")} {TrialText.Number(row.Level!.Value, 3)} В — {row.Describe()}")
+        Describe(TrialIndicator.TransientVoltage, "δU");
+        Describe(TrialIndicator.VoltageRecovery, "tU");
+        Describe(TrialIndicator.TransientFrequency, "δf");
+        Describe(TrialIndicator.FrequencyRecovery, "tf");
+        Describe(TrialIndicator.SteadyVoltage, "U уст.");
+        Describe(TrialIndicator.SteadyFrequency, "f уст.");
+        Describe(TrialIndicator.DcVoltage, "U");
+        Describe(TrialIndicator.DcSetpointDeviation, "δU уст.");
+        Describe(TrialIndicator.CurrentLimit, "I огр, % I ном");
+        string[] start = set.Rows.Where(row => TrialIndicators.HasLevel(row.Indicator))
+            .Select(row => $"{(row.Indicator == TrialIndicator.StartDip ? "ниже" : "до")} {TrialText.Number(row.Level!.Value, 3)} В — {row.Describe()}")
             .ToArray();
         if (start.Length != 0)
             parts.Add("запуск двигателя: " + string.Join(", ", start));
-        foreach (var row in set.Rows.Where(row => row.Indicator == TrialIndicator.Capacity))
+        foreach (var row in set.Rows.Where(row => row.Indicator == TrialIndicator.BatteryCapacity))
             parts.Add("ёмкость " + row.Describe() + " номинальной");
-        if (set.Rows.Any(row => row.Indicator == TrialIndicator.EndVoltageAtAutonomy))
+        if (set.Rows.Any(row => row.Indicator == TrialIndicator.AutonomyHeld))
             parts.Add("автономия — напряжение не ниже конечного");
         if (parts.Count == 0)
             return string.Empty;
@@ -1390,13 +1388,13 @@ public sealed partial class TrialLaunchViewModel : ObservableObject
         void Describe(TrialIndicator indicator, string symbol)
         {
             // Rows of the message kind carry no limit and are left out.
-            var rows = set.Rows.Where(row => row.Indicator == indicator && row.Limit != NormLimit.Message).ToArray();
+            var rows = set.Rows.Where(row => row.Indicator == indicator && row.Limit != NormLimit.Required).ToArray();
             if (rows.Length == 0)
                 return;
             string unit = TrialIndicators.Unit(indicator);
             // The unit follows the number unless the symbol already contains a % sign.
             string separator = unit.Length > 0 && !symbol.Contains('%') ? " " + unit : string.Empty;
-            if (rows.All(row => row.Limit == NormLimit.Window))
+            if (rows.All(row => row.Limit == NormLimit.Range))
             {
                 // Window rows are shown as distinct low…high ranges. A row without an upper bound
                 // shows its value on both sides.
@@ -1406,7 +1404,7 @@ public sealed partial class TrialLaunchViewModel : ObservableObject
             var magnitudes = rows.Select(row => Math.Abs(row.Value)).Distinct().Order().ToArray();
             // The ± sign is shown only when every row is sided. For example, sided rows of −10 and
             // 10 give "δU ±10". Magnitudes of 10 and 15 give "10…15".
-            string sign = rows.All(row => row.Limit == NormLimit.Sided) ? "±" : string.Empty;
+            string sign = rows.All(row => row.Limit == NormLimit.Within) ? "±" : string.Empty;
             string number = magnitudes.Length == 1 ? TrialText.Number(magnitudes[0], 3) : TrialText.Number(magnitudes[0], 3) + "…" + TrialText.Number(magnitudes[^1], 3);
             parts.Add($"{symbol} {sign}{number}{separator}");
         }
@@ -1453,7 +1451,7 @@ public sealed partial class TrialLaunchViewModel : ObservableObject
     {
         // Every mode except discharge at constant power is shown as a current. The power mode also
         // shows the power per cell.
-        string mode = passport.DischargeMode != DischargeMode.Power
+        string mode = passport.DischargeMode != DischargeMode.ConstantPower
             ? TrialText.Number(BatteryLoad.ModeCurrentA(passport), 2) + " А (" + TrialText.Number(passport.DischargeHours, 2) + " ч)"
             : $"{TrialText.Number(BatteryLoad.ModePowerKw(passport), 2)} кВт ({TrialText.Number(passport.PowerPerCellW ?? 0, 3)} Вт на элемент, {TrialText.Number(passport.DischargeHours, 2)} ч по таблице)";
         return $"{passport.CellCount} × {TrialText.Number(passport.CellVoltageV, 2)} В = {TrialText.Number(passport.RatedVoltageV, 2)} В, {TrialText.CapacityCaption(passport.DischargeHours)} {TrialText.Number(passport.RatedCapacityAh, 1)} А·ч, "
@@ -1463,7 +1461,7 @@ public sealed partial class TrialLaunchViewModel : ObservableObject
     internal static string DriveText(ProgramDrives drives) => drives switch
     {
         ProgramDrives.Reciprocating => "поршневые",
-        ProgramDrives.Gtu => "ГТУ",
+        ProgramDrives.Turbine => "ГТУ",
         _ => "любые",
     };
 

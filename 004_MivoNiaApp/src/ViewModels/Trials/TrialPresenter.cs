@@ -96,7 +96,7 @@ public static class TrialPresenter
 
     public static EnvelopeView Envelope(NormEnvelope envelope, IEnumerable<TrialSample> samples, double startS, IndicatorResult? result, string caption, bool direct = false)
     {
-        var scale = EnvelopeScale.For(envelope);
+        var scale = EnvelopeScale.For(envelope, []);
         // Samples are kept from the step start, with 1e-6 s of slack so one stamped at the start
         // despite rounding is not lost, up to the scale's end. Times are re-based to the step
         // start, and samples whose worst value is not finite are dropped.
@@ -106,15 +106,15 @@ public static class TrialPresenter
         var quantity = envelope.Quantity != EnvelopeQuantity.Voltage ? "f, Гц"
             : direct ? "U, В" : "U фазное, В";
         var title = $"{quantity} · {(string.IsNullOrWhiteSpace(envelope.Reference) ? "огибающая" : envelope.Reference)} · {caption}";
-        // Pass and Fail get the annex wording. With no result, the text tells an empty record
+        // Conforms and NotConforms get the annex wording. With no result, the text tells an empty record
         // apart from a step still running.
         var (verdict, tone) = result switch
         {
-            { Verdict: TrialVerdict.Pass } => ("Приложение А: в пределах огибающей. " + result.Note, Tone.Good),
-            { Verdict: TrialVerdict.Fail } => ("Приложение А: " + (result.Note ?? "выход за огибающую."), Tone.Bad),
+            { Verdict: TrialVerdict.Conforms } => ("Приложение А: в пределах огибающей. " + result.Note, Tone.Success),
+            { Verdict: TrialVerdict.NotConforms } => ("Приложение А: " + (result.Note ?? "выход за огибающую."), Tone.Danger),
             not null => (TrialText.Verdict(result.Verdict) + (string.IsNullOrWhiteSpace(result.Note) ? "." : ": " + result.Note), TrialLooks.ToneOf(result.Verdict)),
-            _ when visible.Count == 0 => ("Переход ещё не записан.", Tone.Official),
-            _ => ("Итог по приложению А — когда шаг закончится.", Tone.Official),
+            _ when visible.Count == 0 => ("Переход ещё не записан.", Tone.Info),
+            _ => ("Итог по приложению А — когда шаг закончится.", Tone.Info),
         };
         // Trim drops the trailing space left when a passing result has no note.
         return new EnvelopeView(title, envelope, visible, verdict.Trim(), tone);

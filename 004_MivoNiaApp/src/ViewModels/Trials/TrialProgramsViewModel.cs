@@ -68,7 +68,7 @@ public sealed partial class TrialProgramsViewModel : ObservableObject
         {
             Id = document.NewId("my"),
             Name = "Новая программа",
-            Steps = [new TrialStep { Caption = "Холостой ход", Level = 0, Hold = HoldMode.Time, Checks = StepChecks.Resources }],
+            Steps = [new TrialStep { Caption = "Холостой ход", Level = 0, Hold = HoldMode.Time, Checks = StepChecks.Steady }],
         };
         Save(document, program, "Программа создана — задайте шаги и сохраните.");
     }
@@ -96,7 +96,7 @@ public sealed partial class TrialProgramsViewModel : ObservableObject
             return;
         }
         if (!await hub.Dialogs.ConfirmAsync(
-                "Удалить программу", $"Удалить свою программу «{item.Title}»? Прошлые испытания по ней не изменятся.", "Удалить", destructive: true))
+                "Удалить программу", $"Удалить свою программу «{item.Title}»? Прошлые испытания по ней не изменятся.", "Удалить", danger: true))
         {
             return;
         }
@@ -128,7 +128,7 @@ public sealed partial class TrialProgramsViewModel : ObservableObject
         if (smotrProblems.Count > 0)
         {
             // Only the first 8 problems are shown.
-            Message.Show(string.Join(Environment.NewLine, smotrProblems.Take(8)), Tone.Bad, 20);
+            Message.Show(string.Join(Environment.NewLine, smotrProblems.Take(8)), Tone.Danger, 20);
             return;
         }
         Save(service.Programs, program, "Программа сохранена.");
@@ -158,7 +158,7 @@ public sealed partial class TrialProgramsViewModel : ObservableObject
         }
         catch (InvalidOperationException ex)
         {
-            Message.Show(ex.Message, Tone.Bad, 20);
+            Message.Show(ex.Message, Tone.Danger, 20);
             return;
         }
         // Reselecting the saved Id rebuilds the editor from the document.

@@ -138,7 +138,7 @@ public sealed partial class TrialProgressViewModel : TrialViewBase
       Aerodrome = run.Description.Passport.IsAerodrome;
       Direct = run.Description.Passport.IsDirectCurrent;
       Battery = run.Description.Passport.IsBattery;
-      BatteryPower = Battery && run.Description.Passport.DischargeMode == DischargeMode.Power;
+      BatteryPower = Battery && run.Description.Passport.DischargeMode == DischargeMode.ConstantPower;
       // For a non-battery run this is 0, which keeps the end-voltage margin hidden.
       BatteryEndVoltage = Battery ? run.Description.Passport.EndVoltageV : 0;
       started = run.Started.LocalDateTime;
@@ -153,10 +153,11 @@ public sealed partial class TrialProgressViewModel : TrialViewBase
       Title = run.Description.Program.Name;
       Subtitle = DescribeUnit(run.Description);
       NormsText = "Нормы: " + run.Description.Norms.Name;
-      // Условия в конце нужны шагам с дрейфом, окном наблюдения или уровнем на элемент
+      // Условия в конце нужны пересчёту мощности: шагам с поправкой мощности или уровнем с
+      // поправкой на условия (тот же признак, что у TrialRun)
       NeedsEndConditions = run.Description.Program.Steps.Any(step =>
-         step.Checks.HasFlag(StepChecks.Drift) || step.Checks.HasFlag(StepChecks.Watch)
-         || step.LevelUnit == LevelUnit.PerCell);
+         step.Checks.HasFlag(StepChecks.PowerCorrection)
+         || step.LevelUnit == LevelUnit.RatedCorrected);
       Refresh();
    }
 
@@ -171,7 +172,7 @@ public sealed partial class TrialProgressViewModel : TrialViewBase
    public bool ShowEndConditions => NeedsEndConditions && IsRunning;
 
    /// <summary>Замеры температуры батареи вводятся вручную во время разряда.</summary>
-   public bool ShowTemperatureReadings => Battery && IsRunning && Run.Description.Passport.CorrectionMethod == BatteryCorrection.ToCelsius25;
+   public bool ShowTemperatureReadings => Battery && IsRunning && Run.Description.Passport.CorrectionMethod == BatteryCorrection.Rd34;
 
    /// <summary>
    /// These properties are computed from IsRunning and are not generated, so each one has to be
@@ -199,13 +200,13 @@ public sealed partial class TrialProgressViewModel : TrialViewBase
    {
       if (!Fmt.TryParseNumber(TemperatureReading, out var value) || !double.IsFinite(value) || Math.Abs(value) > 70)
       {
-         Message.Show("Температура батареи — число от −70 до 70 °C.", Tone.Warn);
+         Message.Show("Температура батареи — число от −70 до 70 °C.", Tone.Warning);
          return;
       }
       Run.AddBatteryTemperature(value);
       TemperatureReading = string.Empty;
       TemperatureReadingsText = ReadingsText();
-      Message.Show($"Замер {TrialText.Number(value, 1)} °C записан.", Tone.Ok);
+      Message.Show($"Замер {TrialText.Number(value, 1)} °C записан.", Tone.Success);
    }
 
    /// <summary>Сами замеры — то, что попадёт в протокол. Пустую строку с описанием того, чего
@@ -245,12 +246,12 @@ public sealed partial class TrialProgressViewModel : TrialViewBase
       // upper bound.
       if (!int.TryParse(CellEndNumber.Trim(), out var cell) || cell < 1 || (count > 0 && cell > count))
       {
-         Message.Show($"Номер элемента — от 1 до {Math.Max(1, count)}.", Tone.Warn);
+         Message.Show($"Номер элемента — от 1 до {Math.Max(1, count)}.", Tone.Warning);
          return;
       }
       if (!Fmt.TryParseNumber(CellEndVoltage, out var voltage) || !double.IsFinite(voltage) || voltage <= 0 || voltage > 5)
       {
-         Message.Show("Напряжение элемента — число больше 0, В.", Tone.Warn);
+         Message.Show("Напряжение элемента — число больше 0, В.", Tone.Warning);
          return;
       }
       var limit = Run.BatteryCellLimit;
@@ -260,24 +261,24 @@ public sealed partial class TrialProgressViewModel : TrialViewBase
          $"Закончить разряд: элемент № {cell} — {TextFormat.Fixed(voltage, 2)} В{(limit is null ? string.Empty : $", предел — {limit.Text}")}. "
          + (premature ? "Напряжение ещё выше предела. " : string.Empty)
          + "Нагрузка снимется, ёмкость — до этого момента; в протоколе и акте — «разряд окончен по элементу».",
-         "Закончить разряд", warning: premature))
+         "Закончить разряд", danger: premature))
          return;
       // The input fields are cleared only when the run accepted the end. Otherwise the entered
       // values stay for another try.
       if (Run.EndDischargeByCell(cell, voltage))
       {
          CellEndNumber = CellEndVoltage = string.Empty;
-         Message.Show($"Разряд заканчивается по элементу № {cell}.", Tone.Ok);
+         Message.Show($"Разряд заканчивается по элементу № {cell}.", Tone.Success);
       }
       else
-         Message.Show("Сейчас разряд не идёт.", Tone.Warn);
+         Message.Show("Сейчас разряд не идёт.", Tone.Warning);
    }
 
    public IReadOnlyList<CellVoltageItem> CellVoltagesAfterPreview =>
       TrialLaunchViewModel.CellVoltageItems(CellVoltagesAfter, Run.Description.Passport.EndCellVoltageV);
 
    public bool HasCellVoltagesAfterPreview => CellVoltagesAfterPreview.Count > 0;
-   public bool ShowDensity => Battery && Run.Description.Passport.BatteryKind == BatteryKind.Stationary;
+   public bool ShowDensity => Battery && Run.Description.Passport.BatteryKind == BatteryKind.LeadAcidVented;
    public IReadOnlyList<CellVoltageItem> DensityAfterPreview => TrialLaunchViewModel.CellVoltageItems(DensityAfter);
    public bool HasDensityAfterPreview => DensityAfterPreview.Count > 0;
    public string DensityAfterInfo => string.IsNullOrWhiteSpace(DensityAfter)
@@ -309,7 +310,7 @@ public sealed partial class TrialProgressViewModel : TrialViewBase
       {
          if (!Fmt.TryParseNumber(BatteryEndTemperature, out var value) || !double.IsFinite(value) || Math.Abs(value) > 70)
          {
-            Message.Show("Температура батареи — число от −70 до 70 °C.", Tone.Warn);
+            Message.Show("Температура батареи — число от −70 до 70 °C.", Tone.Warning);
             return;
          }
          temperature = value;
@@ -318,21 +319,21 @@ public sealed partial class TrialProgressViewModel : TrialViewBase
       if (!string.IsNullOrWhiteSpace(CellVoltagesAfter))
       {
          try { voltages = CellVoltages.Parse(CellVoltagesAfter); }
-         catch (FormatException exception) { Message.Show($"Напряжения элементов: {exception.Message}", Tone.Warn); return; }
+         catch (FormatException exception) { Message.Show($"Напряжения элементов: {exception.Message}", Tone.Warning); return; }
       }
       IReadOnlyList<double?>? densities = null;
       // Density is read only for stationary batteries. Text typed for other kinds is ignored.
       if (ShowDensity && !string.IsNullOrWhiteSpace(DensityAfter))
       {
          try { densities = CellVoltages.Parse(DensityAfter); }
-         catch (FormatException exception) { Message.Show($"Плотность электролита: {exception.Message}", Tone.Warn); return; }
+         catch (FormatException exception) { Message.Show($"Плотность электролита: {exception.Message}", Tone.Warning); return; }
       }
       // Any parse failure returns before this line, so the run never receives a partial set.
       // Finishing comes after the data are stored.
       Run.SetBatteryEnd(temperature, voltages, densities);
       if (finish)
          Run.FinishBatteryEnd();
-      Message.Show(finish ? "Данные в конце разряда приняты — испытание завершается." : "Данные в конце разряда приняты — войдут в итог при завершении испытания.", Tone.Ok);
+      Message.Show(finish ? "Данные в конце разряда приняты — испытание завершается." : "Данные в конце разряда приняты — войдут в итог при завершении испытания.", Tone.Success);
    }
 
    public override bool ResultsFirst => !IsRunning;
@@ -375,11 +376,11 @@ public sealed partial class TrialProgressViewModel : TrialViewBase
             return;
          var what = act ? "Акт" : "Протокол";
          Message.Show(saved.Warning is null ? $"{what} сохранён: {saved.Path}" : $"{what} сохранён: {saved.Path}. {saved.Warning}",
-            saved.Warning is null ? Tone.Ok : Tone.Warn, 15);
+            saved.Warning is null ? Tone.Success : Tone.Warning, 15);
       }
       catch (Exception exception) when (exception is IOException or UnauthorizedAccessException or InvalidDataException or InvalidOperationException)
       {
-         Message.Show($"{(act ? "Акт" : "Протокол")} не сохранён: {exception.Message}", Tone.Bad, 15);
+         Message.Show($"{(act ? "Акт" : "Протокол")} не сохранён: {exception.Message}", Tone.Danger, 15);
       }
    }
 
@@ -388,7 +389,7 @@ public sealed partial class TrialProgressViewModel : TrialViewBase
    {
       if (!Fmt.TryParseNumber(EndTemperature, out var temperature) || !Fmt.TryParseNumber(EndPressure, out var pressure) || !Fmt.TryParseNumber(EndHumidity, out var humidity))
       {
-         Message.Show("Введите температуру, °C, давление, кПа, и влажность, %.", Tone.Warn);
+         Message.Show("Введите температуру, °C, давление, кПа, и влажность, %.", Tone.Warning);
          return;
       }
       // Охлаждающая жидкость — необязательная отметка под теми же значениями: пустая строка не
@@ -402,12 +403,12 @@ public sealed partial class TrialProgressViewModel : TrialViewBase
       };
       if (!conditions.IsValid)
       {
-         Message.Show("Условия вне допустимых пределов: температура −60…70 °C, давление 40…120 кПа, влажность 0…100 %.", Tone.Warn);
+         Message.Show("Условия вне допустимых пределов: температура −60…70 °C, давление 40…120 кПа, влажность 0…100 %.", Tone.Warning);
          return;
       }
       Run.SetEndConditions(conditions);
       EndConditionsSaved = true;
-      Message.Show("Условия в конце прогона приняты — войдут в пересчёт мощности.", Tone.Ok);
+      Message.Show("Условия в конце прогона приняты — войдут в пересчёт мощности.", Tone.Success);
    }
 
    /// <summary>Такт экрана: сообщения и линия уставки — каждый такт, видимый экран обновляется
@@ -478,7 +479,7 @@ public sealed partial class TrialProgressViewModel : TrialViewBase
       if (outcome is not null)
          (OutcomeText, OutcomeTone) = TrialLooks.Outcome(outcome, Run.Description.Passport.Kind);
       else
-         (OutcomeText, OutcomeTone) = (string.Empty, Tone.Muted);
+         (OutcomeText, OutcomeTone) = (string.Empty, Tone.Neutral);
       RefreshNow(running);
       RefreshChart();
    }
@@ -499,14 +500,14 @@ public sealed partial class TrialProgressViewModel : TrialViewBase
 
    /// <summary>
    /// number is one-based, so skipping it leaves only the steps after the current one. Only timed
-   /// and until-drift holds count, using their planned length.
+   /// holds (from the level or after settling) count, using their planned length.
    /// </summary>
    private string Remaining(int number)
    {
       if (Battery)
          return BatteryRemaining();
       var rest = Run.Plan.Skip(number).ToArray();
-      var holds = rest.Where(step => step.Step.Hold is HoldMode.Time or HoldMode.UntilDrift).Sum(step => step.Step.HoldS);
+      var holds = rest.Where(step => step.Step.Hold is HoldMode.Time or HoldMode.TimeAfterSettled).Sum(step => step.Step.HoldS);
 
       // Идущей выдержке — её остаток
       var held = Run.HoldProgress;

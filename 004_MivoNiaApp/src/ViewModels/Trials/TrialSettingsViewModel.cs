@@ -107,11 +107,11 @@ public sealed partial class TrialSettingsViewModel : ObservableObject
 					: new TrialPerson { Name = TesterName.Trim(), Position = UnitInfoEditor.Trim(TesterPosition) },
 				ProtocolMethodology = ProtocolMethodology,
 			});
-			Message.Show("Настройки испытаний сохранены.", Tone.Ok, 10);
+			Message.Show("Настройки испытаний сохранены.", Tone.Success, 10);
 		}
 		catch (Exception ex) when (ex is IOException or UnauthorizedAccessException)
 		{
-			Message.Show("Не сохранено: " + ex.Message, Tone.Error, 10);
+			Message.Show("Не сохранено: " + ex.Message, Tone.Danger, 10);
 		}
 	}
 

@@ -27,7 +27,7 @@ public abstract partial class TrialViewBase : ObservableObject
     private string outcomeText = string.Empty;
 
     [ObservableProperty]
-    private Tone outcomeTone = Tone.Muted;
+    private Tone outcomeTone = Tone.Neutral;
 
     [ObservableProperty]
     private string chartCaption = string.Empty;
@@ -39,7 +39,7 @@ public abstract partial class TrialViewBase : ObservableObject
     private string nowPowerDeviation = string.Empty;
 
     [ObservableProperty]
-    private Tone nowPowerTone = Tone.Muted;
+    private Tone nowPowerTone = Tone.Neutral;
 
     [ObservableProperty]
     [NotifyPropertyChangedFor(nameof(HasEnvelopes))]
@@ -144,14 +144,14 @@ public abstract partial class TrialViewBase : ObservableObject
     public string NowTargetLabel => Direct && !BatteryPower ? "ЗАДАНО I" : "ЗАДАНО P";
     public string NowPowerLabel => Direct ? "P МОЩНОСТЬ" : "P АКТИВНАЯ МОЩНОСТЬ";
 
-    protected void ShowLoadDeviation(double measured, double target, string what)
+    protected void ShowLoadDeviation(double measured, double target, string what = "")
     {
         // The negated comparison also rejects a NaN target, so a zero, negative or NaN setpoint
         // blanks the deviation instead of dividing by it.
         if (!double.IsFinite(measured) || !(target > 0))
         {
             NowPowerDeviation = string.Empty;
-            NowPowerTone = Tone.Muted;
+            NowPowerTone = Tone.Neutral;
             return;
         }
 
@@ -159,7 +159,7 @@ public abstract partial class TrialViewBase : ObservableObject
         // caution check is strictly greater than 5; 53 kW gives +6.0 % and turns cautionary.
         var percent = ((measured / target) - 1) * 100;
         NowPowerDeviation = TrialText.Signed(percent, 1) + " % от задания" + what;
-        NowPowerTone = Math.Abs(percent) > LoadSignalPercent ? Tone.Caution : Tone.Muted;
+        NowPowerTone = Math.Abs(percent) > LoadSignalPercent ? Tone.Warning : Tone.Neutral;
     }
     public string NowTargetUnit => Direct && !BatteryPower ? " А" : " кВт";
 
@@ -226,12 +226,12 @@ public abstract partial class TrialViewBase : ObservableObject
     }
 
     /// <summary>
-    /// The battery method always has envelopes. The history method has them only when the norms
-    /// define a voltage envelope.
+    /// The ГОСТ Р 54073 method always has envelopes. The direct-current method has them only when
+    /// the norms define a voltage envelope.
     /// </summary>
     protected static bool HasEnvelopeMethod(NormSet norms) =>
-        norms.Method == TransientMethod.Battery ||
-        (norms.Method == TransientMethod.History && norms.Envelope(EnvelopeQuantity.Voltage) is not null);
+        norms.Method == TransientMethod.Gost54073 ||
+        (norms.Method == TransientMethod.DirectCurrent && norms.Envelope(EnvelopeQuantity.Voltage) is not null);
 
     protected void ClearEnvelopes()
     {
@@ -249,8 +249,8 @@ public abstract partial class TrialViewBase : ObservableObject
         // Indicators of each kind are paired with transients by position: the n-th voltage and
         // frequency indicators belong to the n-th transient. A missing one yields null.
         return (result.Transients[index],
-            result.Indicators.Where(item => item.Indicator == TrialIndicator.TransientDeviationUPercent).ElementAtOrDefault(index),
-            result.Indicators.Where(item => item.Indicator == TrialIndicator.TransientDeviationFrequencyPercent).ElementAtOrDefault(index));
+            result.Indicators.Where(item => item.Indicator == TrialIndicator.TransientVoltage).ElementAtOrDefault(index),
+            result.Indicators.Where(item => item.Indicator == TrialIndicator.TransientFrequency).ElementAtOrDefault(index));
     }
 
     public virtual bool ResultsFirst => false;

@@ -1,11 +1,8 @@
 using MivoNia.Core;
-using MivoNia.Presentation.Bridge;
 using MivoNia.Runtime.Journal;
 using MivoNia.Presentation.States;
 using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;
-using MivoNia.Presentation.Pages.Trials.Dialogs;
-using MivoNia.Runtime.Library;
 using MivoNia.Runtime.Trials;
 
 namespace MivoNia.App.ViewModels.Trials;

@@ -47,7 +47,7 @@ public sealed partial class ApparatusSettingsViewModel : TileSettingsViewModel
     public bool ShowItems => Items.Count > 1;
 
     /// <summary>Выбор вида показа есть только у контакторов.</summary>
-    public bool ShowView => tile.Owner.Context.ViewOf(SelectedApparatus?.Key) is ApparatusView.Contactor;
+    public bool ShowView => tile.Owner.Context.ViewOf(SelectedApparatus?.Key) is ApparatusView.Kso;
 
     public bool IsMnemonic
     {

@@ -61,7 +61,7 @@ public sealed partial class ApparatusTileViewModel : TileViewModel
         // case.
         Title = controller is null
             ? "Аппарат"
-            : controller.Apparatus.View == ApparatusView.Switch && string.Equals(controller.Apparatus.Kind, ApparatusViews.DefaultKind(ApparatusView.Switch), StringComparison.OrdinalIgnoreCase)
+            : controller.Apparatus.View == ApparatusView.Breaker && string.Equals(controller.Apparatus.Kind, ApparatusViews.DefaultKind(ApparatusView.Breaker), StringComparison.OrdinalIgnoreCase)
                 ? "Автомат " + controller.Apparatus.Name
                 : controller.Apparatus.Name;
 

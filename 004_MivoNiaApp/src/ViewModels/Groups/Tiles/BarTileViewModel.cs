@@ -84,9 +84,9 @@ public sealed partial class BarTileViewModel : TileViewModel
 
         // Q is rounded to two decimals before classification, so a reading like 0.004 is
         // classified as 0.
-        LoadKind? measuredCharacter = power is null
+        LoadKind? measuredCharacter = power?.Q is not { } measuredQ
             ? null
-            : LoadKinds.OfReactive(Math.Round(power.Q, 2));
+            : LoadKinds.OfReactive(Math.Round(measuredQ, 2));
 
         switch (Quantity)
         {
@@ -99,7 +99,7 @@ public sealed partial class BarTileViewModel : TileViewModel
                     ?? (group.Has(LoadKind.Capacitive) ? LoadKind.Capacitive : LoadKind.Inductive);
                 // The bar shows the magnitude only. The direction is carried by the unit mark and
                 // the fill.
-                Value = power is null ? double.NaN : Math.Abs(power.Q);
+                Value = power?.Q is { } reactive ? Math.Abs(reactive) : double.NaN;
                 // The installed reactive power is converted from var to kvar and made positive
                 // like the measured value, e.g. -50000 var becomes 50.
                 Setpoint = Math.Abs(state.InstalledVar) / 1000.0;

@@ -121,7 +121,7 @@ public sealed partial class MeasuresTileViewModel : TileViewModel
             // The direct-current branch returns early, so F, Pf and PfMark are not updated here.
             U.Show(values[Codes.Quantity.Udc] / divisor, Owner.Group.Measurement.NominalVoltage / divisor);
             ILabel = "Ток I, " + i;
-            I.Show(values[Codes.Quantity.Ilinear] / divisor);
+            I.Show(values[Codes.Quantity.Idc] / divisor);
             return;
         }
 
@@ -133,8 +133,8 @@ public sealed partial class MeasuresTileViewModel : TileViewModel
         ILabel = "Ток I (средний), " + i;
         I.Show(Average(values[Codes.Quantity.Ia], values[Codes.Quantity.Ib], values[Codes.Quantity.Ic]) / divisor);
         // Frequency and power factor are not divided, so the kilo setting does not affect them.
-        F.Show(values.F, digits: 2);
-        Pf.Show(values.PF, digits: 3);
+        F.Show(values.F, decimals: 2);
+        Pf.Show(values.PF, decimals: 3);
         PfMark = Fmt.PowerFactorKind(values.PF, values.P, values.Q) is { } kind
             ? LoadKinds.ToMark(kind)
             : string.Empty;

@@ -74,7 +74,7 @@ public sealed class StepsTileViewModel : TileViewModel
             InputControl member = row.Input;
 
             Runtime.Devices.DeviceRuntimeState state = member.Device.State;
-            // When the data is not usable, every square falls back to NotImplemented.
+            // When the data is not usable, every square falls back to NoData.
             InputData? data = state.CanUseData
                 ? state.Data?.Inputs[member.Input.Index]
                 : null;
@@ -83,7 +83,7 @@ public sealed class StepsTileViewModel : TileViewModel
             {
                 // For example, a row with FirstStep 8 maps square 2 to step 10.
                 int step = row.FirstStep + index;
-                var state1 = data is null ? StepState.NotImplemented : data.Steps[step].State;
+                var state1 = data is null ? StepState.NoData : data.Steps[step].State;
                 StepSquareViewModel square = row.Squares[index];
                 square.State = StepLooks.Square(state1);
                 square.ToolTip = StepLooks.SquareToolTip(member.Input, step, state1);

@@ -165,7 +165,6 @@ public sealed partial class TileDashboardViewModel : ObservableObject
         TileKind.Measures => new MeasuresTileViewModel(this, layout),
         TileKind.Apparatus => new ApparatusTileViewModel(this, layout),
         TileKind.Record => new RecordTileViewModel(this, layout),
-        TileKind.Parameter => new ParameterTileViewModel(this, layout),
         _ => throw new InvalidOperationException($"род {layout.Kind}")
     } : throw new InvalidOperationException($"род {layout.Kind}");
 
@@ -306,7 +305,7 @@ public sealed partial class TileDashboardViewModel : ObservableObject
         var placement = Enumerable.Range(minWidth, Math.Max(0, width - minWidth + 1))
             .SelectMany(w => Enumerable.Range(minHeight, Math.Max(0, height - minHeight + 1)), (w, h) => new { w, h })
             .OrderByDescending(a => a.w * a.h).ThenByDescending(a => a.h)
-            .Select(a => { var value = tile.Placement; value.Width = a.w; value.Height = a.h; return value; })
+            .Select(a => tile.Placement with { Width = a.w, Height = a.h })
             .FirstOrDefault(placement => CanPlace(tile, placement));
         // A zero width means no candidate size fitted at the tile's current position.
         if (placement.Width > 0) { tile.Placement = placement; return; }

@@ -51,10 +51,10 @@ public abstract partial class TileViewModel : ObservableObject
     }
 
     /// <summary>Наименьшая ширина плитки в клетках.</summary>
-    public int MinColumns => TileRules.MinimumSize(Kind, Owner.Context, Variant).Columns;
+    public int MinColumns => TileRules.MinimumSize(Kind, Owner.Context, Variant).Width;
 
     /// <summary>Наименьшая высота плитки в клетках.</summary>
-    public int MinRows => TileRules.MinimumSize(Kind, Owner.Context, Variant).Rows;
+    public int MinRows => TileRules.MinimumSize(Kind, Owner.Context, Variant).Height;
 
     /// <summary>Вариант плитки, от которого зависит её наименьший размер.</summary>
     protected virtual string? Variant => null;

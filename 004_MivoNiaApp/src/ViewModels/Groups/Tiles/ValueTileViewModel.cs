@@ -197,7 +197,7 @@ public sealed partial class ValueTileViewModel : TileViewModel
         IsText = false;
         // Without explicit decimals, real types and fractional scales get free precision, while
         // integer scales get none, e.g. scale 0.1 gives null and scale 10 gives 0.
-        var decimals = parameter.Decimals ?? (parameter.Type == ParameterType.Real || parameter.Scale != Math.Round(parameter.Scale) ? null : 0);
+        var decimals = parameter.Decimals ?? (parameter.Type == ParameterType.F32 || parameter.Scale != Math.Round(parameter.Scale) ? null : 0);
         // Parameter values and their norm are used as read, without the thousands divider.
         Number.Show(raw, Norm, decimals, false);
         // The unit is hidden while no value has been read.
@@ -216,10 +216,10 @@ public sealed partial class ValueTileViewModel : TileViewModel
             case "u":
                 // Line voltages are preferred. Phase-to-neutral voltages are used only when no
                 // finite line voltage exists.
-                return (Average(values[QuantityCode.Ul1], values[QuantityCode.Ul2], values[QuantityCode.Ul3])
-                    ?? Average(values[QuantityCode.Un1], values[QuantityCode.Un2], values[QuantityCode.Un3]), null, null);
+                return (Average(values[QuantityCode.Uab], values[QuantityCode.Ubc], values[QuantityCode.Uca])
+                    ?? Average(values[QuantityCode.Ua], values[QuantityCode.Ub], values[QuantityCode.Uc]), null, null);
             case "i":
-                return (Average(values[QuantityCode.I1], values[QuantityCode.I2], values[QuantityCode.I3]), null, null);
+                return (Average(values[QuantityCode.Ia], values[QuantityCode.Ib], values[QuantityCode.Ic]), null, null);
             case "q" when values.Q is { } reactive:
                 // The tile shows the magnitude of reactive power. Its sign appears only as the
                 // load mark added to the unit.
@@ -232,7 +232,7 @@ public sealed partial class ValueTileViewModel : TileViewModel
 
         var typed = default(QuantityCode);
         // An unrecognised quantity code is shown as active power.
-        if (!StateTexts.TryParseQuantity(Quantity, ref typed))
+        if (!StateTexts.TryParseQuantity(Quantity, out typed))
             typed = QuantityCode.P;
         return typed switch
         {

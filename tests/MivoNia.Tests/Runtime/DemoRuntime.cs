@@ -1,0 +1,62 @@
+using MivoNia.Core.Signing;
+using MivoNia.Core.Site;
+using MivoNia.Runtime;
+using MivoNia.Runtime.Devices;
+using MivoNia.Simulation;
+using MivoNia.Tests.Site;
+
+namespace MivoNia.Tests.Runtime;
+
+/// <summary>
+/// The runtime as the demo App joins it: the demo site's model and site, and the simulators'
+/// in-memory network as the connector.
+/// </summary>
+internal sealed class DemoRuntime : IAsyncDisposable
+{
+    private DemoRuntime(SiteLoadResult loaded, DemoSite site, MivoNiaRuntime runtime)
+    {
+        Loaded = loaded;
+        Site = site;
+        Runtime = runtime;
+    }
+
+    public SiteLoadResult Loaded { get; }
+    public DemoSite Site { get; }
+    public MivoNiaRuntime Runtime { get; }
+    public PlcSimulator Plc => Site.Simulators[0];
+    public IDeviceLink Device => Runtime.Devices[0];
+
+    public static SiteLoadResult Load() => SiteLoader.Load(
+        Path.Combine(SiteLoaderTests.DemoRoot, "Settings", "site.json"), Path.Combine(SiteLoaderTests.DemoRoot, "Profiles"),
+        TrustedSigningKeys.Production, allowUnsigned: true);
+
+    /// <summary>Starts the simulator and the runtime and waits for the module's first usable data.</summary>
+    public static async Task<DemoRuntime> StartAsync(Func<RuntimeOptions, RuntimeOptions>? adjust = null)
+    {
+        var loaded = Load();
+        var site = DemoSite.Start(loaded.Model, loaded.Site, DemoSettings.Read(Path.Combine(SiteLoaderTests.DemoRoot, "Settings")));
+        var options = new RuntimeOptions { Site = loaded.Site, Connector = site.Network };
+        var runtime = new MivoNiaRuntime(loaded.Model, adjust?.Invoke(options) ?? options);
+        var demo = new DemoRuntime(loaded, site, runtime);
+        runtime.Start();
+        await UntilAsync(() => demo.Device.State.CanUseData, "first poll");
+        return demo;
+    }
+
+    /// <summary>Polls the condition until it holds; fails the test after 15 s.</summary>
+    public static async Task UntilAsync(Func<bool> condition, string what)
+    {
+        var deadline = DateTime.UtcNow + TimeSpan.FromSeconds(15);
+        while (!condition())
+        {
+            if (DateTime.UtcNow > deadline) Assert.Fail("Timed out waiting for " + what + ".");
+            await Task.Delay(50);
+        }
+    }
+
+    public async ValueTask DisposeAsync()
+    {
+        await Runtime.DisposeAsync();
+        await Site.DisposeAsync();
+    }
+}
