@@ -80,7 +80,7 @@ public sealed class DemoSite : IAsyncDisposable
     public IReadOnlyList<PlcSimulator> Simulators { get; }
 
     /// <summary>Starts a simulator for each device of the model on its site port.</summary>
-    public static DemoSite Start(SystemModel model, SiteDocument site, DemoSettings settings)
+    public static DemoSite Start(SystemModel model, SiteDocument site, DemoSettings settings, TimeProvider? clock = null)
     {
         // One in-memory network is shared by all simulators; each listens on its own port and unit
         // id.
@@ -109,7 +109,7 @@ public sealed class DemoSite : IAsyncDisposable
             // Devices with ports also listen on the module's shared port.
             if (device.Type.Ports != null && ports?.SharedPort is { } sharedPort)
                 plc.ListenShared(network, sharedPort, host);
-            plc.StartTimer(SimulationOptions.DefaultStepInterval);
+            plc.StartTimer(SimulationOptions.DefaultStepInterval, clock);
             simulators.Add(plc);
         }
 

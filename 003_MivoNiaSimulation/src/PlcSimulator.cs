@@ -407,26 +407,27 @@ public sealed class PlcSimulator : IAsyncDisposable
     }
 
     /// <summary>
-    /// Фоновый шаг симулятора по реальному времени — до остановки.
+    /// Фоновый шаг симулятора по реальному времени (или по часам <paramref name="clock"/>) — до остановки.
     /// </summary>
-    public void StartTimer(TimeSpan interval)
+    public void StartTimer(TimeSpan interval, TimeProvider? clock = null)
     {
+        clock ??= TimeProvider.System;
         // Calling this again while the timer runs does nothing.
         if (timer is not null) return;
         timer = new CancellationTokenSource();
         var token = timer.Token;
-        // Elapsed time is measured with a stopwatch, so late ticks give longer steps, clamped to 1
+        // Elapsed time is measured on the clock, so late ticks give longer steps, clamped to 1
         // s inside Step. Cancelling ends the loop through OperationCanceledException.
         timerTask = Task.Run(async () =>
         {
-            using var periodic = new PeriodicTimer(interval);
-            var watch = Stopwatch.StartNew();
-            var last = watch.Elapsed;
+            using var periodic = new PeriodicTimer(interval, clock);
+            var started = clock.GetTimestamp();
+            var last = TimeSpan.Zero;
             try
             {
                 while (await periodic.WaitForNextTickAsync(token).ConfigureAwait(false))
                 {
-                    var now = watch.Elapsed;
+                    var now = clock.GetElapsedTime(started);
                     Step(now - last);
                     last = now;
                 }

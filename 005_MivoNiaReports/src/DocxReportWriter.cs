@@ -248,11 +248,24 @@ public static partial class DocxReportWriter
                     }, TextRuns(heading.Text)));
                     break;
                 case ReportParagraph paragraph:
-                    body.Append(new Paragraph(TextRuns(
+                    var text = new Paragraph(TextRuns(
                         paragraph.Text,
                         paragraph.Tone != Tone.None ? ReportLook.ToneColor(paragraph.Tone) : paragraph.Small ? "5B6778" : null,
                         paragraph.Small ? 8 : null,
-                        paragraph.Bold)));
+                        paragraph.Bold));
+                    if (paragraph.Italic)
+                    {
+                        foreach (var run in text.Elements<Run>())
+                        {
+                            (run.RunProperties ??= new RunProperties()).Italic = new Italic();
+                        }
+                    }
+                    if (paragraph.Indent)
+                    {
+                        // 567 twips are 1 cm, the PDF writer's indent.
+                        text.PrependChild(new ParagraphProperties(new Indentation { Left = "567" }));
+                    }
+                    body.Append(text);
                     break;
                 case ReportFields fields:
                     AddFields(fields);
@@ -501,7 +514,7 @@ public static partial class DocxReportWriter
 
             // El encabezado se repite en cada página al partir una tabla larga
             // (TableHeader) y el filete del encabezado vive en las celdas.
-            var headerRow = new TableRow(new TableRowProperties(new TableHeader()));
+            var headerRow = block.RepeatHeader ? new TableRow(new TableRowProperties(new TableHeader())) : new TableRow();
             for (int column = 0; column < block.Columns.Count; column++)
             {
                 var cell = Cell(widths[column], new TableCellBorders { BottomBorder = Line<BottomBorder>(0.75, "9AA6B4") });

@@ -440,6 +440,12 @@ public static class PdfReportWriter
         {
             paragraph.Format.Font.Bold = true;
         }
+
+        paragraph.Format.Font.Italic = block.Italic;
+        if (block.Indent)
+        {
+            paragraph.Format.LeftIndent = Unit.FromCentimeter(1);
+        }
     }
 
     private static void AddFields(Section section, ReportFields block)
@@ -496,7 +502,7 @@ public static class PdfReportWriter
 
         Row header = table.AddRow();
         // A heading-format row is repeated at the top of each page the table runs onto.
-        header.HeadingFormat = true;
+        header.HeadingFormat = block.RepeatHeader;
         header.Borders.Bottom.Width = Unit.FromPoint(0.75);
         header.Borders.Bottom.Color = Rgb("9AA6B4");
         for (int c = 0; c < block.Columns.Count; c++)

@@ -3,7 +3,10 @@
  * разных форматов.
  */
 
+using System.Globalization;
 using MivoNia.Core;
+using MivoNia.Core.Trials;
+using MivoNia.Reports.Protocol;
 
 namespace MivoNia.Reports;
 
@@ -57,9 +60,9 @@ public abstract record ReportBlock;
 /// <summary>Заголовок раздела.</summary>
 public sealed record ReportHeading(string Text, int Level = 1) : ReportBlock;
 
-/// <summary>Абзац текста в цвете тона.</summary>
+/// <summary>Абзац текста в цвете тона; курсивом или с отступом слева — пояснения и приложения.</summary>
 public sealed record ReportParagraph(string Text, Tone Tone = Tone.None,
-    bool Bold = false, bool Small = false) : ReportBlock;
+    bool Bold = false, bool Small = false, bool Italic = false, bool Indent = false) : ReportBlock;
 
 /// <summary>Блок с парами «Подпись — Значение».</summary>
 public sealed record ReportFields(IReadOnlyList<ReportField> Rows) : ReportBlock;
@@ -72,4 +75,12 @@ public sealed record ReportColumn(string Header, double Weight,
     ReportAlign Align = ReportAlign.Left);
 
 /// <summary>Ячейка таблицы. Определяет цвет и начертание значения.</summary>
-public sealed record ReportCell(string Text, Tone Tone = Tone.None, bool Bold = false);
+public sealed record ReportCell(string Text, Tone Tone = Tone.None, bool Bold = false)
+{
+    /// <summary>Порядковый номер.</summary>
+    public ReportCell(int number) : this(number.ToString(CultureInfo.InvariantCulture)) { }
+
+    /// <summary>Вывод по показателю — словами протокола и в тоне вывода; «не соответствует» — жирным.</summary>
+    public ReportCell(TrialVerdict verdict)
+        : this(ProtocolText.Verdict(verdict), ProtocolText.VerdictTone(verdict), verdict == TrialVerdict.NotConforms) { }
+}

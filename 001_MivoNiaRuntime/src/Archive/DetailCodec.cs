@@ -117,7 +117,7 @@ internal sealed class GroupCodec(GroupFields fields, int channels) : DetailCodec
         var changed = fields.Changed(values, written, settings, exact);
         if (!exact) fields.Count(sample.Time, changed);
         if (changed.Count == 0 && !force) return null;
-        var runs = fields.Runs(changed, bytesPerValue: 1);
+        var runs = fields.Runs(changed, bytesPerValue: 4);
         // The full group record is 4 bytes per channel: 8 channels give 32 bytes, and a delta of
         // that size or more anchors instead.
         if (ArchiveFormat.RunsSize(runs, bytesPerValue: 4) >= channels * 4) // a float is 4 bytes

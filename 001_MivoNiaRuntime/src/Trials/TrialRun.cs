@@ -1053,12 +1053,12 @@ public sealed class TrialRun : ITrialEngine
     {
         IEnumerable<IndicatorResult> transformed = cutByOperator ? indicators.Select(indicator=> CutByOperator(indicator, stats)) : indicators;
         if (deviation != null) transformed = transformed.Select(indicator => TrialEvaluator.WithLoadDeviation(indicator, deviation));
-        // A gap over 0.5 s turns every verdict except Measured and Uncertain into Uncertain.
+        // A gap over 0.5 s turns every verdict except NoNorm (measured, reference only) and Unreliable into Unreliable.
         return gapS > 0.5 + 1e-9 ? transformed.Select(indicator => ReadingGap(indicator, gapS)).ToList() : transformed.ToList();
     }
 
     /// <summary>Пропуск новых показаний измерителя в окне перехода: оценённый показатель становится недостоверным.</summary>
-    static IndicatorResult ReadingGap(IndicatorResult indicator, double gapS) => indicator.Verdict is TrialVerdict.NotMeasured or TrialVerdict.Unreliable
+    static IndicatorResult ReadingGap(IndicatorResult indicator, double gapS) => indicator.Verdict is TrialVerdict.NoNorm or TrialVerdict.Unreliable
         ? indicator : indicator with
         {
             Verdict = TrialVerdict.Unreliable,

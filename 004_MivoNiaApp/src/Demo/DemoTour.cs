@@ -643,7 +643,7 @@ internal sealed class DemoTour
             list.Add(new Step("tile.Quick", "Быстрые уставки", "Готовые значения — одним касанием.", vm => OpenConsole(vm)));
         }
 
-        if (HasTile(group, TileKind.Summary))
+        if (HasTile(group, TileKind.Measures))
         {
             list.Add(new Step("tile.Measures", "Ключевые измерения",
                 "Главные величины измерителя модуля — крупно.", vm => OpenConsole(vm)));

@@ -46,8 +46,8 @@ public sealed class CloudService : IAsyncDisposable, IPublicProfiles
             new UploadFolders(paths.DataRoot, paths.ArchiveDirectory, paths.TestsDirectory),
             Path.Combine(paths.SettingsDirectory, "cloud-upload.json"),
             () => Settings.SpeedMbit,
-            timer: null,
-            clock: null,
+            time: null,
+            throttleTime: null,
             log: (text, error) =>
             {
                 if (error is null) Serilog.Log.Information("{Text}", text);

@@ -96,7 +96,7 @@ public static class BatteryActBuilder
                 picture,
                 ChartWidthCm,
                 ChartHeightCm,
-                Caption: picture is null ? null : "U(t); красный пунктир — конечное напряжение")));
+                ImageCaption: picture is null ? null : "U(t); красный пунктир — конечное напряжение")));
 
         var (conclusion, conclusionTone) = Conclusion(content, stats, verdict);
         document.Blocks.Add(new ReportParagraph(conclusion, conclusionTone, Bold: true));
@@ -142,7 +142,7 @@ public static class BatteryActBuilder
     {
         // The indicator is chosen by code to match the discharge mode. It is null when the step
         // has no such indicator, and every caller handles that.
-        var code = stats.Autonomy ? TrialIndicatorCode.BatteryAutonomy : TrialIndicatorCode.BatteryDischargeCapacity;
+        var code = stats.Autonomy ? TrialIndicator.AutonomyHeld : TrialIndicator.BatteryCapacity;
         return step.Indicators.FirstOrDefault(item => item.Indicator == code);
     }
 
@@ -160,12 +160,12 @@ public static class BatteryActBuilder
             new(TrialText.CapacityCaption(passport.DischargeHours), ProtocolText.Number(passport.RatedCapacityAh, 2) + " А·ч"),
             new("Режим", stats.Autonomy
                 ? stats.TargetText + " в течение " + ProtocolText.Number(passport.AutonomyMinutes ?? stats.DurationS / 60, 1) + " мин"
-                : stats.Mode != DischargeMode.Power
+                : stats.Mode != DischargeMode.ConstantPower
                     ? "ток " + stats.TargetText + " (" + ProtocolText.Number(passport.DischargeHours, 2) + " ч)"
                     : "мощность " + stats.TargetText + " (" + ProtocolText.Number(passport.PowerPerCellW ?? 0, 1) + " Вт на элемент, " + ProtocolText.Number(passport.DischargeHours, 2) + " ч по таблице)"),
             new("Конечное", ProtocolText.Number(passport.EndVoltageV, 2) + " В (" + ProtocolText.Number(passport.EndCellVoltageV, 2) + " В на элемент)"),
             new("Зарядное устройство", description.ChargerDisconnected == true ? "отключено" : "отключение не подтверждено",
-                description.ChargerDisconnected == true ? Tone.Normal : Tone.Warn),
+                description.ChargerDisconnected == true ? Tone.None : Tone.Warning),
         };
 
         // Instruments of kind Other, and instruments with no name, are omitted. An empty result is
@@ -181,7 +181,7 @@ public static class BatteryActBuilder
             }).ToList();
         fields.Add(new ReportField("Средства измерений",
             equipment.Count > 0 ? string.Join("; ", equipment) : "не указаны",
-            equipment.Count > 0 ? Tone.Normal : Tone.Warn));
+            equipment.Count > 0 ? Tone.None : Tone.Warning));
 
         //   Температура в начале и в конце; средняя за разряд — при приведении по РД;
         //   выход за диапазон типа батареи — предупреждение.
@@ -192,7 +192,7 @@ public static class BatteryActBuilder
         // "block" is the opening reading. With neither reading, the temperature field is left out.
         if (block is not null || start is not null)
         {
-            var correctionMethod = passport.CorrectionMethod == BatteryCorrection.Rd345;
+            var correctionMethod = passport.CorrectionMethod == BatteryCorrection.Rd34;
             var kindRange        = BatteryKinds.TemperatureRange(passport);
             var average          = BatteryMath.CorrectionTemperature(passport, block, readings, start);
             // The range check uses the average only, so there is no warning when no average can be
@@ -208,7 +208,7 @@ public static class BatteryActBuilder
                     : start is { } s1 ? "в конце " + ProtocolText.Number(s1, 1) + " °C" : "—")
                 + (correctionMethod && average is { } related ? "; средняя за разряд " + ProtocolText.Number(related, 1) + " °C (замеров — " + count + ")" : string.Empty)
                 + (outside ? " — " + (correctionMethod ? "средняя" : "в начале") + " вне " + kindRange.Text + " (" + kindRange.Source + ")" : string.Empty),
-                outside ? Tone.Warn : Tone.Normal));
+                outside ? Tone.Warning : Tone.None));
         }
 
         var stamp = description.Started;
@@ -217,12 +217,12 @@ public static class BatteryActBuilder
         // 00:30 the next day, so the date is included.
         var startAt = stamp.AddSeconds(stats.StartS);
         var endAt   = stamp.AddSeconds(stats.EndS);
-        // Reaching the end voltage or an operator stop counts as a normal finish. Any other end is
-        // marked with a warning.
+        // Reaching the end voltage or running the full autonomy time counts as a normal finish. Any
+        // other end is marked with a warning.
         fields.Add(new ReportField("Разряд",
             $"{ProtocolText.Time(startAt)} — {(endAt.Date == startAt.Date ? ProtocolText.Time(endAt) : ProtocolText.DateTime(endAt))}, " +
             $"{TrialText.Duration(stats.DurationS)}; {ProtocolText.DischargeEnd(stats)}",
-            stats.ReachedEnd || stats.End == DischargeEnd.Operator ? Tone.Normal : Tone.Warn));
+            stats.ReachedEnd || stats.End == DischargeEnd.Duration ? Tone.None : Tone.Warning));
         fields.Add(new ReportField("Отдано", ProtocolText.Fixed(stats.CapacityAh, 2) + " А·ч, средний ток " + ProtocolText.Fixed(stats.MeanCurrentA, 1) + " А"));
         if (!stats.Autonomy)
         {
@@ -231,10 +231,10 @@ public static class BatteryActBuilder
             {
                 // In power mode the correction is applied to time, not to ampere-hours. Either
                 // value falls back to the uncorrected figure when the corrected one is null.
-                fields.Add(stats.Mode != DischargeMode.Power
+                fields.Add(stats.Mode != DischargeMode.ConstantPower
                     ? new ReportField("Приведено " + reference,
                         ProtocolText.Fixed(stats.CorrectedAh ?? stats.CapacityAh, 2) + " А·ч " +
-                        (stats.CorrectionMethod == BatteryCorrection.Rd345
+                        (stats.CorrectionMethod == BatteryCorrection.Rd34
                             ? "(α = " + ProtocolText.Number(stats.Lambda, 4) + " 1/°C, РД 34.50.502-91)"
                             : "(λ = " + ProtocolText.Number(stats.Lambda, 3) + " 1/°C)"))
                     : new ReportField("Время, приведённое " + reference,
@@ -262,7 +262,7 @@ public static class BatteryActBuilder
                 "наименьшее " + ProtocolText.Fixed(worst.value!.Value, CellVoltages.Decimals(afterVoltages)) +
                 " В (№ " + worst.Item2 + ")" +
                 (below ? " — ниже конечного " + ProtocolText.Fixed(passport.EndCellVoltageV, CellVoltages.Decimals(afterVoltages)) + " В" : string.Empty),
-                below ? Tone.Warn : Tone.Normal));
+                below ? Tone.Warning : Tone.None));
         }
         var afterDensities = CellVoltages.Numbered(content.Completion?.ElectrolyteDensityAfter).ToList();
         // A single reading is shown alone; two or more are shown as a min … max range with their
@@ -270,12 +270,12 @@ public static class BatteryActBuilder
         if (afterDensities is { Count: >= 1 })
         {
             var digits = CellVoltages.Decimals(content.Completion!.ElectrolyteDensityAfter);
-            var least = afterDensities.MinBy(item => item.Density);
-            var most  = afterDensities.MaxBy(item => item.Density);
+            var least = afterDensities.MinBy(item => item.Volts);
+            var most  = afterDensities.MaxBy(item => item.Volts);
             fields.Add(new ReportField("Плотность в конце",
                 afterDensities.Count == 1
-                    ? ProtocolText.Fixed(least.Density, digits) + " г/см³ (№ " + least.Index + ")"
-                    : ProtocolText.Fixed(least.Density, digits) + " (№ " + least.Index + ") … " + ProtocolText.Fixed(most.Density, digits) + " г/см³ (№ " + most.Index + ")"));
+                    ? ProtocolText.Fixed(least.Volts, digits) + " г/см³ (№ " + least.Number + ")"
+                    : ProtocolText.Fixed(least.Volts, digits) + " (№ " + least.Number + ") … " + ProtocolText.Fixed(most.Volts, digits) + " г/см³ (№ " + most.Number + ")"));
         }
         return fields;
     }
@@ -284,14 +284,14 @@ public static class BatteryActBuilder
     /// <summary>Крупное в рамке: процент ёмкости, а для автономии — выдержала или нет.</summary>
     static string HighlightValue(DischargeStats stats, IndicatorResult? verdict)
     {
-        // In autonomy mode, an operator stop means the battery held out for the required time.
-        // Reaching the end voltage or losing the power source means it did not. Any other end
-        // leaves the check open.
+        // In autonomy mode, running the full time means the battery held out for the required
+        // time. Reaching the end voltage, of the battery or of a cell, means it did not. Any other
+        // end leaves the check open.
         if (stats.Autonomy)
             return stats.End switch
             {
-                DischargeEnd.Operator                                 => "выдержала",
-                DischargeEnd.EndVoltage or DischargeEnd.PowerSource   => "не выдержала",
+                DischargeEnd.Duration                                 => "выдержала",
+                DischargeEnd.EndVoltage or DischargeEnd.Cell          => "не выдержала",
                 _                                                     => "не проверена",
             };
 
@@ -307,9 +307,9 @@ public static class BatteryActBuilder
     static string HighlightCaption(GensetPassport passport, DischargeStats stats, IndicatorResult? verdict)
     {
         // A norm with a limit is described, together with its reference. A missing indicator or
-        // norm gives "норма не задана". A norm with Limit None yields null, so the caption falls
-        // back to the generic wording.
-        var norm = verdict?.Norm is { Limit: not NormLimit.None } row ? "норма " + row.Describe() +
+        // norm gives "норма не задана". A Required norm states no number and yields null, so the
+        // caption falls back to the generic wording.
+        var norm = verdict?.Norm is { Limit: not NormLimit.Required } row ? "норма " + row.Describe() +
                    (string.IsNullOrWhiteSpace(row.Reference) ? string.Empty : "\n" + row.Reference)
                  : verdict?.Norm is null ? "норма не задана" : null;
         // The autonomy caption never shows the norm.
@@ -324,10 +324,10 @@ public static class BatteryActBuilder
     /// </summary>
     static Tone ToneOf(TrialVerdict? verdict) => verdict switch
     {
-        TrialVerdict.Passed   => Tone.Ok,
-        TrialVerdict.Failed   => Tone.Bad,
-        TrialVerdict.Incomplete or TrialVerdict.Interrupted => Tone.Warn,
-        _                     => Tone.Muted,
+        TrialVerdict.Conforms    => Tone.Success,
+        TrialVerdict.NotConforms => Tone.Danger,
+        TrialVerdict.Unreliable  => Tone.Warning,
+        _                     => Tone.Neutral,
     };
 
 
@@ -338,7 +338,7 @@ public static class BatteryActBuilder
     {
         // Without a completion record no conclusion is drawn, whatever the indicator says.
         if (content.Completion is null)
-            return ("Испытание не завершено — вывод о годности не сделан.", Tone.Warn);
+            return ("Испытание не завершено — вывод о годности не сделан.", Tone.Warning);
 
         // The interrupt reason is added only to the "not finished" branches below.
         var cutOff = content.Completion.Outcome.InterruptReason is { } reason ? " Испытание прервано: " + reason + "." : string.Empty;
@@ -346,11 +346,11 @@ public static class BatteryActBuilder
         if (stats.Autonomy)
             return verdict?.Verdict switch
             {
-                TrialVerdict.Passed   => ("Батарея выдержала проверку автономии.", Tone.Ok),
-                TrialVerdict.Failed   => ("Батарея не выдержала проверку автономии: напряжение достигло конечного через " +
-                                          TrialText.Duration(stats.DurationS) + ".", Tone.Bad),
-                TrialVerdict.Unknown  => ("Нормы не заданы — вывод о годности не делается.", Tone.Info),
-                _                     => ("Проверка автономии не доведена до конца — вывод не сделан." + cutOff, Tone.Warn),
+                TrialVerdict.Conforms    => ("Батарея выдержала проверку автономии.", Tone.Success),
+                TrialVerdict.NotConforms => ("Батарея не выдержала проверку автономии: напряжение достигло конечного через " +
+                                          TrialText.Duration(stats.DurationS) + ".", Tone.Danger),
+                TrialVerdict.NoNorm      => ("Нормы не заданы — вывод о годности не делается.", Tone.Info),
+                _                     => ("Проверка автономии не доведена до конца — вывод не сделан." + cutOff, Tone.Warning),
             };
         // The detailed wording needs both a norm and a capacity percentage; otherwise the short
         // phrasing is used.
@@ -361,10 +361,10 @@ public static class BatteryActBuilder
 
         return verdict?.Verdict switch
         {
-            TrialVerdict.Passed   => (verdictText is null ? "Батарея годна к эксплуатации." : "Батарея годна к эксплуатации: " + verdictText + ".", Tone.Ok),
-            TrialVerdict.Failed   => (verdictText is null ? "Батарея не годна к эксплуатации: ёмкость ниже нормы." : "Батарея не годна к эксплуатации: " + verdictText + ".", Tone.Bad),
-            TrialVerdict.Unknown  => ("Нормы не заданы — вывод о годности не делается.", Tone.Info),
-            _                     => ("Разряд не доведён до конечного напряжения — вывод о годности не сделан." + cutOff, Tone.Warn),
+            TrialVerdict.Conforms    => (verdictText is null ? "Батарея годна к эксплуатации." : "Батарея годна к эксплуатации: " + verdictText + ".", Tone.Success),
+            TrialVerdict.NotConforms => (verdictText is null ? "Батарея не годна к эксплуатации: ёмкость ниже нормы." : "Батарея не годна к эксплуатации: " + verdictText + ".", Tone.Danger),
+            TrialVerdict.NoNorm      => ("Нормы не заданы — вывод о годности не делается.", Tone.Info),
+            _                     => ("Разряд не доведён до конечного напряжения — вывод о годности не сделан." + cutOff, Tone.Warning),
         };
     }
 }

@@ -34,7 +34,7 @@ public sealed record DischargeChartData
 
 /// <summary>
 /// The declared norm envelope for the Norm tab, together with the
-/// (speedFraction, torque) points charted on the same axes.
+/// (time from the transition start, value) points charted on the same axes.
 /// <see cref="Title"/> names the class and its design point.
 /// </summary>
 public sealed record EnvelopeChartData
@@ -43,9 +43,9 @@ public sealed record EnvelopeChartData
     public required NormEnvelope Envelope { get; init; }
 
     /// <summary>
-    /// (speedFraction, torque) pairs on the same charted axes as the envelope.
+    /// (time, value) pairs on the same charted axes as the envelope.
     /// </summary>
-    public required IReadOnlyList<(double SpeedFraction, double Torque)> Points { get; init; }
+    public required IReadOnlyList<(double TimeS, double Value)> Points { get; init; }
 
     /// <summary>
     /// True for a directly measured curve.
@@ -54,25 +54,25 @@ public sealed record EnvelopeChartData
 }
 
 /// <summary>
-/// The speed-vs-torque characteristic: the measured points, optionally drawn
+/// The voltage-vs-current characteristic: the measured points, optionally drawn
 /// against a declared band.
 /// </summary>
 public sealed record CharacteristicChartData
 {
     public required string Title { get; init; }
-    public required IReadOnlyList<(double SpeedFraction, double Torque)> Points { get; init; }
+    public required IReadOnlyList<(double CurrentA, double VoltageV)> Points { get; init; }
     public double SetpointV { get; init; }
     public double RatedCurrentA { get; init; }
     /// <summary>
     /// Null means there is no declared band; otherwise the pair holds the lower and upper limit.
     /// </summary>
-    public (double MinT, double MaxT)? Band { get; init; }        // band envelope
+    public (double Low, double High)? Band { get; init; }        // band envelope
 }
 
 /// <summary>
 /// One engine-start recording for the overlay chart: the samples, the start
 /// instant, the profile end, the disturbance level of each overlaid run and
-/// the speed setpoint.
+/// the current setpoint.
 /// </summary>
 public sealed record StartChartData
 {
@@ -91,5 +91,5 @@ public sealed record StartChartData
     /// Like Levels, an unset setpoint is an empty list rather than null, so it can be iterated
     /// without a null check.
     /// </summary>
-    public IReadOnlyList<(double WallS, double Rpm)> Setpoint { get; init; } = Array.Empty<(double, double)>();
+    public IReadOnlyList<(double TimeS, double CurrentA)> Setpoint { get; init; } = Array.Empty<(double, double)>();
 }

@@ -53,7 +53,7 @@ public static class ProtocolText
     {
         EquipmentKind.CurrentTransformer => "трансформатор тока",
         EquipmentKind.VoltageTransformer => "трансформатор напряжения",
-        EquipmentKind.LoadRig => "нагрузочный комплекс",
+        EquipmentKind.LoadBank => "нагрузочный комплекс",
         EquipmentKind.Other => "другое",
         _ => "измеритель",
     };
@@ -66,7 +66,7 @@ public static class ProtocolText
     public static string Method(TransientMethod method) => method switch
     {
         TransientMethod.Gost31540 => "ГОСТ 31540-2012, испытание 111 (отклонения от U′ и f′ — за пределами допустимого установившегося)",
-        TransientMethod.Envelope => "ГОСТ Р 54073-2017, огибающие переходных процессов (оценка по приложению А: суммарная длительность за уровнем, t′ + t″, — уровень)",
+        TransientMethod.Gost54073 => "ГОСТ Р 54073-2017, огибающие переходных процессов (оценка по приложению А: суммарная длительность за уровнем, t′ + t″, — уровень)",
         TransientMethod.DirectCurrent => "постоянный ток: провал и выброс напряжения — от значения до команды, время возврата в полосу; огибающая — по приложению А ГОСТ Р 54073-2017 (суммарная длительность за уровнем и кривая U(t), А.2.2)",
         TransientMethod.Battery => "аккумуляторная батарея: ёмкость — интеграл измеренного тока; конец разряда — по напряжению батареи или отстающего элемента; автономия — напряжение не ниже конечного",
         _ => "ГОСТ ISO 8528-5-2017 (частота при сбросе — от начального значения, при набросе — от номинального)",
@@ -82,11 +82,11 @@ public static class ProtocolText
         }
 
         // Kinds that are not corrected to temperature are checked first, so their CorrectionMethod
-        // is never read. For corrected kinds, any method other than AverageElectrolyte gets the
+        // is never read. For corrected kinds, any method other than Rd34 gets the
         // start-of-discharge wording. The caption is lowercased because it sits mid-sentence.
         string correction = !BatteryKinds.CorrectsTemperature(passport.BatteryKind)
             ? BatteryKinds.Caption(passport.BatteryKind).ToLowerInvariant() + " к температуре не приводится"
-            : passport.CorrectionMethod is BatteryCorrection.AverageElectrolyte
+            : passport.CorrectionMethod is BatteryCorrection.Rd34
                 ? "приведение к 20 °C по средней температуре электролита за разряд (РД 34.50.502-91, 4.5.8)"
                 : "приведение к опорной температуре по температуре в начале разряда (ГОСТ Р МЭК 60896-11-2015, 14.8)";
 
@@ -109,7 +109,7 @@ public static class ProtocolText
         string? requirement = norms.BuiltIn ? BatteryCriteria.Requirement(norms.Id, passport.BatteryKind) : null;
         // The limit text appears only when the capacity row is a lower bound. The value is printed
         // with one decimal.
-        string? limit = row is { Limit: NormLimit.LowerBound } ? $"ёмкость не меньше {TrialText.Number(row.Value, 1)} % номинальной" : null;
+        string? limit = row is { Limit: NormLimit.AtLeast } ? $"ёмкость не меньше {TrialText.Number(row.Value, 1)} % номинальной" : null;
 
         // Without a requirement, any limit is dropped and the set name is given in genitive form,
         // to fit the conclusion sentence. With a requirement but no limit, the requirement stands
@@ -120,38 +120,35 @@ public static class ProtocolText
     /// <summary>Ссылка методики для строки протокола по индикатору.</summary>
     public static string MethodClause(TrialIndicator indicator, TransientMethod method, GensetPassport passport, bool autonomy = false) => indicator switch
     {
-        TrialIndicator.VoltageDeviation or TrialIndicator.VoltageDisturbance => "ГОСТ 31540, 110",
-        TrialIndicator.FrequencyDeviation or TrialIndicator.FrequencyDisturbance => "ГОСТ ISO 8528-5",
+        TrialIndicator.SteadyVoltage or TrialIndicator.VoltageLoadChange or TrialIndicator.VoltageAllPoints => "ГОСТ 31540, 110",
+        TrialIndicator.SteadyFrequency or TrialIndicator.FrequencyBand or TrialIndicator.Droop => "ГОСТ ISO 8528-5",
         TrialIndicator.VoltageRecovery => "ГОСТ 31540, 109",
-        TrialIndicator.RegulationStability => "ГОСТ 31540, 112",
-        TrialIndicator.TransferTime => "ГОСТ 31540, 114",
-        TrialIndicator.LoadOverload => "ГОСТ 30804.4.30, 5.7.1",
-        TrialIndicator.VoltageTransient or TrialIndicator.FrequencyTransient or TrialIndicator.VoltageTransientRecovery or TrialIndicator.FrequencyTransientRecovery or TrialIndicator.DcVoltageDip or TrialIndicator.DcVoltageOvershoot => method switch
+        TrialIndicator.StabilityPower or TrialIndicator.StabilityPowerFactor or TrialIndicator.StabilityFrequency => "ГОСТ 31540, 112",
+        TrialIndicator.VoltageUnbalance => "ГОСТ 30804.4.30, 5.7.1",
+        TrialIndicator.TransientVoltage or TrialIndicator.TransientFrequency or TrialIndicator.FrequencyRecovery => method switch
         {
             TransientMethod.Gost31540 => "ГОСТ 31540, 111",
             TransientMethod.DirectCurrent => DirectMethod,
             _ => "ГОСТ ISO 8528-5",
         },
-        TrialIndicator.RechargePower or TrialIndicator.MaxLoadCurrent or TrialIndicator.ReverseCurrent or TrialIndicator.StartingVoltage or TrialIndicator.CoolantTemperature or TrialIndicator.OilPressure or TrialIndicator.FuelConsumption or TrialIndicator.ExhaustTemperature => DirectMethod,
-        TrialIndicator.DischargeCapacity or TrialIndicator.DischargeDuration or TrialIndicator.BatteryStartCurrent when !autonomy => CapacityMethod(passport),
+        TrialIndicator.StartMinVoltage => DirectMethod,
+        TrialIndicator.BatteryCapacity or TrialIndicator.DischargeTime or TrialIndicator.BatteryCapacityAh when !autonomy => CapacityMethod(passport),
         _ => indicator switch
         {
             _ when TrialIndicators.IsBattery(indicator) => DirectMethod,
             TrialIndicator.VoltageThd => "ГОСТ 29328, 2.2.6",
-            TrialIndicator.FrequencyStability or TrialIndicator.FrequencyDrift or TrialIndicator.FrequencyModulation => "ГОСТ Р 52782, 7.5",
-            TrialIndicator.UnbalanceCurrent => passport.Kind == TrialObjectKind.Diesel ? "ГОСТ 31540, 5.13" : DirectMethod,
-            TrialIndicator.DcRipple or TrialIndicator.DcOvercurrent => "ГОСТ Р 54073, прил. А",
-            TrialIndicator.BatteryClosure or TrialIndicator.BatteryStorage or TrialIndicator.BatteryRecovery or TrialIndicator.BatteryIntercell => DirectMethod,
+            TrialIndicator.LoadHeld => passport.Kind == TrialObjectKind.Genset ? "ГОСТ 31540, 5.13" : DirectMethod,
+            TrialIndicator.VoltageEnvelope or TrialIndicator.FrequencyEnvelope => "ГОСТ Р 54073, прил. А",
             _ => "—",
         },
     };
 
     /// <summary>Ссылка методики ёмкостных индикаторов: по типу батареи и режиму разряда.</summary>
-    private static string CapacityMethod(GensetPassport passport) => passport.DischargeMode is DischargeMode.Controlled ? DirectMethod : passport.BatteryKind switch
+    private static string CapacityMethod(GensetPassport passport) => passport.DischargeMode is DischargeMode.ConstantPower ? DirectMethod : passport.BatteryKind switch
     {
-        global::MivoNia.Core.Trials.BatteryKind.Lead => passport.CorrectionMethod is BatteryCorrection.AverageElectrolyte ? "РД 34.50.502-91, 4.5" : "ГОСТ Р МЭК 60896-11-2015, разд. 14",
-        global::MivoNia.Core.Trials.BatteryKind.NickelCadmium => "ГОСТ Р МЭК 60896-21-2013, 6.11",
-        global::MivoNia.Core.Trials.BatteryKind.NickelMetalHydride => "ГОСТ Р МЭК 60623-2019, 7.3.2",
+        global::MivoNia.Core.Trials.BatteryKind.LeadAcidVented => passport.CorrectionMethod is BatteryCorrection.Rd34 ? "РД 34.50.502-91, 4.5" : "ГОСТ Р МЭК 60896-11-2015, разд. 14",
+        global::MivoNia.Core.Trials.BatteryKind.LeadAcidVrla => "ГОСТ Р МЭК 60896-21-2013, 6.11",
+        global::MivoNia.Core.Trials.BatteryKind.NickelCadmium => "ГОСТ Р МЭК 60623-2019, 7.3.2",
         global::MivoNia.Core.Trials.BatteryKind.LithiumIon => "ГОСТ Р МЭК 62620-2016, 6.3.1",
         _ => DirectMethod,
     };
@@ -174,14 +171,15 @@ public static class ProtocolText
     }
 
     /// <summary>
-    /// Error and Failed share the accent tone. Any other verdict is muted.
+    /// A non-conforming verdict gets the danger tone, the one the builders test for to colour a
+    /// failed row. Any other verdict is muted.
     /// </summary>
     public static Tone VerdictTone(TrialVerdict verdict) => verdict switch
     {
-        TrialVerdict.Ok => Tone.Ok,
-        TrialVerdict.Warning => Tone.Warning,
-        TrialVerdict.Error or TrialVerdict.Failed => Tone.Accent,
-        _ => Tone.Muted,
+        TrialVerdict.Conforms => Tone.Success,
+        TrialVerdict.Unreliable or TrialVerdict.OutOfTolerance => Tone.Warning,
+        TrialVerdict.NotConforms => Tone.Danger,
+        _ => Tone.Neutral,
     };
 
     public static string Conditions(AmbientConditions conditions)
@@ -267,10 +265,10 @@ public static class ProtocolText
     /// <summary>Причина окончания разряда — строка в протоколе.</summary>
     public static string DischargeEnd(DischargeStats stats) => stats.End switch
     {
-        global::MivoNia.Core.Trials.DischargeEnd.Voltage => "напряжение достигло конечного" + (stats.EndNote is not null ? $" — {stats.EndNote}" : string.Empty),
+        global::MivoNia.Core.Trials.DischargeEnd.EndVoltage => "напряжение достигло конечного" + (stats.EndNote is not null ? $" — {stats.EndNote}" : string.Empty),
         global::MivoNia.Core.Trials.DischargeEnd.Duration => "время проверки автономии истекло",
-        global::MivoNia.Core.Trials.DischargeEnd.Manual => "разряд завершён оператором досрочно",
-        global::MivoNia.Core.Trials.DischargeEnd.CellVoltage => $"напряжение элемента{(stats.EndCell is int cell ? $" № {cell}" : string.Empty)} достигло предела{(stats.EndCellV is double cellVolts ? $": {Fixed(cellVolts, 2)} В" : string.Empty)}",
+        global::MivoNia.Core.Trials.DischargeEnd.Operator => "разряд завершён оператором досрочно",
+        global::MivoNia.Core.Trials.DischargeEnd.Cell => $"напряжение элемента{(stats.EndCell is int cell ? $" № {cell}" : string.Empty)} достигло предела{(stats.EndCellV is double cellVolts ? $": {Fixed(cellVolts, 2)} В" : string.Empty)}",
         _ => "испытание прервано",
     };
 }

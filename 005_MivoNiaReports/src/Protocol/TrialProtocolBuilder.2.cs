@@ -18,7 +18,7 @@ public static partial class TrialProtocolBuilder
         // The bank is looked up only when modules exist, and it never gets a row of its own; its
         // validity is repeated in every module row instead.
         TrialEquipment? bank = description.Modules.Count > 0
-            ? description.Equipment.FirstOrDefault(item => item.Role == TrialEquipmentRole.Bank)
+            ? description.Equipment.FirstOrDefault(item => item.Kind == EquipmentKind.LoadBank)
             : null;
         string bankUntil = bank?.ValidUntil is { } date ? date.ToString("dd.MM.yyyy", TextFormat.Culture)
                 + (bank.Expired(day) ? " (истёк)" : string.Empty)
@@ -26,18 +26,18 @@ public static partial class TrialProtocolBuilder
         List<IReadOnlyList<ReportCell>> rows = description.Modules
             .Select<TrialModule, IReadOnlyList<ReportCell>>(module => new[]
             {
-                new ReportCell(module.KindCaption, Tone.Neutral), new ReportCell(module.Pattern, Tone.Neutral),
-                new ReportCell(module.Serial, Tone.Neutral), new ReportCell(module.ClassCaption, Tone.Neutral),
-                new ReportCell(module.ErrorTexts(description.Equipment), Tone.Neutral),
-                new ReportCell(module.Certificate, Tone.Neutral),
+                new ReportCell(ProtocolText.Equipment(EquipmentKind.LoadBank), Tone.Neutral), new ReportCell(module.Name, Tone.Neutral),
+                new ReportCell(Or(module.Serial), Tone.Neutral), new ReportCell(Or(bank?.AccuracyClass), Tone.Neutral),
+                new ReportCell(bank is null ? "—" : ProtocolText.Errors(bank, description.Passport), Tone.Neutral),
+                new ReportCell(Or(bank?.Certificate), Tone.Neutral),
                 new ReportCell(bank is null ? "—" : bankUntil, Tone.Neutral),
             })
             .ToList();
-        rows.AddRange(description.Equipment.Where(item => item.Role is not TrialEquipmentRole.Bank).Select(item => new[]
+        rows.AddRange(description.Equipment.Where(item => item.Kind is not EquipmentKind.LoadBank).Select(item => new[]
         {
-            new ReportCell(item.RoleCaption, Tone.Neutral), new ReportCell(item.Pattern, Tone.Neutral),
-            new ReportCell(item.Serial, Tone.Neutral), new ReportCell(item.Class, Tone.Neutral),
-            new ReportCell(item.ErrorTexts(), Tone.Neutral), new ReportCell(item.Certificate, Tone.Neutral),
+            new ReportCell(ProtocolText.Equipment(item.Kind), Tone.Neutral), new ReportCell(item.Name, Tone.Neutral),
+            new ReportCell(Or(item.SerialNumber), Tone.Neutral), new ReportCell(Or(item.AccuracyClass), Tone.Neutral),
+            new ReportCell(ProtocolText.Errors(item, description.Passport), Tone.Neutral), new ReportCell(Or(item.Certificate), Tone.Neutral),
             new ReportCell(item.ValidUntil is null ? "—" : item.ValidUntil.Value.ToString("dd.MM.yyyy", TextFormat.Culture)
                 + (item.Expired(day) ? " (истекло)" : string.Empty), Tone.Neutral),
         }));
@@ -53,27 +53,26 @@ public static partial class TrialProtocolBuilder
             new ReportColumn("Класс", 0.6), new ReportColumn("Пределы основной погрешности", 2.6),
             new ReportColumn("Свидетельство / аттестат", 1.4), new ReportColumn("Действует до", 1.1),
         }, rows));
-        // Identical error texts are listed once; the bank is left out, as in the table.
-        List<string> errors = description.Equipment.Where(item => item.Role is not TrialEquipmentRole.Bank)
-            .Select(item => item.ErrorTexts()).Distinct().ToList();
+        // Identical error texts are listed once; the bank and instruments without limits are left out.
+        List<string> errors = description.Equipment.Where(item => item.Kind is not EquipmentKind.LoadBank && item.Errors.Count > 0)
+            .Select(item => ProtocolText.Errors(item, description.Passport)).Distinct().ToList();
         if (errors.Count > 0)
         {
             blocks.Add(new ReportParagraph("Пределы погрешности: " + string.Join("; ", errors) + ".",
-                Tone.Neutral, italic: true));
+                Tone.Neutral, Italic: true));
         }
-        bool hasError = description.Equipment.Any(item => item.ErrorDelpoz is not null || item.ErrorPercent is not null);
-        // The Δ note appears only if some untraced result is an abnormal-time conformance or a
-        // transient indicator; a null outcome contributes no cross results.
+        bool hasError = description.Equipment.Any(item => item.Errors.Count > 0);
+        // The Δ note appears only if some result is given with its measurement error ± Δ; a null
+        // outcome contributes no cross results.
         bool hasUntraced = context.Steps.SelectMany(step => step.Indicators)
-            .Concat(context.Outcome?.Cross ?? new()).Any(result => result.Traceability == ResultTrace.Untraced
-                && (result.Indicator == TrialIndicator.AbnormalTimeConformance || IsTransient(result.Indicator)));
+            .Concat(context.Outcome?.Cross ?? new()).Any(result => result.Delta is > 0);
         if (!hasUntraced) { return; }
         // Without error limits on any instrument, only the transition time carries ± Δ, so the
         // note says just that.
         blocks.Add(new ReportParagraph(hasError
             ? "Результаты — в виде A ± Δ (ГОСТ 31540-2012, 5.3): Δ — сумма основных абсолютных погрешностей применяемых средств измерений, у разности двух измерений — обоих; у времени перехода — шаг данных окна. Вывод о соответствии — по измеренному значению."
             : "У средств измерений не заданы пределы погрешности: ± Δ указана только у времени перехода (шаг данных окна).",
-            Tone.Neutral, italic: true));
+            Tone.Neutral, Italic: true));
     }
 
     /// <summary>«Нормы»: проверяемый документ, метод оценки, огибающие и строки целиком — ровно то, по чему
@@ -140,7 +139,7 @@ public static partial class TrialProtocolBuilder
                     ? "шкала времени логарифмическая" : "шкала времени линейная" : string.Empty),
                 new ReportCell(TrialText.Number(point.TimeS, 3)),
                 new ReportCell(TrialText.Number(point.Upper, 2)), new ReportCell(TrialText.Number(point.Lower, 2)),
-            }).ToList(), repeatHeader: true));
+            }).ToList(), RepeatHeader: true));
         }
         if (norms.Rows.Count == 0)
         {
@@ -159,7 +158,7 @@ public static partial class TrialProtocolBuilder
             {
                 NormDirection.Up => "наброс", NormDirection.Down => "сброс", _ => "любое",
             });
-            ReportCell step = new(row.StepSize switch { NormStepSize.Step100 => "≈100 %", NormStepSize.Step50 => "≈50 %", _ => "любой" });
+            ReportCell step = new(row.StepSize switch { NormStepSize.Full => "≈100 %", NormStepSize.Half => "≈50 %", _ => "любой" });
             // An open bound shows as 0 or 100, so a row with only an upper bound of 80 reads
             // "0…80"; with both bounds open it reads "любая".
             ReportCell range = row.LoadFromPercent is null && row.LoadToPercent is null
@@ -175,7 +174,7 @@ public static partial class TrialProtocolBuilder
                 indicator, direction, step, range, drive, new(row.Describe()), new(Or(row.Reference)),
             };
         }).ToList(),
-        repeatHeader: true));
+        RepeatHeader: true));
     }
 
     /// <summary>Сводная таблица результатов: показатели шагов программы и перехода.</summary>
@@ -208,26 +207,22 @@ public static partial class TrialProtocolBuilder
         {
             ReportCell order = new((++number).ToString());
             ReportCell indicator = new(row.Step is null
-                ? row.Result.Indicator + " — переход"
-                : row.Result.Indicator + " — шаг " + row.Step.StepNumber);
-            ReportCell point = new(string.IsNullOrWhiteSpace(row.Result.Reference)
-                ? IndicatorIndex.Resolve(row.Result.Indicator)?.Section ?? "—" : row.Result.Reference);
-            ReportCell methodPoint = new(IndicatorIndex.Resolve(row.Result.Indicator)?.Method ?? "—");
-            // Precedence: built-in or free-number traceability, then a fixed limit, then a
-            // tolerance around the nominal (a null nominal counts as 0), and otherwise the value
-            // is shown as not normed.
-            ReportCell norm = row.Result.Requirement.Traceability is Traceability.BuiltIn or Traceability.FreeNumbers
-                ? new("по НД и данным " + row.Result.Keep.SourceName)
-                : row.Result.Requirement.Fixed is { } fixed_
-                    ? new(fixed_.Limit)
-                    : method == TransientMethod.Tolerance
-                        ? new(TrialText.Tolerance(row.Result.Nominal ?? 0, row.Result.Tolerance,
-                            context.Description.Passport.IsAerodrome || context.Description.Passport.IsDcSource))
-                        : new("значение не нормируется");
+                ? row.Result.Caption + " — переход"
+                : row.Result.Caption + " — шаг " + (row.Step.StepIndex + 1));
+            ReportCell point = new(string.IsNullOrWhiteSpace(row.Result.Norm?.Reference)
+                ? "—" : row.Result.Norm.Reference);
+            ReportCell methodPoint = new(ProtocolText.MethodClause(row.Result.Indicator, method, context.Description.Passport,
+                row.Step?.Discharge?.Autonomy ?? false));
+            // The row's own norm is shown as the reference books word it; a row without a norm is
+            // shown as not normed.
+            ReportCell norm = row.Result.Norm is { } normRow
+                ? new(normRow.Describe())
+                : new("значение не нормируется");
             return new ReportCell[]
             {
-                order, indicator, point, methodPoint, norm, new(row.Result.Value), new(row.Result.Verdict),
-                new(SummaryNote(row.Result, row.Step)),
+                order, indicator, point, methodPoint, norm,
+                new(ProtocolText.Value(row.Result) + (row.Result.NearLimit ? ProtocolText.NearLimitMark : string.Empty)),
+                new(row.Result.Verdict), new(SummaryNote(row.Result, row.Step)),
             };
         }).ToList();
         context.Document.Blocks.Add(new ReportTable(new[]
@@ -240,14 +235,14 @@ public static partial class TrialProtocolBuilder
             new ReportColumn("Результат", (thermo ? 2.5 : 1.6) + (switches ? 0.7 : 0), ReportAlign.Center),
             new ReportColumn("Вывод", thermo ? 1.7 : 1.9, ReportAlign.Center),
             new ReportColumn("Примечание", 2.8 - (switches ? 0.2 : 0)),
-        }, cells, repeatHeader: true));
-        // The footnote is added only when some note contains this exact phrase, compared
-        // ordinally.
-        if (rows.Any(row => row.Result.Note.Contains("данным измерений заказчика", StringComparison.Ordinal)))
+        }, cells, RepeatHeader: true));
+        // The footnote explains the mark at values that lie within their measurement error of the
+        // limit, so it is added only when some row carries that mark.
+        if (rows.Any(row => row.Result.NearLimit))
         {
             context.Document.Blocks.Add(new ReportParagraph(
                 "¹ Значение в пределах погрешности измерений от границы нормы; вывод — по измеренному значению.",
-                Tone.Neutral, italic: true));
+                Tone.Neutral, Italic: true));
         }
     }
 
@@ -274,12 +269,16 @@ public static partial class TrialProtocolBuilder
     /// <summary>Показатели установившегося режима.</summary>
     static bool IsSteady(TrialIndicator indicator) => indicator switch
     {
-        TrialIndicator.SteadyTimeConformance or TrialIndicator.SteadyVoltage or TrialIndicator.SteadyFrequency
-            or TrialIndicator.SteadyCosphi or TrialIndicator.SteadyVoltageImbalance
-            or TrialIndicator.SteadyCurrentImbalance or TrialIndicator.SteadyVoltageModulation
-            or TrialIndicator.SteadyFrequencyModulation or TrialIndicator.SteadyPowerModulation
-            or TrialIndicator.SteadyHarmonics or TrialIndicator.SteadyExcitation or TrialIndicator.ProtectionNoTrip
-            or TrialIndicator.DirectionCorrect => true,
+        TrialIndicator.SteadyVoltage or TrialIndicator.SteadyFrequency or TrialIndicator.FrequencyBand
+            or TrialIndicator.VoltageUnbalance or TrialIndicator.PhaseVoltageUnbalance
+            or TrialIndicator.VoltageThd or TrialIndicator.VoltageThdLoad
+            or TrialIndicator.PhaseVoltage or TrialIndicator.FrequencyValue
+            or TrialIndicator.DcVoltage or TrialIndicator.DcSetpointDeviation or TrialIndicator.DcVoltageDrift => true,
         _ => false,
     };
+
+    /// <summary>Строка, значение которой — состояние словами («да», «в пределах»), а не число.</summary>
+    static bool IsSwitchState((IndicatorResult Result, TrialStepResult Step) row) =>
+        row.Result.Indicator is TrialIndicator.NoTrip or TrialIndicator.AutonomyHeld
+            || TrialIndicators.IsEnvelope(row.Result.Indicator);
 }

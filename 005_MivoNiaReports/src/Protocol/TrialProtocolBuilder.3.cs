@@ -54,22 +54,23 @@ public static partial class TrialProtocolBuilder
                     new("δf, %", 0.75, ReportAlign.Right)],
                 steady.Select(step => (IReadOnlyList<ReportCell>)
                 [
-                    new(step.StepIndex + 1 + ". " + step.Caption, step.FinishedEarly ? Tone.Warning : Tone.Normal),
-                    new(SteadyText.PowerText(step.Steady!.Power)),
-                    new(SteadyText.PowerText(step.Steady.Reactive)),
-                    new(SteadyText.PowerFactor(step.Steady.Cosfi)),
-                    new(SteadyText.Value(step.Steady.UAb, "F1")),
-                    new(SteadyText.Value(step.Steady.UBc, "F1")),
-                    new(SteadyText.Value(step.Steady.UCa, "F1")),
-                    new(SteadyText.Value(step.Steady.MeanCurrentA, "F1")),
-                    new(SteadyText.Value(step.Steady.FrequencyHz, "F2")),
-                    new(SteadyText.Value(step.Steady.VoltageDeviation, "F2")),
-                    new(SteadyText.Value(step.Steady.FrequencyDeviation, "F2"))
+                    new(step.StepIndex + 1),
+                    new(IdleCaption(context, step, step.Caption), step.FinishedEarly ? Tone.Warning : Tone.None),
+                    new(ProtocolText.Fixed(step.Steady!.MeanP, 1)),
+                    new(ProtocolText.Fixed(step.Steady.MeanQ, 1)),
+                    new(ProtocolText.Fixed(step.Steady.MeanPowerFactor, 3)),
+                    new(Phase(step.Steady.MeanU, 0)),
+                    new(Phase(step.Steady.MeanU, 1)),
+                    new(Phase(step.Steady.MeanU, 2)),
+                    new(ProtocolText.Fixed(Mean(step.Steady.MeanI), 1)),
+                    new(ProtocolText.Fixed(step.Steady.MeanF, 2)),
+                    new(ProtocolText.Fixed(step.Steady.VoltageDeviation, 2)),
+                    new(ProtocolText.Fixed(step.Steady.FrequencyDeviation, 2))
                 ]).ToList(),
                 true));
             context.Document.Blocks.Add(new ReportParagraph(
                 "Средние за окно оценки установившегося режима по посекундным значениям; δU и δf — половина размаха " +
-                "к номиналу (ГОСТ 31540, 110).", mono: true));
+                "к номиналу (ГОСТ 31540, 110).", Small: true));
         }
 
         // Windows are kept or dropped by exact caption text. Only the engine-start caption is
@@ -118,8 +119,8 @@ public static partial class TrialProtocolBuilder
             {
                 new("Способ", correction.Method switch
                 {
-                    PowerCorrectionMethod.Table => "таблица поправок изготовителя",
-                    PowerCorrectionMethod.Formula => "формула ГОСТ Р 52517-2005 (ISO 3046-1), 13.3",
+                    PowerCorrectionMethod.ManufacturerTable => "таблица поправок изготовителя",
+                    PowerCorrectionMethod.Iso3046 => "формула ГОСТ Р 52517-2005 (ISO 3046-1), 13.3",
                     _ => "не выполнялся"
                 })
             };
@@ -131,7 +132,7 @@ public static partial class TrialProtocolBuilder
             // The warning is shown only for the formula method with a non-zero exponent s when
             // either coolant temperature is missing. In that case the coolant factor is taken as
             // 1.
-            if (correction.Method == PowerCorrectionMethod.Formula
+            if (correction.Method == PowerCorrectionMethod.Iso3046
                 && passport.PowerCorrection is { S: not 0 } spec
                 && (correction.Conditions?.CoolantTemperatureC is null
                     || spec.Rating?.CoolantTemperatureC is null))
@@ -144,7 +145,7 @@ public static partial class TrialProtocolBuilder
                 ProtocolText.Number(correction.ReducedKw, 1) + " кВт (справочно)"));
             context.Document.Blocks.Add(new ReportFields(fields));
             foreach (var note in correction.Notes)
-                context.Document.Blocks.Add(new ReportParagraph("— " + note, mono: true));
+                context.Document.Blocks.Add(new ReportParagraph("— " + note, Small: true));
         }
 
         AddStepMarks(context, Sub);
@@ -179,7 +180,7 @@ public static partial class TrialProtocolBuilder
                 return (IReadOnlyList<ReportCell>)
                 [
                     new(step.StepIndex + 1 + ". " + step.Caption),
-                    new(string.Join("\n", notes), step.FinishedEarly ? Tone.Warning : Tone.Normal)
+                    new(string.Join("\n", notes), step.FinishedEarly ? Tone.Warning : Tone.None)
                 ];
             }).ToList(), false));
     }
@@ -200,7 +201,7 @@ public static partial class TrialProtocolBuilder
         // floating-point rounding.
         var seconds = TrialMath.ReduceToGenerator(context.Content.Seconds
             .Where(sample => sample.TimeS >= stats.StartS - 1e-9 && sample.TimeS <= stats.EndS + 1e-9).ToList(), line);
-        var power = stats.Mode == DischargeMode.Power;
+        var power = stats.Mode == DischargeMode.ConstantPower;
         // A trend needs at least two samples. If the renderer returns null, the chart is simply
         // left out.
         if (context.Options.Graphics is { } graphics && seconds.Count > 1)
@@ -225,8 +226,8 @@ public static partial class TrialProtocolBuilder
         }
 
         // The autonomy duration falls back to the measured one when the passport gives none, e.g.
-        // 5400 s → 90.0 min. A vetoed end is shown in normal tone like a reached end; any other
-        // end is a warning.
+        // 5400 s → 90.0 min. An autonomy check that ran its full time is shown in normal tone like a
+        // reached end; any other end is a warning.
         var fields = new List<ReportField>
         {
             new("Задание", (power ? "мощность" : "ток") + " "
@@ -237,7 +238,7 @@ public static partial class TrialProtocolBuilder
                 + ProtocolText.Elapsed(stats.EndS) + " от начала испытания; "
                 + "длительность " + TrialText.Duration(stats.DurationS)),
             new("Окончание", ProtocolText.DischargeEnd(stats),
-                stats.ReachedEnd || stats.End == DischargeEnd.Vetoed ? Tone.Normal : Tone.Warning),
+                stats.ReachedEnd || stats.End == DischargeEnd.Duration ? Tone.None : Tone.Warning),
             new("Напряжение", "без нагрузки " + ProtocolText.Fixed(stats.OpenCircuitV, 2)
                 + " В; в начале разряда " + ProtocolText.Fixed(stats.InitialV, 2) + " В; "
                 + "в конце " + ProtocolText.Fixed(stats.FinalV, 2) + " В; "
@@ -274,11 +275,11 @@ public static partial class TrialProtocolBuilder
         }
         // Only a Bad verdict colours the field; warnings are printed in normal tone.
         foreach (var indicator in step.Indicators.Where(item =>
-            item.Indicator is TrialIndicator.TransientPower or TrialIndicator.TransientVoltage))
+            item.Indicator is TrialIndicator.BatteryCapacity or TrialIndicator.AutonomyHeld or TrialIndicator.BatteryMinVoltage))
             fields.Add(new ReportField(indicator.Caption, ProtocolText.Value(indicator)
                 + (indicator.Norm != null ? " при норме " + indicator.Norm.Describe() : string.Empty)
                 + " — " + ProtocolText.Verdict(indicator),
-                ProtocolText.VerdictTone(indicator.Verdict) == Tone.Bad ? Tone.Bad : Tone.Normal));
+                ProtocolText.VerdictTone(indicator.Verdict) == Tone.Danger ? Tone.Danger : Tone.None));
         blocks.Add(new ReportFields(fields));
 
         var rows = context.Content.Table.Where(row => row.StepIndex == step.StepIndex).ToList();
@@ -286,8 +287,9 @@ public static partial class TrialProtocolBuilder
             return;
         // Rows and reduced samples are matched by index. This relies on the reduction returning
         // one sample per input, in the same order.
-        var reduced = TrialMath.ReduceToGenerator(rows.Select(row => row.Values).ToList(), line);
-        blocks.Add(new ReportParagraph("Таблица показаний", bold: true));
+        // A row stored without values gives an all-NaN sample, so its cells print as dashes.
+        var reduced = TrialMath.ReduceToGenerator(rows.Select(row => row.Values ?? TrialSample.FromValues(row.TimeS, [])).ToList(), line);
+        blocks.Add(new ReportParagraph("Таблица показаний", Bold: true));
         blocks.Add(new ReportTable(
             [new("Время", 1.0), new("От начала разряда", 1.2, ReportAlign.Right),
                 new("U, В", 1.0, ReportAlign.Right), new("I, А", 1.0, ReportAlign.Right),

@@ -10,14 +10,14 @@ public static partial class TrialProtocolBuilder
     /// <summary>Записывает в документ напряжения элементов до разряда и в конце, а также плотность электролита в конце, если они введены.</summary>
     private static void AddCellVoltages(Context context, Func<string, string> sub)
     {
-        CellVoltageReadings readings = context.Description.CellVoltagesBefore;
-        CellVoltageReadings? after = context.Content.Completion?.CellVoltagesAfter;
-        CellVoltageReadings? density = context.Content.Completion?.ElectrolyteDensityAfter;
+        List<double?>? readings = context.Description.CellVoltagesBefore;
+        List<double?>? after = context.Content.Completion?.CellVoltagesAfter;
+        List<double?>? density = context.Content.Completion?.ElectrolyteDensityAfter;
         if (!CellVoltages.Any(readings) && !CellVoltages.Any(after) && !CellVoltages.Any(density))
         {
             return;
         }
-        bool showsDensity = context.Description.Passport.BatteryKind == BatteryKind.Alkaline
+        bool showsDensity = context.Description.Passport.BatteryKind == BatteryKind.LeadAcidVented
             || CellVoltages.Any(density);
         List<ReportBlock> blocks = context.Document.Blocks;
         blocks.Add(new ReportHeading(sub(showsDensity
@@ -42,31 +42,48 @@ public static partial class TrialProtocolBuilder
                 List<ReportCell> cells =
                 [
                     new((row + 1).ToString(CultureInfo.InvariantCulture)),
-                    new(row < (readings?.Count ?? 0) ? ProtocolText.Number(readings![row], decimals) : "—",
-                        row < (readings?.Count ?? 0) && Fields.CellVoltages.Flagged(readings![row])
-                            ? Tone.Negative : Tone.Normal),
-                    new(row < (after?.Count ?? 0) ? ProtocolText.Number(after![row], decimals) : "—"),
+                    new(row < (readings?.Count ?? 0) ? TextFormat.Number(readings![row], decimals) : "—",
+                        row < (readings?.Count ?? 0) && readings![row] < context.Description.Passport.EndCellVoltageV - 1e-9
+                            ? Tone.Danger : Tone.None),
+                    new(row < (after?.Count ?? 0) ? TextFormat.Number(after![row], decimals) : "—"),
+                    // A cell missing from either list has no change and prints a dash.
                     new(row < (readings?.Count ?? 0) && row < (after?.Count ?? 0)
-                        ? ProtocolText.Number(after![row]!.Value - readings![row]!.Value, decimals) : "—"),
+                        ? TextFormat.Number(after![row] - readings![row], decimals) : "—"),
                 ];
                 if (showsDensity)
                 {
-                    cells.Add(new(row < (density?.Count ?? 0) ? ProtocolText.Number(density![row], densityDecimals) : "—"));
+                    cells.Add(new(row < (density?.Count ?? 0) ? TextFormat.Number(density![row], densityDecimals) : "—"));
                 }
                 return (IReadOnlyList<ReportCell>)cells;
             }).ToList();
         blocks.Add(new ReportTable(columns, tableRows, true));
         List<string> lines = [];
+        // One summary line per list with readings: count, lowest and highest with their cell
+        // numbers, the mean with one more decimal, and the spread.
+        void Describe(string what, IReadOnlyList<double?>? values, int digits, string unit)
+        {
+            List<(int Number, double Volts)> list = CellVoltages.Numbered(values!).ToList();
+            if (list.Count == 0)
+            {
+                return;
+            }
+            (int Number, double Volts) lowest = list.MinBy(item => item.Volts);
+            (int Number, double Volts) highest = list.MaxBy(item => item.Volts);
+            double mean = list.Average(item => item.Volts);
+            lines.Add($"{what}: измерено {list.Count}; наименьшее {ProtocolText.Fixed(lowest.Volts, digits)} {unit} (№ {lowest.Number}), "
+                + $"наибольшее {ProtocolText.Fixed(highest.Volts, digits)} {unit} (№ {highest.Number}), среднее {ProtocolText.Fixed(mean, digits + 1)} {unit}, "
+                + $"разброс {ProtocolText.Fixed(highest.Volts - lowest.Volts, digits)} {unit}.");
+        }
         Describe("До разряда", readings, decimals, "В");
         Describe("В конце разряда", after, decimals, "В");
         Describe("Плотность электролита в конце разряда", density, densityDecimals, "г/см³");
         foreach (string line in lines)
         {
-            blocks.Add(new ReportParagraph(line, manual: true));
+            blocks.Add(new ReportParagraph(line, Small: true));
         }
         blocks.Add(new ReportParagraph(showsDensity
             ? "Напряжения элементов и плотность электролита измерены оператором и введены вручную (пустая графа плотности — для записи от руки); комплекс измеряет напряжение всей батареи."
-            : "Напряжения элементов измерены оператором и введены вручную; комплекс измеряет напряжение всей батареи.", manual: true));
+            : "Напряжения элементов измерены оператором и введены вручную; комплекс измеряет напряжение всей батареи.", Small: true));
     }
 
     /// <summary>Представляет температурную коррекцию батареи строкой протокола и флагом напоминания оператору (ОП, 5.2.7).</summary>
@@ -97,7 +114,7 @@ public static partial class TrialProtocolBuilder
         {
             text += " (в конце не введена)";
         }
-        bool integral = passport.CorrectionMethod == BatteryCorrection.Integral;
+        bool integral = passport.CorrectionMethod == BatteryCorrection.Rd34;
         double? correction = BatteryMath.CorrectionTemperature(passport, start, readings, end);
         if (integral && correction is { } temperature)
         {
@@ -148,29 +165,30 @@ public static partial class TrialProtocolBuilder
         }, steady.Select(step => (IReadOnlyList<ReportCell>)new[]
         {
             new ReportCell(step.StepIndex + 1), new ReportCell(step.Caption),
-            new ReportCell(Fields.CellValue(step.Target.CurrentA), Tone.Normal, false, 1),
-            new ReportCell(ProtocolText.Fixed(step.Measured.CurrentA, 1)),
-            new ReportCell(ProtocolText.Fixed(step.Measured.VoltageVDc, 2)),
-            new ReportCell(ProtocolText.Fixed(step.Measured.VoltageMinV, 2) + "…"
-                + ProtocolText.Fixed(step.Measured.VoltageMaxV, 2)),
-            new ReportCell(ProtocolText.Fixed(step.Measured.PowerKw, 3)),
-            new ReportCell(step.Measured.VoltageDeviationPercentAbs == null ? Not.Value
-                : ProtocolText.Fixed(step.Measured.VoltageDeviationPercentAbs.Value, 2)),
+            new ReportCell(step.TargetA is { } targetA ? ProtocolText.Fixed(targetA, 1) : "—"),
+            new ReportCell(ProtocolText.Fixed(step.Steady!.MeanIdc ?? double.NaN, 1)),
+            new ReportCell(ProtocolText.Fixed(step.Steady.MeanUdc ?? double.NaN, 2)),
+            new ReportCell(ProtocolText.Fixed(step.Steady.MinUdc ?? double.NaN, 2) + "…"
+                + ProtocolText.Fixed(step.Steady.MaxUdc ?? double.NaN, 2)),
+            new ReportCell(ProtocolText.Fixed(step.Steady.MeanP, 3)),
+            new ReportCell(DcMath.SetpointDeviation(step.Steady, setpoint) is var deviation && double.IsFinite(deviation)
+                ? ProtocolText.FixedSigned(deviation, 2) : "—"),
         }).ToList(), true));
         blocks.Add(new ReportParagraph(
             "Средние за окно оценки установившегося режима по посекундным значениям комплекта Щ01П; заданный ток — при напряжении уставки "
             + ProtocolText.Number(setpoint, 2) + " В; δU от уставки — посекундное значение, "
-            + "дальше всех ушедшее от уставки (точность стабилизации).", manual: true));
+            + "дальше всех ушедшее от уставки (точность стабилизации).", Small: true));
         if (context.Options.Graphics is not { } graphics)
         {
             return;
         }
         NormSet norms = context.Description.Norms;
-        (double Low, double High)? band = norms.Find(TrialIndicator.CurrentA, NormDirection.Discharge,
-            StepSizeClass.None) is { Limit: NormLimit.Range } current ? (current.Value, current.High ?? current.Value) : null;
-        List<(double Low, double High)> cycles = steady.Where(step => step.Target.CurrentA >= setpoint)
-            .Select(step => (Math.Min(step.Target.CurrentA, step.Measured.CurrentA),
-                Math.Max(step.Target.CurrentA, step.Measured.CurrentA))).ToList();
+        (double Low, double High)? band = norms.Find(TrialIndicator.DcVoltage, NormDirection.Any,
+            StepSizeClass.Other) is { Limit: NormLimit.Range } current ? (current.Value, current.High ?? current.Value) : null;
+        // One point per steady step that carried DC current and voltage, in order of current.
+        List<(double CurrentA, double VoltageV)> cycles = steady.Where(step => step.Steady!.MeanIdc is not null && step.Steady.MeanUdc is not null)
+            .Select(step => (step.Steady!.MeanIdc!.Value, step.Steady.MeanUdc!.Value))
+            .OrderBy(point => point.Item1).ToList();
         byte[] image = graphics.Characteristic(new CharacteristicChartData
         {
             Title = heading, Points = cycles, SetpointV = setpoint,
@@ -209,7 +227,7 @@ public static partial class TrialProtocolBuilder
                 new ReportCell(ProtocolText.Fixed(limit.MeanV, 2)),
                 new ReportCell(ProtocolText.Fixed(limit.MeanV / passport.SetpointVoltageV * 100, 1)),
                 new ReportCell(limit.Limited ? "наступило" : "не наступило",
-                    limit.Limited ? Tone.Normal : Tone.Warning, false),
+                    limit.Limited ? Tone.None : Tone.Warning, false),
             };
         }).ToList(), true));
         blocks.Add(new ReportParagraph(
@@ -218,7 +236,7 @@ public static partial class TrialProtocolBuilder
             + " % (источник держит ток, напряжение падает). Первые 2 с после выхода на уровень в оценку не входят."
             + (passport.CurrentLimitA is { } limitA
                 ? " Ток ограничения по паспорту — " + ProtocolText.Number(limitA, 1) + " А." : string.Empty),
-            manual: true));
+            Small: true));
     }
 
     /// <summary>Запись о запуске двигателя.</summary>
@@ -229,13 +247,15 @@ public static partial class TrialProtocolBuilder
         GensetPassport passport = context.Description.Passport;
         NormSet norms = context.Description.Norms;
         blocks.Add(new ReportHeading(sub("Запуск двигателя (ГОСТ Р 54073-2017, п. 5.2.2.4)"), 2));
-        // Уровни напряжения: из норм шага «Запуск» либо, если норм нет, из ГОСТ при совпадении с номиналом.
-        List<double> levels = norms.Rows.Where(row => row.Drive == NormDrive.Start && row.Limit == NormLimit.Minimum)
-            .Select(row => row.Value).Distinct().ToList();
+        // Уровни напряжения: из норм запуска двигателя (уровни строк времени ниже уровня и восстановления)
+        // либо, если норм нет, из ГОСТ при совпадении с номиналом.
+        List<double> levels = norms.Rows.Where(row => TrialIndicators.HasLevel(row.Indicator) && row.Level is not null)
+            .Select(row => row.Level!.Value).Distinct().ToList();
         if (levels.Count == 0 && Math.Abs(passport.RatedVoltageV / 27 - 1) <= 0.120000001)
         {
-            levels.AddRange(DcMath.GostStartDips.Select(dip => dip.DipV));
-            levels.Add(DcMath.GostStartRecovery.MaxS);
+            // As in TrialEvaluator.EngineStart, the first item of each entry is the voltage level.
+            levels.AddRange(DcMath.GostStartDips.Select(dip => dip.Item1));
+            levels.Add(DcMath.GostStartRecovery.Item1);
         }
         foreach (TrialStepResult step in steps)
         {
@@ -263,24 +283,24 @@ public static partial class TrialProtocolBuilder
             List<ReportField> fields =
             [
                 new("Профиль тока", passport.StartProfile.Count == 0 ? "—" : string.Join("; ",
-                    passport.StartProfile.Select(StartStage.Describe)) + " — сопротивлением при напряжении уставки; фактически наибольший ток "
+                    passport.StartProfile.Select(stage => ProtocolText.Number(stage.CurrentA, 1) + " А × " + ProtocolText.Number(stage.DurationS, 1) + " с")) + " — сопротивлением при напряжении уставки; фактически наибольший ток "
                     + ProtocolText.Number(start.MaxCurrentA, 0) + " А"),
                 new("Длительность", "профиль " + ProtocolText.Number(start.ProfileEndS - start.StartS, 1)
                     + " с, запись " + ProtocolText.Number(start.EndS - start.StartS, 1) + " с, " + "шаг данных "
                     + ProtocolText.Number(start.StepS * 1000, 0) + " мс"),
             ];
             foreach (IndicatorResult result in step.Indicators.Where(result =>
-                result.Kind == TrialIndicatorKind.Measurement && TrialIndicators.ForDirectCurrent(result.Indicator)))
+                !TrialIndicators.IsCondition(result.Indicator)))
             {
                 fields.Add(new(result.Caption, ProtocolText.Value(result)
                     + (result.Norm is { } norm ? " при норме " + norm.Describe() : string.Empty) + " — "
                     + ProtocolText.Verdict(result),
-                    ProtocolText.VerdictTone(result.Verdict) == Tone.Negative ? Tone.Negative : Tone.Normal));
+                    ProtocolText.VerdictTone(result.Verdict) == Tone.Danger ? Tone.Danger : Tone.None));
             }
             blocks.Add(new ReportFields(fields));
         }
         blocks.Add(new ReportParagraph(
             "Время ниже уровня — суммарно за запуск; восстановление — от начала запуска до первого опроса не ниже "
-            + "уровня после последнего опроса ниже него.", manual: true));
+            + "уровня после последнего опроса ниже него.", Small: true));
     }
 }

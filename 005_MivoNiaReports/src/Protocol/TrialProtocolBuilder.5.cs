@@ -49,7 +49,7 @@ public static partial class TrialProtocolBuilder
             List<ReportCell> cells =
             [
                 new((step.StepIndex + 1).ToString(CultureInfo.InvariantCulture)),
-                new(cap, step.FinishedEarly ? Tone.Warning : Tone.Default),
+                new(cap, step.FinishedEarly ? Tone.Warning : Tone.None),
                 new(ProtocolText.Fixed(s.MeanP, 1)), new(ProtocolText.Fixed(s.MeanQ, 1)),
                 new(ProtocolText.Fixed(s.MeanPowerFactor, 3)),
                 new(Phase(s.MeanUph, 0)), new(Phase(s.MeanUph, 1)), new(Phase(s.MeanUph, 2)),
@@ -82,7 +82,7 @@ public static partial class TrialProtocolBuilder
         // method applies or it is also an aerodrome source.
         if (context.Description.Passport.IsDcSource) { AddDirectTransition(context, window, stats); return; }
         // Оценка по огибающим и аэродромные источники — отдельная выписка.
-        if (context.Description.Norms.Method == TransientMethod.Envelopes || context.Description.Passport.IsAerodrome)
+        if (context.Description.Norms.Method == TransientMethod.Gost54073 || context.Description.Passport.IsAerodrome)
         { AddEnvelopeTransition(context, window, stats); return; }
         var blocks = context.Document.Blocks;
         // Однотипные шаги подряд стали бы неотличимыми заголовками — рядом с порядковым номером
@@ -111,7 +111,7 @@ public static partial class TrialProtocolBuilder
         // The measured power-dip indicator from the outcome wins over the declared prior droop.
         // The value is null when neither is present.
         double? priorDip = context.Outcome?.Cross
-            .FirstOrDefault(item => item.Indicator == TrialIndicator.PowerDipPercent)?.Value
+            .FirstOrDefault(item => item.Indicator == TrialIndicator.Droop)?.Value
             ?? context.Description.PriorDroop?.Percent;
 
         // Пределы по нормативной документации (НТД) — ГОСТ Р 52776: переходное отклонение не
@@ -238,6 +238,10 @@ public static partial class TrialProtocolBuilder
         double ratedKw = passport.RatedPowerKw > 0 ? passport.RatedPowerKw : 1;
         var after = matched?.After;
         int index = matched == null || stats == null ? -1 : matched.Transients.IndexOf(stats);
+        // The index-th result of that indicator on the step belongs to this transition; null when
+        // the step has fewer.
+        IndicatorResult? Indicator(TrialIndicator indicator) => index < 0 ? null
+            : matched!.Indicators.Where(item => item.Indicator == indicator).ElementAtOrDefault(index);
 
         var graphics = context.Options.Graphics;
         if (graphics != null && reduced.Count > 1)
@@ -263,8 +267,8 @@ public static partial class TrialProtocolBuilder
                 $"{ProtocolText.Number(window.FromKw, 1)} → {ProtocolText.Number(window.ToKw, 1)} кВт " +
                 $"({ProtocolText.Number(window.FromKw / ratedKw * 100, 1)} → {ProtocolText.Number(window.ToKw / ratedKw * 100, 1)} % P ном)"),
         };
-        foreach (var (quantity, indicator) in new[] { (EnvelopeQuantity.Voltage, TrialIndicator.TransientVoltagePercent),
-                                                      (EnvelopeQuantity.Frequency, TrialIndicator.TransientFrequencyPercent) })
+        foreach (var (quantity, indicator) in new[] { (EnvelopeQuantity.Voltage, TrialIndicator.VoltageEnvelope),
+                                                      (EnvelopeQuantity.Frequency, TrialIndicator.FrequencyEnvelope) })
         {
             // A quantity with no envelope in the norms is skipped completely: it gets no chart and
             // no field.
@@ -276,7 +280,7 @@ public static partial class TrialProtocolBuilder
                 {
                     Title = heading + ": " + Lower(bounds.Describe()), Envelope = bounds,
                     Points = reduced.Where(sample => sample.TimeS >= start)
-                                    .Select(sample => (sample.TimeS - start, quantity == EnvelopeQuantity.Voltage ? sample.Uph.Max() : sample.F))
+                                    .Select(sample => (sample.TimeS - start, quantity == EnvelopeQuantity.Voltage ? Enumerable.Range(0, 3).Max(sample.PhaseVoltage) : sample.F))
                                     .Where(point => double.IsFinite(point.Item2)).ToList(),
                 }, ChartWidthCm, 6.2);
                 if (chart != null)
@@ -290,7 +294,7 @@ public static partial class TrialProtocolBuilder
                 : new ReportField(label,
                     ProtocolText.Value(result) + ", " + ProtocolText.Verdict(result) +
                     (string.IsNullOrWhiteSpace(result.Note) ? string.Empty : ". " + result.Note),
-                    ProtocolText.VerdictTone(result.Verdict) == Tone.Invalid ? Tone.Invalid : Tone.Default));
+                    ProtocolText.VerdictTone(result.Verdict) == Tone.Danger ? Tone.Danger : Tone.None));
         }
 
         var rows = new List<IReadOnlyList<ReportCell>>();

@@ -46,6 +46,10 @@ public static partial class TrialProtocolBuilder
             : (null, null);
         (double Low, double High)? band = stats?.BandLowV is double lo && stats?.BandHighV is double hi ? ((lo + hi) / 2, (hi - lo) / 2) : null;
         int index = step is null || stats is null ? -1 : step.Transients.IndexOf(stats);
+        // The index-th result of that indicator on the step belongs to this transition; null when
+        // the step has fewer.
+        IndicatorResult? TransientIndicator(TrialIndicator indicator) => index < 0 ? null
+            : step!.Indicators.Where(item => item.Indicator == indicator).ElementAtOrDefault(index);
         if (context.Options.Graphics is { } graphics && samples.Count > 1)
         {
             // The norm line goes on the chart only when Near accepts it against the recorded Udc
@@ -77,7 +81,7 @@ public static partial class TrialProtocolBuilder
                 context.Document.Blocks.Add(new ReportImage(image, ChartWidthCm, TransitionChartHeightCm, note));
             }
 
-            NormEnvelope? envelope = norms.Envelope(EnvelopeQuantity.VoltageDeviation, direct: false);
+            NormEnvelope? envelope = norms.Envelope(EnvelopeQuantity.Voltage, abnormal: false);
             if (envelope is not null)
             {
                 // The envelope time origin is the detected transition start, then the PLC
@@ -94,9 +98,9 @@ public static partial class TrialProtocolBuilder
         // Samples up to half a second after the command still count as before the transition. A
         // command at 12.0 s takes samples through 12.5 s.
         List<TrialSample> before = [.. samples.Where(sample => sample.TimeS <= window.CommandS + 0.5)];
-        // After-transition currents start only once the voltage settle time has passed since the
+        // After-transition currents start only once the voltage settle window has passed since the
         // transition start. This list is empty when no statistics exist.
-        List<TrialSample> after = stats is null ? [] : [.. samples.Where(sample => sample.TimeS >= stats.StartS + TrialEvaluator.VoltageSettleSeconds)];
+        List<TrialSample> after = stats is null ? [] : [.. samples.Where(sample => sample.TimeS >= stats.StartS + TrialMath.SettleWindowS)];
         context.Document.Blocks.Add(new ReportTable(new ReportColumn[]
         {
             new("Величина", 1.4, ReportAlign.Left),
@@ -107,7 +111,7 @@ public static partial class TrialProtocolBuilder
         }, new IReadOnlyList<ReportCell>[]
         {
             new ReportCell[] { new("U, В"), new(ProtocolText.Fixed(stats?.InitialUdc ?? double.NaN, 2)), new(ProtocolText.Fixed(stats?.MinUdc ?? double.NaN, 2)), new(ProtocolText.Fixed(stats?.MaxUdc ?? double.NaN, 2)), new(ProtocolText.Fixed(voltageBefore?.MeanUdc ?? double.NaN, 2)) },
-            new ReportCell[] { new("I, А"), new(ProtocolText.Fixed(Mean(before.Select(sample => sample.Idc)), 1)), new(ProtocolText.Fixed(Least(after.Select(sample => sample.Idc)), 1)), new(ProtocolText.Fixed(Greatest(after.Select(sample => sample.Idc)), 1)), new(ProtocolText.Fixed(voltageBefore?.MeanIdc ?? double.NaN, 1)) }
+            new ReportCell[] { new("I, А"), new(ProtocolText.Fixed(Mean(before.Select(sample => sample.Idc)), 1)), new(ProtocolText.Fixed(FiniteMin(after.Select(sample => sample.Idc)), 1)), new(ProtocolText.Fixed(FiniteMax(after.Select(sample => sample.Idc)), 1)), new(ProtocolText.Fixed(voltageBefore?.MeanIdc ?? double.NaN, 1)) }
         }));
 
         // These currents are the passport levels at the setpoint voltage for the load percentages,
@@ -116,8 +120,8 @@ public static partial class TrialProtocolBuilder
         if (stats is not null)
         {
             fields.Add(new("Время возврата в полосу", Recovery(stats.VoltageRecoveryS) + (stats is not null && stats.BandLowV is double lowV && stats.BandHighV is double highV ? $" (полоса {ProtocolText.Fixed(lowV, 2)}…{ProtocolText.Fixed(highV, 2)} В)" : string.Empty)));
-            IndicatorResult? envelopeUdc = TransientIndicator(TrialIndicator.TransientVoltageEnvelope);
-            if (envelopeUdc is not null) fields.Add(new("Огибающая напряжения", $"{ProtocolText.Value(envelopeUdc)}, {ProtocolText.Verdict(envelopeUdc)}{(string.IsNullOrWhiteSpace(envelopeUdc.Note) ? string.Empty : ". " + envelopeUdc.Note)}", ProtocolText.VerdictTone(envelopeUdc.Verdict) == Tone.Attention ? Tone.Attention : Tone.Default));
+            IndicatorResult? envelopeUdc = TransientIndicator(TrialIndicator.VoltageEnvelope);
+            if (envelopeUdc is not null) fields.Add(new("Огибающая напряжения", $"{ProtocolText.Value(envelopeUdc)}, {ProtocolText.Verdict(envelopeUdc)}{(string.IsNullOrWhiteSpace(envelopeUdc.Note) ? string.Empty : ". " + envelopeUdc.Note)}", ProtocolText.VerdictTone(envelopeUdc.Verdict) == Tone.Danger ? Tone.Danger : Tone.None));
             // A negative offset means the transition was located before the command time.
             fields.Add(new("Момент перехода", TrialText.Signed(stats.StartS - window.CommandS, 2) + " с от команды " + (stats.Detected ? "(по изменению P)" : "(по подтверждению ПЛК или команде)")));
             fields.Add(WindowSamples(context, window, stats));
@@ -138,7 +142,7 @@ public static partial class TrialProtocolBuilder
         GensetPassport pass = context.Description.Passport;
         TrialStepResult? step = context.Steps.LastOrDefault(item => item.StepIndex == stepIndex);
         string title = step is null ? $"Шаг {stepIndex + 1}" : $"Шаг {stepIndex + 1} «{step.Caption}»";
-        blocks.Add(new ReportParagraph(title, Tone.Default, true, false));
+        blocks.Add(new ReportParagraph(title, Tone.None, true, false));
 
         // Direct-current sources get their own trend and grid. The alternating-current part below
         // never runs for them.
@@ -174,7 +178,8 @@ public static partial class TrialProtocolBuilder
             }
         }
 
-        IReadOnlyList<TrialSample> reduced = TrialMath.ReduceToGenerator([.. rows.Select(row => row.Values)], pass.ReductionLine);
+        // A row stored without values gives an all-NaN sample, so its cells print as dashes.
+        IReadOnlyList<TrialSample> reduced = TrialMath.ReduceToGenerator([.. rows.Select(row => row.Values ?? TrialSample.FromValues(row.TimeS, []))], pass.ReductionLine);
         // Rows at every requested time point; the power factor is computed from the reduced values.
         string[] voltageHeaders = aerodrome ? ["U A, В", "U B, В", "U C, В"] : ["U AB, В", "U BC, В", "U CA, В"];
         blocks.Add(new ReportTable(new ReportColumn[]
@@ -229,7 +234,7 @@ public static partial class TrialProtocolBuilder
                 if (image is not null) blocks.Add(new ReportImage(image, ChartWidthCm, TrendChartHeightCm, "Время — от начала шага, мин; посекундные значения комплекта Щ01П."));
             }
         }
-        blocks.Add(new ReportTable(new ReportColumn[] { new("Время", 1.2, ReportAlign.Left), new("U, В", 1, ReportAlign.Right), new("I, А", 1, ReportAlign.Right), new("P, кВт", 1, ReportAlign.Right) }, [.. rows.Select(row => (IReadOnlyList<ReportCell>)new ReportCell[] { new(ProtocolText.Time(row.Time)), new(ProtocolText.Fixed(row.Values.Udc, 2)), new(ProtocolText.Fixed(row.Values.Idc, 1)), new(ProtocolText.Fixed(row.Values.P, 2)) })], true));
+        blocks.Add(new ReportTable(new ReportColumn[] { new("Время", 1.2, ReportAlign.Left), new("U, В", 1, ReportAlign.Right), new("I, А", 1, ReportAlign.Right), new("P, кВт", 1, ReportAlign.Right) }, [.. rows.Select(row => (IReadOnlyList<ReportCell>)new ReportCell[] { new(ProtocolText.Time(row.Time)), new(ProtocolText.Fixed(row.Values?.Udc ?? double.NaN, 2)), new(ProtocolText.Fixed(row.Values?.Idc ?? double.NaN, 1)), new(ProtocolText.Fixed(row.Values?.P ?? double.NaN, 2)) })], true));
     }
 
     private static void AddEvents(Context context)
@@ -239,11 +244,11 @@ public static partial class TrialProtocolBuilder
         // An empty journal prints one muted line instead of an empty table.
         if (context.Content.Events.Count == 0)
         {
-            blocks.Add(new ReportParagraph("Событий нет.", Tone.Muted, false, false));
+            blocks.Add(new ReportParagraph("Событий нет.", Tone.Neutral, false, false));
             return;
         }
         // Interrupts and alarms are highlighted as attention, and warnings and dropouts as
         // warnings. Every other kind uses the default tone.
-        blocks.Add(new ReportTable(new ReportColumn[] { new("Время", 0.9, ReportAlign.Left), new("От начала", 0.8, ReportAlign.Left), new("Вид", 1.4, ReportAlign.Left), new("Событие", 6, ReportAlign.Left) }, [.. context.Content.Events.Select(item => (IReadOnlyList<ReportCell>)new ReportCell[] { new(ProtocolText.Time(item.Time)), new(ProtocolText.Elapsed(item.TimeS)), new(TrialText.EventKind(item.Kind), item.Kind is "interrupt" or "alarm" ? Tone.Attention : item.Kind is "warning" or "dropout" ? Tone.Warning : Tone.Default), new(item.Text) })], true));
+        blocks.Add(new ReportTable(new ReportColumn[] { new("Время", 0.9, ReportAlign.Left), new("От начала", 0.8, ReportAlign.Left), new("Вид", 1.4, ReportAlign.Left), new("Событие", 6, ReportAlign.Left) }, [.. context.Content.Events.Select(item => (IReadOnlyList<ReportCell>)new ReportCell[] { new(ProtocolText.Time(item.Time)), new(ProtocolText.Elapsed(item.TimeS)), new(TrialText.EventKind(item.Kind), item.Kind is "interrupt" or "alarm" ? Tone.Danger : item.Kind is "warning" or "dropout" ? Tone.Warning : Tone.None), new(item.Text) })], true));
     }
 }

@@ -30,35 +30,35 @@ public static partial class TrialProtocolBuilder
         if (outcome is null)
         {
             summary = "Испытание не завершено: файл испытания не дописан, итога нет.";
-            tone = Tone.Fail;
+            tone = Tone.Warning;
         }
         else
         {
             var criteria = "по показателям, проверенным по программе «" + description.Program.Name + "»";
             // Collected before the switch because the untrustworthy note is added after the
             // outcome-specific notes, whatever the outcome kind.
-            var untrustworthy = outcome.AllIndicators().Where(item => item.Verdict == TrialVerdict.Untrustworthy).ToList();
+            var untrustworthy = outcome.AllIndicators().Where(item => item.Verdict == TrialVerdict.Unreliable).ToList();
             switch (outcome.Kind)
             {
                 case TrialOutcomeKind.Interrupted:
                     summary = "Испытание прервано: " + outcome.InterruptReason + ".";
-                    tone = Tone.Fail;
+                    tone = Tone.Warning;
                     notes.Add("Результаты пройденных шагов — в сводной таблице и разделе результатов по шагам.");
                     break;
-                case TrialOutcomeKind.Fail:
+                case TrialOutcomeKind.NotConforms:
                     summary = $"{subject} {criteria}, не соответствует требованиям {norms}.";
                     tone = Tone.Danger;
                     // The " при норме" suffix is added only when the failure carries a norm.
                     notes.AddRange(outcome.Failures().Select(failure => failure.Caption + ": " + ProtocolText.Value(failure) + (failure.Norm is not null ? " при норме " + failure.Norm.Describe() : string.Empty)));
                     break;
-                case TrialOutcomeKind.NoNorms:
+                case TrialOutcomeKind.Measured:
                     summary = "Измерения выполнены; нормы не заданы — соответствие не оценивалось.";
-                    tone = Tone.Warn;
+                    tone = Tone.Warning;
                     break;
-                case TrialOutcomeKind.Unchecked:
+                case TrialOutcomeKind.Undetermined:
                     summary = $"{subject} {criteria}: соответствие требованиям {norms} не установлено — ни один нормированный показатель " +
                               "не подтверждён (причины ниже).";
-                    tone = Tone.Fail;
+                    tone = Tone.Warning;
                     break;
                 default:
                     var reservations = outcome.HasReservations();
@@ -67,7 +67,7 @@ public static partial class TrialProtocolBuilder
                         : $"{subject} {criteria}, соответствует требованиям {norms}.";
                     // A pass with reservations still gets the Fail tone. Only an unreserved pass
                     // is shown as Ok.
-                    tone = reservations ? Tone.Fail : Tone.Ok;
+                    tone = reservations ? Tone.Warning : Tone.Success;
                     break;
             }
 
@@ -102,8 +102,8 @@ public static partial class TrialProtocolBuilder
             }
 
             // The rated-load voltage, frequency and power-factor notes are written only for the
-            // IEC transient method.
-            if (description.Norms.Method == TransientMethod.Iec)
+            // ГОСТ 31540 transient method.
+            if (description.Norms.Method == TransientMethod.Gost31540)
             {
                 var ratedLoad = outcome.RatedLoad;
                 // The voltage and frequency note appears only when a rated-load record exists and
@@ -168,7 +168,7 @@ public static partial class TrialProtocolBuilder
     private static List<string> CheckedIndicators(TrialOutcome outcome)
     {
         return outcome.AllIndicators()
-            .Where(item => item.Verdict is TrialVerdict.Pass or TrialVerdict.Fail or TrialVerdict.Untrustworthy &&
+            .Where(item => item.Verdict is TrialVerdict.Conforms or TrialVerdict.NotConforms or TrialVerdict.Unreliable &&
                            !TrialIndicators.IsCondition(item.Indicator))
             .Select(item => Lower(TrialIndicators.Caption(item.Indicator))).Distinct().ToList();
     }
@@ -221,7 +221,7 @@ public static partial class TrialProtocolBuilder
             return;
         }
 
-        if (passport.IsAerodrome || norms.Method == TransientMethod.Gost)
+        if (passport.IsAerodrome || norms.Method == TransientMethod.Gost54073)
         {
             AerodromeMethodology(context);
             return;
@@ -246,7 +246,7 @@ public static partial class TrialProtocolBuilder
             "Установившийся режим — средние за окно оценки после установления; δU и δf — половина размаха к номиналу " +
             "(ГОСТ 31540, 110).",
             "Переход: момент перехода — по изменению активной мощности, без него — по подтверждению ПЛК или команде. " +
-            "Переходное отклонение — наибольшее отклонение от " + (norms.Method == TransientMethod.Iec
+            "Переходное отклонение — наибольшее отклонение от " + (norms.Method == TransientMethod.Gost31540
                 ? "допустимого установившегося значения (ГОСТ 31540, 111)"
                 : "номинального значения, частоты при сбросе — от начального (ГОСТ ISO 8528-5)") +
             ". Время восстановления — от момента перехода до возврата в полосу восстановления вокруг нового " +
@@ -276,10 +276,10 @@ public static partial class TrialProtocolBuilder
             return $"Ёмкость к температуре не приводится: стандарт задаёт разряд при {range.Text} ({range.Source}).";
         }
 
-        // The GOI method corrects to 20 °C from the mean electrolyte temperature over the
+        // The РД 34.50.502-91 method corrects to 20 °C from the mean electrolyte temperature over the
         // discharge. Otherwise the standard formula uses the temperature at the start of the
         // discharge.
-        if (passport.CorrectionMethod == BatteryCorrection.Goi)
+        if (passport.CorrectionMethod == BatteryCorrection.Rd34)
         {
             return "Приведение к 20 °C по РД 34.50.502-91 (4.5.8): C20 = Cф / (1 + α · (t − 20)), t — средняя " +
                    "температура электролита за разряд (среднее замеров оператора: в начале, во время разряда — " +
@@ -289,7 +289,7 @@ public static partial class TrialProtocolBuilder
         }
 
         // VRLA batteries cite part 21 of the standard, and every other kind cites part 11.
-        var reference = passport.BatteryKind == BatteryKind.Vrla
+        var reference = passport.BatteryKind == BatteryKind.LeadAcidVrla
             ? "ГОСТ Р МЭК 60896-21-2013, 6.11.11–6.11.12"
             : "ГОСТ Р МЭК 60896-11-2015, 14.7–14.8";
         return $"Приведение к опорной температуре ({reference}): C пр = C / (1 + λ · (θ − θ опорн)), θ — " +

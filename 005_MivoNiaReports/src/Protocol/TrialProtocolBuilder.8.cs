@@ -68,7 +68,7 @@ public static partial class TrialProtocolBuilder
         {
             var missed = context.Steps.SelectMany(step => step.Indicators)
                 .Where(item => TrialIndicators.IsEnvelope(item.Indicator))
-                .Count(item => item.Verdict is TrialVerdict.NoData or TrialVerdict.Skipped);
+                .Count(item => item.Verdict is TrialVerdict.NotMeasured or TrialVerdict.Unreliable);
             // This is the smallest positive point time across the normal envelopes. It is NaN when
             // there is none, and the note in brackets is then left out.
             var firstTime = description.Norms.Envelopes.Where(envelope => !envelope.Abnormal)
@@ -120,9 +120,10 @@ public static partial class TrialProtocolBuilder
                        + "(кабель до батареи не задан — значения в точке измерения)";
             var referred = "измерено у нагрузки (вольтметр комплекта Щ01П), приведено к выводам "
                 + "батареи по кабелю: " + passport.Line.Describe() + " — плюс и минус";
-            // The drop is shown only in CurrentA discharge mode and for a positive mode current.
+            // The drop is shown only in constant-current discharge mode and for a positive mode
+            // current.
             // In every other case just the referred text is returned.
-            var drop = passport.DischargeMode == DischargeMode.CurrentA
+            var drop = passport.DischargeMode == DischargeMode.ConstantCurrent
                 && BatteryLoad.ModeCurrentA(passport) is { } added and > 0
                 ? "; поправка при токе режима " + ProtocolText.Number(added, 1) + " А — +"
                   + ProtocolText.Number(2d * passport.Line.ResistanceOhm * added, 2) + " В" : string.Empty;

@@ -134,12 +134,12 @@ public static partial class TrialProtocolBuilder
                 : $"постоянным током {ProtocolText.Number(BatteryLoad.ModeCurrentA(passport), 2)} А (C ном / {ProtocolText.Number(passport.DischargeHours, 2)} ч)"));
             identity.Add(new("Конечное напряжение", ProtocolText.Number(passport.EndVoltageV, 2) + " В (" + ProtocolText.Number(passport.EndCellVoltageV, 2) + " В на элемент)"));
             BatteryTemperatureRange stated = BatteryKinds.TemperatureRange(passport);
-            // There are three cases. When correction happens in the measurer, the reference is
+            // There are three cases. Under the РД 34.50.502-91 correction the reference is
             // always 20 °C. When the kind corrects for temperature, the passport's reference
             // temperature is used. Otherwise no correction is applied and only the standard's
             // range is quoted.
             identity.Add(
-                passport.CorrectionMethod == BatteryCorrection.InMeasurer
+                passport.CorrectionMethod == BatteryCorrection.Rd34
                     ? new("Опорная температура", "20 °C — к ней приводится ёмкость по РД 34.50.502-91 (4.5.8): по средней температуре электролита за разряд, коэффициент — табл. 7 (для " + stated.Text + ")")
             : BatteryKinds.CorrectsTemperature(passport.BatteryKind)
                     ? new("Опорная температура", $"{ProtocolText.Number(passport.ReferenceTemperatureC, 0)} °C — к ней приводится ёмкость; "
@@ -256,11 +256,11 @@ public static partial class TrialProtocolBuilder
             // Only an explicit true counts as disconnected. A null value is reported as
             // unconfirmed and marked for attention.
             conditions.Add(new("Зарядное устройство", description.ChargerDisconnected == true ? "отключено от батареи (подтверждено перед разрядом)" : "отключение не подтверждено",
-                description.ChargerDisconnected != true ? Tone.Attention : Tone.Neutral));
+                description.ChargerDisconnected != true ? Tone.Danger : Tone.Neutral));
             TrialCompletion? finishData = context.Content.Completion;
             (string battery, bool drifted) = BatteryTemperatures(description.Passport, description.BatteryTemperatureC, finishData?.BatteryTemperatureReadings, finishData?.BatteryTemperatureEndC);
             // The row is marked for attention when BatteryTemperatures reports drift.
-            conditions.Add(new("Температура батареи", battery, drifted ? Tone.Attention : Tone.Neutral));
+            conditions.Add(new("Температура батареи", battery, drifted ? Tone.Danger : Tone.Neutral));
             conditions.Add(new("Нагрузка", "сопротивлением ступеней" + (description.DcStepVoltageV is { } stepVoltage ? " (мощности ступеней — при " + ProtocolText.Number(stepVoltage, 2) + " В)" : string.Empty)
                 + "; ток (мощность) разряда поддерживается подбором ступеней по измеренному напряжению, точность — наименьшей ступенью"));
             conditions.Add(new("Прерывание испытания", BatteryInterruption(description.Interruption, description.Passport)));
@@ -278,12 +278,12 @@ public static partial class TrialProtocolBuilder
             // When fans run from the tested equipment, their consumption is part of the measured
             // load, so the row is marked for attention and the measured idle power is appended
             // when known.
-            if (fan == FanSupply.TestedEquipment)
+            if (fan == FanSupply.TestedSource)
             {
                 supply += " — мощность вентиляторов входит в измеренную нагрузку";
                 if (IdleLoadKw(context) is { } idle) supply += "; на холостом ходу фактически " + ProtocolText.Number(idle, 1) + " кВт";
             }
-            conditions.Add(new("Питание вентиляторов нагрузочного комплекса", supply, fan == FanSupply.TestedEquipment ? Tone.Attention : Tone.Neutral));
+            conditions.Add(new("Питание вентиляторов нагрузочного комплекса", supply, fan == FanSupply.TestedSource ? Tone.Danger : Tone.Neutral));
         }
         GensetPassport passport = description.Passport;
         // The rated-load voltage, frequency and power-factor rows are added only when the outcome
@@ -300,7 +300,7 @@ public static partial class TrialProtocolBuilder
                     + (problem is null
                         ? " — установлены номинальными"
                         : $" — не установлены номинальными ({ProtocolText.Number(passport.RatedVoltageV, 0)} В ± {ProtocolText.Number(1, 0)} %, {ProtocolText.Number(passport.RatedFrequencyHz, 0)} Гц ± {ProtocolText.Number(0.5, 1)} %; ГОСТ 31540, 6.1.10–6.1.12)"),
-                problem is null ? Tone.Neutral : Tone.Attention));
+                problem is null ? Tone.Neutral : Tone.Danger));
             // A NaN, infinite, zero or negative measured power factor is treated as absent, and
             // the row is left out.
             if (double.IsFinite(ratedOutcome.PowerFactor) && ratedOutcome.PowerFactor > 0)
@@ -312,7 +312,7 @@ public static partial class TrialProtocolBuilder
                 conditions.Add(new("Коэффициент мощности нагрузки",
                     "фактический " + ProtocolText.Fixed(ratedOutcome.PowerFactor, 2) + " при номинальной нагрузке; номинальный установки " + ProtocolText.Fixed(passport.RatedPowerFactor, 2)
                         + (differs ? " — испытание не при номинальном cos φ (ГОСТ 31540, 6.1.11: если иное не установлено в ТУ)" : ""),
-                    differs ? Tone.Attention : Tone.Neutral));
+                    differs ? Tone.Danger : Tone.Neutral));
             }
         }
         conditions.Add(new("Прерывание испытания", Interruption(description.Interruption, passport.IsDcSource)));
@@ -341,7 +341,7 @@ public static partial class TrialProtocolBuilder
     static string IdleCaption(Context context, TrialStepResult step, string caption)
     {
         // Холостой ход — только ступень с уставкой 0 кВт.
-        if (context.Description.FanSupply != FanSupply.TestedEquipment
+        if (context.Description.FanSupply != FanSupply.TestedSource
             || step.TargetKw > 0 || step.Steady?.MeanP is not { } power || !double.IsFinite(power)) return caption;
         return caption + " — фактически " + ProtocolText.Number(power, 1) + " кВт";
     }

@@ -30,23 +30,28 @@ internal sealed class DemoRuntime : IAsyncDisposable
         Path.Combine(SiteLoaderTests.DemoRoot, "Settings", "site.json"), Path.Combine(SiteLoaderTests.DemoRoot, "Profiles"),
         TrustedSigningKeys.Production, allowUnsigned: true);
 
-    /// <summary>Starts the simulator and the runtime and waits for the module's first usable data.</summary>
-    public static async Task<DemoRuntime> StartAsync(Func<RuntimeOptions, RuntimeOptions>? adjust = null)
+    /// <summary>
+    /// Starts the simulator and the runtime and waits for the module's first usable data. Without
+    /// arguments: the demo module, its demo.json and the system clock for both.
+    /// </summary>
+    public static async Task<DemoRuntime> StartAsync(Func<RuntimeOptions, RuntimeOptions>? adjust = null,
+        DemoSettings? demoSettings = null, TimeProvider? clock = null, SiteLoadResult? site = null)
     {
-        var loaded = Load();
-        var site = DemoSite.Start(loaded.Model, loaded.Site, DemoSettings.Read(Path.Combine(SiteLoaderTests.DemoRoot, "Settings")));
-        var options = new RuntimeOptions { Site = loaded.Site, Connector = site.Network };
+        var loaded = site ?? Load();
+        var demoSite = DemoSite.Start(loaded.Model, loaded.Site,
+            demoSettings ?? DemoSettings.Read(Path.Combine(SiteLoaderTests.DemoRoot, "Settings")), clock);
+        var options = new RuntimeOptions { Site = loaded.Site, Connector = demoSite.Network, Clock = clock };
         var runtime = new MivoNiaRuntime(loaded.Model, adjust?.Invoke(options) ?? options);
-        var demo = new DemoRuntime(loaded, site, runtime);
+        var demo = new DemoRuntime(loaded, demoSite, runtime);
         runtime.Start();
         await UntilAsync(() => demo.Device.State.CanUseData, "first poll");
         return demo;
     }
 
-    /// <summary>Polls the condition until it holds; fails the test after 15 s.</summary>
-    public static async Task UntilAsync(Func<bool> condition, string what)
+    /// <summary>Polls the condition until it holds; fails the test after 15 s or <paramref name="timeout"/>.</summary>
+    public static async Task UntilAsync(Func<bool> condition, string what, TimeSpan? timeout = null)
     {
-        var deadline = DateTime.UtcNow + TimeSpan.FromSeconds(15);
+        var deadline = DateTime.UtcNow + (timeout ?? TimeSpan.FromSeconds(15));
         while (!condition())
         {
             if (DateTime.UtcNow > deadline) Assert.Fail("Timed out waiting for " + what + ".");

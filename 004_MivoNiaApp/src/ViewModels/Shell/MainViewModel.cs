@@ -375,22 +375,22 @@ public sealed partial class MainViewModel : ObservableObject, IOverlayHost
                 if (Groups.SelectedGroup is { } group) group.SelectedTab = GroupViewModel.MeasurementsTab;
                 CurrentSection = ConsoleKey;
                 break;
-            case SourceKind.Alarm:
+            case SourceKind.Alarms:
                 OpenAlarms();
                 break;
             case SourceKind.Device:
-            case SourceKind.View:
+            case SourceKind.Meter:
                 Devices.Select(source.Id);
                 CurrentSection = EquipmentKey;
                 break;
-            case SourceKind.Cabinet:
+            case SourceKind.Health:
                 Devices.Select(source.Id);
                 // The health tab is opened only for a device that has one.
                 if (Devices.SelectedDevice is { HasHealth: true } cabinet)
                     cabinet.SelectedTab = DeviceViewModel.HealthTab;
                 CurrentSection = EquipmentKey;
                 break;
-            case SourceKind.Network:
+            case SourceKind.Scheme:
                 Groups.Select(source.Id);
                 CurrentSection = ConsoleKey;
                 break;

@@ -1,0 +1,105 @@
+using MivoNia.Core.Trials;
+using MivoNia.Runtime.Trials;
+
+namespace MivoNia.Tests.Runtime;
+
+[Collection(TrialRuns.Collection)]
+public sealed class TrialRunTests : IDisposable
+{
+    private readonly string folder = Directory.CreateTempSubdirectory("mivonia-trial-").FullName;
+
+    public void Dispose() => Directory.Delete(folder, recursive: true);
+
+    [Fact]
+    public async Task GensetProgramRunsToItsResultAndItsFileReadsBack()
+    {
+        var path = await TrialRuns.RunGensetAsync(folder);
+
+        Assert.EndsWith(".lqtest", path);
+        var file = TrialFileReader.Read(path);
+        Assert.True(file.Complete, file.Problem);
+        Assert.Equal("p3", file.Description!.Program.Id);
+        // П3's minutes on the clock: idle, the 0 → 100 % jump and the 100 → 0 % drop, each held a minute after settling.
+        Assert.InRange(file.Seconds.Count, 200, 300);
+        var outcome = file.Completion!.Outcome;
+        Assert.Equal(TrialOutcomeKind.Conforms, outcome.Kind);
+        Assert.Equal(["Холостой ход", "Наброс 0 → 100 %", "Сброс 100 → 0 %"], file.StepResults.Select(step => step.Caption));
+        // The jump is rated against ISO 8528-5 class G2 from the fast samples around the command.
+        var jump = file.StepResults[1];
+        Assert.Equal(200, jump.TargetKw);
+        Assert.InRange(jump.After!.MeanP, 190, 210);
+        Assert.Contains(jump.Indicators, indicator => indicator.Indicator == TrialIndicator.TransientVoltage && indicator.Verdict == TrialVerdict.Conforms && indicator.Value < 0);
+        Assert.Contains(jump.Indicators, indicator => indicator.Indicator == TrialIndicator.FrequencyRecovery && indicator.Verdict == TrialVerdict.Conforms);
+        Assert.Equal(2, file.FastWindows.Count);
+        Assert.Empty(outcome.Failures());
+    }
+
+    [Fact]
+    public async Task BatteryDischargeRunsToItsEndVoltage()
+    {
+        var path = await TrialRuns.RunDischargeAsync(folder);
+
+        var file = TrialFileReader.Read(path);
+        Assert.True(file.Complete, file.Problem);
+        var discharge = Assert.Single(file.StepResults).Discharge!;
+        Assert.Equal(DischargeEnd.EndVoltage, discharge.End);
+        // 100 A from the model's 9 A·h until 21 V: the knee of the lead-acid curve comes after about 95 % of the charge.
+        Assert.InRange(discharge.CapacityAh, 8.2, 9);
+        Assert.InRange(discharge.DurationS, 290, 330);
+        Assert.Equal(TrialOutcomeKind.Conforms, file.Completion!.Outcome.Kind);
+        Assert.Equal(12, file.Completion.CellVoltagesAfter!.Count);
+    }
+
+    [Fact]
+    public async Task TrialStoppedWithoutLinkLeavesItsPendingUnloadWhichTheOperatorRemoves()
+    {
+        await using var demo = await TrialRuns.StartAsync(folder, TrialRuns.GensetDemo);
+        var trials = demo.Runtime.Trials!;
+        var run = TrialRuns.Start(demo, TrialRuns.GensetRequest(demo));
+        var group = run.Group;
+        await DemoRuntime.UntilAsync(() => group.State.InstalledW == 200_000, "the jump to 100 %");
+
+        demo.Plc.LinkEnabled = false;
+        await DemoRuntime.UntilAsync(() => !demo.Device.State.CanUseData, "link lost");
+        run.Stop();
+        await TrialRuns.FinishAsync(run);
+
+        Assert.Equal(TrialOutcomeKind.Interrupted, run.Outcome!.Kind);
+        var pending = trials.PendingUnload!;
+        Assert.Equal(([demo.Device.Device.Id], false, false), (pending.Modules, pending.Automatic, pending.Reachable));
+        Assert.True(demo.Plc.GetState().Inputs[0].States.Any(state => state == MivoNia.Core.Codes.StepState.On));
+
+        demo.Plc.LinkEnabled = true;
+        demo.Device.RetryNow();
+        await DemoRuntime.UntilAsync(() => trials.PendingUnload?.Reachable == true, "the module back");
+        Assert.True(await trials.UnloadPendingAsync());
+
+        Assert.Null(trials.PendingUnload);
+        await DemoRuntime.UntilAsync(() => demo.Plc.GetState().Inputs[0].States.All(state => state != MivoNia.Core.Codes.StepState.On), "steps off");
+    }
+
+    [Fact]
+    public async Task RecoverCrashedFinishesAnUnfinishedFileAndLeavesTheRunningOne()
+    {
+        await using var demo = await TrialRuns.StartAsync(folder, TrialRuns.GensetDemo);
+        var trials = demo.Runtime.Trials!;
+        var run = TrialRuns.Start(demo, TrialRuns.GensetRequest(demo));
+        await DemoRuntime.UntilAsync(() => run.Results.Count == 1, "the first step's result");
+        // What a crash leaves: the file as it stood, never completed.
+        var crashed = Path.Combine(Path.GetDirectoryName(run.FilePath)!, "crashed.writing");
+        File.Copy(run.FilePath!, crashed);
+
+        var recovered = Assert.Single(trials.RecoverCrashed());
+
+        Assert.EndsWith(".writing", run.FilePath);
+        Assert.True(File.Exists(run.FilePath));
+        Assert.False(File.Exists(crashed));
+        var file = TrialFileReader.Read(recovered);
+        Assert.True(file.Complete, file.Problem);
+        Assert.Equal((TrialOutcomeKind.Interrupted, TrialFileRecovery.CrashReason), (file.Completion!.Outcome.Kind, file.Completion.Outcome.InterruptReason));
+        Assert.Equal("Холостой ход", Assert.Single(file.Completion.Outcome.Steps).Caption);
+        Assert.Contains(demo.Runtime.Journal.Recent(50), entry => entry.Text.EndsWith(Path.GetFileName(recovered) + "."));
+        run.Stop(immediate: true);
+        await TrialRuns.FinishAsync(run);
+    }
+}

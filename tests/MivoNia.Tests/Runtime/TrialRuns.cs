@@ -1,0 +1,104 @@
+using MivoNia.Core.Signing;
+using MivoNia.Core.Site;
+using MivoNia.Core.Trials;
+using MivoNia.Runtime.Trials;
+using MivoNia.Simulation;
+
+namespace MivoNia.Tests.Runtime;
+
+/// <summary>
+/// Trial runs through the runtime on the demo module's simulator, on a <see cref="FastClock"/> so
+/// a program's minutes pass in seconds. Other tests take their .lqtest files from here; a test
+/// class that runs them joins <see cref="Collection"/>, which runs alone, so that no other test
+/// takes the processor from a clock that runs this fast.
+/// </summary>
+internal static class TrialRuns
+{
+    public const string Collection = "Trial runs";
+
+    /// <summary>How many times faster than real time the runtime and the simulator live.</summary>
+    public const double Rate = 30;
+
+    /// <summary>The demo module fed by a simulated G3 diesel generator of 200 kW.</summary>
+    public static DemoSettings GensetDemo => new() { Sources = [new DemoSource { Module = "m250017", Kind = "G3", PowerKw = 200, VoltageV = 400 }] };
+
+    /// <summary>
+    /// A DC load module (tests' Data/Runtime/dc: the demo module's layout with a 24 V DC input and
+    /// a Щ01П meter) fed by the simulator's lead-acid battery model of 9 A·h.
+    /// </summary>
+    public static (SiteLoadResult Site, DemoSettings Demo) BatteryDemo => (
+        SiteLoader.Load(Path.Combine(DcRoot, "Settings", "site.json"), Path.Combine(DcRoot, "Profiles"), TrustedSigningKeys.Production, allowUnsigned: true),
+        new DemoSettings { Sources = [new DemoSource { Module = "m50021", Kind = "Battery", CapacityAh = 9 }] });
+
+    private static string DcRoot => Path.Combine(AppContext.BaseDirectory, "Data", "Runtime", "dc");
+
+    /// <summary>Starts the runtime with trials in <paramref name="folder"/> on the fast clock; the module is polled every 10 ms of real time.</summary>
+    public static Task<DemoRuntime> StartAsync(string folder, DemoSettings demo, SiteLoadResult? site = null) => DemoRuntime.StartAsync(options =>
+    {
+        options.Site!.Modules.ForEach(module => module.PollIntervalMs = 10);
+        return options with { Trials = new TrialOptions(Path.Combine(folder, "Испытания")) };
+    }, demo, new FastClock(Rate), site);
+
+    /// <summary>П3 (ГОСТ ISO 8528-5, G2) on the demo genset: the request as the App's start dialog fills it.</summary>
+    public static TrialRequest GensetRequest(DemoRuntime demo) => new()
+    {
+        GroupId = Assert.Single(demo.Runtime.Groups.Groups).Id,
+        Passport = new GensetPassport { Kind = TrialObjectKind.Genset, Name = "ДГУ-200", RatedPowerKw = 200, RatedVoltageV = 400, Drive = DriveKind.Diesel },
+        Program = BuiltInPrograms.Find("p3")!,
+        Norms = BuiltInNorms.Find("iso8528-5-g2")!,
+        FanSupply = FanSupply.SeparateNetwork,
+    };
+
+    /// <summary>Б1 (control discharge) of a 12-cell lead-acid battery of 10 A·h in the 0.1 h mode (100 A) down to 1.75 V a cell.</summary>
+    public static TrialRequest DischargeRequest(DemoRuntime demo) => new()
+    {
+        GroupId = Assert.Single(demo.Runtime.Groups.Groups).Id,
+        Passport = new GensetPassport
+        {
+            Kind = TrialObjectKind.Battery, Name = "АБ 12 × 2 В", BatteryKind = BatteryKind.LeadAcidVented, CellCount = 12, CellVoltageV = 2,
+            RatedCapacityAh = 10, DischargeMode = DischargeMode.ConstantCurrent, DischargeHours = 0.1, EndCellVoltageV = 1.75,
+        },
+        Program = BuiltInPrograms.Find(BuiltInPrograms.BatteryDischargeId)!,
+        Norms = BuiltInNorms.Find("battery-service")!,
+        FanSupply = FanSupply.SeparateNetwork,
+        ChargerDisconnected = true,
+        BatteryTemperatureC = 20,
+    };
+
+    /// <summary>Checks and starts the request; fails the test on a blocking issue.</summary>
+    public static TrialRun Start(DemoRuntime demo, TrialRequest request)
+    {
+        var trials = demo.Runtime.Trials!;
+        var check = trials.Check(request);
+        Assert.True(check.CanStart, string.Join(Environment.NewLine, check.Errors));
+        return trials.Start(request);
+    }
+
+    /// <summary>Waits for the run to finish: a minute of real time at most.</summary>
+    public static async Task FinishAsync(TrialRun run) => await run.Completion.WaitAsync(TimeSpan.FromMinutes(1));
+
+    /// <summary>Runs Б1 on the simulated battery to its end voltage, enters the end inspection as the operator does and returns the finished .lqtest file.</summary>
+    public static async Task<string> RunDischargeAsync(string folder)
+    {
+        var (site, battery) = BatteryDemo;
+        await using var demo = await StartAsync(folder, battery, site);
+        var run = Start(demo, DischargeRequest(demo));
+        await DemoRuntime.UntilAsync(() => run.WaitingBatteryEnd || run.Completion.IsCompleted, "the end of the discharge", TimeSpan.FromMinutes(1));
+        run.SetBatteryEnd(21, [.. Enumerable.Repeat<double?>(1.76, 12)]);
+        run.FinishBatteryEnd();
+        await FinishAsync(run);
+        return run.FilePath!;
+    }
+
+    /// <summary>Runs П3 on the demo genset to its end; returns the finished .lqtest file.</summary>
+    public static async Task<string> RunGensetAsync(string folder)
+    {
+        await using var demo = await StartAsync(folder, GensetDemo);
+        var run = Start(demo, GensetRequest(demo));
+        await FinishAsync(run);
+        return run.FilePath!;
+    }
+}
+
+[CollectionDefinition(TrialRuns.Collection, DisableParallelization = true)]
+public sealed class TrialRunCollection;
