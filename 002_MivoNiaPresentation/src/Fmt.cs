@@ -15,6 +15,9 @@ public static class Fmt
     /// <summary>Мощность в кВт без единицы, без хвостовых нулей: 12,5.</summary>
     public static string Kw(double kw) => TextFormat.Number(kw, KwDecimals);
 
+    /// <summary>Мощность в ваттах (вары) из состояния ПЛК — текстом в кВт (квар), как <see cref="Kw(double)"/>.</summary>
+    public static string Kw(long watts) => Kw(watts / 1000d);
+
     /// <summary>Мощность в кВт такой, какой её показывает <see cref="Kw"/>.</summary>
     public static double KwShown(double kw) => TextFormat.Round(kw, KwDecimals);
 

@@ -4,17 +4,21 @@ using System.Linq;
 using System.Globalization;
 using System.Windows;
 using System.Windows.Threading;
+using MivoNia.App.Demo;
 using MivoNia.App.ViewModels.Archive;
 using MivoNia.App.ViewModels.Common;
 using MivoNia.App.ViewModels.Graphs;
 using MivoNia.App.ViewModels.Groups;
 using MivoNia.App.ViewModels.Groups.Tiles;
 using MivoNia.App.ViewModels.Settings;
+using MivoNia.App.ViewModels.Shell;
+using MivoNia.App.Views;
 using MivoNia.Core;
 using MivoNia.Core.Model;
 using MivoNia.Core.Steps;
 using MivoNia.Core.Site;
 using MivoNia.Presentation.Archive;
+using MivoNia.Wpf;
 using MivoNia.Wpf.Controls;
 using Serilog;
 
@@ -22,6 +26,101 @@ namespace MivoNia.App;
 
 public partial class App : System.Windows.Application
 {
+    /// <summary>
+    /// The --snapshot run: the tour's own shots (--snapshot-tour), or one trial self-check
+    /// (--snapshot-battery, then --snapshot-dc, then --snapshot-aerodrome, first given wins), or the
+    /// steps of <see cref="p"/> with a shot after each, followed by the genset trial with
+    /// --snapshot-trial; then the program closes.
+    /// </summary>
+    private async Task RunSnapshotsAsync(MainViewModel viewModel, string directory, string? setpoint, string? reactive,
+        bool trial, bool aerodrome, bool direct, bool battery, bool tour)
+    {
+        Directory.CreateDirectory(directory);
+        // The window publishes its real layout size only a while after it is shown.
+        await Task.Delay(2500);
+        if (tour) await DemoTour.SnapshotAsync(mainWindow!, viewModel, directory);
+        else if (battery) await DebugTrialBatteryDischargeAsync(viewModel, directory, ShotAsync);
+        else if (direct) await RunSnapshotAsync(viewModel, ShotAsync, directory);
+        else if (aerodrome) await RunTrialSnapshotAsync(viewModel, directory, ShotAsync);
+        else
+        {
+            // Самопроверка § 5.6: прямая команда уставки до первого кадра. The sign of the reactive
+            // value picks the character: "-40" is 40 kvar capacitive, "40" inductive.
+            if (ParseNumber(setpoint) is double active && viewModel.Groups.SelectedGroup?.Group is { } group)
+            {
+                try
+                {
+                    await (group.HasReactive && ParseNumber(reactive) is double q
+                        ? group.ApplySetpointAsync(new LoadSetpoint(SetpointMode.ActiveReactive, active, Math.Abs(q),
+                            q < 0 ? LoadKind.Capacitive : LoadKind.Inductive))
+                        : group.ApplySetpointAsync(active));
+                }
+                catch (Exception exception)
+                {
+                    Log.Warning(exception, "Самопроверка: уставка не передана");
+                }
+                await Task.Delay(1500);
+            }
+
+            // The steps run in this order against one view model: each shot shows the state left by
+            // every earlier step, and is named by its number and step.
+            var state = new p(viewModel, this, directory);
+            Action[] steps =
+            [
+                state.PreviewBarWidening, state.FinishTileEditing, state.StartRecordTile, state.ScrollRecordToEnd,
+                state.ShowParameterTile, state.NarrowWindow, state.RestoreWindow, state.CommandContactor,
+                state.CancelContactorDialog, state.CommandBreaker, state.CancelBreakerDialog, state.HideWarningStep,
+                state.ConfirmHideDialog, state.RestoreHiddenStep, state.ScrollStepsToEnd, state.ShowThousands,
+                state.OpenAutomationTab, state.ToggleAutoSwitch, state.ConfirmAutoSwitchDialog, state.OpenOverviewTab,
+                state.SwitchOffAutoSwitch, state.HideThousands, state.OpenConsole, state.OpenLiveCharts,
+                state.SelectLongLiveWindow, state.PlaceLiveCursor, state.ClearLiveCursor, state.UndoAndDetachCharts,
+                state.AttachCharts, state.OpenChannelPicker, state.CloseChannelPicker, state.OpenArchiveCharts,
+                state.GoToRecentTime, state.PlaceArchiveCursor, state.ShowEarliestLaneEvent, state.ZoomAroundCursor,
+                state.ResetArchiveView, state.ShowQuickRecordEvent, state.ShowArchiveDay, state.ShowArchiveWeek,
+                state.ShowParameterChannels, state.PlaceParameterCursor, state.RunThresholdSearch,
+                state.RunParameterSearch, state.ExportForCustomer, state.OpenRawExport, state.ExportRaw,
+                state.OpenEventsTab, state.ShowExtraLane, state.OpenEquipment, state.OpenSecondDeviceTab,
+                state.OpenDeviceInputsTab, state.ScrollDeviceInputsToEnd, state.OpenDeviceOutputsTab,
+                state.ScrollDeviceOutputsToEnd, state.OpenDeviceSettingsTab,
+            ];
+            for (int index = 0; index < steps.Length; index++)
+            {
+                steps[index]();
+                await ShotAsync($"{index + 1:00}-{steps[index].Method.Name}");
+            }
+
+            if (trial) await RunGlobalTripSnapshotDemoAsync(viewModel, ShotAsync, directory);
+        }
+
+        closeConfirmed = true;
+        mainWindow!.Close();
+
+        // The pause lets layout and rendering catch up with the step. A detached panel window is
+        // its own root, so it gets its own picture.
+        async Task ShotAsync(string name)
+        {
+            await Task.Delay(500);
+            VisualSnapshot.SavePng(mainWindow!, Path.Combine(directory, name + ".png"));
+            foreach (var panelWindow in Windows.OfType<PanelWindow>())
+            {
+                VisualSnapshot.SavePng(panelWindow, Path.Combine(directory, name + "-window.png"));
+            }
+        }
+    }
+
+    /// <summary>The state the snapshot steps share.</summary>
+    private sealed partial class p(MainViewModel viewModel, App aic, string directory)
+    {
+        /// <summary>The step hidden by HideWarningStep, shown again by RestoreHiddenStep.</summary>
+        private StepTileViewModel? hiddenStep;
+
+        /// <summary>The window state and width NarrowWindow found, put back by RestoreWindow.</summary>
+        private (WindowState, double)? narrowRestore;
+
+        /// <summary>The deferred scroll of OpenOverviewTab, made once.</summary>
+        private Action? aid;
+    }
+
     private sealed partial class p
     {
         internal void PreviewBarWidening()
@@ -41,7 +140,7 @@ public partial class App : System.Windows.Application
                 var placement = bar.Placement;
                 // The preview shows the bar tile at width 3. The fit check decides how it is
                 // drawn.
-                placement.Width = 3;
+                placement = placement with { Width = 3 };
                 grid.ShowPreview(placement, tiles.CanPlace(tiles.Tiles[0], placement));
             }
         }
@@ -117,7 +216,7 @@ public partial class App : System.Windows.Application
             // mode.
             if (viewModel.Groups.SelectedGroup?.Load is { HasReactive: true } panel)
             {
-                panel.Mode = SetpointMode.Active;
+                panel.Mode = SetpointMode.ActiveReactive;
             }
             App.SetGroupTab(viewModel, 1);
         }
@@ -126,7 +225,7 @@ public partial class App : System.Windows.Application
         {
             var apparatus = viewModel.Groups.SelectedGroup?.Steps.Inputs
                 .SelectMany(input => input.AllApparatus)
-                .FirstOrDefault(item => item.View == ApparatusView.Contactor);
+                .FirstOrDefault(item => item.View == ApparatusView.Kso);
             // Only the first contactor is considered. If it cannot be commanded, nothing is sent.
             if (apparatus is { CanCommand: true })
             {
@@ -454,7 +553,7 @@ public partial class App : System.Windows.Application
             viewModel.Archive.SideTab = 1;
             var search = viewModel.Archive.Search;
             search.Quantity = TriggerRowViewModel.Quantities.First(item =>
-                item.Value == TriggerQuantity.Current
+                item.Value == TriggerQuantity.I
             );
             search.Condition = TriggerRowViewModel.Conditions.First(item =>
                 item.Value == TriggerCondition.Above

@@ -1,14 +1,11 @@
 using System.IO;
 using System.Windows;
-using MivoNia.App.ViewModels;
+using MivoNia.App.ViewModels.Shell;
 using MivoNia.App.ViewModels.Trials;
 using MivoNia.App.Views;
 using MivoNia.Cloud.Client;
-using MivoNia.Core.Reports;
 using MivoNia.Core.Trials;
-using MivoNia.Desktop;
 using MivoNia.Presentation.Trials;
-using MivoNia.Reports.Trials;
 using MivoNia.Runtime.Groups;
 using MivoNia.Runtime.Trials;
 
@@ -31,7 +28,7 @@ public partial class App : Application
 
         ThemeManager.Apply(ThemeKind.Light);
         viewModel.CurrentSection = "trials";
-        trials.SelectedTab = TrialsTab.Norms;
+        trials.SelectedTab = TrialsSectionViewModel.LibraryTab;
         trials.LibraryPage = 1;
         if (trials.Norms is { } norms &&
             norms.Items.FirstOrDefault(item => item.Id == "battery-service") is { } norm)
@@ -81,7 +78,7 @@ public partial class App : Application
         passport.LineLength = "3";
         launch.TesterName = "Иванов И. И.";
         launch.Customer = "ООО «Подстанция»";
-        launch.FanSupplyOptions.First(choice => choice.Supply == FanSupply.Battery).IsSelected = true;
+        launch.FanSupplyOptions.First(choice => choice.Supply == FanSupply.TestedSource).IsSelected = true;
         // Clearing first leaves only the group meters in the equipment list.
         launch.Equipment.Clear();
         launch.AddGroupMetersCommand.Execute(null);
@@ -127,7 +124,7 @@ public partial class App : Application
             return;
 
         trials.OpenProgress();
-        await WaitUntilAsync(() => running.State == TrialState.Running, 150);
+        await WaitUntilAsync(() => running.Status == TrialRunStatus.Running, 150);
         if (viewModel.TrialHub.Progress is { } launchProgress)
         {
             launchProgress.TemperatureReading = "23";
@@ -146,7 +143,7 @@ public partial class App : Application
             await shot("22h2-battery-running-whole");
             liveProgress.SelectedChartOption = liveProgress.ChartOptions.FirstOrDefault();
         }
-        await WaitUntilAsync(() => running.State == TrialState.Finished, 240);
+        await WaitUntilAsync(() => running.WaitingBatteryEnd || running.Status == TrialRunStatus.Finished, 240);
         await Task.Delay(1500);
         if (viewModel.TrialHub.Progress is { } progress)
         {
@@ -181,7 +178,7 @@ public partial class App : Application
             if (mainWindow is { } finishedWindowDetailsDone)
                 ScrollToStart(finishedWindowDetailsDone);
         }
-        trials.SelectedTab = TrialsTab.Archive;
+        trials.SelectedTab = TrialsSectionViewModel.ProtocolsTab;
         await Task.Delay(1500);
         if (trials.Archive is { } archive)
         {

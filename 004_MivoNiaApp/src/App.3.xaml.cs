@@ -1,10 +1,8 @@
 using System.IO;
 using System.Windows;
-using MivoNia.App.ViewModels;
+using MivoNia.App.ViewModels.Shell;
 using MivoNia.App.ViewModels.Trials;
-using MivoNia.Core.Devices;
 using MivoNia.Presentation;
-using MivoNia.Runtime.Host;
 using MivoNia.Wpf;
 
 namespace MivoNia.App;
@@ -69,21 +67,21 @@ public partial class App : Application
             Id = "snapshot-dc",
             Name = "Самопроверка 27 В: переходы, ограничение, запуск",
             Basis = "самопроверка интерфейса",
-            ObjectKind = MivoNia.Core.Trials.TrialObjectKind.Engine,
+            ObjectKind = MivoNia.Core.Trials.TrialObjectKind.DcSource,
             NormSets = ["gost-r-54073-27", "dc-none"],
             DefaultNormSet = "gost-r-54073-27",
             Steps = new List<MivoNia.Core.Trials.TrialStep>
             {
-                new() { Name = "Холостой ход", Level = 0, Mode = MivoNia.Core.Trials.HoldMode.Untimed, DurationSeconds = 0,
-                    Checks = MivoNia.Core.Trials.StepChecks.Stay, Approach = MivoNia.Core.Trials.StepApproach.Smooth, Unit = MivoNia.Core.Trials.LevelUnit.Percent },
-                new() { Name = "Наброс 0 → 100 %", Level = 100, Mode = MivoNia.Core.Trials.HoldMode.MaxDuration, DurationSeconds = 10,
-                    Checks = MivoNia.Core.Trials.StepChecks.Transient, Approach = MivoNia.Core.Trials.StepApproach.Immediate, Unit = MivoNia.Core.Trials.LevelUnit.Percent },
-                new() { Name = "Сброс 100 → 50 %", Level = 50, Mode = MivoNia.Core.Trials.HoldMode.MaxDuration, DurationSeconds = 10,
-                    Checks = MivoNia.Core.Trials.StepChecks.Transient, Approach = MivoNia.Core.Trials.StepApproach.Immediate, Unit = MivoNia.Core.Trials.LevelUnit.Percent },
-                new() { Name = "Ограничение тока: 110 % тока ограничения", Level = 110, Mode = MivoNia.Core.Trials.HoldMode.Fixed, DurationSeconds = 5,
-                    Checks = MivoNia.Core.Trials.StepChecks.Limit, Approach = MivoNia.Core.Trials.StepApproach.Smooth, Unit = MivoNia.Core.Trials.LevelUnit.LimitPercent },
-                new() { Name = "Запуск двигателя", Level = 0, Mode = MivoNia.Core.Trials.HoldMode.Fixed, DurationSeconds = 3,
-                    Checks = MivoNia.Core.Trials.StepChecks.Start, Approach = MivoNia.Core.Trials.StepApproach.Preset, Unit = MivoNia.Core.Trials.LevelUnit.Percent },
+                new() { Caption = "Холостой ход", Level = 0, Hold = MivoNia.Core.Trials.HoldMode.UntilSettled, HoldS = 0,
+                    Checks = MivoNia.Core.Trials.StepChecks.Steady, Approach = MivoNia.Core.Trials.StepApproach.Auto, LevelUnit = MivoNia.Core.Trials.LevelUnit.Percent },
+                new() { Caption = "Наброс 0 → 100 %", Level = 100, Hold = MivoNia.Core.Trials.HoldMode.TimeAfterSettled, HoldS = 10,
+                    Checks = MivoNia.Core.Trials.StepChecks.Transient, Approach = MivoNia.Core.Trials.StepApproach.Jump, LevelUnit = MivoNia.Core.Trials.LevelUnit.Percent },
+                new() { Caption = "Сброс 100 → 50 %", Level = 50, Hold = MivoNia.Core.Trials.HoldMode.TimeAfterSettled, HoldS = 10,
+                    Checks = MivoNia.Core.Trials.StepChecks.Transient, Approach = MivoNia.Core.Trials.StepApproach.Jump, LevelUnit = MivoNia.Core.Trials.LevelUnit.Percent },
+                new() { Caption = "Ограничение тока: 110 % тока ограничения", Level = 110, Hold = MivoNia.Core.Trials.HoldMode.Time, HoldS = 5,
+                    Checks = MivoNia.Core.Trials.StepChecks.CurrentLimit, Approach = MivoNia.Core.Trials.StepApproach.Auto, LevelUnit = MivoNia.Core.Trials.LevelUnit.CurrentLimitPercent },
+                new() { Caption = "Запуск двигателя", Level = 0, Hold = MivoNia.Core.Trials.HoldMode.Time, HoldS = 3,
+                    Checks = MivoNia.Core.Trials.StepChecks.EngineStart, Approach = MivoNia.Core.Trials.StepApproach.ManufacturerSteps, LevelUnit = MivoNia.Core.Trials.LevelUnit.Percent },
             },
         };
         // Программа добавляется к уже сохранённым.
@@ -121,7 +119,7 @@ public partial class App : Application
 
         launch.TesterName = "Иванов И. И.";
         launch.Customer = "ООО «Аэропорт»";
-        launch.FanSupplyOptions.First(choice => choice.Supply == MivoNia.Core.Trials.FanSupply.External).IsSelected = true;
+        launch.FanSupplyOptions.First(choice => choice.Supply == MivoNia.Core.Trials.FanSupply.SeparateNetwork).IsSelected = true;
         // Cleared before adding the group meters so they are not listed twice.
         launch.Equipment.Clear();
         launch.AddGroupMetersCommand.Execute(null);
@@ -175,7 +173,7 @@ public partial class App : Application
             return;
         }
         trials.OpenProgress();
-        await WaitAsync(() => run.Completion.IsCompleted, 120);
+        await WaitUntilAsync(() => run.Completion.IsCompleted, 120);
         await Task.Delay(1500);
         await shot("21g-dc-running");
         if (mainWindow is { } runningWindow)
@@ -184,7 +182,7 @@ public partial class App : Application
             await shot("21g2-dc-running-envelope");
             ScrollToStart(runningWindow);
         }
-        await WaitAsync(() => run.Start.State is MivoNia.Core.Trials.StartState.Ok or MivoNia.Core.Trials.StartState.Failed, 120);
+        await WaitUntilAsync(() => run.Results.Any(result => result.Start is not null), 120);
         await Task.Delay(800);
         await shot("21h-dc-running-start");
 

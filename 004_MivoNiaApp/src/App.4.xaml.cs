@@ -6,17 +6,12 @@ using System.Windows.Automation;
 using System.Windows.Controls;
 using System.Windows.Controls.Primitives;
 using System.Windows.Threading;
-using MivoNia.Actions;
-using MivoNia.App.ViewModels;
+using MivoNia.App.ViewModels.Shell;
 using MivoNia.App.ViewModels.Trials;
 using MivoNia.App.Views;
 using MivoNia.Cloud.Client;
-using MivoNia.Core.Management;
 using MivoNia.Core.Trials;
-using MivoNia.Data.Modbus;
-using MivoNia.History;
 using MivoNia.Runtime;
-using MivoNia.Runtime.Security;
 using MivoNia.Wpf;
 using Microsoft.Extensions.Hosting;
 using Microsoft.Win32;
@@ -54,9 +49,9 @@ public partial class App : System.Windows.Application
                 DefaultNormSet = "iso8528-5-g2",
                 Steps =
                 [
-                    Step("Холостой ход", 0, HoldMode.Manual, 0, StepChecks.Recovery),
-                    Step("Наброс 0 → 50 %", 50, HoldMode.Time, 300, StepChecks.Full),
-                    Step("Наброс 50 → 100 %", 100, HoldMode.Time, 5, StepChecks.Full)
+                    MakeStep("Холостой ход", 0, HoldMode.TimeAfterSettled, 0, StepChecks.Steady),
+                    MakeStep("Наброс 0 → 50 %", 50, HoldMode.Time, 300, StepChecks.Transient | StepChecks.Steady),
+                    MakeStep("Наброс 50 → 100 %", 100, HoldMode.Time, 5, StepChecks.Transient | StepChecks.Steady)
                 ]
             };
             var programs = ts.Programs;
@@ -76,7 +71,7 @@ public partial class App : System.Windows.Application
             launch.Passport.MaxStepDown = "25";
             launch.TesterName = "Иванов И. И.";
             launch.Customer = "ООО «Заказчик»";
-            launch.FanSupplyOptions.First(choice => choice.Supply == FanSupply.Group).IsSelected = true;
+            launch.FanSupplyOptions.First(choice => choice.Supply == FanSupply.TestedSource).IsSelected = true;
             // Clearing first keeps rows from repeated runs from piling up next to the freshly
             // added group meters.
             launch.Equipment.Clear();
@@ -125,7 +120,7 @@ public partial class App : System.Windows.Application
             if (viewModel.TrialHub.Progress is { } visible && ts.Current is { } current)
             {
                 // Stopping is only offered once the current step can be finished.
-                await WaitUntilAsync(() => current.CanFinish, 60);
+                await WaitUntilAsync(() => current.CanFinishStep, 60);
                 // Same pattern as the start. Cancelling the dialog keeps the trial running, so it
                 // can still be finished further down.
                 var stopOperation = visible.StopCommand.ExecuteAsync(null);
@@ -140,7 +135,7 @@ public partial class App : System.Windows.Application
             vt.OpenProgress();
             if (ts.Current is { } continuing)
             {
-                await WaitUntilAsync(() => continuing.CanFinish, 60);
+                await WaitUntilAsync(() => continuing.CanFinishStep, 60);
                 if (viewModel.TrialHub.Progress is { } finishing)
                 {
                     var finishOperation = finishing.FinishStepCommand.ExecuteAsync(null);

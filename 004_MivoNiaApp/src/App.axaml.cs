@@ -352,25 +352,6 @@ public partial class App : System.Windows.Application
     private static void ShowTour(Window window) => DemoTour.Start(window, (MainViewModel)window.DataContext);
 
     /// <summary>
-    /// The --snapshot run: the tour's own shots with --snapshot-tour, otherwise one shot of the main
-    /// window; then the program closes. The scenario shots (setpoint, reactive, trial, aerodrome, DC,
-    /// battery) belong to the snapshot driver of App.2.cs/App.3.cs, which is not in this build.
-    /// </summary>
-    private async Task RunSnapshotsAsync(MainViewModel viewModel, string directory, string? setpoint, string? reactive,
-        bool trial, bool aerodrome, bool direct, bool battery, bool tour)
-    {
-        Directory.CreateDirectory(directory);
-        // The window publishes its real layout size only a while after it is shown.
-        await Task.Delay(2500);
-        if (tour) await DemoTour.SnapshotAsync(mainWindow!, viewModel, directory);
-        else VisualSnapshot.SavePng(mainWindow!, Path.Combine(directory, "01-main.png"));
-        if (setpoint is not null || reactive is not null || trial || aerodrome || direct || battery)
-            Log.Warning("Снимки сценариев в этой сборке не снимаются; сняты только {Shots}", tour ? "снимки тура" : "главное окно");
-        closeConfirmed = true;
-        mainWindow!.Close();
-    }
-
-    /// <summary>
     /// The flag makes any later call, including one set off by the Shutdown at the end, return at
     /// once.
     /// </summary>

@@ -190,7 +190,7 @@ namespace MivoNia.App
     private static (SystemModel Model, ConfigSession Session, SiteLoadResult Result) LoadSite(AppPaths paths)
         {
             SiteLoadResult result = SiteLoader.Load(paths.SiteFile, paths.ProfilesDirectory,
-                                                    TrustedSigningKeys.Production, true);
+                                                    TrustedSigningKeys.Production, AppInfo.AllowUnsigned);
             foreach (string note in result.Notes)
             {
                 Log.Warning("Состав объекта: {Note}", note);
@@ -663,7 +663,8 @@ protected override void OnExit(ExitEventArgs e)
         }
 
     /// <summary>Одна ступень испытания.</summary>
-        internal static TrialStep MakeStep(string caption, double level, HoldMode hold, double holdS, StepChecks checks)
+        internal static TrialStep MakeStep(string caption, double level, HoldMode hold, double holdS, StepChecks checks,
+            StepApproach approach = StepApproach.Auto)
         {
             // Every step gets a fixed settle limit of 60 s.
             return new TrialStep
@@ -674,6 +675,7 @@ protected override void OnExit(ExitEventArgs e)
                 HoldS = holdS,
                 SettleLimitS = 60,
                 Checks = checks,
+                Approach = approach,
             };
         }
 

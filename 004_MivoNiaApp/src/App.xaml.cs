@@ -11,7 +11,6 @@ using MivoNia.App.ViewModels.Shell;
 using MivoNia.App.ViewModels.Trials;
 using MivoNia.App.Views;
 using MivoNia.Runtime;
-using MivoNia.Runtime.Cloud;
 using MivoNia.Runtime.Trials;
 using MivoNia.Wpf;
 using Microsoft.Extensions.Hosting;
@@ -84,21 +83,21 @@ public partial class App : Application
         await Task.Delay(2_500);
 
         // Промежуточные шаги коротки — снимок делает только программа и запуск.
-        var step = StepChecks.Voltage;
+        var step = StepChecks.Transient;
         var program = new TrialProgram
         {
             Id = "snapshot-aero",
             Name = "Самопроверка 400 Гц: наброс и сброс",
             Basis = "самопроверка интерфейса",
-            ObjectKind = TrialObjectKind.Aero,
+            ObjectKind = TrialObjectKind.Aerodrome,
             NormSets = new() { "gost-r-54073-115", "gost-r-54073-230" },
             DefaultNormSet = "gost-r-54073-115",
             Steps = new()
             {
-                Step("Холостой ход", 0, HoldMode.Off, 0, StepChecks.MaxVoltage, StepApproach.Smooth),
-                Step("Наброс 0 → 50 %", 50, HoldMode.Manual, 10, step, StepApproach.Jump),
-                Step("Сброс 50 → 10 %", 10, HoldMode.Manual, 10, step, StepApproach.Jump),
-                Step("Наброс 10 → 100 %", 100, HoldMode.Manual, 10, step, StepApproach.Jump),
+                MakeStep("Холостой ход", 0, HoldMode.Time, 0, StepChecks.Steady, StepApproach.Auto),
+                MakeStep("Наброс 0 → 50 %", 50, HoldMode.TimeAfterSettled, 10, step, StepApproach.Jump),
+                MakeStep("Сброс 50 → 10 %", 10, HoldMode.TimeAfterSettled, 10, step, StepApproach.Jump),
+                MakeStep("Наброс 10 → 100 %", 100, HoldMode.TimeAfterSettled, 10, step, StepApproach.Jump),
             },
         };
         // The null-forgiving operator is backed by the guard at the top. Saving the program here
@@ -131,7 +130,7 @@ public partial class App : Application
             launch.TesterName = "Иванов И. И.";
             launch.Customer = "ООО «Аэропорт»";
             // First throws if no trolley fan-supply option exists.
-            launch.FanSupplyOptions.First(choice => choice.Supply == FanSupply.Trolley).IsSelected = true;
+            launch.FanSupplyOptions.First(choice => choice.Supply == FanSupply.TestedSource).IsSelected = true;
 
             // Поверенное СИ добавляется кнопкой, чтобы в паспорте появилась
             // поверка.
@@ -188,7 +187,7 @@ public partial class App : Application
 
             // Шаг 7: опыт идёт, промежуточные значения.
             trials.OpenProgress();
-            await WaitForTrialValueAsync(() => running.Samples > 0, 120);
+            await WaitUntilAsync(() => running.Seconds().Count > 0, 120);
             // Паспорт + сводки + график + журнал должны поместиться в кадр.
             await Task.Delay(1_500);
             await shot("20h-aero-running");
@@ -245,8 +244,8 @@ public partial class App : Application
                 }
 
                 // The two calls differ only in the file extension.
-                await archive.SaveProtocolAsync(Path.Combine(directory, "20l-aero-protocol.pdf"));
-                await archive.SaveProtocolAsync(Path.Combine(directory, "20l-aero-protocol.docx"));
+                await archive.SaveProtocolAsync(Path.Combine(directory, "20l-aero-protocol.pdf"), false);
+                await archive.SaveProtocolAsync(Path.Combine(directory, "20l-aero-protocol.docx"), false);
             }
         }
 

@@ -654,12 +654,13 @@ public sealed partial class ModbusLink : IDeviceLink, IAsyncDisposable
 
     /// <summary>
     /// This returns when the delay elapses or a request is queued, whichever is first, then cancels
-    /// the other wait. It throws only if the outer token was canceled.
+    /// the other wait. It throws only if the outer token was canceled. The delay is measured on the
+    /// link's clock, as the poll period it is taken from.
     /// </summary>
     private async Task WaitForRequestAsync(TimeSpan delay, CancellationToken token)
     {
         using var wait = CancellationTokenSource.CreateLinkedTokenSource(token);
-        var timer = Task.Delay(delay, wait.Token);
+        var timer = Task.Delay(delay, _clock, wait.Token);
         var request = requests.Reader.WaitToReadAsync(wait.Token).AsTask();
         await Task.WhenAny(timer, request).ConfigureAwait(false);
         wait.Cancel();

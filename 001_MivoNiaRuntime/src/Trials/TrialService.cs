@@ -594,9 +594,13 @@ public sealed class TrialService : IAsyncDisposable
         TrialPendingUnload? pending;
         lock (sync) pending = pendingUnload;
         if (pending is null || pending.GroupId != group.Id) return;
-        // Every module of the interrupted test must have usable data. A device that FindDevice no
-        // longer knows counts as unreachable.
-        var reachable = pending.Modules.All(id => runtime.FindDevice(id)?.State.CanUseData ?? false);
+        var state = group.State;
+        // Every module of the interrupted test must have data in the group state at hand, which
+        // the installed load below comes from too: a device's own state can be a poll ahead of
+        // it, so a state computed before the link was back would read as unloaded. A module no
+        // longer in the group counts as unreachable.
+        var reachable = pending.Modules.All(id => state.Members.Any(member => member.Connected && member.Data is not null
+            && member.Input.Device.Device.Id.Equals(id, StringComparison.OrdinalIgnoreCase)));
         if (!reachable)
         {
             // Reachable is rewritten only when it changes, so frequent state events do not raise
@@ -604,7 +608,6 @@ public sealed class TrialService : IAsyncDisposable
             if (pending.Reachable) Replace(pending with { Reachable = false });
             return;
         }
-        var state = group.State;
         // Nothing is installed on the group any more, so the record is dropped without sending a
         // command.
         if (state.InstalledW == 0 && state.InstalledVar == 0)

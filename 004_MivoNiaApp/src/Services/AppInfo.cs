@@ -13,6 +13,16 @@ public static class AppInfo
             Format(typeof(AppInfo).Assembly.GetCustomAttribute<AssemblyInformationalVersionAttribute>()?.InformationalVersion),
             ProgramInfo.IsDemo(typeof(AppInfo).Assembly) ? "Демо-версия" : ProgramInfo.IsTest(typeof(AppInfo).Assembly) ? "Тестовая версия" : null);
 
+    /// <summary>
+    /// Unsigned profiles load only in the demo edition (its profiles are unsigned by design) and in a debug build;
+    /// a production build refuses them.
+    /// </summary>
+    public static bool AllowUnsigned { get; } = ProgramInfo.IsDemoEdition
+#if DEBUG
+        || true
+#endif
+        ;
+
     public static string Product => $"MIVONIA Control Center {Version}";
 
     internal static string Format(string? informational) => ProgramInfo.FormatVersion(informational);

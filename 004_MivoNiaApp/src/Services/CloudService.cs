@@ -206,7 +206,7 @@ public sealed class CloudService : IAsyncDisposable, IPublicProfiles
         // Принять можно только профиль того же проекта ПЛК, у подлинного издателя — как при ручной замене файла в папке.
         var loaded = ProfileLoader.Load(content, TrustedSigningKeys.Production, update.Cloud.Ide + ".lqprofile");
         if (!loaded.IsLoaded) return "Профиль из облака не принят: " + loaded.Report.ToText(3);
-        if (SiteLoader.SignatureProblem(loaded.Signature, true) is { } error) return "Профиль из облака не принят: " + error + ".";
+        if (SiteLoader.SignatureProblem(loaded.Signature, AppInfo.AllowUnsigned) is { } error) return "Профиль из облака не принят: " + error + ".";
         if (!loaded.Profile.IdeText.Equals(update.Cloud.Ide, StringComparison.OrdinalIgnoreCase)) return "Профиль из облака — другого проекта ПЛК.";
         // Existing files of this device are passed so the install can replace them.
         var previous = site.Profiles.Where(item => item.Result.Profile?.Ide == loaded.Profile.Ide).Select(item => item.File);

@@ -85,11 +85,11 @@ public sealed partial class ProtocolPainter
 			foreach (var tick in yTicks)
 				canvas.DrawLine(plot.Left, Y(tick), plot.Right, Y(tick), grid);
 		}
-		var half_ = LineHeight() / 2;
+		var halfLine = LineHeight() / 2;
 		foreach (var tick in yTicks)
 		{
 			var label = Format(tick, yTicks);
-			DrawText(canvas, label, plot.Left - 4 - Width(label), Y(tick) - half_, MutedColor);
+			DrawText(canvas, label, plot.Left - 4 - Width(label), Y(tick) - halfLine, MutedColor);
 		}
 
 		canvas.Save();

@@ -32,21 +32,27 @@ internal sealed class DemoRuntime : IAsyncDisposable
 
     /// <summary>
     /// Starts the simulator and the runtime and waits for the module's first usable data. Without
-    /// arguments: the demo module, its demo.json and the system clock for both.
+    /// arguments: the demo module, its demo.json and the system clock for both. With a
+    /// <see cref="StepClock"/> both run in <see cref="Lockstep"/> on it: the simulators' own
+    /// timers are left on a clock that never moves.
     /// </summary>
     public static async Task<DemoRuntime> StartAsync(Func<RuntimeOptions, RuntimeOptions>? adjust = null,
-        DemoSettings? demoSettings = null, TimeProvider? clock = null, SiteLoadResult? site = null)
+        DemoSettings? demoSettings = null, StepClock? clock = null, SiteLoadResult? site = null)
     {
         var loaded = site ?? Load();
         var demoSite = DemoSite.Start(loaded.Model, loaded.Site,
-            demoSettings ?? DemoSettings.Read(Path.Combine(SiteLoaderTests.DemoRoot, "Settings")), clock);
+            demoSettings ?? DemoSettings.Read(Path.Combine(SiteLoaderTests.DemoRoot, "Settings")),
+            clock is null ? null : new StepClock(clock.GetUtcNow()));
         var options = new RuntimeOptions { Site = loaded.Site, Connector = demoSite.Network, Clock = clock };
         var runtime = new MivoNiaRuntime(loaded.Model, adjust?.Invoke(options) ?? options);
         var demo = new DemoRuntime(loaded, demoSite, runtime);
         runtime.Start();
         await UntilAsync(() => demo.Device.State.CanUseData, "first poll");
+        if (clock is not null) demo.lockstep = new Lockstep(demo, clock);
         return demo;
     }
+
+    private Lockstep? lockstep;
 
     /// <summary>Polls the condition until it holds; fails the test after 15 s or <paramref name="timeout"/>.</summary>
     public static async Task UntilAsync(Func<bool> condition, string what, TimeSpan? timeout = null)
@@ -62,6 +68,7 @@ internal sealed class DemoRuntime : IAsyncDisposable
     public async ValueTask DisposeAsync()
     {
         await Runtime.DisposeAsync();
+        if (lockstep is not null) await lockstep.DisposeAsync();
         await Site.DisposeAsync();
     }
 }

@@ -22,6 +22,8 @@ public sealed class TrialRunTests : IDisposable
         // П3's minutes on the clock: idle, the 0 → 100 % jump and the 100 → 0 % drop, each held a minute after settling.
         Assert.InRange(file.Seconds.Count, 200, 300);
         var outcome = file.Completion!.Outcome;
+        foreach (var st in file.StepResults) foreach (var i in st.Indicators) Console.WriteLine("IND " + st.Caption + " " + i.Indicator + " " + i.Value + " " + i.Verdict + " " + i.Note);
+        foreach (var e in file.Events) Console.WriteLine("EV " + e.TimeS.ToString("0.0") + " " + e.Text);
         Assert.Equal(TrialOutcomeKind.Conforms, outcome.Kind);
         Assert.Equal(["Холостой ход", "Наброс 0 → 100 %", "Сброс 100 → 0 %"], file.StepResults.Select(step => step.Caption));
         // The jump is rated against ISO 8528-5 class G2 from the fast samples around the command.
@@ -59,14 +61,14 @@ public sealed class TrialRunTests : IDisposable
         var group = run.Group;
         await DemoRuntime.UntilAsync(() => group.State.InstalledW == 200_000, "the jump to 100 %");
 
+        // The operator stops the trial as the link is cut: the load cannot come off.
         demo.Plc.LinkEnabled = false;
-        await DemoRuntime.UntilAsync(() => !demo.Device.State.CanUseData, "link lost");
         run.Stop();
         await TrialRuns.FinishAsync(run);
 
         Assert.Equal(TrialOutcomeKind.Interrupted, run.Outcome!.Kind);
         var pending = trials.PendingUnload!;
-        Assert.Equal(([demo.Device.Device.Id], false, false), (pending.Modules, pending.Automatic, pending.Reachable));
+        Assert.Equal((demo.Device.Device.Id, false, false), (Assert.Single(pending.Modules), pending.Automatic, pending.Reachable));
         Assert.True(demo.Plc.GetState().Inputs[0].States.Any(state => state == MivoNia.Core.Codes.StepState.On));
 
         demo.Plc.LinkEnabled = true;

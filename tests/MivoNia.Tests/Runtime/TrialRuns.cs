@@ -7,17 +7,13 @@ using MivoNia.Simulation;
 namespace MivoNia.Tests.Runtime;
 
 /// <summary>
-/// Trial runs through the runtime on the demo module's simulator, on a <see cref="FastClock"/> so
-/// a program's minutes pass in seconds. Other tests take their .lqtest files from here; a test
-/// class that runs them joins <see cref="Collection"/>, which runs alone, so that no other test
-/// takes the processor from a clock that runs this fast.
+/// Trial runs through the runtime on the demo module's simulator, in <see cref="Lockstep"/> on a
+/// <see cref="StepClock"/> so a program's minutes pass in seconds. Other tests take their .lqtest
+/// files from here; a test class that runs them joins <see cref="Collection"/>, which runs alone.
 /// </summary>
 internal static class TrialRuns
 {
     public const string Collection = "Trial runs";
-
-    /// <summary>How many times faster than real time the runtime and the simulator live.</summary>
-    public const double Rate = 30;
 
     /// <summary>The demo module fed by a simulated G3 diesel generator of 200 kW.</summary>
     public static DemoSettings GensetDemo => new() { Sources = [new DemoSource { Module = "m250017", Kind = "G3", PowerKw = 200, VoltageV = 400 }] };
@@ -32,12 +28,9 @@ internal static class TrialRuns
 
     private static string DcRoot => Path.Combine(AppContext.BaseDirectory, "Data", "Runtime", "dc");
 
-    /// <summary>Starts the runtime with trials in <paramref name="folder"/> on the fast clock; the module is polled every 10 ms of real time.</summary>
-    public static Task<DemoRuntime> StartAsync(string folder, DemoSettings demo, SiteLoadResult? site = null) => DemoRuntime.StartAsync(options =>
-    {
-        options.Site!.Modules.ForEach(module => module.PollIntervalMs = 10);
-        return options with { Trials = new TrialOptions(Path.Combine(folder, "Испытания")) };
-    }, demo, new FastClock(Rate), site);
+    /// <summary>Starts the runtime with trials in <paramref name="folder"/>, in lock step from now on.</summary>
+    public static Task<DemoRuntime> StartAsync(string folder, DemoSettings demo, SiteLoadResult? site = null) => DemoRuntime.StartAsync(
+        options => options with { Trials = new TrialOptions(Path.Combine(folder, "Испытания")) }, demo, new StepClock(DateTimeOffset.Now), site);
 
     /// <summary>П3 (ГОСТ ISO 8528-5, G2) on the demo genset: the request as the App's start dialog fills it.</summary>
     public static TrialRequest GensetRequest(DemoRuntime demo) => new()

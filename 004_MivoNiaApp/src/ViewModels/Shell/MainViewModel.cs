@@ -192,7 +192,7 @@ public sealed partial class MainViewModel : ObservableObject, IOverlayHost
             OpenGroupSettings = OpenGroupEditor,
         };
         Devices = new DevicesSectionViewModel(runtime, dialogs, store,
-            new CompositionViewModel(paths, runtime, dialogs, restart, site, allowUnsigned: true, cloud));
+            new CompositionViewModel(paths, runtime, dialogs, restart, site, allowUnsigned: AppInfo.AllowUnsigned, cloud));
         Alarms = new AlarmsPanelViewModel(runtime, dialogs);
         Alarms.Navigate = OpenTargetKey;
         panels.Register(Alarms);
