@@ -9,13 +9,13 @@ public static class TrialGuardNotes
     /// end of the discharge by itself.</summary>
     public static bool HasLowVoltageBound(TrialObjectKind kind) => kind != TrialObjectKind.Battery;
 
-    /// <summary>What applies to the object's own borders besides the trial ones. For a generator —
-    /// the engine start by GOST R 54073 and what counts as a voltage loss; for a battery — the
+    /// <summary>What applies to the object's own borders besides the trial ones. For a DC source —
+    /// the engine start by GOST R 54073 (only its guard knows an engine start) and what counts as a voltage loss; for a battery — the
     /// discharge itself: it is checked only while it runs, and the fall below the final
     /// voltage is the end of the discharge, not a break-down.</summary>
     public static string For(TrialObjectKind kind) => kind switch
     {
-        TrialObjectKind.Genset => $"Во время запуска двигателя (ГОСТ Р 54073-2017, 5.2.2.4) аварийные границы не действуют, «пропало напряжение» — ниже {TrialText.Number(10.0, 3)} % U ном.",
+        TrialObjectKind.DcSource => $"Во время запуска двигателя (ГОСТ Р 54073-2017, 5.2.2.4) аварийные границы не действуют, «пропало напряжение» — ниже {TrialText.Number(10.0, 3)} % U ном.",
         TrialObjectKind.Battery => $"У батареи проверки идут только во время разряда. Нижней аварийной границы нет — разряд ведётся до конечного напряжения; резкий провал ниже конечного больше чем на {TrialText.Number(10.0, 3)} % — конец разряда (батарея «села»). Напряжение под нагрузкой выше, чем без нагрузки перед разрядом, или выше верхней границы дольше заданного — прерывание: зарядное устройство не отключено?",
         _ => string.Empty,
     };

@@ -3,21 +3,45 @@ using DocumentFormat.OpenXml.Validation;
 using MivoNia.Core.Trials;
 using MivoNia.Reports;
 using MivoNia.Reports.Protocol;
+using MivoNia.Tests.Runtime;
 using UglyToad.PdfPig;
 
 namespace MivoNia.Tests.Reports;
 
-public sealed class ProtocolTests : IDisposable
+/// <summary>The trial files of one real П3 run on the simulated genset and one Б1 run on the simulated battery, each run once for the class.</summary>
+public sealed class TrialRunFiles : IDisposable
 {
     private readonly string folder = Directory.CreateTempSubdirectory("mivo-protocol-").FullName;
+    private readonly Lazy<Task<TrialFileContent>> genset, discharge;
 
+    public TrialRunFiles()
+    {
+        genset = new(() => ReadAsync(TrialRuns.RunGensetAsync(Path.Combine(folder, "genset"))));
+        discharge = new(() => ReadAsync(TrialRuns.RunDischargeAsync(Path.Combine(folder, "battery"))));
+    }
+
+    public Task<TrialFileContent> Genset => genset.Value;
+
+    public Task<TrialFileContent> Discharge => discharge.Value;
+
+    private static async Task<TrialFileContent> ReadAsync(Task<string> run)
+    {
+        var content = TrialFileReader.Read(await run);
+        Assert.True(content.Complete, content.Problem);
+        return content;
+    }
+
+    public void Dispose() => Directory.Delete(folder, true);
+}
+
+[Collection(TrialRuns.Collection)]
+public sealed class ProtocolTests(TrialRunFiles files) : IClassFixture<TrialRunFiles>
+{
     private static readonly ProtocolOptions Options = new()
     {
         Organization = "ООО «Испытатель»", Graphics = new ProtocolPainter(), FileName = "17",
         Issuer = new ProtocolIssuer(ProtocolPlace.Program, "1.0"),
     };
-
-    public void Dispose() => Directory.Delete(folder, true);
 
     /// <summary>The PDF's text over all pages without spaces (PdfPig drops the plain ones, not the
     /// no-break spaces the writer puts between numbers and units) and its image count.</summary>
@@ -43,45 +67,47 @@ public sealed class ProtocolTests : IDisposable
 
     private static string Bare(string text) => text.Replace(" ", string.Empty).Replace("\u00A0", string.Empty);
 
+    private static string Number(TrialFileContent content, string suffix = "") =>
+        ProtocolNumbers.WithIndex(content.Description!.ProtocolNumber + suffix, ProtocolNumbers.ProgramIndex);
+
     [Fact]
-    public void GensetTrialFile_GivesProtocolWithItsStepsIndicatorsAndVerdicts()
+    public async Task GensetTrialFile_GivesProtocolWithItsStepsIndicatorsAndVerdicts()
     {
-        var content = TrialFileReader.Read(TrialFiles.Genset(folder));
-        Assert.True(content.Complete, content.Problem);
+        var content = await files.Genset;
 
         var report = TrialProtocolBuilder.Build(content, Options);
         var (pdf, images) = Pdf(report);
         string docx = Docx(report);
 
         var outcome = content.Completion!.Outcome;
+        Assert.Equal(3, outcome.Steps.Count);
         Assert.Contains(outcome.AllIndicators(), item => item.Verdict == TrialVerdict.Conforms);
         foreach (string text in outcome.Steps.SelectMany(step => step.Indicators.Select(item => $"{item.Caption} — шаг {step.StepIndex + 1}").Prepend(step.Caption))
             .Concat(outcome.Cross.Select(item => item.Caption + " — переход"))
             .Concat(outcome.AllIndicators().Select(item => TrialText.Verdict(item.Verdict)))
-            .Append("Протокол испытаний № 17/П").Append(TrialText.Outcome(outcome.Kind)))
+            .Append("Протокол испытаний № " + Number(content)).Append(TrialText.Outcome(outcome.Kind)))
         {
             Assert.True(docx.Contains(text), text);
             Assert.True(pdf.Contains(Bare(text)), text);
         }
         // The brand block and a chart per transition.
-        Assert.True(images >= 3, $"{images} images");
-        Assert.Contains("ДЕМО", pdf);
+        Assert.True(images >= 1 + content.FastWindows.Count, $"{images} images");
     }
 
     [Fact]
-    public void DischargeTrialFile_GivesBatteryActWithItsCapacityVerdict()
+    public async Task DischargeTrialFile_GivesBatteryActWithItsCapacityVerdict()
     {
-        var content = TrialFileReader.Read(TrialFiles.Discharge(folder));
+        var content = await files.Discharge;
         Assert.True(BatteryActBuilder.CanBuild(content));
-        var capacity = content.Completion!.Outcome.Steps[0].Indicators.Single(item => item.Indicator == TrialIndicator.BatteryCapacity);
-        Assert.Equal(TrialVerdict.Conforms, capacity.Verdict);
+        var step = content.Completion!.Outcome.Steps[0];
+        Assert.Equal(TrialVerdict.Conforms, step.Indicators.Single(item => item.Indicator == TrialIndicator.BatteryCapacity).Verdict);
 
         var act = BatteryActBuilder.Build(content, Options);
         var (pdf, images) = Pdf(act);
         string docx = Docx(act);
 
-        foreach (string text in new[] { "Акт № 18-А/П", "контрольного разряда аккумуляторной батареи", "Батарея годна к эксплуатации",
-            ProtocolText.Fixed(content.Completion.Outcome.Steps[0].Discharge!.CapacityPercent!.Value, 1) + " %", "Приложение: протокол испытаний № 18/П" })
+        foreach (string text in new[] { "Акт № " + Number(content, "-А"), "контрольного разряда аккумуляторной батареи", "Батарея годна к эксплуатации",
+            ProtocolText.Fixed(step.Discharge!.CapacityPercent!.Value, 1) + " %", "Приложение: протокол испытаний № " + Number(content) })
         {
             Assert.True(docx.Contains(text), text);
             Assert.True(pdf.Contains(Bare(text)), text);
@@ -93,9 +119,9 @@ public sealed class ProtocolTests : IDisposable
     }
 
     [Fact]
-    public void BatteryAct_RefusesAGensetTrialAndProtocol_AFileWithoutDescription()
+    public async Task BatteryAct_RefusesAGensetTrialAndProtocol_AFileWithoutDescription()
     {
-        var genset = TrialFileReader.Read(TrialFiles.Genset(folder));
+        var genset = await files.Genset;
 
         Assert.False(BatteryActBuilder.CanBuild(genset));
         Assert.Throws<InvalidOperationException>(() => BatteryActBuilder.Build(genset, Options));

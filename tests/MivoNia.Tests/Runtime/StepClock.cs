@@ -1,3 +1,5 @@
+using System.Diagnostics;
+
 namespace MivoNia.Tests.Runtime;
 
 /// <summary>
@@ -74,12 +76,16 @@ internal sealed class StepClock(DateTimeOffset start) : TimeProvider
 /// Runs a demo runtime and its simulators in lock step on a <see cref="StepClock"/>: each step
 /// moves the simulators and the clock on by <see cref="Step"/>, then waits until the module's poll
 /// at the new moment has gone through the runtime's pipeline. A trial program's minutes pass in
-/// seconds, and polls stay <see cref="Step"/> apart on the clock however busy the machine is.
+/// seconds, and polls stay <see cref="Step"/> apart on the clock however busy the machine is; the
+/// clock runs at most <see cref="MaxRate"/> times faster than real time, so that what the runtime
+/// does between its waits (a file written, a command sent) takes no more than a little clock time.
 /// </summary>
 internal sealed class Lockstep : IAsyncDisposable
 {
     /// <summary>The step: the demo module's poll interval, and a trial's tick.</summary>
     public static readonly TimeSpan Step = TimeSpan.FromMilliseconds(100);
+
+    public const int MaxRate = 50;
 
     private readonly SemaphoreSlim polled = new(0);
     private readonly CancellationTokenSource stop = new();
@@ -97,11 +103,14 @@ internal sealed class Lockstep : IAsyncDisposable
         });
         loop = Task.Run(async () =>
         {
+            var started = clock.GetTimestamp();
+            var real = Stopwatch.StartNew();
             while (!stop.IsCancellationRequested)
             {
+                while (clock.GetElapsedTime(started) > real.Elapsed * MaxRate) await Task.Delay(1);
                 foreach (var plc in demo.Site.Simulators) plc.Step(Step);
                 // What the step sets going (a trial's tick, a poll) runs before the next step.
-                await clock.Advance(Step).WaitAsync(TimeSpan.FromMilliseconds(200)).ContinueWith(_ => { });
+                await Task.WhenAny(clock.Advance(Step), Task.Delay(200));
                 // A module without a link polls nothing: a short wait, and the time goes on.
                 while (Interlocked.Read(ref seen) < clock.GetTimestamp() && await polled.WaitAsync(TimeSpan.FromMilliseconds(50)))
                 {
