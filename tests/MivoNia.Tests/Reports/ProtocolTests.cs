@@ -92,6 +92,7 @@ public sealed class ProtocolTests(TrialRunFiles files) : IClassFixture<TrialRunF
         }
         // The brand block and a chart per transition.
         Assert.True(images >= 1 + content.FastWindows.Count, $"{images} images");
+        Assert.Equal(content.Description!.Demo == true, pdf.Contains("ДЕМО"));
     }
 
     [Fact]
