@@ -79,6 +79,8 @@ public sealed class PanelHostService(UiSettingsStore store)
     }
     public void SaveAndCloseAll()
     {
+        // A repeated call (the restart handler, then ShutdownAsync) keeps what the first one saved.
+        if (shuttingDown) return;
         shuttingDown = true;
         // Only windows open at this moment are restored on the next run.
         store.Settings.DetachedPanels.Clear();

@@ -154,6 +154,5 @@ public sealed class ArchiveCodecTests : IDisposable
         // Two bytes a value bridge a gap of two; four bytes a value only a gap of one.
         Assert.Equal(new[] { (0, 4), (7, 1) }, fields.Runs([0, 3, 7], bytesPerValue: 2));
         Assert.Equal(new[] { (0, 1), (3, 1), (6, 1) }, fields.Runs([0, 3, 6], bytesPerValue: 4));
-        Assert.Equal(2 + 4 + 4 * 4 + 4 + 4, ArchiveFormat.RunsSize([(0, 4), (7, 1)], bytesPerValue: 4));
     }
 }

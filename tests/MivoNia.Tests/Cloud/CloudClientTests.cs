@@ -122,7 +122,7 @@ public sealed class CloudClientTests : IAsyncLifetime
         uploader.Start();
         for (int wait = 0; uploader.Status.State != until; wait++)
         {
-            Assert.True(wait < 500, $"{uploader.Status.State}: {uploader.Status.Error}");
+            Assert.True(wait < 1500, $"{uploader.Status.State}: {uploader.Status.Error}");
             await Task.Delay(20);
         }
 

@@ -96,7 +96,7 @@ public class ModbusTests
         var server = new ModbusServer(new RegisterBank(4));
         server.Listen(network, 502, "plc");
         var quick = TimeSpan.FromMilliseconds(100);
-        await using var client = network.Create("PLC", 502, 1, quick, quick);
+        await using var client = network.Create("PLC", 502, 1, Long, quick);
         await client.ConnectAsync();
         Assert.Equal(1, server.ClientCount);
 

@@ -8,34 +8,8 @@ using UglyToad.PdfPig;
 
 namespace MivoNia.Tests.Reports;
 
-/// <summary>The trial files of one real П3 run on the simulated genset and one Б1 run on the simulated battery, each run once for the class.</summary>
-public sealed class TrialRunFiles : IDisposable
-{
-    private readonly string folder = Directory.CreateTempSubdirectory("mivo-protocol-").FullName;
-    private readonly Lazy<Task<TrialFileContent>> genset, discharge;
-
-    public TrialRunFiles()
-    {
-        genset = new(() => ReadAsync(TrialRuns.RunGensetAsync(Path.Combine(folder, "genset"))));
-        discharge = new(() => ReadAsync(TrialRuns.RunDischargeAsync(Path.Combine(folder, "battery"))));
-    }
-
-    public Task<TrialFileContent> Genset => genset.Value;
-
-    public Task<TrialFileContent> Discharge => discharge.Value;
-
-    private static async Task<TrialFileContent> ReadAsync(Task<string> run)
-    {
-        var content = TrialFileReader.Read(await run);
-        Assert.True(content.Complete, content.Problem);
-        return content;
-    }
-
-    public void Dispose() => Directory.Delete(folder, true);
-}
-
 [Collection(TrialRuns.Collection)]
-public sealed class ProtocolTests(TrialRunFiles files) : IClassFixture<TrialRunFiles>
+public sealed class ProtocolTests(TrialRunFiles files)
 {
     private static readonly ProtocolOptions Options = new()
     {
@@ -73,7 +47,7 @@ public sealed class ProtocolTests(TrialRunFiles files) : IClassFixture<TrialRunF
     [Fact]
     public async Task GensetTrialFile_GivesProtocolWithItsStepsIndicatorsAndVerdicts()
     {
-        var content = await files.Genset;
+        var content = TrialFileReader.Read(await files.Genset);
 
         var report = TrialProtocolBuilder.Build(content, Options);
         var (pdf, images) = Pdf(report);
@@ -98,7 +72,7 @@ public sealed class ProtocolTests(TrialRunFiles files) : IClassFixture<TrialRunF
     [Fact]
     public async Task DischargeTrialFile_GivesBatteryActWithItsCapacityVerdict()
     {
-        var content = await files.Discharge;
+        var content = TrialFileReader.Read(await files.Discharge);
         Assert.True(BatteryActBuilder.CanBuild(content));
         var step = content.Completion!.Outcome.Steps[0];
         Assert.Equal(TrialVerdict.Conforms, step.Indicators.Single(item => item.Indicator == TrialIndicator.BatteryCapacity).Verdict);
@@ -122,7 +96,7 @@ public sealed class ProtocolTests(TrialRunFiles files) : IClassFixture<TrialRunF
     [Fact]
     public async Task BatteryAct_RefusesAGensetTrialAndProtocol_AFileWithoutDescription()
     {
-        var genset = await files.Genset;
+        var genset = TrialFileReader.Read(await files.Genset);
 
         Assert.False(BatteryActBuilder.CanBuild(genset));
         Assert.Throws<InvalidOperationException>(() => BatteryActBuilder.Build(genset, Options));

@@ -54,10 +54,10 @@ internal sealed class DemoRuntime : IAsyncDisposable
 
     private Lockstep? lockstep;
 
-    /// <summary>Polls the condition until it holds; fails the test after 15 s or <paramref name="timeout"/>.</summary>
+    /// <summary>Polls the condition until it holds; fails the test after 30 s (for a slow machine) or <paramref name="timeout"/>.</summary>
     public static async Task UntilAsync(Func<bool> condition, string what, TimeSpan? timeout = null)
     {
-        var deadline = DateTime.UtcNow + (timeout ?? TimeSpan.FromSeconds(15));
+        var deadline = DateTime.UtcNow + (timeout ?? TimeSpan.FromSeconds(30));
         while (!condition())
         {
             if (DateTime.UtcNow > deadline) Assert.Fail("Timed out waiting for " + what + ".");

@@ -111,8 +111,10 @@ internal sealed class Lockstep : IAsyncDisposable
                 foreach (var plc in demo.Site.Simulators) plc.Step(Step);
                 // What the step sets going (a trial's tick, a poll) runs before the next step.
                 await Task.WhenAny(clock.Advance(Step), Task.Delay(200));
-                // A module without a link polls nothing: a short wait, and the time goes on.
-                while (Interlocked.Read(ref seen) < clock.GetTimestamp() && await polled.WaitAsync(TimeSpan.FromMilliseconds(50)))
+                // A module without a link polls nothing: a short wait, and the time goes on. A linked one
+                // is waited for longer, so a slow machine's polls are not skipped.
+                var wait = TimeSpan.FromMilliseconds(demo.Device.State.IsConnected ? 1000 : 50);
+                while (Interlocked.Read(ref seen) < clock.GetTimestamp() && !stop.IsCancellationRequested && await polled.WaitAsync(wait))
                 {
                 }
             }
@@ -122,6 +124,7 @@ internal sealed class Lockstep : IAsyncDisposable
     public async ValueTask DisposeAsync()
     {
         stop.Cancel();
+        polled.Release();
         await loop;
         subscription.Dispose();
     }

@@ -4,7 +4,7 @@ using MivoNia.Core.Trials;
 namespace MivoNia.Tests.Runtime;
 
 [Collection(TrialRuns.Collection)]
-public sealed class TrialRunTests : IDisposable
+public sealed class TrialRunTests(TrialRunFiles files) : IDisposable
 {
     private readonly string folder = Directory.CreateTempSubdirectory("mivonia-trial-").FullName;
 
@@ -13,7 +13,7 @@ public sealed class TrialRunTests : IDisposable
     [Fact]
     public async Task GensetProgramRunsToItsResultAndItsFileReadsBack()
     {
-        var path = await TrialRuns.RunGensetAsync(folder);
+        var path = await files.Genset;
 
         Assert.EndsWith(".lqtest", path);
         var file = TrialFileReader.Read(path);
@@ -37,7 +37,7 @@ public sealed class TrialRunTests : IDisposable
     [Fact]
     public async Task BatteryDischargeRunsToItsEndVoltage()
     {
-        var path = await TrialRuns.RunDischargeAsync(folder);
+        var path = await files.Discharge;
 
         var file = TrialFileReader.Read(path);
         Assert.True(file.Complete, file.Problem);

@@ -67,8 +67,8 @@ internal static class TrialRuns
         return trials.Start(request);
     }
 
-    /// <summary>Waits for the run to finish: a minute of real time at most.</summary>
-    public static async Task FinishAsync(TrialRun run) => await run.Completion.WaitAsync(TimeSpan.FromMinutes(1));
+    /// <summary>Waits for the run to finish: three minutes of real time at most, for a slow machine.</summary>
+    public static async Task FinishAsync(TrialRun run) => await run.Completion.WaitAsync(TimeSpan.FromMinutes(3));
 
     /// <summary>Runs Б1 on the simulated battery to its end voltage, enters the end inspection as the operator does and returns the finished .lqtest file.</summary>
     public static async Task<string> RunDischargeAsync(string folder)
@@ -76,7 +76,7 @@ internal static class TrialRuns
         var (site, battery) = BatteryDemo;
         await using var demo = await StartAsync(folder, battery, site);
         var run = Start(demo, DischargeRequest(demo));
-        await DemoRuntime.UntilAsync(() => run.WaitingBatteryEnd || run.Completion.IsCompleted, "the end of the discharge", TimeSpan.FromMinutes(1));
+        await DemoRuntime.UntilAsync(() => run.WaitingBatteryEnd || run.Completion.IsCompleted, "the end of the discharge", TimeSpan.FromMinutes(3));
         run.SetBatteryEnd(21, [.. Enumerable.Repeat<double?>(1.76, 12)]);
         run.FinishBatteryEnd();
         await FinishAsync(run);
@@ -93,5 +93,24 @@ internal static class TrialRuns
     }
 }
 
+/// <summary>The .lqtest files of one П3 run on the simulated genset and one Б1 run on the simulated battery, each run once for the collection.</summary>
+public sealed class TrialRunFiles : IDisposable
+{
+    private readonly string folder = Directory.CreateTempSubdirectory("mivo-runs-").FullName;
+    private readonly Lazy<Task<string>> genset, discharge;
+
+    public TrialRunFiles()
+    {
+        genset = new(() => TrialRuns.RunGensetAsync(Path.Combine(folder, "genset")));
+        discharge = new(() => TrialRuns.RunDischargeAsync(Path.Combine(folder, "battery")));
+    }
+
+    public Task<string> Genset => genset.Value;
+
+    public Task<string> Discharge => discharge.Value;
+
+    public void Dispose() => Directory.Delete(folder, true);
+}
+
 [CollectionDefinition(TrialRuns.Collection, DisableParallelization = true)]
-public sealed class TrialRunCollection;
+public sealed class TrialRunCollection : ICollectionFixture<TrialRunFiles>;

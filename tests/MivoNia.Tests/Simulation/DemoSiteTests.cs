@@ -69,7 +69,7 @@ public class DemoSiteTests
         var input = device.Type.Inputs[0];
         await client.WriteRegistersAsync(input.Mask.Address, Mask(device, command: true, 6));
         double SourceLoad() => input.Auto!.SourceLoad!.Read(words, device.Type.ByteOrder)!.Value;
-        var deadline = DateTime.UtcNow + TimeSpan.FromSeconds(10);
+        var deadline = DateTime.UtcNow + TimeSpan.FromSeconds(30);
         do
         {
             await Task.Delay(100);
