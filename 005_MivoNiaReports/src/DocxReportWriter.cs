@@ -252,14 +252,8 @@ public static partial class DocxReportWriter
                         paragraph.Text,
                         paragraph.Tone != Tone.None ? ReportLook.ToneColor(paragraph.Tone) : paragraph.Small ? "5B6778" : null,
                         paragraph.Small ? 8 : null,
-                        paragraph.Bold));
-                    if (paragraph.Italic)
-                    {
-                        foreach (var run in text.Elements<Run>())
-                        {
-                            (run.RunProperties ??= new RunProperties()).Italic = new Italic();
-                        }
-                    }
+                        paragraph.Bold,
+                        paragraph.Italic));
                     if (paragraph.Indent)
                     {
                         // 567 twips are 1 cm, the PDF writer's indent.
@@ -700,12 +694,16 @@ public static partial class DocxReportWriter
             Space = space,
         };
 
-        private static RunProperties RunProps(string? color = null, double? size = null, bool bold = false)
+        private static RunProperties RunProps(string? color = null, double? size = null, bool bold = false, bool italic = false)
         {
             var properties = new RunProperties();
             if (bold)
             {
                 properties.Bold = new Bold();
+            }
+            if (italic)
+            {
+                properties.Italic = new Italic();
             }
             if (color is not null)
             {
@@ -724,15 +722,15 @@ public static partial class DocxReportWriter
         /// Preserve keeps leading and trailing spaces, such as the ones around the page words in
         /// the footer.
         /// </summary>
-        private static Run TextRun(string text, string? color = null, double? size = null, bool bold = false) => new(
-            RunProps(color, size, bold),
+        private static Run TextRun(string text, string? color = null, double? size = null, bool bold = false, bool italic = false) => new(
+            RunProps(color, size, bold, italic),
             new Text(ReportText.KeepUnits(text)) { Space = SpaceProcessingModeValues.Preserve });
 
         /// <summary>
         /// Parte el texto por sus saltos de línea en runs separados por un
         /// <see cref="Break"/>, con el mismo formato que <see cref="TextRun"/>.
         /// </summary>
-        private static IEnumerable<OpenXmlElement> TextRuns(string text, string? color = null, double? size = null, bool bold = false)
+        private static IEnumerable<OpenXmlElement> TextRuns(string text, string? color = null, double? size = null, bool bold = false, bool italic = false)
         {
             var lines = text.Split('\n');
             for (int index = 0; index < lines.Length; index++)
@@ -741,10 +739,10 @@ public static partial class DocxReportWriter
                 {
                     // A break run goes only between lines, never before the first or after the
                     // last. Text without "\n" gives a single run.
-                    yield return new Run(RunProps(color, size, bold), new Break());
+                    yield return new Run(RunProps(color, size, bold, italic), new Break());
                 }
 
-                yield return TextRun(lines[index], color, size, bold);
+                yield return TextRun(lines[index], color, size, bold, italic);
             }
         }
 
