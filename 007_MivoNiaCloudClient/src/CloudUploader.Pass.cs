@@ -36,6 +36,8 @@ public sealed partial class CloudUploader
             heldThisPass = false;
             IReadOnlyList<UploadCandidate> candidates = UploadScanner.Scan(folders);
             TrackGrowth(candidates, Now);
+            CloudState? forced = null;
+            string? error = null;
             try
             {
                 await ReconcileAsync(cloud, current, candidates, token).ConfigureAwait(false);
@@ -64,12 +66,11 @@ public sealed partial class CloudUploader
             {
                 // Without a network the files wait on disk; a key the cloud no longer accepts
                 // needs a new sign-in.
-                Summarize(current, candidates, ex.IsNetwork ? CloudState.Offline : CloudState.SignInAgain, ex.Message);
-                Save(true);
-                return;
+                forced = ex.IsNetwork ? CloudState.Offline : CloudState.SignInAgain;
+                error = ex.Message;
             }
 
-            Summarize(current, candidates, null, null);
+            Summarize(current, candidates, forced, error);
             Save(true);
         }
         finally
