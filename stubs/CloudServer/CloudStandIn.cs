@@ -92,9 +92,10 @@ public sealed class CloudStandIn : IAsyncDisposable
         {
             using MemoryStream buffer = new();
             await context.Request.Body.CopyToAsync(buffer).ConfigureAwait(false);
-            context.Items["body"] = buffer.ToArray();
+            byte[] body = buffer.ToArray();
+            context.Items["body"] = body;
             if (!Unsigned.Contains(context.Request.Path.Value ?? string.Empty)
-                && Check(context, buffer.ToArray()) is { } refusal)
+                && Check(context, body) is { } refusal)
             {
                 await refusal.ExecuteAsync(context).ConfigureAwait(false);
                 return;
@@ -246,8 +247,7 @@ public sealed class CloudStandIn : IAsyncDisposable
                 daily[day] = daily.GetValueOrDefault(day) + body.Length;
             }
 
-            byte[] whole = [.. file.Data, .. body];
-            if (final && sha256 is not null && !sha256.Equals(Hash(whole), StringComparison.OrdinalIgnoreCase))
+            if (final && sha256 is not null && !sha256.Equals(Hash([.. file.Data, .. body]), StringComparison.OrdinalIgnoreCase))
                 return Error(HttpStatusCode.Conflict, "Файл расходится с принятым облаком.", "diverged");
             file.Data.AddRange(body);
             file.Complete = final;
