@@ -1648,7 +1648,7 @@ public static partial class ConfigValidator
             var commandPath = ConfigPath.Join(itemPath, "command");
             if (item.Command is CommandDto command)
             {
-                // With an unknown view, command texts are taken as for a Device.
+                // With an unknown view, command texts are taken as for a Breaker.
                 CheckCommand(commandPath, owner, viewKnown ? view : ApparatusView.Breaker, command, report);
             }
 
