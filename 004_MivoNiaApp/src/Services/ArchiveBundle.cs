@@ -95,6 +95,13 @@ public static class ArchiveBundle
 
     /// <summary>Пишет zip в <paramref name="zipPath"/>: сначала собирается рядом с ним, так что читатель облака не поймает недозаписанный файл.</summary>
     public static int Create(string zipPath, ArchiveBundlePlan plan, ArchivePeriod period, string archiveDirectory, DateTimeOffset now, IProgress<int>? progress = null)
+        => Write(zipPath, plan.Files, skipped => Summary(plan, period, archiveDirectory, now, skipped), progress);
+
+    /// <summary>
+    /// Пишет файлы в zip, последней записью — «Сведения.txt» с текстом <paramref name="describe"/> по списку
+    /// непрочитанных; возвращает число записей вместе со сводкой. Так же собирает zip и <see cref="SupportBundle"/>.
+    /// </summary>
+    internal static int Write(string zipPath, IReadOnlyList<ArchiveBundleFile> files, Func<IReadOnlyList<string>, string> describe, IProgress<int>? progress = null)
     {
         // The temp file sits next to the target, so the final move stays on one volume.
         var temp = zipPath + ".tmp";
@@ -103,7 +110,7 @@ public static class ArchiveBundle
         using (var zip = new ZipArchive(file, ZipArchiveMode.Create))
         {
             var processed = 0;
-            foreach (var item in plan.Files)
+            foreach (var item in files)
             {
                 try
                 {
@@ -118,20 +125,20 @@ public static class ArchiveBundle
                     skipped.Add(item.Entry + ": " + exception.Message);
                 }
 
-                // Skipped files are counted too, so progress always ends at plan.Files.Count.
+                // Skipped files are counted too, so progress always ends at files.Count.
                 progress?.Report(++processed);
             }
 
             // The summary is written last so it lists every skipped file.
             var summary = zip.CreateEntry("Сведения.txt").Open();
             using var writer = new StreamWriter(summary, new UTF8Encoding(true));
-            writer.Write(Summary(plan, period, archiveDirectory, now, skipped));
+            writer.Write(describe(skipped));
         }
 
         File.Move(temp, zipPath, overwrite: true);
         // This is the number of entries written, including Сведения.txt. With 10 planned and 2
         // skipped, it returns 9.
-        return plan.Files.Count - skipped.Count + 1;
+        return files.Count - skipped.Count + 1;
     }
 
     /// <summary>
