@@ -25,8 +25,7 @@ public sealed partial class ModbusLink
 
         // A busy control port is reported before connecting, so the link does not knock out the
         // client that holds it.
-        if (role == ConnectionRole.Control && Device.Type.Ports is not null
-            && await IsControlBusyAsync(config, token).ConfigureAwait(false))
+        if (role == ConnectionRole.Control && await IsControlBusyAsync(config, token).ConfigureAwait(false))
             return new SessionResult(
                 $"Порт управления модуля «{Device.Name}» ({config.Host}:{config.Port}) занят другим клиентом.", false)
             { Busy = true };
