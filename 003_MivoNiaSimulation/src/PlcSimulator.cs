@@ -1,4 +1,3 @@
-using System.Diagnostics;
 using System.Globalization;
 using MivoNia.Core;
 using MivoNia.Core.Codes;
