@@ -7,8 +7,9 @@ namespace MivoNia.Tests.Core;
 
 public class ProfileTests
 {
-    internal static byte[] ModuleBytes() =>
-        File.ReadAllBytes(Path.Combine(AppContext.BaseDirectory, "Data", "Core", "module.lqprofile"));
+    internal static string ModulePath => Path.Combine(AppContext.BaseDirectory, "Data", "Core", "module.lqprofile");
+
+    internal static byte[] ModuleBytes() => File.ReadAllBytes(ModulePath);
 
     internal static LoadInputModel ModuleInput()
     {

@@ -95,8 +95,6 @@ public sealed class TrialFileTests : IDisposable
         Assert.False(content.Complete);
         Assert.Null(content.Description);
         Assert.Contains("CRC", content.Problem);
-        Assert.Throws<InvalidDataException>(() => TrialFileReader.Read(ProfilePath()));
+        Assert.Throws<InvalidDataException>(() => TrialFileReader.Read(ProfileTests.ModulePath));
     }
-
-    private static string ProfilePath() => Path.Combine(AppContext.BaseDirectory, "Data", "Core", "module.lqprofile");
 }

@@ -1,4 +1,3 @@
-using MivoNia.Core.Signing;
 using MivoNia.Core.Site;
 using MivoNia.Runtime;
 using MivoNia.Runtime.Devices;
@@ -26,9 +25,7 @@ internal sealed class DemoRuntime : IAsyncDisposable
     public PlcSimulator Plc => Site.Simulators[0];
     public IDeviceLink Device => Runtime.Devices[0];
 
-    public static SiteLoadResult Load() => SiteLoader.Load(
-        Path.Combine(SiteLoaderTests.DemoRoot, "Settings", "site.json"), Path.Combine(SiteLoaderTests.DemoRoot, "Profiles"),
-        TrustedSigningKeys.Production, allowUnsigned: true);
+    public static SiteLoadResult Load() => SiteLoaderTests.Load(SiteLoaderTests.DemoRoot);
 
     /// <summary>
     /// Starts the simulator and the runtime and waits for the module's first usable data. Without

@@ -1,8 +1,8 @@
-using MivoNia.Core.Signing;
 using MivoNia.Core.Site;
 using MivoNia.Core.Trials;
 using MivoNia.Runtime.Trials;
 using MivoNia.Simulation;
+using MivoNia.Tests.Site;
 
 namespace MivoNia.Tests.Runtime;
 
@@ -23,7 +23,7 @@ internal static class TrialRuns
     /// a Щ01П meter) fed by the simulator's lead-acid battery model of 9 A·h.
     /// </summary>
     public static (SiteLoadResult Site, DemoSettings Demo) BatteryDemo => (
-        SiteLoader.Load(Path.Combine(DcRoot, "Settings", "site.json"), Path.Combine(DcRoot, "Profiles"), TrustedSigningKeys.Production, allowUnsigned: true),
+        SiteLoaderTests.Load(DcRoot),
         new DemoSettings { Sources = [new DemoSource { Module = "m50021", Kind = "Battery", CapacityAh = 9 }] });
 
     private static string DcRoot => Path.Combine(AppContext.BaseDirectory, "Data", "Runtime", "dc");

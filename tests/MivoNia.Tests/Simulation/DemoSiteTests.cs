@@ -1,7 +1,6 @@
 using MivoNia.Core.Codes;
 using MivoNia.Core.Model;
 using MivoNia.Core.Registers;
-using MivoNia.Core.Signing;
 using MivoNia.Core.Site;
 using MivoNia.Core.Steps;
 using MivoNia.Modbus;
@@ -17,10 +16,8 @@ public class DemoSiteTests
     /// <summary>The demo module nm250 as the App loads it: its site, its profile and its demo.json.</summary>
     private static (SiteLoadResult Site, DeviceModel Device, DemoSettings Settings) LoadDemo()
     {
-        var settings = Path.Combine(SiteLoaderTests.DemoRoot, "Settings");
-        var site = SiteLoader.Load(Path.Combine(settings, "site.json"), Path.Combine(SiteLoaderTests.DemoRoot, "Profiles"),
-            TrustedSigningKeys.Production, allowUnsigned: true);
-        return (site, Assert.Single(site.Model.Devices), DemoSettings.Read(settings));
+        var site = SiteLoaderTests.Load(SiteLoaderTests.DemoRoot);
+        return (site, Assert.Single(site.Model.Devices), DemoSettings.Read(Path.Combine(SiteLoaderTests.DemoRoot, "Settings")));
     }
 
     /// <summary>Registers 0…499 (all of nm250's) as one absolute-address array.</summary>

@@ -8,14 +8,15 @@ public class SiteLoaderTests
     /// <summary>The demo module's data folder as the App ships it (004_MivoNiaApp/demo).</summary>
     internal static string DemoRoot => Path.Combine(AppContext.BaseDirectory, "demo", "nm250");
 
-    private static SiteLoadResult LoadDemo(bool allowUnsigned) => SiteLoader.Load(
-        Path.Combine(DemoRoot, "Settings", "site.json"), Path.Combine(DemoRoot, "Profiles"),
+    /// <summary>Loads a data folder laid out as the App's (Settings/site.json, Profiles) against the production keys.</summary>
+    internal static SiteLoadResult Load(string root, bool allowUnsigned = true) => SiteLoader.Load(
+        Path.Combine(root, "Settings", "site.json"), Path.Combine(root, "Profiles"),
         TrustedSigningKeys.Production, allowUnsigned);
 
     [Fact]
     public void LoadsTheDemoSiteIntoASystemModel()
     {
-        var result = LoadDemo(allowUnsigned: true);
+        var result = Load(DemoRoot);
 
         Assert.Empty(result.Notes);
         Assert.Empty(result.Problems);
@@ -45,7 +46,7 @@ public class SiteLoaderTests
     [Fact]
     public void UnsignedProfileIsRefusedWhereUnsignedIsNotAllowed()
     {
-        var result = LoadDemo(allowUnsigned: false);
+        var result = Load(DemoRoot, allowUnsigned: false);
 
         var file = Assert.Single(result.Profiles);
         Assert.False(file.Accepted);
