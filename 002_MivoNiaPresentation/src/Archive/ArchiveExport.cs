@@ -440,7 +440,7 @@ public static class ArchiveExport
         => [ .. parameters.Select(parameter =>
     {
         // Only lists of meters and devices depend on the header the records were written with.
-        if (parameter.Kind is not (ArchiveParameterKind.OnlineFlags))
+        if (parameter.Kind is not ArchiveParameterKind.OnlineFlags)
         {
             return parameter;
         }
