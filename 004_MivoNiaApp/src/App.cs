@@ -75,8 +75,8 @@ namespace MivoNia.App
     #region Точка входа и запуск приложения
 
     /// <summary>
-    /// Exceptions from RunSnapshotsAsync are not caught here. Because this method is async void,
-    /// they surface on the dispatcher.
+    /// An exception from RunSnapshotsAsync ends the run: it is logged, exit code 2 marks the run
+    /// failed, and the window is closed as a finished run closes it.
     /// </summary>
     protected override async void OnStartup(StartupEventArgs e)
         {
@@ -109,7 +109,17 @@ namespace MivoNia.App
                 // The other snapshot options are used only when --snapshot gives a path.
                 if (snapshotPath is not null)
                 {
-                    await RunSnapshotsAsync(viewModel, snapshotPath, setpoint, reactive, trial, aerodrome, direct, battery, tour);
+                    try
+                    {
+                        await RunSnapshotsAsync(viewModel, snapshotPath, setpoint, reactive, trial, aerodrome, direct, battery, tour);
+                    }
+                    catch (Exception exception)
+                    {
+                        Log.Error(exception, "Самопроверка прервана");
+                        Environment.ExitCode = 2;
+                        closeConfirmed = true;
+                        mainWindow?.Close();
+                    }
                 }
             }
         }

@@ -309,7 +309,11 @@ public sealed partial class InputControl
             // If ExecuteAsync throws, no pending toggle is recorded.
             await Device.ExecuteAsync(command, cancellationToken).ConfigureAwait(false);
             lock (pendingSync)
+            {
                 pendingToggles[stepIndex] = new ManualToggle(targetOn, state.Session, Clock.GetTimestamp());
+                // A manual toggle replaces the group's mask: once it is sent, that mask no longer stands.
+                lastGroupMask = null;
+            }
         }
     }
 

@@ -285,10 +285,11 @@ public sealed partial class ModbusLink : IDeviceLink, IAsyncDisposable
     public void UpdateSettings(DeviceNetworkSettings value)
     {
         var next = value.Normalized();
-        lock (sync) settings = next;
+        bool wasAuto;
+        lock (sync) (wasAuto, settings) = (settings.AutoConnect, next);
         // Оператор включил опрос у устройства, уже стоявшего на паузе после отказа —
         // повторное включение должно будить ожидание немедленно.
-        if (next.AutoConnect && !State.IsConnected && !desired)
+        if (next.AutoConnect && !wasAuto && !State.IsConnected && !desired)
             Connect();
         // Автоподключение выключено во время ожидания повтора — как обычное отключение.
         if (!next.AutoConnect && State.Connection == ConnectionState.Waiting)
@@ -760,6 +761,7 @@ public sealed partial class ModbusLink : IDeviceLink, IAsyncDisposable
             }
             catch (Exception ex) when (ex is OperationCanceledException || IsExchangeError(ex))
             {
+                LoseData();
                 pending.Fail(new ControlBlockedException(
                     $"Связь с устройством «{Device.Name}» прервалась при обновлении данных перед командой — команда не отправлена."));
                 throw;
@@ -786,10 +788,15 @@ public sealed partial class ModbusLink : IDeviceLink, IAsyncDisposable
         }
         catch (Exception ex) when (IsExchangeError(ex))
         {
+            LoseData();
             pending.Fail(new IOException($"Связь с устройством «{Device.Name}» прервалась при записи: {Describe(ex)}", ex));
             throw;
         }
     }
+
+    /// <summary>The session ends on this exchange error: whoever hears of the failed command must
+    /// already see the module's data as unusable, before the session publishes its error.</summary>
+    private void LoseData() => Publish(current => current with { DataValid = false });
 
     private string? Block(DeviceCommand command, DeviceRuntimeState current)
     {
@@ -921,7 +928,8 @@ public sealed partial class ModbusLink : IDeviceLink, IAsyncDisposable
         }
         // Decode receives the previous data before the new state replaces it.
         var data = Decode(words, watch.Elapsed, State.Data);
-        var restored = !State.DataValid;
+        // A failed read keeps the data and marks it invalid; a session's first poll has none.
+        var restored = !State.DataValid && State.Data is not null;
         Publish(current => current with
         {
             Connection = ConnectionState.Connected,

@@ -65,10 +65,19 @@ public class RuntimeTests
         var result = await group.ApplySetpointAsync(150);
 
         Assert.Equal((150_000L, 150_000L), (result.RequestedW, result.SelectedW));
-        await DemoRuntime.UntilAsync(() => group.Measurement.Compute().Sec1.P is > 140 and < 160, "measured power");
-        var on = demo.Device.State.Data!.Inputs[0].Steps.Select((step, index) => (step, index))
+        long On() => demo.Device.State.Data!.Inputs[0].Steps.Select((step, index) => (step, index))
             .Where(item => item.step.IsOn).Sum(item => demo.Device.Device.Type.Inputs[0].StepNominals[item.index]);
-        Assert.Equal(150_000, on);
+        await DemoRuntime.UntilAsync(() => On() == 150_000, "the setpoint's steps polled");
+
+        // The operator's toggle replaces the group's mask: a second one right after goes through,
+        // though the steps now differ from that mask.
+        var input = demo.Runtime.Inputs[0];
+        var off = input.Data!.Steps.ToList().FindIndex(step => !step.IsOn);
+        await input.ToggleStepAsync(off);
+        await DemoRuntime.UntilAsync(() => input.Data?.Steps[off].IsOn == true, "the toggled step polled on");
+        await input.ToggleStepAsync(off);
+        await DemoRuntime.UntilAsync(() => input.Data?.Steps[off].IsOn == false && On() == 150_000, "the step polled off again");
+        await DemoRuntime.UntilAsync(() => group.Measurement.Compute().Sec1.P is > 140 and < 160, "measured power");
     }
 
     [Fact]

@@ -158,8 +158,8 @@ public sealed partial class CompositionViewModel
 			}
 
 			// Starting from the module's existing settings keeps the fields that the form does not
-			// touch.
-			address          = (form.Original ?? new SiteModule()).Network(profile.DeviceType.Ports);
+			// touch; a new module starts with auto-connect on, as it is created below.
+			address          = (form.Original ?? new SiteModule { AutoConnect = true }).Network(profile.DeviceType.Ports);
 			address.Host     = form.Host.Trim();
 			address.Port     = port;
 			address.SharedPort = shared;
