@@ -5,13 +5,12 @@ using System.Windows.Controls.Primitives;
 using System.Windows.Data;
 using System.Windows.Input;
 using System.Windows.Threading;
-using MivoNia.Core.Layout;
 
 namespace MivoNia.App.Views;
 
 /// <summary>
-/// The few pieces the XAML views cannot say by themselves: visibility from a flag or a text, a moved tile
-/// placement for the tile commands, a bindable password and a press that must be held.
+/// The few pieces the XAML views cannot say by themselves: visibility from a flag or a text, a bindable
+/// password and a press that must be held.
 /// </summary>
 public sealed class VisibleWhenConverter : IValueConverter
 {
@@ -32,26 +31,6 @@ public sealed class VisibleWhenConverter : IValueConverter
 
     public object ConvertBack(object? value, Type targetType, object? parameter, CultureInfo culture)
         => Binding.DoNothing;
-}
-
-/// <summary>
-/// Column, Row, Width, Height of a tile and a shift "dColumn,dRow,dWidth,dHeight" (a fifth value, the
-/// button's Tag, or else the parameter) give the placement a move or resize button asks the tile's
-/// PlaceCommand for; its CanExecute then says whether it fits.
-/// </summary>
-public sealed class PlacementShiftConverter : IMultiValueConverter
-{
-    public object? Convert(object[] values, Type targetType, object? parameter, CultureInfo culture)
-    {
-        if (values.Length < 4 || values.Take(4).Any(value => value is not int)) return null;
-        var text = values.Length > 4 && values[4] is string tag ? tag : parameter as string;
-        var shift = (text ?? "0,0,0,0").Split(',').Select(part => int.Parse(part, CultureInfo.InvariantCulture)).ToArray();
-        return new TilePlacement((int)values[0] + shift[0], (int)values[1] + shift[1],
-            (int)values[2] + shift[2], (int)values[3] + shift[3]);
-    }
-
-    public object[] ConvertBack(object? value, Type[] targetTypes, object? parameter, CultureInfo culture)
-        => throw new NotSupportedException();
 }
 
 /// <summary>PasswordBox.Password is no dependency property: this carries it both ways.</summary>

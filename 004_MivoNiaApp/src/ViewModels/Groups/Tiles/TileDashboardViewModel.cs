@@ -179,7 +179,14 @@ public sealed partial class TileDashboardViewModel : ObservableObject
 
     public void Place(TileViewModel tile, TilePlacement placement)
     {
-        if (CanPlace(tile, placement)) tile.Placement = placement;
+        if (CanPlace(tile, placement)) { tile.Placement = placement; Replan(); }
+    }
+
+    /// <summary>Куда плитке можно встать, зависит от остальных: после любой перестановки
+    /// каждая PlaceCommand заново спрашивает CanExecute.</summary>
+    private void Replan()
+    {
+        foreach (var tile in Tiles) tile.PlaceCommand.NotifyCanExecuteChanged();
     }
 
     public void Remove(TileViewModel tile)
@@ -188,6 +195,7 @@ public sealed partial class TileDashboardViewModel : ObservableObject
         // Settings are closed so they don't stay open over a tile that has been removed.
         if (Settings is not null) Settings = null; // не висеть над исчезнувшей плиткой
         Tiles.Remove(tile);
+        Replan();
     }
 
     public void OpenSettings(TileViewModel tile) => Settings = tile.CreateSettings();
@@ -252,6 +260,7 @@ public sealed partial class TileDashboardViewModel : ObservableObject
         var layout = TileRules.Create(kind, Context, Tiles.Select(tile => tile.Placement).ToArray(), taken);
         var tile = Create(layout);
         Tiles.Add(tile);
+        Replan();
         // Refreshed at once so the new tile shows values without waiting for the next refresh.
         tile.Refresh();
     }
@@ -308,11 +317,12 @@ public sealed partial class TileDashboardViewModel : ObservableObject
             .Select(a => tile.Placement with { Width = a.w, Height = a.h })
             .FirstOrDefault(placement => CanPlace(tile, placement));
         // A zero width means no candidate size fitted at the tile's current position.
-        if (placement.Width > 0) { tile.Placement = placement; return; }
+        if (placement.Width > 0) { tile.Placement = placement; Replan(); return; }
 
         // The fallback searches for free space at the default size, not the minimum.
         tile.Placement = TileRules.FindFree(
             Tiles.Where(other => other != tile).Select(other => other.Placement).ToArray(), width, height);
+        Replan();
     }
 
     private void Finish()
@@ -332,6 +342,7 @@ public sealed partial class TileDashboardViewModel : ObservableObject
         Tiles.Clear();
         // Layouts are normalized against this group's context before tiles are created.
         foreach (var layout in TileRules.Normalize(layouts, Context)) Tiles.Add(Create(layout));
+        Replan();
         Refresh(true);
     }
 }
