@@ -31,6 +31,8 @@ public sealed class TrialRunTests(TrialRunFiles files) : IDisposable
         Assert.Contains(jump.Indicators, indicator => indicator.Indicator == TrialIndicator.TransientVoltage && indicator.Verdict == TrialVerdict.Conforms && indicator.Value < 0);
         Assert.Contains(jump.Indicators, indicator => indicator.Indicator == TrialIndicator.FrequencyRecovery && indicator.Verdict == TrialVerdict.Conforms);
         Assert.Equal(2, file.FastWindows.Count);
+        // The windows hold the meter's fast block: the jump's dip lies 1 % (4 V) and more below every 1-second average.
+        Assert.True(file.FastWindows[0].Samples.Min(sample => sample.Uab) < file.Seconds.Min(sample => sample.Uab) - 4);
         Assert.Empty(outcome.Failures());
     }
 
@@ -59,9 +61,16 @@ public sealed class TrialRunTests(TrialRunFiles files) : IDisposable
         var group = run.Group;
         await DemoRuntime.UntilAsync(() => group.State.InstalledW == 200_000, "the jump to 100 %");
 
-        // The operator stops the trial as the link is cut: the load cannot come off.
-        demo.Plc.LinkEnabled = false;
-        run.Stop();
+        // The operator stops the trial as the link is cut, between two polls: the zeroing write is the
+        // first exchange to meet the cut, so the load cannot come off.
+        var cut = 0;
+        demo.Device.StateChanged += (_, _) =>
+        {
+            if (Interlocked.Exchange(ref cut, 1) != 0) return;
+            demo.Plc.LinkEnabled = false;
+            run.Stop(immediate: true);
+            Thread.Sleep(300);
+        };
         await TrialRuns.FinishAsync(run);
 
         Assert.Equal(TrialOutcomeKind.Interrupted, run.Outcome!.Kind);

@@ -19,14 +19,13 @@ internal static class TrialRuns
     public static DemoSettings GensetDemo => new() { Sources = [new DemoSource { Module = "m250017", Kind = "G3", PowerKw = 200, VoltageV = 400 }] };
 
     /// <summary>
-    /// A DC load module (tests' Data/Runtime/dc: the demo module's layout with a 24 V DC input and
-    /// a Щ01П meter) fed by the simulator's lead-acid battery model of 9 A·h.
+    /// The App's DC demo module (demo/nm5p: the demo module's layout with a 24 V DC input and a Щ01П
+    /// meter) with its demo.json: the simulator's lead-acid battery model of 9 A·h.
     /// </summary>
     public static (SiteLoadResult Site, DemoSettings Demo) BatteryDemo => (
-        SiteLoaderTests.Load(DcRoot),
-        new DemoSettings { Sources = [new DemoSource { Module = "m50021", Kind = "Battery", CapacityAh = 9 }] });
+        SiteLoaderTests.Load(DcRoot), DemoSettings.Read(Path.Combine(DcRoot, "Settings")));
 
-    private static string DcRoot => Path.Combine(AppContext.BaseDirectory, "Data", "Runtime", "dc");
+    private static string DcRoot => Path.Combine(AppContext.BaseDirectory, "demo", "nm5p");
 
     /// <summary>Starts the runtime with trials in <paramref name="folder"/>, in lock step from now on.</summary>
     public static Task<DemoRuntime> StartAsync(string folder, DemoSettings demo, SiteLoadResult? site = null) => DemoRuntime.StartAsync(
