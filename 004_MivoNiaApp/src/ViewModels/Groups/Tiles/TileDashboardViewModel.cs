@@ -179,12 +179,12 @@ public sealed partial class TileDashboardViewModel : ObservableObject
 
     public void Place(TileViewModel tile, TilePlacement placement)
     {
-        if (CanPlace(tile, placement)) { tile.Placement = placement; Replan(); }
+        if (CanPlace(tile, placement)) tile.Placement = placement;
     }
 
     /// <summary>Куда плитке можно встать, зависит от остальных: после любой перестановки
     /// каждая PlaceCommand заново спрашивает CanExecute.</summary>
-    private void Replan()
+    internal void Replan()
     {
         foreach (var tile in Tiles) tile.PlaceCommand.NotifyCanExecuteChanged();
     }
@@ -317,12 +317,11 @@ public sealed partial class TileDashboardViewModel : ObservableObject
             .Select(a => tile.Placement with { Width = a.w, Height = a.h })
             .FirstOrDefault(placement => CanPlace(tile, placement));
         // A zero width means no candidate size fitted at the tile's current position.
-        if (placement.Width > 0) { tile.Placement = placement; Replan(); return; }
+        if (placement.Width > 0) { tile.Placement = placement; return; }
 
         // The fallback searches for free space at the default size, not the minimum.
         tile.Placement = TileRules.FindFree(
             Tiles.Where(other => other != tile).Select(other => other.Placement).ToArray(), width, height);
-        Replan();
     }
 
     private void Finish()

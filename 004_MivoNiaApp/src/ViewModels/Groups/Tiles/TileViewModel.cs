@@ -39,7 +39,8 @@ public abstract partial class TileViewModel : ObservableObject
     public TilePlacement Placement
     {
         // A new value is built on each read. The setter assigns the four cells one by one, each
-        // raising its own notification, so listeners can briefly see a mixed placement.
+        // raising its own notification, so listeners can briefly see a mixed placement. Every
+        // tile's PlaceCommand is then asked again, as where a tile may go depends on the others.
         get => new(Column, Row, Width, Height);
         set
         {
@@ -47,6 +48,7 @@ public abstract partial class TileViewModel : ObservableObject
             Row = value.Row;
             Width = value.Width;
             Height = value.Height;
+            Owner.Replan();
         }
     }
 
