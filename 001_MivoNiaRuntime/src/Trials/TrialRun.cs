@@ -992,7 +992,7 @@ public sealed class TrialRun : ITrialEngine
 
             result.Transients.Add(transient);
             EnvelopeCheck? voltageEnvelope = null, frequencyEnvelope = null;
-            if (norms.Method == TransientMethod.Iso8528)
+            if (norms.Method == TransientMethod.Gost54073)
             {
                 var reduced = TrialMath.ReduceToGenerator(windowSamples, passport.ReductionLine);
                 if (norms.Envelope(EnvelopeQuantity.Voltage, abnormal: false) is { } lowerU)
@@ -1134,7 +1134,7 @@ public sealed class TrialRun : ITrialEngine
     /// <summary>Показатели перехода, которые оценивает метод норм.</summary>
     static IEnumerable<TrialIndicator> TransientIndicators(TransientQuantities quantities, NormSet norms)
     {
-        if (norms.Method == TransientMethod.Iso8528)
+        if (norms.Method == TransientMethod.Gost54073)
         {
             if (quantities.HasFlag(TransientQuantities.Voltage)) yield return TrialIndicator.VoltageEnvelope;
             if (quantities.HasFlag(TransientQuantities.Frequency)) yield return TrialIndicator.FrequencyEnvelope;

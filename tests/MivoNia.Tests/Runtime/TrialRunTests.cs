@@ -1,5 +1,6 @@
 using MivoNia.Core.Codes;
 using MivoNia.Core.Trials;
+using MivoNia.Runtime.Trials;
 
 namespace MivoNia.Tests.Runtime;
 
@@ -45,11 +46,40 @@ public sealed class TrialRunTests(TrialRunFiles files) : IDisposable
         Assert.True(file.Complete, file.Problem);
         var discharge = Assert.Single(file.StepResults).Discharge!;
         Assert.Equal(DischargeEnd.EndVoltage, discharge.End);
-        // 100 A from the model's 9 A·h until 21 V: the knee of the lead-acid curve comes after about 95 % of the charge.
-        Assert.InRange(discharge.CapacityAh, 8.2, 9);
-        Assert.InRange(discharge.DurationS, 290, 340);
+        // 100 A from the model's 12 A·h until 21 V: the knee of the lead-acid curve comes after about 95 % of the charge.
+        Assert.InRange(discharge.CapacityAh, 11, 12);
+        Assert.InRange(discharge.DurationS, 390, 440);
         Assert.Equal(TrialOutcomeKind.Conforms, file.Completion!.Outcome.Kind);
         Assert.Equal(12, file.Completion.CellVoltagesAfter!.Count);
+    }
+
+    [Fact]
+    public async Task AerodromeJumpIsRatedAgainstTheEnvelopesOfGostR54073()
+    {
+        var (site, aerodrome) = TrialRuns.Module("nm250-aero");
+        await using var demo = await TrialRuns.StartAsync(folder, aerodrome, site);
+        var run = TrialRuns.Start(demo, new TrialRequest
+        {
+            GroupId = Assert.Single(demo.Runtime.Groups.Groups).Id,
+            Passport = new GensetPassport
+            {
+                Kind = TrialObjectKind.Aerodrome, Name = "АПА-250", RatedPowerKw = 250, RatedVoltageV = 200, RatedFrequencyHz = 400,
+                RatedPowerFactor = 0.8, MaxStepUpPercent = 100, MaxStepDownPercent = 100,
+            },
+            Program = new TrialProgram
+            {
+                Id = "aero-jump", Name = "Наброс 0 → 50 %", ObjectKind = TrialObjectKind.Aerodrome, NormSets = [BuiltInNorms.Aerodrome115Id],
+                Steps = [new TrialStep { Caption = "Наброс 0 → 50 %", Level = 50, Hold = HoldMode.TimeAfterSettled, HoldS = 10, Checks = StepChecks.Transient, Approach = StepApproach.Jump }],
+            },
+            Norms = BuiltInNorms.Find(BuiltInNorms.Aerodrome115Id)!,
+            FanSupply = FanSupply.SeparateNetwork,
+        });
+        await TrialRuns.FinishAsync(run);
+
+        var jump = Assert.Single(TrialFileReader.Read(run.FilePath!).StepResults);
+        var envelopes = jump.Indicators.Where(indicator => indicator.Indicator is TrialIndicator.VoltageEnvelope or TrialIndicator.FrequencyEnvelope).ToList();
+        Assert.Equal([TrialIndicator.VoltageEnvelope, TrialIndicator.FrequencyEnvelope], envelopes.Select(indicator => indicator.Indicator));
+        Assert.All(envelopes, indicator => Assert.Equal(TrialVerdict.Conforms, indicator.Verdict));
     }
 
     [Fact]

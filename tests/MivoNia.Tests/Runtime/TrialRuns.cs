@@ -19,13 +19,15 @@ internal static class TrialRuns
     public static DemoSettings GensetDemo => new() { Sources = [new DemoSource { Module = "m250017", Kind = "G3", PowerKw = 200, VoltageV = 400 }] };
 
     /// <summary>
-    /// The App's DC demo module (demo/nm5p: the demo module's layout with a 24 V DC input and a Щ01П
-    /// meter) with its demo.json: the simulator's lead-acid battery model of 9 A·h.
+    /// An App demo module (demo/<paramref name="id"/>) with its demo.json: nm25p is the 25 kW DC module (a 24 V DC input
+    /// and a Щ01П meter) on the simulator's lead-acid battery model of 12 A·h; nm250-aero is nm250 on the simulator's
+    /// 115/200 V, 400 Hz aerodrome source.
     /// </summary>
-    public static (SiteLoadResult Site, DemoSettings Demo) BatteryDemo => (
-        SiteLoaderTests.Load(DcRoot), DemoSettings.Read(Path.Combine(DcRoot, "Settings")));
-
-    private static string DcRoot => Path.Combine(AppContext.BaseDirectory, "demo", "nm5p");
+    public static (SiteLoadResult Site, DemoSettings Demo) Module(string id)
+    {
+        var root = Path.Combine(AppContext.BaseDirectory, "demo", id);
+        return (SiteLoaderTests.Load(root), DemoSettings.Read(Path.Combine(root, "Settings")));
+    }
 
     /// <summary>Starts the runtime with trials in <paramref name="folder"/>, in lock step from now on.</summary>
     public static Task<DemoRuntime> StartAsync(string folder, DemoSettings demo, SiteLoadResult? site = null) => DemoRuntime.StartAsync(
@@ -72,7 +74,7 @@ internal static class TrialRuns
     /// <summary>Runs Б1 on the simulated battery to its end voltage, enters the end inspection as the operator does and returns the finished .lqtest file.</summary>
     public static async Task<string> RunDischargeAsync(string folder)
     {
-        var (site, battery) = BatteryDemo;
+        var (site, battery) = Module("nm25p");
         await using var demo = await StartAsync(folder, battery, site);
         var run = Start(demo, DischargeRequest(demo));
         await DemoRuntime.UntilAsync(() => run.WaitingBatteryEnd || run.Completion.IsCompleted, "the end of the discharge", TimeSpan.FromMinutes(3));
