@@ -48,7 +48,7 @@ public sealed class TrialRunTests(TrialRunFiles files) : IDisposable
         Assert.Equal(DischargeEnd.EndVoltage, discharge.End);
         // 100 A from the model's 12 A·h until 21 V: the knee of the lead-acid curve comes after about 95 % of the charge.
         Assert.InRange(discharge.CapacityAh, 11, 12);
-        Assert.InRange(discharge.DurationS, 390, 440);
+        Assert.InRange(discharge.DurationS, 370, 420);
         Assert.Equal(TrialOutcomeKind.Conforms, file.Completion!.Outcome.Kind);
         Assert.Equal(12, file.Completion.CellVoltagesAfter!.Count);
     }
