@@ -435,8 +435,12 @@ internal sealed class ArchiveStream(string id, string root, string fileName,
 
         // Rotation is decided after the record that crossed the limit, never
         // inside it, so a record is never torn between two files.
+        // If completing the file fails, the caller queues this record again itself.
         if (writer.Length >= sink.Settings.MaxFileSizeMb * 1024L * 1024L)
+        {
+            unflushed.RemoveAt(unflushed.Count - 1);
             Rotate(kind);
+        }
     }
 
     /// <summary>Files are rotated at the UTC day boundary.</summary>
