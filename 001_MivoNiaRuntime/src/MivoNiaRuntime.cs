@@ -331,15 +331,20 @@ public sealed class MivoNiaRuntime : IAsyncDisposable
         try
         {
             var site = JsonStore.Read<SiteDocument>(path);
-            // Any other format or version is replaced by an empty document without a backup. Read
+            // Any other format or version is replaced by an empty document after a backup copy. Read
             // errors other than InvalidDataException propagate out of the constructor.
             if (site is { Format: "mivonia-site", FormatVersion: 2 })
             {
                 return site;
             }
+            if (site is not null)
+            {
+                JsonStore.Backup(path);
+            }
         }
         catch (InvalidDataException)
         {
+            JsonStore.Backup(path);
         }
         return new SiteDocument();
     }
