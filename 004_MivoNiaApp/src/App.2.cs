@@ -141,7 +141,7 @@ public partial class App : System.Windows.Application
                 // The preview shows the bar tile at width 3. The fit check decides how it is
                 // drawn.
                 placement = placement with { Width = 3 };
-                grid.ShowPreview(placement, tiles.CanPlace(tiles.Tiles[0], placement));
+                grid.ShowPreview(placement, tiles.CanPlace(bar, placement));
             }
         }
 
