@@ -207,7 +207,7 @@ namespace MivoNia.App
                 // Периметрный контур не даёт второму окну отделить вёрстку от основного окна.
                 ("04g-graphs-attached", () => { viewModel.Groups.ToggleTrendLayout(true, true); GraphsPanel.ResetWindow(); MainWindow.WindowState = WindowState.Maximized; }),
                 // Смешанные серии остаются на одной оси; активные и реактивные диаграммы выделяют отдельные ряды палитрой B.
-                ("04h-graphs-mixed-picker", () => { if (viewModel.Groups.SelectedGroup is { } graphGroup) { graphGroup.TrendSeries.Clear(); graphGroup.AddTrendSeries(); graphGroup.TrendSeries[0].Kind = LoadMeasurementKind.ActivePower; graphGroup.TrendSeries[1].Kind = LoadMeasurementKind.ReactivePower; graphGroup.LoadTrend(); } }),
+                ("04h-graphs-mixed-picker", () => { if (viewModel.Groups.SelectedGroup is { } graphGroup) { graphGroup.TrendSeries.Clear(); while (graphGroup.TrendSeries.Count < 2) graphGroup.AddTrendSeries(); graphGroup.TrendSeries[0].Kind = LoadMeasurementKind.ActivePower; graphGroup.TrendSeries[1].Kind = LoadMeasurementKind.ReactivePower; graphGroup.LoadTrend(); } }),
                 ("04i-graphs-single", () =>
                 {
                     if (viewModel.Groups.SelectedGroup is { } graphGroup)
