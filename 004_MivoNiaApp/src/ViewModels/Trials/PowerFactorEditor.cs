@@ -64,7 +64,7 @@ public sealed partial class PowerFactorEditor : ObservableObject
         {
             // On bad input the spec is still returned without a value, and the problem is recorded
             // so the caller can reject the whole set.
-            if (Fmt.TryParseNumber(Value, out double value))
+            if (Fmt.TryParseNumber(Value, out double value) && value >= 0 && value <= 1)
                 spec.Value = value;
             else
                 problems.Add($"{where}: cos φ — введите число от 0 до 1.");
