@@ -155,8 +155,9 @@ public sealed partial class TrialDirectoryViewModel : ObservableObject
         if (SelectedUnit is null || !int.TryParse(SelectedUnit.Id, out int index) || index >= units.Count) return;
         bool ok = await hub.Dialogs.ConfirmAsync("Удалить установку", $"Удалить «{SelectedUnit.Title}» из справочника? Прошлые испытания не изменятся.", "Удалить", true, "Отмена");
         if (!ok) return;
+        GensetPassport removed = units[index];
         units.RemoveAt(index);
-        SaveAll("Установка удалена из справочника.");
+        if (!SaveAll("Установка удалена из справочника.")) units.Insert(index, removed);
     }
 
     [RelayCommand] private void AddEquipment() { EquipmentRow row = new(); Equipment.Add(row); SelectedEquipment = row; }
