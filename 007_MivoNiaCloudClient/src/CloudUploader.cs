@@ -211,9 +211,8 @@ public sealed partial class CloudUploader : IAsyncDisposable
                     && PrefixHash(candidate.Path, server.Stored) == server.Sha256)
                 {
                     entry.Uploaded = server.Stored;
-                    // For a file still being written, the copy counts as complete only when it
-                    // covers the current length.
-                    entry.Complete = server.Complete && (!candidate.Open || server.Stored == candidate.Length);
+                    // The copy counts as complete only when it covers the current length.
+                    entry.Complete = server.Complete && server.Stored == candidate.Length;
                 }
                 else
                 {

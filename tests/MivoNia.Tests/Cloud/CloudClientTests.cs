@@ -72,6 +72,19 @@ public sealed class CloudClientTests : IAsyncLifetime
     }
 
     [Fact]
+    public async Task CompleteCopyShorterThanTheClosedFileIsSentAgainUnderANewKey()
+    {
+        const string key = "tests/Испытание 4.lqtest";
+        byte[] trial = Write(key, 200_000);
+        CloudConnection connection = await SignInAsync();
+        await connection.AppendAsync(key, CloudFileKind.Trial, 0, true, null, trial[..70_000]);
+
+        await RunUploaderAsync(connection, CloudState.Uploaded);
+
+        Assert.Equal(trial, cloud.File(Email, key + "#2"));
+    }
+
+    [Fact]
     public async Task StreamOverTheDailyLimitIsHeld()
     {
         cloud.DailyStreamLimit = 1_000;
