@@ -114,7 +114,7 @@ public static class ModulePlans
         [Quantity.P], [Quantity.Q], [Quantity.S],
         [Quantity.Uab, Quantity.Ubc, Quantity.Uca], [Quantity.Ua, Quantity.Ub, Quantity.Uc],
         [Quantity.Ia, Quantity.Ib, Quantity.Ic], [Quantity.F], [Quantity.PF],
-        [Quantity.Uab], [Quantity.Ubc], [Quantity.Uca], [default(Quantity)],
+        [Quantity.Uab], [Quantity.Ubc], [Quantity.Uca], [Quantity.Ua],
         [Quantity.Ub], [Quantity.Uc], [Quantity.Ia], [Quantity.Ib], [Quantity.Ic],
     ];
 
