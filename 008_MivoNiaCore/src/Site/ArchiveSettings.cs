@@ -61,7 +61,7 @@ public sealed class ArchiveSettings
         var copy = (ArchiveSettings)MemberwiseClone();
         // MemberwiseClone would share the list, so each trigger is copied into a new one. A null
         // list becomes empty, which Normalized relies on.
-        copy.Triggers = (Triggers ?? new List<ArchiveTrigger>()).Select(trigger => trigger.Clone()).ToList();
+        copy.Triggers = (Triggers ?? new List<ArchiveTrigger>()).Select(trigger => trigger?.Clone()!).ToList();
         return copy;
     }
 
