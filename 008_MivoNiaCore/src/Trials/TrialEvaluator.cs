@@ -1074,7 +1074,7 @@ public static partial class TrialEvaluator
                     Verdict = fulfilled ? TrialVerdict.Conforms
                         : capacityRow is null ? TrialVerdict.NoNorm
                         : TrialVerdict.Unreliable,
-                    Note = $"{Capitalize(early!)} до конечного напряжения: фактическая "
+                    Note = $"{Capitalize(early ?? "разряд прекращён")} до конечного напряжения: фактическая "
                         + $"ёмкость не меньше указанной"
                         + (fulfilled ? " — норма уже выполнена. "
                             : capacityRow is null ? ". " : " — недостоверно. ")
