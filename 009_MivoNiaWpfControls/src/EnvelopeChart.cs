@@ -115,7 +115,7 @@ public sealed class EnvelopeChart : FrameworkElement
             {
                 var label = Text(labelText, LabelSize, dpi);
                 // Keeps the label from running past either side of the plot.
-                context.DrawText(label, new Point(Math.Clamp(x - label.Width / 2, plot.Left - 4, plot.Right - label.Width), plot.Bottom + 3));
+                context.DrawText(label, new Point(Math.Clamp(x - label.Width / 2, plot.Left - 4, Math.Max(plot.Left - 4, plot.Right - label.Width)), plot.Bottom + 3));
             }
         }
 
