@@ -99,6 +99,7 @@ public sealed class TrendChart : FrameworkElement
         // 0–100 gives a step of 20.
         double step = Step(maximum - minimum, Math.Clamp((int)(plot.Height / 20), 2, 6));
         int decimals = step >= 1 ? 0 : step >= .1 ? 1 : step >= .01 ? 2 : 3;
+        if (Math.Abs(step * Math.Pow(10, decimals) - Math.Round(step * Math.Pow(10, decimals))) > 1e-6) decimals++;
         // Starts at the first multiple of step at or above minimum. The 1e-9 tolerances keep
         // rounding error from dropping the end ticks.
         for (double value = Math.Ceiling(minimum / step - 1e-9) * step; value <= maximum + step * 1e-9; value += step)
@@ -119,7 +120,7 @@ public sealed class TrendChart : FrameworkElement
             double x = plot.Right - plot.Width * age / window;
             FormattedText text = Text(age == 0 ? "0 с" : $"−{age} с", textSize, dpi);
             // Keeps the edge labels inside the plot's width.
-            context.DrawText(text, new Point(Math.Clamp(x - text.Width / 2, plot.Left, plot.Right - text.Width), plot.Bottom + 3));
+            context.DrawText(text, new Point(Math.Clamp(x - text.Width / 2, plot.Left, Math.Max(plot.Left, plot.Right - text.Width)), plot.Bottom + 3));
         }
         // The band is drawn only when both limits are finite, and they default to NaN.
         if (double.IsFinite(HysteresisLow) && double.IsFinite(HysteresisHigh))
