@@ -119,7 +119,7 @@ public sealed class EventTimeline : FrameworkElement
             double x = TimeToX(ticks);
             context.DrawLine(grid, new Point(x, plot.Top), new Point(x, plot.Bottom));
             var text = Text(ticks.ToString(TimeSeriesChart.TickFormat(step, ticks), CultureInfo.CurrentCulture), 11, dpi);
-            context.DrawText(text, new Point(Math.Clamp(x - text.Width / 2, plot.Left, plot.Right - text.Width), plot.Bottom + 4));
+            context.DrawText(text, new Point(Math.Clamp(x - text.Width / 2, plot.Left, Math.Max(plot.Left, plot.Right - text.Width)), plot.Bottom + 4));
             ticks += step;
         }
 

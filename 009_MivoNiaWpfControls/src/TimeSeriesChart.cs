@@ -189,7 +189,7 @@ public sealed partial class TimeSeriesChart : FrameworkElement
             var x = X(tick);
             context.DrawLine(gridPen, new Point(x, plot.Top), new Point(x, plot.Bottom));
             var label = Text(tick.ToString(TickFormat(step, tick), CultureInfo.CurrentCulture), 11, dpi);
-            context.DrawText(label, new Point(Math.Clamp(x - label.Width / 2, plot.Left, plot.Right - label.Width), plot.Bottom + 4));
+            context.DrawText(label, new Point(Math.Clamp(x - label.Width / 2, plot.Left, Math.Max(plot.Left, plot.Right - label.Width)), plot.Bottom + 4));
             tick += step;
         }
         context.DrawRectangle(null, gridPen, plot);
