@@ -155,11 +155,13 @@ public static class SiteLoader
             else if (site is { Format: SiteDocument.FormatName, FormatVersion: SiteDocument.CurrentFormatVersion })
                 return site;
             else
-                notes.Add($"Файл «{path}» — не состав объекта ({SiteDocument.FormatName}, версия {SiteDocument.CurrentFormatVersion}) — модулей в составе нет.");
+                notes.Add($"Файл «{path}» — не состав объекта ({SiteDocument.FormatName}, версия {SiteDocument.CurrentFormatVersion}) — модулей в составе нет. Копия сохранена: {JsonStore.Backup(path)}.");
         }
         catch (Exception exception) when (exception is InvalidDataException or IOException or UnauthorizedAccessException)
         {
-            notes.Add($"Файл состава объекта «{path}» не прочитан: {exception.Message} Модулей в составе нет.");
+            // A damaged file is copied aside, since the next save of the composition replaces it.
+            notes.Add($"Файл состава объекта «{path}» не прочитан: {exception.Message} Модулей в составе нет."
+                + (exception is InvalidDataException ? $" Копия сохранена: {JsonStore.Backup(path)}." : string.Empty));
         }
         return new SiteDocument();
     }

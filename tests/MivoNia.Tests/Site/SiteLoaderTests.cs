@@ -56,6 +56,29 @@ public class SiteLoaderTests
     }
 
     [Fact]
+    public void SiteFileOfAnotherVersionIsCopiedAsideBeforeTheNextSaveReplacesIt()
+    {
+        string folder = Directory.CreateTempSubdirectory("mivo-site-").FullName;
+        try
+        {
+            string path = Path.Combine(folder, "site.json");
+            const string stored = """{ "format": "mivonia-site", "formatVersion": 1, "modules": [ { "id": "m1", "port": 1502 } ] }""";
+            File.WriteAllText(path, stored);
+
+            var result = SiteLoader.Load(path, Path.Combine(DemoRoot, "Profiles"), TrustedSigningKeys.Production, true);
+
+            Assert.Empty(result.Site.Modules);
+            string copy = Assert.Single(Directory.GetFiles(folder, "site.json.*.bak"));
+            Assert.Equal(stored, File.ReadAllText(copy));
+            Assert.Contains(copy, Assert.Single(result.Notes));
+        }
+        finally
+        {
+            Directory.Delete(folder, recursive: true);
+        }
+    }
+
+    [Fact]
     public void JsonStoreRoundTripReportsADefaultedMember()
     {
         string folder = Directory.CreateTempSubdirectory("mivo-site-").FullName;
