@@ -29,7 +29,7 @@ public partial class App : System.Windows.Application
     /// <summary>
     /// The --snapshot run: the tour's own shots (--snapshot-tour), or one trial self-check
     /// (--snapshot-battery, then --snapshot-dc, then --snapshot-aerodrome, first given wins), or the
-    /// steps of <see cref="p"/> with a shot after each, followed by the genset trial with
+    /// steps of <see cref="SnapshotSteps"/> with a shot after each, followed by the genset trial with
     /// --snapshot-trial; then the program closes.
     /// </summary>
     private async Task RunSnapshotsAsync(MainViewModel viewModel, string directory, string? setpoint, string? reactive,
@@ -64,7 +64,7 @@ public partial class App : System.Windows.Application
 
             // The steps run in this order against one view model: each shot shows the state left by
             // every earlier step, and is named by its number and step.
-            var state = new p(viewModel, this, directory);
+            var state = new SnapshotSteps(viewModel, this, directory);
             Action[] steps =
             [
                 state.PreviewBarWidening, state.FinishTileEditing, state.StartRecordTile, state.ScrollRecordToEnd,
@@ -109,19 +109,19 @@ public partial class App : System.Windows.Application
     }
 
     /// <summary>The state the snapshot steps share.</summary>
-    private sealed partial class p(MainViewModel viewModel, App aic, string directory)
+    private sealed partial class SnapshotSteps(MainViewModel viewModel, App app, string directory)
     {
         /// <summary>The step hidden by HideWarningStep, shown again by RestoreHiddenStep.</summary>
         private StepTileViewModel? hiddenStep;
 
         /// <summary>The window state and width NarrowWindow found, put back by RestoreWindow.</summary>
-        private (WindowState, double)? narrowRestore;
+        private (WindowState State, double Width)? narrowRestore;
 
         /// <summary>The deferred scroll of OpenOverviewTab, made once.</summary>
-        private Action? aid;
+        private Action? scrollToStart;
     }
 
-    private sealed partial class p
+    private sealed partial class SnapshotSteps
     {
         internal void PreviewBarWidening()
         {
@@ -133,7 +133,7 @@ public partial class App : System.Windows.Application
             // The settings pane is closed before the preview is drawn over the grid.
             tiles.CloseSettingsCommand.Execute(null);
             if (
-                App.FindVisual<TileGridPanel>(aic.mainWindow) is { } grid
+                App.FindVisual<TileGridPanel>(app.mainWindow) is { } grid
                 && tiles.Tiles.OfType<BarTileViewModel>().FirstOrDefault() is { } bar
             )
             {
@@ -153,7 +153,7 @@ public partial class App : System.Windows.Application
                 return;
             }
             // This clears the preview left by PreviewBarWidening before leaving edit mode.
-            App.FindVisual<TileGridPanel>(aic.mainWindow)?.HidePreview();
+            App.FindVisual<TileGridPanel>(app.mainWindow)?.HidePreview();
             tiles.DoneCommand.Execute(null);
             viewModel.FeedExpanded = false;
         }
@@ -174,7 +174,7 @@ public partial class App : System.Windows.Application
 
         internal void ScrollRecordToEnd()
         {
-            App.ScrollToEnd(aic.mainWindow);
+            App.ScrollToEnd(app.mainWindow);
         }
 
         internal void ShowParameterTile()
@@ -184,7 +184,7 @@ public partial class App : System.Windows.Application
                 .FirstOrDefault(item => item.IsParameter);
             if (tile is not null)
             {
-                App.BringIntoView(aic.mainWindow, tile);
+                App.BringIntoView(app.mainWindow, tile);
             }
         }
 
@@ -194,11 +194,11 @@ public partial class App : System.Windows.Application
             // The state and width are saved before either is changed, so RestoreWindow can put
             // back exactly what the user had. The value is never cleared, so calling RestoreWindow
             // again reapplies the same pair.
-            narrowRestore = (aic.mainWindow.WindowState, aic.mainWindow.Width);
+            narrowRestore = (app.mainWindow.WindowState, app.mainWindow.Width);
             // Normal state comes first, so the width of 900 applies to a restored window rather
             // than a maximized one.
-            aic.mainWindow.WindowState = WindowState.Normal;
-            aic.mainWindow.Width = 900;
+            app.mainWindow.WindowState = WindowState.Normal;
+            app.mainWindow.Width = 900;
         }
 
         internal void RestoreWindow()
@@ -209,8 +209,8 @@ public partial class App : System.Windows.Application
                 // Width is restored before state, the reverse of NarrowWindow. A previously
                 // maximized window thus gets its old restore width back before it is maximized
                 // again. If NarrowWindow never ran, the window is left as it is.
-                aic.mainWindow.Width = restore.Item2;
-                aic.mainWindow.WindowState = restore.Item1;
+                app.mainWindow.Width = restore.Width;
+                app.mainWindow.WindowState = restore.State;
             }
             // Only panels with a reactive part are switched to Active mode. Others keep their
             // mode.
@@ -280,7 +280,7 @@ public partial class App : System.Windows.Application
 
         internal void ScrollStepsToEnd()
         {
-            App.ScrollToEnd(aic.mainWindow);
+            App.ScrollToEnd(app.mainWindow);
         }
 
         internal void ShowThousands()
@@ -311,12 +311,12 @@ public partial class App : System.Windows.Application
             App.SetGroupTab(viewModel, 0);
             // The delegate is created once and reused on later calls. Loaded priority defers the
             // scroll until the pending layout and render work for the new tab has run.
-            aic.Dispatcher.BeginInvoke(aid ??= ScrollGroupToStart, DispatcherPriority.Loaded);
+            app.Dispatcher.BeginInvoke(scrollToStart ??= ScrollGroupToStart, DispatcherPriority.Loaded);
         }
 
         internal void ScrollGroupToStart()
         {
-            App.ScrollToStart(aic.mainWindow);
+            App.ScrollToStart(app.mainWindow);
         }
 
         internal void SwitchOffAutoSwitch()
@@ -611,7 +611,7 @@ public partial class App : System.Windows.Application
         {
             // This writes into the folder that ExportForCustomer creates.
             viewModel.Archive.Export.ExportRawTo(Path.Combine(directory, "export"));
-            App.ScrollToEnd(aic.mainWindow);
+            App.ScrollToEnd(app.mainWindow);
         }
 
         internal void OpenEventsTab()
@@ -646,7 +646,7 @@ public partial class App : System.Windows.Application
 
         internal void ScrollDeviceInputsToEnd()
         {
-            App.ScrollToEnd(aic.mainWindow);
+            App.ScrollToEnd(app.mainWindow);
         }
 
         internal void OpenDeviceOutputsTab()
@@ -656,7 +656,7 @@ public partial class App : System.Windows.Application
 
         internal void ScrollDeviceOutputsToEnd()
         {
-            App.ScrollToEnd(aic.mainWindow);
+            App.ScrollToEnd(app.mainWindow);
         }
 
         internal void OpenDeviceSettingsTab()
