@@ -506,11 +506,11 @@ public sealed partial class CloudUploader : IAsyncDisposable
             .ToList();
         // Without a candidate list, the queued bytes are only reduced by what was just sent, and
         // are never less than zero.
-        long bymore = Math.Max(0, Status.QueuedBytes - Math.Max(0, sent));
+        long queuedBytes = Math.Max(0, Status.QueuedBytes - Math.Max(0, sent));
         int files = Status.QueuedFiles;
         if (candidates is not null)
         {
-            bymore = 0;
+            queuedBytes = 0;
             files = 0;
             foreach (UploadCandidate candidate in candidates.Where(item => item.Kind != CloudFileKind.Health))
             {
@@ -523,7 +523,7 @@ public sealed partial class CloudUploader : IAsyncDisposable
                 long left = candidate.Length - (entry?.Uploaded ?? 0);
                 if (left > 0)
                 {
-                    bymore += left;
+                    queuedBytes += left;
                     files++;
                 }
             }
@@ -550,7 +550,7 @@ public sealed partial class CloudUploader : IAsyncDisposable
         // then Uploaded.
         CloudState state = forced ?? (modules.Count > 0 ? CloudState.Refused : held.Count > 0 ? CloudState.Held
             : files > 0 ? CloudState.Queued : CloudState.Uploaded);
-        Volatile.Write(ref status, new CloudStatus(state, bymore, files, current.LastUploadUtc, error, modules)
+        Volatile.Write(ref status, new CloudStatus(state, queuedBytes, files, current.LastUploadUtc, error, modules)
         {
             ClockDifference = ClockDifference,
             Held = held,

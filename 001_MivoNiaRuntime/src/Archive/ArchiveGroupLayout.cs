@@ -32,7 +32,7 @@ internal static class ArchiveGroupLayout
         // Member devices come first, then meter devices, and a repeated id, compared
         // case-insensitively, keeps its first position. This order sets the devicesOnline bits and
         // the order of DeviceIds and DeviceTitles, so the three stay aligned.
-        IDeviceLink[] igors = group.Members.Select(member => member.Device)
+        IDeviceLink[] devices = group.Members.Select(member => member.Device)
             .Concat(members.Select(meter => meter.Device))
             .DistinctBy(device => device.Device.Id, StringComparer.OrdinalIgnoreCase)
             .ToArray();
@@ -59,7 +59,7 @@ internal static class ArchiveGroupLayout
                 "auto" => state.IsAutoMode ? 1.0 : 0.0,
                 "meters" => measurement.Available,
                 "metersOnline" => Bitmask(members.Select(measurement.IsAvailable)),
-                "devicesOnline" => Bitmask(igors.Select(device => device.State.CanUseData)),
+                "devicesOnline" => Bitmask(devices.Select(device => device.State.CanUseData)),
                 _ => null,
             };
         }
@@ -77,11 +77,11 @@ internal static class ArchiveGroupLayout
         ArchiveLayout.WriteTrend(values, kind, trend, reactive ? 2 : 1);
 
         return new GroupValuesResult(detail, trend, values,
-            igors.Select(device => device.Device.Id).ToArray(),
-            igors.Select(device => ArchiveLayout.DeviceLabel(device.Device)).ToArray(),
+            devices.Select(device => device.Device.Id).ToArray(),
+            devices.Select(device => ArchiveLayout.DeviceLabel(device.Device)).ToArray(),
             members.Select(meter => meter.Meter.Name + " (" + ArchiveLayout.DeviceLabel(meter.Device.Device) + ")").ToArray(),
             kinds, compared,
-            igors.Select(device => ArchiveIds.SerialKey(device.Device.Serial)).Where(serial => serial.Length > 0)
+            devices.Select(device => ArchiveIds.SerialKey(device.Device.Serial)).Where(serial => serial.Length > 0)
                 .Distinct(StringComparer.Ordinal).ToArray()); // the member-device serials — the manifest's slice
     }
 

@@ -652,8 +652,8 @@ public sealed class ArchiveService : IAsyncDisposable
         // The threshold is in binary gigabytes: a setting of 5 means 5·1024³ = 5 368 709 120
         // bytes. A disk error leaves freeBytes null, so low is false.
         var low = freeBytes is { } free && free < current.WarnFreeSpaceGb * 1024d * 1024d * 1024d;
-        var short_ = daysLeft is { } days && days < current.WarnDaysLeft;
-        var condition = low || short_;
+        var fewDaysLeft = daysLeft is { } days && days < current.WarnDaysLeft;
+        var condition = low || fewDaysLeft;
         var now = Clock.GetLocalNow();
         // The warning fires when the condition first appears and then every 24 h while it lasts.
         // Clearing the condition resets inWarning, so the next occurrence warns at once.
@@ -663,7 +663,7 @@ public sealed class ArchiveService : IAsyncDisposable
             var reasons = new List<string>();
             if (low)
                 reasons.Add($"свободно {FreeText(freeBytes!.Value)} при пороге {current.WarnFreeSpaceGb:0.#} ГБ");
-            if (short_)
+            if (fewDaysLeft)
                 reasons.Add($"при текущем темпе записи места хватит примерно на {daysLeft:0} сут");
             runtime.Journal.Add(JournalLevel.Warning, "Архив",
                 $"Мало места на диске архива: {string.Join("; ", reasons)}. Запись продолжается. Освободите место на диске или перенесите старые файлы архива: Настройки → Запись архива → «Открыть папку архива».");

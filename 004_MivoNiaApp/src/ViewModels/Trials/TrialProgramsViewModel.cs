@@ -118,17 +118,17 @@ public sealed partial class TrialProgramsViewModel : ObservableObject
         }
         // Ошибки сборки программы из редактора и её проверки показываем пользователю,
         // а не отбрасываем молча.
-        var smotrProblems = new List<string>();
-        TrialProgram program = editor.ToProgram(smotrProblems);
+        var problems = new List<string>();
+        TrialProgram program = editor.ToProgram(problems);
         // The built program is checked only if the editor reported no build errors.
-        if (smotrProblems.Count == 0)
+        if (problems.Count == 0)
         {
-            smotrProblems.AddRange(program.Problems());
+            problems.AddRange(program.Problems());
         }
-        if (smotrProblems.Count > 0)
+        if (problems.Count > 0)
         {
             // Only the first 8 problems are shown.
-            Message.Show(string.Join(Environment.NewLine, smotrProblems.Take(8)), Tone.Danger, 20);
+            Message.Show(string.Join(Environment.NewLine, problems.Take(8)), Tone.Danger, 20);
             return;
         }
         Save(service.Programs, program, "Программа сохранена.");
