@@ -198,9 +198,9 @@ public static class ArchiveExport
             // A name can still clash after the id is added, for example with the same id or with
             // another stream's tagged name. Then a counter from 2 is added: "(7)" becomes "(7,
             // 2)".
-            for (int double_ = 2; !used.Add(name); double_++)
+            for (int number = 2; !used.Add(name); number++)
             {
-                name = Tail(streams[index], $" ({streams[index].StreamId}, {double_})");
+                name = Tail(streams[index], $" ({streams[index].StreamId}, {number})");
             }
             names[index] = name;
         }
@@ -218,7 +218,7 @@ public static class ArchiveExport
     /// any one place should hold at once.
     /// </summary>
     public static int WriteValues(TextWriter writer, string root,
-        (string key, string label, string unit)[] columns, DateTime from, DateTime to, TimeSpan bucket,
+        (string stream, string key, string title)[] columns, DateTime from, DateTime to, TimeSpan bucket,
         CancellationToken token, IReadOnlyList<string>? preamble = null, int[]? decimals = null,
         Action<DateTime>? progress = null)
     {
@@ -229,7 +229,7 @@ public static class ArchiveExport
     }
 
     /// <summary>File header of the values report: its preamble, then the column row.</summary>
-    public static void WriteValuesHeader(TextWriter writer, (string key, string label, string unit)[] columns,
+    public static void WriteValuesHeader(TextWriter writer, (string stream, string key, string title)[] columns,
         IReadOnlyList<string>? preamble = null)
     {
         foreach (string text in preamble ?? [])
@@ -237,9 +237,9 @@ public static class ArchiveExport
             writer.WriteLine(text);
         }
         StringBuilder line = new("Дата;Время");
-        foreach (var (_, _, unit) in columns)
+        foreach (var (_, _, title) in columns)
         {
-            line.Append(';').Append(CsvText.StatisticsHeader(unit));
+            line.Append(';').Append(CsvText.StatisticsHeader(title));
         }
         writer.WriteLine(line.ToString());
     }
@@ -250,7 +250,7 @@ public static class ArchiveExport
     /// one day rather than of the month.
     /// </summary>
     public static int WriteValueRows(TextWriter writer, ArchiveFiles files,
-        (string key, string label, string unit)[] columns, DateTime from, DateTime to, TimeSpan bucket,
+        (string stream, string key, string title)[] columns, DateTime from, DateTime to, TimeSpan bucket,
         TimeZoneInfo zone, CancellationToken token, int[]? decimals = null, Action<DateTime>? progress = null)
     {
         CultureInfo culture = TextFormat.CsvCulture;
@@ -258,9 +258,9 @@ public static class ArchiveExport
 
         // Columns that read the same element are read in the same pass instead of each reading
         // the archive again.
-        (string key, (int column, string name)[] readings)[] groups = columns
-            .Select((column, index) => (column, index)).GroupBy(item => item.column.key)
-            .Select(group => (group.Key, group.Select(item => (item.index, item.column.label)).ToArray()))
+        (string stream, (int column, string key)[] readings)[] groups = columns
+            .Select((column, index) => (column, index)).GroupBy(item => item.column.stream)
+            .Select(group => (group.Key, group.Select(item => (item.index, item.column.key)).ToArray()))
             .ToArray();
 
         // The first day starts at from and the last ends at to. For example, 10.03 15:00 to 12.03
@@ -305,7 +305,7 @@ public static class ArchiveExport
 
             foreach (var group in groups)
             {
-                string[] names = [.. group.readings.Select(item => item.name)];
+                string[] names = [.. group.readings.Select(item => item.key)];
                 int[] slots = [.. group.readings.Select(item => item.column)];
 
                 // A bucket of a minute or more is read off the summary: the minute's average,
@@ -313,7 +313,7 @@ public static class ArchiveExport
                 // single record. Finer buckets read the records they have.
                 if (bucket >= TimeSpan.FromMinutes(1))
                 {
-                    foreach (SummaryMinute minute in ArchiveSummaryReader.Scan(files, group.key,
+                    foreach (SummaryMinute minute in ArchiveSummaryReader.Scan(files, group.stream,
                         names, ArchiveTime.Moment(dayFrom, zone), ArchiveTime.Moment(dayTo, zone), token))
                     {
                         DateTime at = ArchiveTime.Local(minute.Time, zone);
@@ -333,7 +333,7 @@ public static class ArchiveExport
                     continue;
                 }
 
-                IReadOnlyDictionary<string, List<TrendPoint>> series = ArchiveDetailSeries.Read(files, group.key,
+                IReadOnlyDictionary<string, List<TrendPoint>> series = ArchiveDetailSeries.Read(files, group.stream,
                     names, ArchiveTime.Moment(dayFrom, zone), ArchiveTime.Moment(dayTo, zone), token);
                 for (int s = 0; s < names.Length; s++)
                 {
