@@ -240,8 +240,8 @@ internal sealed class ArchiveEngine : IArchiveSink, IDisposable
 
 		// lastData is read here and updated only after DetectEvents, so module events compare
 		// against the last usable data and not the current poll.
-		lastData.TryGetValue(device.Id, out var known_data);
-		foreach (var (reason, key, text, enabled, fields) in DetectEvents(device, label, before, known_data, state))
+		lastData.TryGetValue(device.Id, out var lastUsable);
+		foreach (var (reason, key, text, enabled, fields) in DetectEvents(device, label, before, lastUsable, state))
 			WriteDeviceEvent(device.Id, stream, time, reason, key, text, enabled, fields);
 
 		WriteClockMark(device, stream, label, time, state);
@@ -538,10 +538,10 @@ internal sealed class ArchiveEngine : IArchiveSink, IDisposable
 			Channels = ArchiveLayout.DeviceTrendChannels(type), ValuesSource = header.ValuesSource,
 		};
 
-		// The parameter tracker exists only for types that have parameters. The cam header then
+		// The parameter tracker exists only for types that have parameters. The summary header then
 		// lists their infos.
 		var parameters = type.Parameters.Count > 0 ? new ParameterTracker(type) : null;
-		var camHeader = new ArchiveHeader
+		var summaryHeader = new ArchiveHeader
 		{
 			Kind = ArchiveStreamKind.DeviceSummary, StreamId = deviceArchiveId, Title = trendHeader.Title, Serial = header.Serial,
 			Application = application, Workplace = workplace, Configuration = configuration, Place = device.Id,
@@ -554,7 +554,7 @@ internal sealed class ArchiveEngine : IArchiveSink, IDisposable
 			deviceArchiveId,
 			ArchiveAreas.ModuleRoot(Root, device.Serial),
 			FileNames.Clean(string.IsNullOrWhiteSpace(device.Serial) ? device.Name : device.Serial + " " + device.Name, "Модуль"),
-			header, camHeader, trendHeader, detailCodec, this, parameters);
+			header, summaryHeader, trendHeader, detailCodec, this, parameters);
 		streams[key] = stream;
 		return stream;
 	}
@@ -633,7 +633,7 @@ internal sealed class ArchiveEngine : IArchiveSink, IDisposable
 				Channels = ArchiveLayout.GroupTrendChannels(item.Kinds, item.Measurement.Kind),
 				ValuesSource = item.ValuesSource,
 			};
-			var camHeader = new ArchiveHeader
+			var summaryHeader = new ArchiveHeader
 			{
 				Kind = ArchiveStreamKind.GroupSummary, StreamId = key, Title = item.GroupName,
 				Application = application, Workplace = workplace, Configuration = configuration,
@@ -641,7 +641,7 @@ internal sealed class ArchiveEngine : IArchiveSink, IDisposable
 				ModuleSerials = detailHeader.ModuleSerials,
 			};
 			var detailCodec = new GroupCodec(new GroupFields(detailHeader.Channels, item.Measurement.NominalVoltage), detailHeader.Channels.Count);
-			streams[key] = detail = new ArchiveStream(key, ArchiveAreas.ObjectRoot(Root), FileNames.Clean("Группа " + item.GroupName, "Группа"), detailHeader, camHeader, trendHeader, detailCodec, this);
+			streams[key] = detail = new ArchiveStream(key, ArchiveAreas.ObjectRoot(Root), FileNames.Clean("Группа " + item.GroupName, "Группа"), detailHeader, summaryHeader, trendHeader, detailCodec, this);
 		}
 
 		foreach (var trigger in CountRaises(triggers.Check(enabledTriggers, key, title, item.Values, item.Time), item.Time))

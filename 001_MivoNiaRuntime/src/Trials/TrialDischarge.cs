@@ -568,14 +568,14 @@ namespace MivoNia.Runtime.Trials
                 stats = stats with { EndCell = early.Cell, EndCellV = early.CellV, EndNote = early.Note };
             }
             // Temperatures are copied under the lock, and the correction is computed outside it.
-            double? end_temperature;
+            double? endTemperatureC;
             List<BatteryTemperatureReading> all;
             lock (this.sync)
             {
-                end_temperature = this.endTemperature;
+                endTemperatureC = this.endTemperature;
                 all = this.readings.ToList();
             }
-            stats = BatteryMath.WithCapacity(stats, passport, CorrectionTemperature(stats, all, end_temperature));
+            stats = BatteryMath.WithCapacity(stats, passport, CorrectionTemperature(stats, all, endTemperatureC));
             result.Discharge = stats;
             result.TargetKw = BatteryLoad.GroupKw(target, passport.RatedVoltageV, stepVoltage);
             result.TargetA = target.ConstantPower ? null : target.Value;
@@ -604,11 +604,11 @@ namespace MivoNia.Runtime.Trials
             {
                 return;
             }
-            double? end_temperature;
+            double? endTemperatureC;
             List<BatteryTemperatureReading> all;
             lock (this.sync)
             {
-                end_temperature = this.endTemperature;
+                endTemperatureC = this.endTemperature;
                 all = this.readings.ToList();
             }
             // Every step uses the same current readings and end temperature, but each is filtered
@@ -621,7 +621,7 @@ namespace MivoNia.Runtime.Trials
                     continue;
                 }
                 DischargeStats corrected = BatteryMath.WithCapacity(stats, this.passport,
-                    CorrectionTemperature(stats, all, end_temperature));
+                    CorrectionTemperature(stats, all, endTemperatureC));
                 result.Discharge = corrected;
                 result.Indicators.RemoveAll(indicator => TrialIndicators.IsBattery(indicator.Indicator));
                 result.Indicators.AddRange(Evaluate(corrected));

@@ -76,8 +76,7 @@ public sealed class TrialFileWriter : IDisposable
 
     public static TrialFileWriter Create(string basePath, TrialDescription description)
     {
-        string basePath_ = basePath;
-        string? dir = System.IO.Path.GetDirectoryName(System.IO.Path.GetFullPath(basePath_));
+        string? dir = System.IO.Path.GetDirectoryName(System.IO.Path.GetFullPath(basePath));
         // GetDirectoryName returns null for a root path, so directory creation is skipped then.
         if (!string.IsNullOrEmpty(dir))
         {
@@ -86,7 +85,7 @@ public sealed class TrialFileWriter : IDisposable
 
         // CreateNew throws if this .writing file already exists, so an unfinished trial is never
         // overwritten.
-        string path = basePath_ + TrialFileFormat.WritingExtension;
+        string path = basePath + TrialFileFormat.WritingExtension;
         // Buffer size 0 disables FileStream buffering. Without it, WriteWithRetry writing through
         // the handle and setting Position directly would bypass buffered bytes.
         FileStream fs = new(path, FileMode.CreateNew, FileAccess.Write, FileShare.Read | FileShare.Delete, 0);
