@@ -80,7 +80,7 @@ public static class ConfigCompiler
 			}).ToArray());
 	}
 
-	private static MeterTypeModel CompileMeterType(string id, MeterTypeDto dto) => new(id, dto.Name!.Trim(), dto.Size!.Value, dto.Wiring, dto.PhaseOrder, Aps(dto, "sec1"), Aps(dto,"fast"), Thd(dto.Thd), dto.Refresh is { Counter: { } counter } ? new MeterRefreshModel(counter, dto.Refresh.PerSecond) : null);
+	private static MeterTypeModel CompileMeterType(string id, MeterTypeDto dto) => new(id, dto.Name!.Trim(), dto.Size!.Value, dto.Wiring, dto.PhaseOrder, MeterBlock(dto, "sec1"), MeterBlock(dto,"fast"), Thd(dto.Thd), dto.Refresh is { Counter: { } counter } ? new MeterRefreshModel(counter, dto.Refresh.PerSecond) : null);
 	
 	private static MeterBlockModel? Thd(MeterThdDto? dto)
 	{
@@ -101,7 +101,7 @@ public static class ConfigCompiler
 		return new MeterBlockModel("thd", 0, type, values, list.Count * RegisterTypes.Width(type));
 	}
 	
-	private static MeterBlockModel? Aps(MeterTypeDto dto, string key)
+	private static MeterBlockModel? MeterBlock(MeterTypeDto dto, string key)
 	{
 		if (dto.Blocks == null || !dto.Blocks.TryGetValue(key, out var dtoBlock)) return null;
 		RegisterTypes.TryParseNumeric(dtoBlock.Type, out var type);
@@ -244,7 +244,7 @@ public static class ConfigCompiler
 			var clock = dto.Identity?.Clock is { Addr: { } clockAddr } ? new ClockCounterModel(clockAddr, dto.Identity.Clock.Type?.Trim() == "u16" ? RegisterType.U16 : RegisterType.U32, dto.Identity.Clock.UnitMin ?? 10) : null;
 			
 			var layout = DeviceTypeLayout.Build(dto, meterTypeDtos);
-			var logoIde = ModuleIdentity.FormatIde(ide);
+			var typeId = ModuleIdentity.FormatIde(ide);
 			var typeName = dto.Name.Trim();
 			var registerCount = dto.RegisterCount!.Value;
 			var mode = control.Mode!.Value;
@@ -252,7 +252,7 @@ public static class ConfigCompiler
 			var heartbeat = control.Heartbeat is { } heartbeatDto ? new HeartbeatModel(heartbeatDto.Addr!.Value, (ushort)heartbeatDto.Value!.Value, TimeSpan.FromSeconds(heartbeatDto.PeriodS!.Value)) : null;
 			var alarmReset = control.AlarmReset is { } alarmResetDto ? new AlarmResetModel(alarmResetDto.Addr!.Value, (ushort)alarmResetDto.Value!.Value) : null;
 			
-			return new DeviceTypeModel(logoIde, typeName, byteOrder, registerCount, codes, mode, heartbeat, alarmReset, inputs, meterStates, apparatus, alarms, layout.Registers, parameterGroups, parameters, ide, serial, ports, clock);		
+			return new DeviceTypeModel(typeId, typeName, byteOrder, registerCount, codes, mode, heartbeat, alarmReset, inputs, meterStates, apparatus, alarms, layout.Registers, parameterGroups, parameters, ide, serial, ports, clock);		
 	}
 
 	private static InputPlace Place(string reference, IReadOnlyList<LoadInputModel> inputs)
@@ -300,8 +300,7 @@ public static class ConfigCompiler
 		var stateEnum = codes.Find(dto.State.Enum!.Trim());
 		var alarms = (dto.Alarms ?? []).Select(alarmBit).ToArray();
 
-		var block = new ApparatusModel(index, dto.Id.Trim(), dto.Name.Trim(), kind, view, place, stateAddress, stateEnum, rows, alarms, interlocks, command, dto.BlockWhenLoaded ?? ApparatusViews.DefaultBlockWhenLoaded(view), dto.ConfirmUnderLoad ?? ApparatusViews.DefaultConfirmUnderLoad(view), events);
-		return block;
+		return new ApparatusModel(index, dto.Id.Trim(), dto.Name.Trim(), kind, view, place, stateAddress, stateEnum, rows, alarms, interlocks, command, dto.BlockWhenLoaded ?? ApparatusViews.DefaultBlockWhenLoaded(view), dto.ConfirmUnderLoad ?? ApparatusViews.DefaultConfirmUnderLoad(view), events);
 	}
 
 	private static string InterlockText(InterlockDto interlock) => string.IsNullOrWhiteSpace(interlock.Text) ? "Линия заземлена" : interlock.Text.Trim();
@@ -313,25 +312,25 @@ public static class ConfigCompiler
 		if (alarms == null) return null;
 
 		// Надписи по умолчанию берутся из блокировок аппаратов и из аварий связи счётчиков постоянного тока
-		var anyway = new Dictionary<string, string>(StringComparer.Ordinal);
+		var defaultTexts = new Dictionary<string, string>(StringComparer.Ordinal);
 		foreach (var apparatus in dto.Apparatus ?? [])
 		{
 			foreach (var interlock in apparatus.Interlocks ?? [])
 			{
 				// TryAdd keeps the first text for a bit. Explicit profile texts still override it
 				// below.
-				if (interlock.Bit is {} code) anyway.TryAdd(code, $"{InterlockText(interlock)} ({apparatus.Name.Trim()})");
+				if (interlock.Bit is {} code) defaultTexts.TryAdd(code, $"{InterlockText(interlock)} ({apparatus.Name.Trim()})");
 			}
 		}
 		
 		foreach (var meter in dto.DcMeters ?? [])
 		{
 			var name = meter.Name.Trim();
-			if (meter.LinkAlarms?.Voltmeter is { } voltmeter) anyway.TryAdd(voltmeter, $"Нет связи с вольтметром ({name})");
+			if (meter.LinkAlarms?.Voltmeter is { } voltmeter) defaultTexts.TryAdd(voltmeter, $"Нет связи с вольтметром ({name})");
 			
 			var ammeters = meter.LinkAlarms?.Ammeters ?? [];
 			// Ammeters are numbered from 1, and only when there is more than one.
-			for (var index = 0; index < ammeters.Count; index++) anyway.TryAdd(ammeters[index], ammeters.Count == 1 ? $"Нет связи с амперметром ({name})" : $"Нет связи с амперметром {index + 1} ({name})");
+			for (var index = 0; index < ammeters.Count; index++) defaultTexts.TryAdd(ammeters[index], ammeters.Count == 1 ? $"Нет связи с амперметром ({name})" : $"Нет связи с амперметром {index + 1} ({name})");
 		}
 
 		// Blocking is matched by exact, case-sensitive code.
@@ -342,15 +341,15 @@ public static class ConfigCompiler
 		var list = new List<AlarmBitModel>();
 		// One entry is made per bit of every unit, ordered unit by unit. A width of 4 with 16 bits
 		// per unit gives 64 entries.
-		for (var bit = 0; bit < width!.Value; bit ++)
+		for (var dword = 0; dword < width!.Value; dword ++)
 		{
-			for (var position = 0; position < bits; position ++)
+			for (var bit = 0; bit < bits; bit ++)
 			{
-				var code = AlarmBlockModel.Code(bit, position);
-				var inTexts = texts.TryGetValue(code, out var text) && !string.IsNullOrWhiteSpace(text) ? text.Trim() : null;
-				var name = inTexts ?? anyway.GetValueOrDefault(code);
+				var code = AlarmBlockModel.Code(dword, bit);
+				var explicitText = texts.TryGetValue(code, out var text) && !string.IsNullOrWhiteSpace(text) ? text.Trim() : null;
+				var name = explicitText ?? defaultTexts.GetValueOrDefault(code);
 				// Bits without a text get a placeholder and are flagged as undescribed.
-				list.Add(new AlarmBitModel(bit, position, code, name ?? "Неописанная авария", name != null, blockers.Contains(code), bits));
+				list.Add(new AlarmBitModel(dword, bit, code, name ?? "Неописанная авария", name != null, blockers.Contains(code), bits));
 			}
 		}
 		
