@@ -286,18 +286,18 @@ public sealed class GroupController : IDisposable
     /// </summary>
     public string? CheckTarget(LoadTarget target)
     {
-        var dim = Settings;
+        var current = Settings;
         string Number(double value) => value.ToString("0.###", TextFormat.Culture);
         if (target.ActiveW < 0) return "P должна быть неотрицательной.";
         // The active limit applies only to groups that have active steps. The 1e-6 tolerance is 1
         // mW.
-        if (Has(LoadKind.Active) && target.ActiveW / 1000.0 > dim.MaxSetpointKw + 1e-6)
-            return $"P {Number(target.ActiveW / 1000.0)} кВт больше максимальной уставки {Number(dim.MaxSetpointKw)} кВт.";
+        if (Has(LoadKind.Active) && target.ActiveW / 1000.0 > current.MaxSetpointKw + 1e-6)
+            return $"P {Number(target.ActiveW / 1000.0)} кВт больше максимальной уставки {Number(current.MaxSetpointKw)} кВт.";
         if (target.Character is { } kind)
         {
             if (!Has(kind))
                 return "В группе нет " + (kind == LoadKind.Inductive ? "индуктивных" : "ёмкостных") + " ступеней.";
-            var maxKvar = dim.MaxReactiveKvar(kind);
+            var maxKvar = current.MaxReactiveKvar(kind);
             var kvar = Math.Abs(target.ReactiveVar) / 1000.0;
             if (kvar > maxKvar + 1e-6)
                 return $"Q {Number(kvar)} {LoadKinds.UnitWithMark(kind)} больше максимальной уставки {Number(maxKvar)} {LoadKinds.UnitWithMark(kind)}.";
@@ -308,7 +308,7 @@ public sealed class GroupController : IDisposable
                        " нагрузка — сменить характер можно только при нулевой реактивной мощности: сначала задайте 0 квар.";
         }
         // The apparent power limit applies only to reactive groups that have one configured.
-        if (HasReactive && dim.MaxSetpointKva is { } maxKva && target.ApparentVa / 1000.0 > maxKva + 1e-6)
+        if (HasReactive && current.MaxSetpointKva is { } maxKva && target.ApparentVa / 1000.0 > maxKva + 1e-6)
             return $"S {Number(target.ApparentVa / 1000.0)} кВА больше максимальной уставки {Number(maxKva)} кВА.";
         return null;
     }
@@ -873,13 +873,13 @@ public sealed class GroupController : IDisposable
                     // The loop continues so a target queued in the meantime is still picked up.
                     continue;
                 }
-                var dim = Settings;
-                var maxKvar = target.Character is { } kind ? dim.MaxReactiveKvar(kind) : 0;
+                var current = Settings;
+                var maxKvar = target.Character is { } kind ? current.MaxReactiveKvar(kind) : 0;
                 // The restore is clamped to the current setting limits. For example, 120 kW with
                 // MaxSetpointKw 100 becomes 100000 W. Without a character, maxKvar is 0 and
                 // reactive power is clamped to zero.
                 var restore = new LoadTarget(
-                    Math.Min(target.ActiveW, (long)Math.Round(dim.MaxSetpointKw * 1000)),
+                    Math.Min(target.ActiveW, (long)Math.Round(current.MaxSetpointKw * 1000)),
                     Math.Sign(target.ReactiveVar) * Math.Min(Math.Abs(target.ReactiveVar), (long)Math.Round(maxKvar * 1000)));
                 try
                 {

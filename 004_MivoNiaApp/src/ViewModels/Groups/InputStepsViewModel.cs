@@ -68,9 +68,9 @@ public sealed partial class InputStepsViewModel : ObservableObject
                 // OwnSections(item)[0] is reached only after OwnsColumn has confirmed exactly one
                 // matching section, so the index always exists. Such panels get an empty place
                 // caption because their column already shows the section.
-                IReadOnlyList<SchemeApparatus> pultList = [.. ordered.Where(item => OwnsColumn(item) && ReferenceEquals(OwnSections(item)[0], section))
+                IReadOnlyList<SchemeApparatus> ownApparatus = [.. ordered.Where(item => OwnsColumn(item) && ReferenceEquals(OwnSections(item)[0], section))
                     .Select(item => new SchemeApparatus(controls[item], string.Empty))];
-                return new SectionStepsViewModel(section, tiles, columns, pultList, ownColumn);
+                return new SectionStepsViewModel(section, tiles, columns, ownApparatus, ownColumn);
             }).ToArray()
             : [new SectionStepsViewModel(null, Steps, [], null, false)];
         AllApparatus = [.. controls.Values];

@@ -550,7 +550,7 @@ public sealed partial class TrialProgressViewModel : TrialViewBase
          NowVoltageDeviation = NowFrequencyDeviation = string.Empty;
          return;
       }
-      var descr = Run.Description.Passport;
+      var passport = Run.Description.Passport;
       var elapsed = Run.Progress.ElapsedS;
       // Only the newest sample is used. The request starts three seconds back and is clamped at
       // zero.
@@ -561,7 +561,7 @@ public sealed partial class TrialProgressViewModel : TrialViewBase
          // до первого же отсчёта загрузки тире, а не ноль: ноль выглядел бы измерением
          var udc = latest?.Udc ?? double.NaN;
          var idc = latest?.Idc ?? double.NaN;
-         var voltageSet = descr.SetpointVoltageV;
+         var voltageSet = passport.SetpointVoltageV;
          NowVoltage.Show(double.IsFinite(udc) ? udc : null, decimals: 2);
          // For a DC output, NowFrequency carries the current.
          NowFrequency.Show(double.IsFinite(idc) ? idc : null, decimals: 1);
@@ -572,8 +572,8 @@ public sealed partial class TrialProgressViewModel : TrialViewBase
             : string.Empty;
          // Current is shown as an unsigned share of rated current, for example 50 A of 200 A is
          // 25.0 %.
-         NowFrequencyDeviation = double.IsFinite(idc) && descr.RatedCurrentA > 0
-            ? $"{TrialText.Number(idc / descr.RatedCurrentA * 100, 1)} % I ном"
+         NowFrequencyDeviation = double.IsFinite(idc) && passport.RatedCurrentA > 0
+            ? $"{TrialText.Number(idc / passport.RatedCurrentA * 100, 1)} % I ном"
             : string.Empty;
          // Постоянный выход: задание в киловаттах переводится в ток нагрузки
          var targetA = TargetA(Run.TargetKw);
@@ -591,7 +591,7 @@ public sealed partial class TrialProgressViewModel : TrialViewBase
             ? new[] { latest.PhaseVoltage(0), latest.PhaseVoltage(1), latest.PhaseVoltage(2) }
             : new[] { latest.Uab, latest.Ubc, latest.Uca })
             .Where(double.IsFinite).ToArray();
-         var nominal = Aerodrome ? descr.RatedPhaseVoltageV : descr.RatedVoltageV;
+         var nominal = Aerodrome ? passport.RatedPhaseVoltageV : passport.RatedVoltageV;
          NowVoltage.Show(values.Length == 0 ? null : values.Average(), decimals: 1);
          NowFrequency.Show(latest.F, decimals: 2);
          NowPower.Show(latest.P, decimals: 1);
@@ -599,8 +599,8 @@ public sealed partial class TrialProgressViewModel : TrialViewBase
             ? $"{TrialText.Signed((values.Average() / nominal - 1) * 100, 1)} % от {TrialText.Number(nominal, 3)} В"
             : string.Empty;
          // For example, 50.5 Hz against 50 Hz gives +1.0 %.
-         NowFrequencyDeviation = double.IsFinite(latest.F) && descr.RatedFrequencyHz > 0
-            ? $"{TrialText.Signed((latest.F / descr.RatedFrequencyHz - 1) * 100, 1)} % от {TrialText.Number(descr.RatedFrequencyHz, 3)} Гц"
+         NowFrequencyDeviation = double.IsFinite(latest.F) && passport.RatedFrequencyHz > 0
+            ? $"{TrialText.Signed((latest.F / passport.RatedFrequencyHz - 1) * 100, 1)} % от {TrialText.Number(passport.RatedFrequencyHz, 3)} Гц"
             : string.Empty;
          ShowLoadDeviation(latest.P, Run.TargetKw);
       }
