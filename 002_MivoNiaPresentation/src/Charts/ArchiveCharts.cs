@@ -160,7 +160,7 @@ public sealed class ArchiveCharts
         // Null detail means automatic, with records used up to DetailLimit. True widens the limit
         // to DetailRequestLimit. False forces minute data.
         var byRecords = detail != false && to - from <= (detail == true ? DetailRequestLimit : DetailLimit);
-        var (series, minutesUsed, parts, holes) = Read(files, plan, streamId,
+        var (series, minutesUsed, fine, coarse) = Read(files, plan, streamId,
             numericKeys, from, to, byRecords, token);
         var parameterSeries = ReadParameters(files, plan, streamId, parameterKeys, from, to, token);
         // Clipping runs after the full read, so points outside the rental windows stay in the
@@ -193,20 +193,16 @@ public sealed class ArchiveCharts
         var thinned = panels.SelectMany(panel => panel.Lines).Any(line => line.Thinned);
         // In record mode the step is 0 unless some line was thinned. In minute mode it is at least
         // 60,000 ms, so a thinned 6-hour range still reports 60,000.
-        var step1600 = byRecords ? thinned ? step : 0 : Math.Max((long)MinuteStep.TotalMilliseconds,
+        var viewStep = byRecords ? thinned ? step : 0 : Math.Max((long)MinuteStep.TotalMilliseconds,
             thinned ? step : 0);
-        var verified = parts;
-        var inaccessible = holes;
         if (scope.Windows != null)
         {
             // Verified and filled ranges are cut to the rental windows, so no coverage is marked
             // outside them.
-            verified = Within(verified, scope.Windows);
-            inaccessible = Within(inaccessible, scope.Windows);
+            fine = Within(fine, scope.Windows);
+            coarse = Within(coarse, scope.Windows);
         }
-        var (rawLanes, rows, total) = Events(files, plan, from, to, scope, token, filter: null);
-        var lanes = rawLanes;
-        var list = rows;
+        var (lanes, rows, total) = Events(files, plan, from, to, scope, token, filter: null);
         var segments = new List<ChartSegment>(plan.Count);
         // With rental windows, workplaces are shown as "ноутбук N", numbered from 1 per distinct
         // workplace. The caption callback is used only without windows.
@@ -230,12 +226,12 @@ public sealed class ArchiveCharts
                 segments.Add(new ChartSegment(workplace, start, end));
         }
         var view = new ChartView(from.ToUnixTimeMilliseconds(), to.ToUnixTimeMilliseconds(),
-            byRecords, panels, lanes, list, total, new List<string>(), segments)
+            byRecords, panels, lanes, rows, total, new List<string>(), segments)
         {
-            Step = step1600,
-            Fine = new List<ChartRange>(verified.Select(range =>
+            Step = viewStep,
+            Fine = new List<ChartRange>(fine.Select(range =>
                 new ChartRange(range.From.ToUnixTimeMilliseconds(), range.To.ToUnixTimeMilliseconds()))),
-            Coarse = new List<ChartRange>(inaccessible.Select(range =>
+            Coarse = new List<ChartRange>(coarse.Select(range =>
                 new ChartRange(range.From.ToUnixTimeMilliseconds(), range.To.ToUnixTimeMilliseconds())))
         };
         return view;
