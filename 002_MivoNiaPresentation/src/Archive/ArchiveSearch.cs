@@ -37,7 +37,7 @@ public static class ArchiveSearch
         // clipped.
         if (windowEnd > now) windowEnd = now;
         if (windowEnd <= windowStart) return (found, false);
-        var p = new Search
+        var search = new Search
         {
             windowStart = windowStart,
             windowEnd = windowEnd,
@@ -115,12 +115,12 @@ public static class ArchiveSearch
             {
                 // No matching seconds: the candidate is reported over the minutes the summaries covered; a tail without summaries is skipped.
                 if (candidate.Coverage > candidate.Start
-                    && Report(candidate.Start, candidate.Coverage, candidate.Worst, true, ref p))
+                    && Report(candidate.Start, candidate.Coverage, candidate.Worst, true, ref search))
                     return (found, true);
                 continue;
             }
             foreach (var run in exact)
-                if (Report(Max(run.Start, candidate.Start), Min(run.End, candidate.End), run.Worst, false, ref p))
+                if (Report(Max(run.Start, candidate.Start), Min(run.End, candidate.End), run.Worst, false, ref search))
                     return (found, true);
         }
         return (found, false);
@@ -373,24 +373,24 @@ public static class ArchiveSearch
     }
 
     /// <summary>Adds a run clipped to the window; true when the cap makes the scan stop.</summary>
-    private static bool Report(DateTimeOffset start, DateTimeOffset end, double worst, bool byMinutes, ref Search p)
+    private static bool Report(DateTimeOffset start, DateTimeOffset end, double worst, bool byMinutes, ref Search search)
     {
-        var clippedStart = start < p.windowStart;
-        var clippedEnd = end >= p.windowEnd;
-        start = Max(start, p.windowStart);
-        end = Min(end, p.windowEnd);
+        var clippedStart = start < search.windowStart;
+        var clippedEnd = end >= search.windowEnd;
+        start = Max(start, search.windowStart);
+        end = Min(end, search.windowEnd);
         var shown = end - start;
         // Short runs survive only when the window cuts them. A run ending at or after the window
         // end counts as continuing.
-        if (shown <= TimeSpan.Zero || (shown < p.criteria.Duration && !clippedStart && !clippedEnd)) return false;
-        var text = DurationText(shown, clippedStart, clippedEnd, shown < p.criteria.Duration);
-        var local = ArchiveTime.Local(start, p.zone);
-        p.found.Add(new ArchiveSearchResult(local, ArchiveTime.Local(end, p.zone),
-            local.ToString(byMinutes ? "dd.MM.yyyy HH:mm" : "dd.MM.yyyy HH:mm:ss.fff", p.culture),
+        if (shown <= TimeSpan.Zero || (shown < search.criteria.Duration && !clippedStart && !clippedEnd)) return false;
+        var text = DurationText(shown, clippedStart, clippedEnd, shown < search.criteria.Duration);
+        var local = ArchiveTime.Local(start, search.zone);
+        search.found.Add(new ArchiveSearchResult(local, ArchiveTime.Local(end, search.zone),
+            local.ToString(byMinutes ? "dd.MM.yyyy HH:mm" : "dd.MM.yyyy HH:mm:ss.fff", search.culture),
             byMinutes ? "≈ " + text + ", по минутной сводке" : text,
-            double.IsFinite(worst) ? TriggerMath.Format(worst) + p.suffix : "—"));
+            double.IsFinite(worst) ? TriggerMath.Format(worst) + search.suffix : "—"));
         // True when the cap is reached, and both scans then stop with Clipped set.
-        return p.found.Count >= MaxResults;
+        return search.found.Count >= MaxResults;
     }
 
     public static string DurationText(TimeSpan duration, bool startsBefore, bool continues, bool unconfirmed)
