@@ -24,10 +24,10 @@ public partial class App : System.Windows.Application
 {
     private async Task RunGlobalTripSnapshotDemoAsync(MainViewModel viewModel, Func<string, Task> shot, string directory)
     {
-        var vt = viewModel.Trials;
+        var trials = viewModel.Trials;
         // The whole walkthrough is skipped unless runtime trials, a launch view and a selected
         // group all exist.
-        if (runtime?.Trials is { } ts && vt.Launch is { } launch && viewModel.Groups.SelectedGroup?.Group is { } trialGroup)
+        if (runtime?.Trials is { } trialService && trials.Launch is { } launch && viewModel.Groups.SelectedGroup?.Group is { } trialGroup)
         {
             ThemeManager.Apply(ThemeKind.Light);
             try
@@ -54,11 +54,11 @@ public partial class App : System.Windows.Application
                     MakeStep("Наброс 50 → 100 %", 100, HoldMode.Time, 5, StepChecks.Transient | StepChecks.Steady)
                 ]
             };
-            var programs = ts.Programs;
+            var programs = trialService.Programs;
             // The program is saved and persisted before Reload, because the First lookup below
             // throws if the "snapshot" id is not listed.
             programs.SaveProgram(testProgram);
-            ts.SavePrograms(programs);
+            trialService.SavePrograms(programs);
             launch.Reload(trialGroup.Id);
             launch.SelectedProgram = launch.Programs.First(option => option.Id == testProgram.Id);
             // This throws when the group has no units.
@@ -84,7 +84,7 @@ public partial class App : System.Windows.Application
             }
             launch.SelectedEquipment = launch.Equipment.FirstOrDefault();
             viewModel.CurrentSection = "trials";
-            vt.OpenLaunch(trialGroup.Id);
+            trials.OpenLaunch(trialGroup.Id);
             launch.SelectedPage = 2;
             await Task.Delay(500);
             if (mainWindow is { } launchWindow) ScrollToStart(launchWindow);
@@ -117,7 +117,7 @@ public partial class App : System.Windows.Application
                 await shot("18b0-trials-chart-paused");
                 paused.GoLiveCommand.Execute(null);
             }
-            if (viewModel.TrialHub.Progress is { } visible && ts.Current is { } current)
+            if (viewModel.TrialHub.Progress is { } visible && trialService.Current is { } current)
             {
                 // Stopping is only offered once the current step can be finished.
                 await WaitUntilAsync(() => current.CanFinishStep, 60);
@@ -132,8 +132,8 @@ public partial class App : System.Windows.Application
             SetGroupTab(viewModel, 0);
             await shot("18b1-trials-tile");
             viewModel.CurrentSection = "trials";
-            vt.OpenProgress();
-            if (ts.Current is { } continuing)
+            trials.OpenProgress();
+            if (trialService.Current is { } continuing)
             {
                 await WaitUntilAsync(() => continuing.CanFinishStep, 60);
                 if (viewModel.TrialHub.Progress is { } finishing)
@@ -159,10 +159,10 @@ public partial class App : System.Windows.Application
                 await shot("18d1-trials-events");
                 result.BottomTab = 0;
             }
-            vt.SelectedTab = 1;
+            trials.SelectedTab = 1;
             await Task.Delay(1500);
             await shot("18e-trials-archive");
-            if (vt.Archive is { } archive)
+            if (trials.Archive is { } archive)
             {
                 await archive.OpenCommand.ExecuteAsync(null);
                 if (archive.Viewer is { } viewer)
@@ -182,9 +182,9 @@ public partial class App : System.Windows.Application
                 await shot("18i-trials-protocol-saved");
             }
             ThemeManager.Apply(ThemeKind.Dark);
-            vt.OpenProgress();
+            trials.OpenProgress();
             await shot("18g-dark-trials");
-            vt.OpenLaunch(null);
+            trials.OpenLaunch(null);
             launch.SelectedPage = 1;
             await shot("18h-dark-trials-launch");
             if (mainWindow is { } window)

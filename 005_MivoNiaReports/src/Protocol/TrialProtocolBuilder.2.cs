@@ -197,7 +197,7 @@ public static partial class TrialProtocolBuilder
         // The counter is bumped inside the Select, so numbering relies on the single in-order pass
         // made by ToList; enumerating the query again would keep counting past the row count.
         int number = 0;
-        bool thermo = context.Description.Passport.IsAerodrome || context.Description.Passport.IsDcSource;
+        bool aerodromeOrDc = context.Description.Passport.IsAerodrome || context.Description.Passport.IsDcSource;
         bool switches = rows.Any(IsSwitchState);
         // The battery shift moves 0.7 from "Показатель" to "Пункт метода", and the switch shifts
         // net to zero (−0.5 +0.7 −0.2), so the columns always total 16.5 (e.g.
@@ -228,12 +228,12 @@ public static partial class TrialProtocolBuilder
         context.Document.Blocks.Add(new ReportTable(new[]
         {
             new ReportColumn("№", 0.5, ReportAlign.Left),
-            new ReportColumn("Показатель", (thermo ? 3.7 : 4.2) - (switches ? 0.5 : 0) - battery),
-            new ReportColumn("Пункт требований", thermo ? 2.0 : 2.3, ReportAlign.Center),
-            new ReportColumn("Пункт метода", (thermo ? 1.5 : 1.7) + battery, ReportAlign.Center),
-            new ReportColumn("Норма", thermo ? 1.8 : 1.5, ReportAlign.Center),
-            new ReportColumn("Результат", (thermo ? 2.5 : 1.6) + (switches ? 0.7 : 0), ReportAlign.Center),
-            new ReportColumn("Вывод", thermo ? 1.7 : 1.9, ReportAlign.Center),
+            new ReportColumn("Показатель", (aerodromeOrDc ? 3.7 : 4.2) - (switches ? 0.5 : 0) - battery),
+            new ReportColumn("Пункт требований", aerodromeOrDc ? 2.0 : 2.3, ReportAlign.Center),
+            new ReportColumn("Пункт метода", (aerodromeOrDc ? 1.5 : 1.7) + battery, ReportAlign.Center),
+            new ReportColumn("Норма", aerodromeOrDc ? 1.8 : 1.5, ReportAlign.Center),
+            new ReportColumn("Результат", (aerodromeOrDc ? 2.5 : 1.6) + (switches ? 0.7 : 0), ReportAlign.Center),
+            new ReportColumn("Вывод", aerodromeOrDc ? 1.7 : 1.9, ReportAlign.Center),
             new ReportColumn("Примечание", 2.8 - (switches ? 0.2 : 0)),
         }, cells, RepeatHeader: true));
         // The footnote explains the mark at values that lie within their measurement error of the
