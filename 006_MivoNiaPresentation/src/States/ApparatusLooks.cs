@@ -25,7 +25,7 @@ public static class ApparatusLooks
     {
         var model = apparatus.Apparatus;
         var data = apparatus.Data;
-        var has = model.Command != null;
+        var hasCommand = model.Command != null;
         // With no data the look keeps its defaults, so HasData stays false and only the voltage
         // and command fields get filled.
         var look = new ApparatusLook();
@@ -110,19 +110,19 @@ public static class ApparatusLooks
         var text = apparatus.CommandBlock;
         // An apparatus with no configured command is never reported as locked, even when
         // CommandBlock holds text.
-        var blocked = has && text != null;
+        var blocked = hasCommand && text != null;
         return look with
         {
             CommandText = command == ApparatusCommand.On && model.Command?.IsOffOnly == true
                 ? ManualOnText
                 : ApparatusViews.CommandText(model.View, command),
-            CanCommand = has && !sending && text == null && apparatus.AvailableCommand != null,
-            CommandToolTip = has
+            CanCommand = hasCommand && !sending && text == null && apparatus.AvailableCommand != null,
+            CommandToolTip = hasCommand
                 ? text ?? CommandHint(model, apparatus.AvailableCommand ?? command)
                 : $"Команда управления {Genitive(model)} не задана в конфигурации",
-            BlockText = has && !sending && !hasMessage ? text ?? string.Empty : string.Empty,
+            BlockText = hasCommand && !sending && !hasMessage ? text ?? string.Empty : string.Empty,
             IsLocked = blocked,
-            ShowCommand = has && !blocked,
+            ShowCommand = hasCommand && !blocked,
         };
     }
 

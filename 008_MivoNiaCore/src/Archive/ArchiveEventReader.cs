@@ -156,8 +156,7 @@ public static class ArchiveEventReader
                         entry.Fields = FieldEvents.For(header);
                         entry.FieldsResolved = true;
                     }
-                    FieldEvents? fields2 = entry.Fields;
-                    if (fields2 is not null) events.AddRange(fields2.Decode(time, fields));
+                    if (entry.Fields is { } fieldEvents) events.AddRange(fieldEvents.Decode(time, fields));
                 }
                 else events.Add(new ArchiveEventRecord(
                     time, header.StreamId, header.Title, reason, text, key, fields.Count > 0 ? fields : null));

@@ -149,8 +149,8 @@ public sealed record StepHealthSummary(
 
 	private static double Median(IEnumerable<double> values)
 	{
-		var values0 = values.Order().ToArray();
-		return values0.Length % 2 == 1 ? values0[values0.Length / 2] : (values0[values0.Length / 2 - 1] + values0[values0.Length / 2]) / 2.0;
+		var sorted = values.Order().ToArray();
+		return sorted.Length % 2 == 1 ? sorted[sorted.Length / 2] : (sorted[sorted.Length / 2 - 1] + sorted[sorted.Length / 2]) / 2.0;
 	}
 }
 

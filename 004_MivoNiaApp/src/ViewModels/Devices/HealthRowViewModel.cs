@@ -23,14 +23,14 @@ public sealed class HealthRowViewModel
     public HealthRowViewModel(StepHealthView view, Func<HealthRowViewModel, Task>? reset = null)
     {
         View = view;
-        var h = view.Record;
+        var health = view.Record;
         // A step counts as having statistics if it has any measurement, switch-on or fault.
-        HasStatistics = h.Measurements.Count > 0 || h.SwitchOns > 0 || h.Faults > 0;
+        HasStatistics = health.Measurements.Count > 0 || health.SwitchOns > 0 || health.Faults > 0;
         // Reset stays disabled without a reset callback or with no statistics; the row is
         // immutable, so this never changes afterwards.
         ResetCommand = new AsyncRelayCommand(() => reset?.Invoke(this) ?? Task.CompletedTask, () => reset is not null && HasStatistics);
 
-        SinceText = "Статистика ведётся с " + h.Since.ToLocalTime().ToString("dd.MM.yyyy HH:mm", Culture) + ".";
+        SinceText = "Статистика ведётся с " + health.Since.ToLocalTime().ToString("dd.MM.yyyy HH:mm", Culture) + ".";
 
         var summary = view.Summary;
         var kind = view.Input.StepKinds[view.Step];
@@ -69,23 +69,23 @@ public sealed class HealthRowViewModel
         };
 
         CountText = summary.Count.ToString(Culture);
-        SwitchOnsText = h.SwitchOns.ToString(Culture);
-        PlcCounterText = h.PlcCounter?.ToString(Culture) ?? "—";
-        FaultsText = h.Faults.ToString(Culture);
-        FaultsToolTip = h.LastFault is { } faultTime
-            ? "Последняя неисправность: " + faultTime.ToLocalTime().ToString("dd.MM.yyyy HH:mm:ss", Culture) + " — " + h.LastFaultText
+        SwitchOnsText = health.SwitchOns.ToString(Culture);
+        PlcCounterText = health.PlcCounter?.ToString(Culture) ?? "—";
+        FaultsText = health.Faults.ToString(Culture);
+        FaultsToolTip = health.LastFault is { } faultTime
+            ? "Последняя неисправность: " + faultTime.ToLocalTime().ToString("dd.MM.yyyy HH:mm:ss", Culture) + " — " + health.LastFaultText
             : "Неисправностей не было";
 
         // Shows up to the last ten entries, the latest appended first. The header takes the
         // nominal power from the latest entry.
-        ToolTip = h.Measurements.Count > 0
-            ? string.Join(Environment.NewLine, h.Measurements.TakeLast(10)
+        ToolTip = health.Measurements.Count > 0
+            ? string.Join(Environment.NewLine, health.Measurements.TakeLast(10)
                 .Reverse()
                 .Select(item => item.Time.ToLocalTime().ToString("dd.MM HH:mm:ss", Culture) + " " + item.SwitchText
                     + ": " + Power(item.Measured, kind) + " при " + item.Voltage.ToString("0", Culture)
                     + " В → " + Power(item.Reduced, kind) + " при " + item.NominalVoltage.ToString("0", Culture)
                     + " В — " + Percent(item.Ratio) + " (" + HealthMath.ToText(HealthMath.Status(item.Ratio, tolerance)) + ")")
-                .Prepend("Последние измерения (номинальная мощность " + Power(h.Measurements[^1].Expected, kind) + "):"))
+                .Prepend("Последние измерения (номинальная мощность " + Power(health.Measurements[^1].Expected, kind) + "):"))
             : "Ступень " + StepText + ", номинальная мощность " + Power(HealthMath.Expected(view.Input, view.Step), kind) + ". Измерений пока нет: ступень " +
               "измеряется, когда переключается одна, или по сочетанию переключений, когда её мощность определяется однозначно.";
     }

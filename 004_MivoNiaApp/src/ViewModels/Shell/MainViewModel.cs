@@ -398,10 +398,10 @@ public sealed partial class MainViewModel : ObservableObject, IOverlayHost
                 // If the input or its group is not found, nothing happens and the section stays
                 // the same.
                 var input = runtime.FindInput(source.Id, source.Part);
-                var group2 = input is null ? null : runtime.Groups.FindByInput(input);
-                if (group2 is not null)
+                var inputGroup = input is null ? null : runtime.Groups.FindByInput(input);
+                if (inputGroup is not null)
                 {
-                    Groups.Select(group2.Id);
+                    Groups.Select(inputGroup.Id);
                     CurrentSection = ConsoleKey;
                 }
                 break;
