@@ -158,7 +158,7 @@ namespace MivoNia.App
                 ("03a-groups-measurements-thd", () => viewModel.Groups.ConfigureTiles(false, false, "thd")),
                 ("03b-groups-measurements-thousands", () => { viewModel.Groups.ConfigureTiles(false, false); viewModel.Settings.UpdateUiSettings(viewModel.Settings.UiSettings with { ThousandsSeparator = true }); }),
                 ("04-console-autoload", () => { viewModel.Groups.NavigateTo(NavigationSection.Auto); viewModel.Groups.AutoLoad.Highlight("QS1"); }),
-                // AI12 этап 63: жест по кнопке КСО сразу причиняет действие; только отмена показывает ДА.
+                // Жест по кнопке КСО сразу причиняет действие; только отмена показывает ДА.
                 ("04-1-console-auto-confirm", () => viewModel.Groups.AutoLoad.Highlight("QS1")),
                 // Keeper Do цепи КСО (обазначение §6.5) передаёт все жалюзи в положение вкл,
                 // поэтому следует держать последнее действие сначала Halt, затем Do: в текущем коде
@@ -246,7 +246,7 @@ namespace MivoNia.App
                 // Сквозной поиск архива: фильтры, найденные записи и переход в окно на момент.
                 ("04l-archive-search", () => { viewModel.Groups.Archive.ResetWindow(); viewModel.Groups.Archive.OpenSearch(); viewModel.Groups.Archive.NarrowStatus(); }),
                 ("04l2-archive-search-register", () => viewModel.Groups.Archive.OpenRegisterSearch()),
-                // AI4 этап 106: открытие фильтра не подрезает уже выбранный «Журнал»; сброс
+                // Открытие фильтра не подрезает уже выбранный «Журнал»; сброс
                 // остаётся отдельным действием под доверившейся кликом. «Экспорт» сами
                 // отворяют панель при запросе и не навязывают её на общем заходе.
                 ("04m0-archive-export-customer", () => { viewModel.Groups.Archive.OpenExport(); while (viewModel.Groups.Archive.Journal.Selected.Count > 0) viewModel.Groups.Archive.Journal.Toggle(viewModel.Groups.Archive.Journal.Selected.First()); viewModel.Groups.Archive.Journal.Toggle("Customer"); viewModel.Groups.Archive.Journal.Toggle("Raw"); }),
@@ -268,7 +268,7 @@ namespace MivoNia.App
                 // Оборудование настраивает уставку режима: тип устройства, щит «Нагрузка» и устройство — всё из живого каталога.
                 ("07e-devices-parameters-edit", () => { viewModel.StoreParameterEditor(new MivoNia.Core.Model.ParameterModel("load.mode", "Уставка режима", "Устройство"), "ACPL-ACT-01", default); viewModel.RequestParameterApply(true); }),
                 // Каталог приборов раскрывает полный реестр критериев, используемый при остставке приборов на советы
-                // пользователя и было комиссией службы метрологии (этап 55).
+                // пользователя и было комиссией службы метрологии.
                 ("08-equipment-diagnostics", () => viewModel.Instruments.OpenCatalog()),
                 ("08a-equipment-connection", () => viewModel.Instruments.RequestConnection()),
                 ("08b-equipment-disconnect-confirm", () => viewModel.Instruments.RequestDisconnect(viewModel.Instruments.Items.FirstOrDefault(instrument => instrument.Selected) ?? viewModel.Instruments.Items[0])),
@@ -320,15 +320,15 @@ namespace MivoNia.App
                 // Облако и лицензия (5.4): конечная работа службы облака, событие задать стр.7.1.
                 ("11b-settings-cloud", () => { viewModel.Cloud.RequestRelay("Q10", "QS4", false); viewModel.Cloud.TestConnection(); }),
                 // Оформление (3.2): переименование и выбор поля из журнала вместо фиктивного
-                // снимка; спадка §14.5 реализована в HPD 6.2.9-1 (этап 108).
+                // снимка; спадка §14.5 реализована в HPD 6.2.9-1.
                 ("12-settings-appearance", () => { viewModel.NavigateTo(NavigationGroup.SettingsAppearance); viewModel.AppNavigation.Theme = AppTheme.Light; }),
                 // Стр.7.1: конечная работа, когда в тексте экран аппаратуры ещё есть —
-                // фиктивного кадра больше не производится после HPD 6.2.9-1 (этап 108).
+                // фиктивного кадра больше не производится после HPD 6.2.9-1.
                 ("12b-settings-about", () => { }),
                 // Стр.7.1: помощь программы, брошюрный контент и наборный экран УРЯ.
                 ("12c-help", () => viewModel.NavigateTo(NavigationGroup.Help)),
                 // Стр.7.2: фиктивного кадра не производится после HPD 6.2.9-1 — интерфейс
-                // старого прибора обязан оставаться за этим учебной пультом (этап 108).
+                // старого прибора обязан оставаться за этим учебной пультом.
                 ("12d-help-terms", () => { }),
                 // Тёмная тема — отдельный набор снимков: палитра пульта смены тёмная.
                 ("13-dark-console", () => { viewModel.AppNavigation.Theme = AppTheme.Dark; ThemeManager.Apply(ThemeKind.Dark); viewModel.NavigateTo(NavigationGroup.Kiosk); }),

@@ -190,7 +190,7 @@ public partial class App : System.Windows.Application
         // The configuration is loaded ONCE and shared: the object's site must match the
         // object actually simulated. Two independent loads made them disagree the moment
         // a settings file was damaged (the desk shows a correctly configured site and a
-        // running object that still has no sockets) — tasks.md §27.35 #10.
+        // running object that still has no sockets).
         var (model, session, site) = LoadSite(paths);
 
         // The demo site runs before the host is built. The runtime is given its simulated network
@@ -296,7 +296,7 @@ public partial class App : System.Windows.Application
         var dialogs = host.Services.GetRequiredService<DialogService>();
         var viewModel = host.Services.GetRequiredService<MainViewModel>();
         host.Services.GetService<CloudService>()?.Start();
-        // The configuration host is the owner of the ONLY settings session (task 1).
+        // The configuration host is the owner of the ONLY settings session.
         dialogs.SetMainHost(viewModel);
         mainWindow = new Views.MainWindow { DataContext = viewModel };
         // Place the NEW window BEFORE it is made visible — never after. Moving a
