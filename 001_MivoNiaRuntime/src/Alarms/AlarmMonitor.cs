@@ -52,7 +52,7 @@ public sealed class AlarmMonitor : IDisposable
         {
             Rebuild();
         }
-        subscription = pipeline.Subscribe(100, "аварии", update => OnDeviceStateChanged(update.Device, update.State));
+        subscription = pipeline.Subscribe(StatePipeline.AlarmsOrder, "аварии", update => OnDeviceStateChanged(update.Device, update.State));
     }
 
     private void OnDeviceStateChanged(IDeviceLink device, DeviceRuntimeState deviceState)

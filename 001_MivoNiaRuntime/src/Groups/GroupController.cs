@@ -94,7 +94,7 @@ public sealed class GroupController : IDisposable
         foreach (var member in members)
             member.GroupCharacter = characterProvider;
         // A parsed immutable snapshot is enough. No device lock or protocol read happens here.
-        subscription = pipeline.Subscribe(200, $"группа «{Name}»", update =>
+        subscription = pipeline.Subscribe(StatePipeline.GroupsOrder, $"группа «{Name}»", update =>
         {
             // Updates from devices outside this group are ignored.
             if (devices.AsSpan().Contains(update.Device)) OnDeviceStateChanged(update.Device, update.State, update.StateOf);
@@ -217,7 +217,7 @@ public sealed class GroupController : IDisposable
                 data.IsUsable(stepIndex),
                 step.Counter ?? 0)).ToArray();
         }).ToArray();
-        return LoadAllocator.Find(candidates, target, Policy, 500000).Result;
+        return LoadAllocator.Find(candidates, target, Policy, StepAllocationOptimizer.DefaultMaximumStates).Result;
     }
 
     /// <summary>Requested active power in kW (the setpoint provided by an external controller).</summary>
@@ -479,7 +479,7 @@ public sealed class GroupController : IDisposable
             // The search runs off the caller's thread. The token only prevents the task from
             // starting; it does not stop a search that is already running.
             var allocation = await Task.Run(
-                () => LoadAllocator.Find(allCandidates, target, Policy, 500000), cancellationToken).ConfigureAwait(false);
+                () => LoadAllocator.Find(allCandidates, target, Policy, StepAllocationOptimizer.DefaultMaximumStates), cancellationToken).ConfigureAwait(false);
             foreach (var index in eligible)
                 Members[index].ClearPendingToggles();
             // An apply made through a capture is always recorded as a trial, whatever the origin.

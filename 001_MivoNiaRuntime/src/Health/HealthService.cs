@@ -311,7 +311,7 @@ public sealed class HealthService : IAsyncDisposable
             devices[device] = new DeviceHealth(device, path, Load(device, path), clock.GetUtcNow());
         }
 
-        subscription = pipeline.Subscribe(400, "мощность ступеней", OnUpdate);
+        subscription = pipeline.Subscribe(StatePipeline.HealthOrder, "мощность ступеней", OnUpdate);
         // The first timed save comes one interval after start-up, and then one every 30 s.
         saveTimer = new Timer(_ => Save(), null, SaveInterval, SaveInterval);
     }

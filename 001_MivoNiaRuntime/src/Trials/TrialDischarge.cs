@@ -284,7 +284,7 @@ namespace MivoNia.Runtime.Trials
             // interrupted. If the passport has no autonomy minutes, the autonomy limit is 0 and
             // the check ends by limit on its first tick, unless an early end or end voltage comes
             // first.
-            double limitS = autonomy ? (passport.AutonomyMinutes ?? 0) * 60 : 1.5 * ratedS;
+            double limitS = autonomy ? (passport.AutonomyMinutes ?? 0) * 60 : BatteryMath.TimeLimitFactor * ratedS;
             double expectedS = autonomy ? limitS : ratedS;
             bool table = step.Checks.HasFlag(StepChecks.Table);
             double tableInterval = BatteryMath.TableIntervalMin(step, expectedS) * 60;
@@ -390,7 +390,7 @@ namespace MivoNia.Runtime.Trials
                             break;
                         }
                         throw this.engine.Interrupt(new TrialStop(
-                            "время разряда больше " + TrialText.Number(1.5, 1) + " времени режима на этом уровне "
+                            "время разряда больше " + TrialText.Number(BatteryMath.TimeLimitFactor, 1) + " времени режима на этом уровне "
                             + "(" + TrialRunText.Duration(limitS) + ") — батарея не разряжается до конечного напряжения: проверьте режим и ёмкость в паспорте",
                             TrialUnload.Immediate));
                     }
@@ -801,7 +801,7 @@ namespace MivoNia.Runtime.Trials
                     // A gap between samples counts as at most 5 s, so a recording pause does not
                     // inflate capacity. With 10 A then 12 A one second apart, the step adds (10 +
                     // 12) / 2 × 1 / 3600 ≈ 0.00306 A·h. A 30 s gap adds only 5 s worth.
-                    double dt = Math.Min(5, second.TimeS - this.LastS);
+                    double dt = Math.Min(BatteryMath.MaxGapS, second.TimeS - this.LastS);
                     // The first counted sample has no predecessor, so its own current is used for
                     // the interval instead of the trapezoid average.
                     this.Ah += (double.IsNaN(this.lastCurrent) ? second.Idc : (this.lastCurrent + second.Idc) / 2) * dt / 3600;

@@ -43,7 +43,7 @@ internal sealed class TrialRecorder : System.IDisposable
         started = clock.GetTimestamp();
         // Distinct so that a device shared by several meters is matched once.
         meterDevices = [.. group.Measurement.Meters.Select(static meter => meter.Device).Distinct()];
-        subscription = pipeline.Subscribe(300, "отсчёты испытания", update =>
+        subscription = pipeline.Subscribe(StatePipeline.TrialsOrder, "отсчёты испытания", update =>
         {
             if (update.IsNewPoll && meterDevices.Contains(update.Device)) { OnState(update.Device, update.State, update.StateOf); }
         });

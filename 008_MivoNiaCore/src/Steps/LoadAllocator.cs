@@ -35,7 +35,7 @@ public static class LoadAllocator
         IReadOnlyList<IReadOnlyList<StepOption>> inputs,
         LoadTarget target,
         SelectionPolicy policy,
-        int maximumStates = 500_000)
+        int maximumStates = StepAllocationOptimizer.DefaultMaximumStates)
     {
         ArgumentNullException.ThrowIfNull(inputs);
         // Masks hold one bit per step index and are sized from the highest index. A largest index
