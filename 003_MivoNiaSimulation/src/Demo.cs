@@ -105,7 +105,7 @@ public sealed class DemoSite : IAsyncDisposable
             var host = module?.Host;
             // Ports and unit id left null in the site follow the profile, as the runtime reads them.
             var ports = module?.Network(device.Type.Ports);
-            plc.Listen(network, ports?.Port ?? 502, (byte)(ports?.UnitId ?? 1), host);
+            plc.Listen(network, ports?.Port ?? DeviceNetworkSettings.DefaultPort, (byte)(ports?.UnitId ?? 1), host);
             // Devices with ports also listen on the module's shared port.
             if (device.Type.Ports != null && ports?.SharedPort is { } sharedPort)
                 plc.ListenShared(network, sharedPort, host);

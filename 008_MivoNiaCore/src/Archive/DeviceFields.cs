@@ -197,7 +197,7 @@ public sealed class DeviceFields : ArchiveFieldSet
         if (register.Key.StartsWith("meters/", StringComparison.Ordinal) &&
             register.Key.Contains("/refresh/", StringComparison.Ordinal))
             return field with { Rule = DeadbandRule.Passive };
-        if (register.Key == "identity/clock")
+        if (register.Key == ModuleIdentity.ClockKey)
             return field with { Rule = DeadbandRule.Passive };
         // A register with an explicit Kind keeps the Exact rule.
         if (register.Kind != default)

@@ -142,21 +142,21 @@ public sealed class DeviceTypeLayout
     {
         // The project identifier is always listed at address 0 as a U32, whatever the
         // configuration holds.
-        Add("identity/ide", "Идентификатор проекта (ide)", "Идентичность", 0, RegisterType.U32, false, RegisterRole.Data, 1D, string.Empty, ValueKind.Identifier, ConfigPath.Join(root, "ide"));
+        Add(ModuleIdentity.IdeKey, "Идентификатор проекта (ide)", "Идентичность", ModuleIdentity.IdeAddress, RegisterType.U32, false, RegisterRole.Data, 1D, string.Empty, ValueKind.Identifier, ConfigPath.Join(root, "ide"));
 
         if (dto.Identity?.Serial is { Addr: { } serialAddress } serial)
         {
             // Only the exact text "u16" after trimming selects U16. Anything else, including null,
             // is U32.
             var type = serial.Type?.Trim() is "u16" ? RegisterType.U16 : RegisterType.U32;
-            Add("identity/serial", "Заводской номер", "Идентичность", serialAddress, type, false, RegisterRole.Data, 1D, string.Empty, ValueKind.Number, ConfigPath.Join(root, "identity", "serial"));
+            Add(ModuleIdentity.SerialKey, "Заводской номер", "Идентичность", serialAddress, type, false, RegisterRole.Data, 1D, string.Empty, ValueKind.Number, ConfigPath.Join(root, "identity", "serial"));
         }
 
         if (dto.Identity?.Clock is { Addr: { } clockAddress } clock)
         {
             var type = clock.Type?.Trim() is "u16" ? RegisterType.U16 : RegisterType.U32;
             // The unit reads "мин" only when UnitMin is 1, and "×10 мин" otherwise.
-            Add("identity/clock", "Счётчик времени ПЛК", "Идентичность", clockAddress, type, false, RegisterRole.Data, 1D, clock.UnitMin == 1 ? "мин" : "×10 мин", ValueKind.Number, ConfigPath.Join(root, "identity", "clock"));
+            Add(ModuleIdentity.ClockKey, "Счётчик времени ПЛК", "Идентичность", clockAddress, type, false, RegisterRole.Data, 1D, clock.UnitMin == 1 ? "мин" : "×10 мин", ValueKind.Number, ConfigPath.Join(root, "identity", "clock"));
         }
     }
 

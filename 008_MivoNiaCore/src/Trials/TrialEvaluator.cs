@@ -401,7 +401,7 @@ public static partial class TrialEvaluator
         // and rated voltage is within 12 % of 27 V, that is 23.76 V to 30.24 V. Those thresholds
         // carry no row, so their verdicts are NoNorm.
         if (dips.Count == 0 && recoveries.Count == 0
-            && Math.Abs(passport.RatedVoltageV / 27.0 - 1.0) <= 0.12 + 1e-9)
+            && Math.Abs(passport.RatedVoltageV / 27.0 - 1.0) <= NormSet.DcSystemTolerance + 1e-9)
         {
             dips = DcMath.GostStartDips
                 .Select(item => (item.Item1, (NormRow?)null)).ToList();

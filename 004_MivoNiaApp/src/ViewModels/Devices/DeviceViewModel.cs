@@ -576,11 +576,11 @@ public sealed partial class DeviceViewModel : ObservableObject
         // Both timeouts share the range 100…60000 ms and a single error message.
         if (!int.TryParse(ConnectTimeoutMs, NumberStyles.Integer, CultureInfo.InvariantCulture, out var connectTimeout) ||
             !int.TryParse(RequestTimeoutMs, NumberStyles.Integer, CultureInfo.InvariantCulture, out var requestTimeout) ||
-            connectTimeout is < 100 or > 60000 || requestTimeout is < 100 or > 60000)
-        { SettingsError = $"Тайм-ауты: {100}…{60000} мс."; return; }
+            connectTimeout is < DeviceNetworkSettings.MinTimeoutMs or > DeviceNetworkSettings.MaxTimeoutMs || requestTimeout is < DeviceNetworkSettings.MinTimeoutMs or > DeviceNetworkSettings.MaxTimeoutMs)
+        { SettingsError = $"Тайм-ауты: {DeviceNetworkSettings.MinTimeoutMs}…{DeviceNetworkSettings.MaxTimeoutMs} мс."; return; }
         // The poll period is limited to 10…1000 ms.
-        if (!int.TryParse(PollIntervalMs, NumberStyles.Integer, CultureInfo.InvariantCulture, out var poll) || poll is < 10 or > 1000)
-        { SettingsError = $"Период опроса: {10}…{1000} мс."; return; }
+        if (!int.TryParse(PollIntervalMs, NumberStyles.Integer, CultureInfo.InvariantCulture, out var poll) || poll is < DeviceNetworkSettings.MinPollIntervalMs or > DeviceNetworkSettings.MaxPollIntervalMs)
+        { SettingsError = $"Период опроса: {DeviceNetworkSettings.MinPollIntervalMs}…{DeviceNetworkSettings.MaxPollIntervalMs} мс."; return; }
         // Host is checked last, so a numeric error is shown first. It is saved trimmed.
         if (string.IsNullOrWhiteSpace(Host)) { SettingsError = "Укажите IP-адрес или имя устройства."; return; }
         SettingsError = string.Empty;

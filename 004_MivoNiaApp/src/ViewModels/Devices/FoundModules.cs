@@ -175,7 +175,7 @@ internal static class FoundModules
         // Without port data, 502 is stored as null; with it, a control-port endpoint writes no
         // port and the profile's shared port is stored as null.
         if (ports is null)
-            module.Port = endpoint.Port == 502 ? null : endpoint.Port;
+            module.Port = endpoint.Port == DeviceNetworkSettings.DefaultPort ? null : endpoint.Port;
         else if (endpoint.Port != ports.Control.Port)
             module.SharedPort = endpoint.Port == ports.Shared.Port ? null : endpoint.Port;
     }
