@@ -550,7 +550,7 @@ public partial class App : System.Windows.Application
         {
             // The cursor is cleared before the search starts.
             viewModel.Archive.Charts.CursorTime = null;
-            viewModel.Archive.SideTab = 1;
+            viewModel.Archive.SideTab = ArchiveSectionViewModel.SearchTab;
             var search = viewModel.Archive.Search;
             search.Quantity = TriggerRowViewModel.Quantities.First(item =>
                 item.Value == TriggerQuantity.I
@@ -580,7 +580,7 @@ public partial class App : System.Windows.Application
 
         internal void ExportForCustomer()
         {
-            viewModel.Archive.SideTab = 2;
+            viewModel.Archive.SideTab = ArchiveSectionViewModel.ExportTab;
             viewModel.Archive.Export.IsCustomerMode = true;
             // CreateDirectory does nothing when the folder already exists. It must run before the
             // file is written.
@@ -595,7 +595,7 @@ public partial class App : System.Windows.Application
 
         internal void OpenRawExport()
         {
-            viewModel.Archive.SideTab = 2;
+            viewModel.Archive.SideTab = ArchiveSectionViewModel.ExportTab;
             viewModel.Archive.Export.IsRawMode = true;
             if (viewModel.Archive.Export.Sources.LastOrDefault() is { } source)
             {
@@ -616,7 +616,7 @@ public partial class App : System.Windows.Application
 
         internal void OpenEventsTab()
         {
-            viewModel.Archive.SideTab = 0;
+            viewModel.Archive.SideTab = ArchiveSectionViewModel.EventsTab;
         }
 
         internal void ShowExtraLane()

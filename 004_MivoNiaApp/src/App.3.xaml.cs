@@ -26,7 +26,7 @@ public partial class App : Application
         }
         ThemeManager.Apply(ThemeKind.Light);
         viewModel.CurrentSection = "trials";
-        trials.SelectedTab = 2;
+        trials.SelectedTab = TrialsSectionViewModel.LibraryTab;
         trials.LibraryPage = 1;
         // The norms captures are taken only if this norm set exists; otherwise they are skipped
         // silently.
@@ -216,7 +216,7 @@ public partial class App : Application
                 ScrollToStart(detailsWindow);
             }
         }
-        trials.SelectedTab = 1;
+        trials.SelectedTab = TrialsSectionViewModel.ProtocolsTab;
         await Task.Delay(1500);
         if (trials.Archive is { } archive)
         {

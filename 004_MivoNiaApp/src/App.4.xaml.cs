@@ -159,7 +159,7 @@ public partial class App : System.Windows.Application
                 await shot("18d1-trials-events");
                 result.BottomTab = 0;
             }
-            trials.SelectedTab = 1;
+            trials.SelectedTab = TrialsSectionViewModel.ProtocolsTab;
             await Task.Delay(1500);
             await shot("18e-trials-archive");
             if (trials.Archive is { } archive)

@@ -33,7 +33,7 @@ public partial class App : Application
         // Шаг 1: нормы.
         ThemeManager.Apply(ThemeKind.Light);
         viewModel.CurrentSection = "trials";
-        trials.SelectedTab = 2;
+        trials.SelectedTab = TrialsSectionViewModel.LibraryTab;
         trials.LibraryPage = 1;
 
         if (trials.Norms is { } normSets
@@ -221,7 +221,7 @@ public partial class App : Application
             }
 
             // Шаги 8–10: архив и фирменный протокол.
-            trials.SelectedTab = 1;
+            trials.SelectedTab = TrialsSectionViewModel.ProtocolsTab;
             await Task.Delay(1_500);
 
             if (trials.Archive is { } archive)

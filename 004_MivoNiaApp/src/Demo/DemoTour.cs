@@ -9,6 +9,7 @@ using MivoNia.App.ViewModels.Common;
 using MivoNia.App.ViewModels.Groups;
 using MivoNia.App.ViewModels.Groups.Tiles;
 using MivoNia.App.ViewModels.Shell;
+using MivoNia.App.ViewModels.Settings;
 using MivoNia.App.Services;
 using MivoNia.App.Views;
 using MivoNia.Presentation.Tiles;
@@ -712,7 +713,7 @@ internal sealed class DemoTour
             vm =>
             {
                 vm.CurrentSection = "settings";
-                vm.Settings.SelectedTab = 0; // группы и подключения
+                vm.Settings.SelectedTab = SettingsSectionViewModel.GroupsTab; // группы и подключения
             }));
 
         list.Add(new Step("help", "Справка", "Справка — F1: что и где нажать, словарь терминов.",

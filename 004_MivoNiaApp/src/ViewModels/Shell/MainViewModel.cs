@@ -413,14 +413,14 @@ public sealed partial class MainViewModel : ObservableObject, IOverlayHost
     {
         // Alarms tab 0 and journal tab 1 are the same indexes that Tick and UpdateAlarmBanner
         // test.
-        Events.SelectedTab = 0;
+        Events.SelectedTab = AlarmsSectionViewModel.ActiveTab;
         CurrentSection = AlarmsKey;
     }
 
     [RelayCommand]
     private void OpenJournal()
     {
-        Events.SelectedTab = 1;
+        Events.SelectedTab = AlarmsSectionViewModel.JournalTab;
         CurrentSection = AlarmsKey;
     }
 
@@ -441,7 +441,7 @@ public sealed partial class MainViewModel : ObservableObject, IOverlayHost
         CurrentSection = SettingsKey;
         // These settings tab indexes depend on the tab order in the settings section: 0 groups, 1
         // archive, 2 cloud, 4 about.
-        Settings.SelectedTab = 1;
+        Settings.SelectedTab = SettingsSectionViewModel.ArchiveTab;
     }
 
     /// <summary>Меню «Облако» — настройки облака у нас во вкладке «Облако» раздела «Настройки».</summary>
@@ -449,7 +449,7 @@ public sealed partial class MainViewModel : ObservableObject, IOverlayHost
     private void OpenCloudSettings()
     {
         CurrentSection = SettingsKey;
-        Settings.SelectedTab = 2;
+        Settings.SelectedTab = SettingsSectionViewModel.CloudTab;
     }
 
     /// <summary>Меню «О программе» — вкладка раздела «Настройки».</summary>
@@ -457,7 +457,7 @@ public sealed partial class MainViewModel : ObservableObject, IOverlayHost
     private void OpenAbout()
     {
         CurrentSection = SettingsKey;
-        Settings.SelectedTab = 4;
+        Settings.SelectedTab = SettingsSectionViewModel.AboutTab;
     }
 
     /// <summary>Кнопка на вкладке «Группы» — настройка работы выбранной группы.</summary>
@@ -465,7 +465,7 @@ public sealed partial class MainViewModel : ObservableObject, IOverlayHost
     private void OpenGroupEditor()
     {
         CurrentSection = SettingsKey;
-        Settings.SelectedTab = 0;
+        Settings.SelectedTab = SettingsSectionViewModel.GroupsTab;
         if (Groups.SelectedGroup is { } group) Settings.GroupEditor.FocusGroup(group.Id);
     }
 
@@ -527,13 +527,13 @@ public sealed partial class MainViewModel : ObservableObject, IOverlayHost
         Safe("Оборудование", () => Devices.Tick(CurrentSection == EquipmentKey, slow || ticks == 1));
         Safe("Аварии", Alarms.Refresh);
         Safe("Журнал", () => Events.Journal.Refresh(CurrentSection == AlarmsKey
-            && Events.SelectedTab == 1));
+            && Events.SelectedTab == AlarmsSectionViewModel.JournalTab));
         // «Графики» мог остаться открытым в отдельном плавающем окне после переключения раздела;
         // обновлять его — пока окно открыто, а не только в разделе «Графики».
         Safe("Графики", () => Graphs.Tick(CurrentSection == ChartsKey && !Charts.IsArchiveMode || Graphs.IsDetached));
         Safe("Архив", () => Archive.Tick(CurrentSection == ChartsKey && Charts.IsArchiveMode));
         // The trial progress is refreshed actively only on trials tab 0.
-        Safe("Ход испытания", () => TrialHub.Tick(CurrentSection == TrialsKey && Trials.SelectedTab == 0));
+        Safe("Ход испытания", () => TrialHub.Tick(CurrentSection == TrialsKey && Trials.SelectedTab == MivoNia.App.ViewModels.Trials.TrialsSectionViewModel.TrialTab));
         Safe("Испытания", () => Trials.Tick(CurrentSection == TrialsKey));
         Safe("Группы", Settings.GroupEditor.Tick);
         if (slow || ticks == 1) Safe("Запись архива", Settings.Archive.Refresh);
@@ -786,7 +786,7 @@ public sealed partial class MainViewModel : ObservableObject, IOverlayHost
     {
         // На вкладке «Аварии и журнал» список перед глазами — баннер там не нужен.
         var inAlarms = CurrentSection == AlarmsKey
-                       && Events.SelectedTab == 0;
+                       && Events.SelectedTab == AlarmsSectionViewModel.ActiveTab;
         // The banner is hidden while alarm tab 0 is open, and whenever there are no alarms.
         HasAlarmBanner = state.Count > 0 && !inAlarms;
         // With no alarms, the previous banner text is kept; only its visibility changes.
