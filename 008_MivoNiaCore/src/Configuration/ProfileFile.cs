@@ -1,149 +1,340 @@
-using System.Buffers.Text;
-using System.IO.Compression;
+using System.Buffers;
 using System.Security.Cryptography;
+using System.Text;
 using System.Text.Json;
-using System.Text.Json.Serialization;
-using MivoNia.Core.Model;
 
 namespace MivoNia.Core.Configuration;
 
 /// <summary>
-/// Результат загрузки файла профиля: отчёт с диагностикой, а при отсутствии
-/// ошибок — готовый профиль типа прибора с метаданными.
+/// Файл профиля.
+/// Подпись покрывает <c>content</c> в его каноническом виде.
 /// </summary>
-public sealed class ProfileLoadResult
+public static class ProfileFile
 {
-    /// <summary>Результат проверки подписи.</summary>
-    public required Signing.SignatureStatus Signature { get; init; }
-
-    public required ValidationReport Report { get; init; }
-
-    /// <summary>Разобранный контейнер; <c>null</c>, если файл не является контейнером.</summary>
-    public ProfileEnvelope? Envelope { get; init; }
-
-    /// <summary>Содержимое профиля; <c>null</c>, если разобрать его не удалось.</summary>
-    public ProfileContentDto? Content { get; init; }
+    public const string FormatName = "mivonia-profile";
+    public const int CurrentFormatVersion = 2;
+    public const string FileExtension = ".lqprofile";
 
     /// <summary>
-    /// Готовый профиль типа прибора; <c>null</c>, если в материалах есть ошибки
-    /// или загрузка завершилась до компиляции.
+    /// Binds each signature to the format name and version. The prefix is "mivonia-profile/2" plus a
+    /// line feed, 17 bytes, so a signature made under another version does not match.
     /// </summary>
-    public ModuleProfile? Profile { get; init; }
+    private static readonly byte[] SignedPrefix =
+        Encoding.ASCII.GetBytes($"{FormatName}/{CurrentFormatVersion}\n");
 
-    /// <summary>Удалось ли построить профиль типа прибора.</summary>
-    public bool IsLoaded => Profile is not null;
-}
+    private static readonly byte[] Utf8Bom = [0xEF, 0xBB, 0xBF];
 
-/// <summary>
-/// Загрузчик профиля типа прибора.
-///
-/// Цепочка загрузки:
-/// разбор контейнера → проверка формата и версии формата → разбор содержимого →
-/// проверка подписи → проверка предметной области → компиляция.
-///
-/// Подпись проверяется после разбора, но <b>до</b> компиляции.
-/// </summary>
-public static class ProfileLoader
-{
-    /// <summary>Загружает профиль из байтов контейнера.</summary>
-    public static ProfileLoadResult Load(
-        ReadOnlySpan<byte> fileBytes,
-        IEnumerable<Signing.TrustedKey> trustedKeys,
-        string? file = null)
+    /// <summary>
+    /// Null covers both a missing formatVersion and one that is not a 32-bit integer.
+    /// </summary>
+    public static string VersionMessage(int? version) => version switch
     {
-        // Every stage writes into this one report. A stage stops the chain by adding an error,
-        // except signature verification, which always runs.
-        var report = new ValidationReport();
+        null => $"Не задана версия формата профиля. Поддерживается версия {CurrentFormatVersion}.",
+        1 => "Профиль формата 1 не поддерживается: программа читает профили формата 2 " +
+             "(«свободный конфигуратор» — перечисления с ролями и аппараты). Запросите у производителя профиль новой версии.",
+        _ => $"Версия формата {version} не поддерживается. Поддерживается версия {CurrentFormatVersion}.",
+    };
 
-        // A null envelope ends loading at once. The result then carries a default signature status
-        // marked as not checked.
-        var envelope = ProfileFile.ParseEnvelope(fileBytes, report);
-        if (envelope is null)
-            return Failed(report);
-
-        // The version is checked only when the format name matches, so a foreign file yields a
-        // single format error.
-        if (envelope.Format != "mivonia-profile")
-            report.Error("format", $"Неизвестный формат файла «{envelope.Format}». " +
-                                   $"Ожидается профиль «{"mivonia-profile"}».");
-        else if (envelope.FormatVersion != 2)
-            report.Error("formatVersion", ProfileFile.VersionMessage(envelope.FormatVersion));
-
-        // Содержимое разбирается, только если формат и версия формата распознаны.
-        var content = report.HasErrors ? null : ProfileFile.DeserializeContent(envelope, report);
-
-        // Verification runs even when format or content checks failed, so a failed result still
-        // reports the actual signature status. The outcome is carried in the result and is not
-        // written into the report.
-        var signature = Signing.ProfileSignature.Verify(envelope, trustedKeys);
-
-        if (content is null || report.HasErrors)
-            return Failed(report, envelope, content, signature);
-
-        ConfigValidator.Validate(content, report);
-        if (report.HasErrors)
-            return Failed(report, envelope, content, signature);
-
-        var device = ConfigCompiler.TryCompile(content, report);
-        if (device is null)
-            return Failed(report, envelope, content, signature);
-
-        // The fingerprint and canonical form come from the raw content bytes of the envelope, not
-        // from the deserialized DTO.
-        var profile = new ModuleProfile(device,
-            content.Version,
-            content.Issued,
-            ProfileFile.Fingerprint(envelope.ContentBytes),
-            signature,
-            file,
-            ProfileFile.Canonicalize(envelope.ContentBytes),
-            content.IssuedAt);
-
-        return new ProfileLoadResult
+    /// <summary>
+    /// Разбор оболочки без разбора содержимого: format, formatVersion, байты content,
+    /// подпись. Комментарии вне content допускаются.
+    /// </summary>
+    public static ProfileEnvelope? ParseEnvelope(ReadOnlySpan<byte> fileBytes, ValidationReport report)
+    {
+        // A leading UTF-8 byte order mark is tolerated and dropped, so later offsets count from
+        // the first byte after it.
+        if (fileBytes.StartsWith(Utf8Bom)) fileBytes = fileBytes[Utf8Bom.Length..];
+        if (fileBytes.IsEmpty)
         {
-            Report = report,
-            Envelope = envelope,
-            Content = content,
-            Profile = profile,
-            Signature = signature,
-        };
-    }
+            report.Error(string.Empty, "Файл профиля пуст.");
+            return null;
+        }
 
-    /// <summary>Загружает профиль из файла.</summary>
-    public static ProfileLoadResult LoadFile(string path, IEnumerable<Signing.TrustedKey> trustedKeys)
-    {
-        byte[] bytes;
+        // The reader treats the whole span as the final block, so Skip can pass over an entire
+        // nested value.
+        var reader = new Utf8JsonReader(fileBytes, new JsonReaderOptions
+        {
+            CommentHandling = JsonCommentHandling.Skip,
+            AllowTrailingCommas = true,
+        });
+
+        string? format = null;
+        int? version = null;
+        byte[]? contentBytes = null;
+        SignatureDto? signature = null;
+        int contentLine = 0;
+
         try
         {
-            // Only I/O and access errors become a report entry. Any other exception propagates to
-            // the caller.
-            bytes = File.ReadAllBytes(path);
+            if (!reader.Read() || reader.TokenType != JsonTokenType.StartObject)
+            {
+                report.Error(string.Empty, "Файл профиля должен содержать объект JSON.");
+                return null;
+            }
+
+            // The loop stops at the first token that is not a property name, normally the closing
+            // brace. For a repeated property the last occurrence wins.
+            while (reader.Read() && reader.TokenType == JsonTokenType.PropertyName)
+            {
+                var name = reader.GetString()!;
+                reader.Read();
+                switch (name)
+                {
+                    case "format":
+                        format = reader.TokenType == JsonTokenType.String ? reader.GetString() : null;
+                        // Skip does nothing on a scalar and steps over an array or object, leaving
+                        // the reader on the value's last token.
+                        if (reader.TokenType != JsonTokenType.String) reader.Skip();
+                        break;
+                    case "formatVersion":
+                        // A number outside the Int32 range yields null rather than an exception,
+                        // and VersionMessage then reports it.
+                        version = reader.TokenType == JsonTokenType.Number && reader.TryGetInt32(out var v)
+                            ? v : null;
+                        if (reader.TokenType is JsonTokenType.StartObject or JsonTokenType.StartArray)
+                            reader.Skip();
+                        break;
+                    case "content":
+                        if (reader.TokenType != JsonTokenType.StartObject)
+                        {
+                            report.Error("content", "Раздел content должен быть объектом.");
+                            reader.Skip();
+                            break;
+                        }
+                        // Content bytes are cut from the file exactly as they stand, so the
+                        // signature is checked against that text, not a reserialization.
+                        var start = (int)reader.TokenStartIndex;
+                        // Zero-based: content whose opening brace is on the fourth line gives 3.
+                        contentLine = CountLines(fileBytes[..start]);
+                        reader.Skip();
+                        var end = (int)reader.BytesConsumed;
+                        contentBytes = fileBytes[start..end].ToArray();
+                        if (HasComments(contentBytes))
+                            // Комментарий внутри content попал бы в его текст и изменил
+                            // подписываемые байты.
+                            report.Error("content", "В разделе content комментарии недопустимы: " +
+                                "его подпись не различает переводов строк.");
+                        break;
+                    case "signature":
+                        if (reader.TokenType != JsonTokenType.Null)
+                            signature = JsonSerializer.Deserialize<SignatureDto>(ref reader, ConfigJson.ReadOptions);
+                        break;
+                    default:
+                        // Unknown properties are reported but do not stop parsing. The envelope is
+                        // still returned, so callers must check the report.
+                        report.Error(string.Empty, $"Неизвестное свойство верхнего уровня «{name}».");
+                        reader.Skip();
+                        break;
+                }
+            }
         }
-        catch (Exception ex) when (ex is IOException or UnauthorizedAccessException)
+        catch (JsonException ex)
         {
-            var report = new ValidationReport();
-            // An empty path marks an error about the file as a whole rather than about a field.
-            report.Error(string.Empty, $"Не удалось прочитать файл профиля «{path}»: {ex.Message}");
-            return Failed(report);
+            report.Error(string.Empty, ConfigJson.Describe(ex, 0));
+            return null;
         }
 
-        return Load(bytes, trustedKeys, path);
+        return new ProfileEnvelope
+        {
+            Format = format,
+            FormatVersion = version,
+            ContentBytes = contentBytes,
+            Signature = signature,
+            ContentLine = contentLine,
+        };
     }
 
     /// <summary>
-    /// This never sets Profile, so IsLoaded is false for every failed result.
+    /// Чтение раздела content из разобранной оболочки.
     /// </summary>
-    private static ProfileLoadResult Failed(
-        ValidationReport report,
-        ProfileEnvelope? envelope = null,
-        ProfileContentDto? content = null,
-        Signing.SignatureStatus? signature = null)
-        => new()
+    public static ProfileContentDto? DeserializeContent(ProfileEnvelope envelope,
+        ValidationReport report)
+    {
+        if (envelope.ContentBytes is null)
         {
-            Report = report,
-            Envelope = envelope,
-            Content = content,
-            Signature = signature ?? new Signing.SignatureStatus(
-                Signing.SignatureState.Missing, null, "Подпись не проверялась."),
-        };
+            report.Error("content", "В файле отсутствует раздел content.");
+            return null;
+        }
+
+        try
+        {
+            return JsonSerializer.Deserialize<ProfileContentDto>(envelope.ContentBytes,
+                       ConfigJson.ReadOptions)
+                   ?? throw new JsonException("Пустой content.");
+        }
+        catch (JsonException ex)
+        {
+            report.Error("content", ConfigJson.Describe(ex, envelope.ContentLine));
+            return null;
+        }
+    }
+
+    /// <summary>
+    /// Байты раздела content в том виде, в каком их записывает <see cref="Write"/>.
+    /// </summary>
+    public static byte[] SerializeContent(ProfileContentDto content)
+    {
+        // Going through Write and ParseEnvelope yields the very bytes a saved file will hold, so a
+        // signature over them matches what a reader later extracts.
+        var file = Write(content, null);
+        var report = new ValidationReport();
+        return ParseEnvelope(file, report)?.ContentBytes
+               ?? throw new InvalidOperationException("Не удалось выделить content из сформированного файла.");
+    }
+
+    public static byte[] Write(ProfileContentDto content, SignatureDto? signature)
+    {
+        ArgumentNullException.ThrowIfNull(content);
+        var buffer = new ArrayBufferWriter<byte>();
+        using (var writer = new Utf8JsonWriter(buffer, ConfigJson.WriterOptions))
+        {
+            writer.WriteStartObject();
+            writer.WriteString("format", FormatName);
+            writer.WriteNumber("formatVersion", CurrentFormatVersion);
+            writer.WritePropertyName("content");
+            JsonSerializer.Serialize(writer, content, ConfigJson.WriteOptions);
+            if (signature is not null)
+            {
+                writer.WritePropertyName("signature");
+                JsonSerializer.Serialize(writer, signature, ConfigJson.WriteOptions);
+            }
+            writer.WriteEndObject();
+        }
+        // The trailing line break follows the platform, so file bytes can differ between systems
+        // while the canonical content does not.
+        return AppendNewLine(buffer.WrittenSpan);
+    }
+
+    /// <summary>Запись с содержимым, оставленным как текст.</summary>
+    public static byte[] WriteRaw(ReadOnlySpan<byte> contentBytes, SignatureDto? signature)
+    {
+        var buffer = new ArrayBufferWriter<byte>();
+        using (var writer = new Utf8JsonWriter(buffer, ConfigJson.WriterOptions))
+        {
+            writer.WriteStartObject();
+            writer.WriteString("format", FormatName);
+            writer.WriteNumber("formatVersion", CurrentFormatVersion);
+            writer.WritePropertyName("content");
+            // Content is embedded verbatim so its signed text is kept; WriteRawValue still rejects
+            // malformed JSON.
+            writer.WriteRawValue(contentBytes);
+            if (signature is not null)
+            {
+                writer.WritePropertyName("signature");
+                JsonSerializer.Serialize(writer, signature, ConfigJson.WriteOptions);
+            }
+            writer.WriteEndObject();
+        }
+        var result = AppendNewLine(buffer.WrittenSpan);
+
+        // Самопроверка: записанный content должен читаться вновь и иметь ту же каноническую форму.
+        var verify = new ValidationReport();
+        // The comparison uses canonical form, so differing indentation passes but any other change
+        // throws.
+        var envelope = ParseEnvelope(result, verify);
+        if (envelope?.ContentBytes is null
+            || !Canonicalize(envelope.ContentBytes).AsSpan().SequenceEqual(Canonicalize(contentBytes)))
+            throw new InvalidOperationException("Содержимое файла изменилось при записи.");
+
+        return result;
+    }
+
+    /// <summary>
+    /// Байты, которые покрывает подпись: служебная строка версии формата
+    /// и каноническая форма раздела <c>content</c>.
+    /// </summary>
+    public static byte[] SignedMessage(ReadOnlySpan<byte> contentBytes)
+    {
+        // For content {"a":1} (7 bytes) the message is 17 + 7 = 24 bytes.
+        var canonical = Canonicalize(contentBytes);
+        var result = new byte[SignedPrefix.Length + canonical.Length];
+        SignedPrefix.CopyTo(result, 0);
+        canonical.CopyTo(result, SignedPrefix.Length);
+        return result;
+    }
+
+    /// <summary>
+    /// Печатный отпечаток байтов: первые 8 шестнадцатеричных знаков SHA-256
+    /// от канонической формы.
+    /// </summary>
+    public static string Fingerprint(ReadOnlySpan<byte> contentBytes)
+        => Convert.ToHexStringLower(SHA256.HashData(Canonicalize(contentBytes)))[..8];
+
+    /// <summary>
+    /// Каноническая форма JSON для подписи: без пробелов и переводов строк между
+    /// значениями. Строковые значения и имена подписываются как есть.
+    /// </summary>
+    public static byte[] Canonicalize(ReadOnlySpan<byte> json)
+    {
+        // The output is never longer than the input, so one buffer of that size is enough and is
+        // trimmed at the end.
+        var output = new byte[json.Length];
+        var length = 0;
+        var inString = false;
+        var escaped = false;
+
+        // Only whitespace is removed. Key order, number spelling and escapes stay as written, so
+        // {"b":1,"a":2} and {"a":2,"b":1} sign differently. Both CR and LF are dropped, so CRLF
+        // and LF text canonicalize alike.
+        foreach (var b in json)
+        {
+            if (inString)
+            {
+                output[length++] = b;
+                // An escaped byte never changes state: \" inside a string does not end it, but \\
+                // followed by a quote does.
+                if (escaped)
+                    escaped = false;
+                else if (b == (byte)'\\')
+                    escaped = true;
+                else if (b == (byte)'"')
+                    inString = false;
+                continue;
+            }
+
+            // Пробельные символы вне строк смысла не несут.
+            if (b is (byte)'\t' or (byte)'\n' or (byte)'\r' or (byte)' ')
+                continue;
+
+            output[length++] = b;
+            if (b == (byte)'"') inString = true;
+        }
+
+        return output.AsSpan(0, length).ToArray();
+    }
+
+    /// <summary>
+    /// Есть ли в тексте комментарии JSON.
+    /// </summary>
+    private static bool HasComments(byte[] content)
+    {
+        // Comments must be allowed here so they surface as tokens; with Skip they would be
+        // invisible.
+        var reader = new Utf8JsonReader(content, new JsonReaderOptions
+        {
+            CommentHandling = JsonCommentHandling.Allow,
+            AllowTrailingCommas = true,
+        });
+        while (reader.Read())
+            if (reader.TokenType == JsonTokenType.Comment)
+                return true;
+        return false;
+    }
+
+    private static int CountLines(ReadOnlySpan<byte> bytes)
+    {
+        var count = 0;
+        foreach (var b in bytes)
+            if (b == (byte)'\n') count++;
+        return count;
+    }
+
+    private static byte[] AppendNewLine(ReadOnlySpan<byte> json)
+    {
+        var eol = Encoding.UTF8.GetBytes(Environment.NewLine);
+        var result = new byte[json.Length + eol.Length];
+        json.CopyTo(result);
+        eol.CopyTo(result.AsSpan(json.Length));
+        return result;
+    }
 }
