@@ -20,7 +20,7 @@ namespace MivoNia.App;
 
 public partial class App : Application
 {
-    private async Task RunTrialSnapshotAsync(MainViewModel viewModel, string directory, Func<string, Task> shot)
+    private async Task RunAerodromeTrialSnapshotAsync(MainViewModel viewModel, string directory, Func<string, Task> shot)
     {
         var trials = viewModel.Trials;
         // Nothing is captured and the theme is left untouched when there is no trial service or no

@@ -17,7 +17,7 @@ namespace MivoNia.App;
 
 public partial class App : Application
 {
-    private async Task DebugTrialBatteryDischargeAsync(MainViewModel viewModel, string directory, Func<string, Task> shot)
+    private async Task RunBatteryTrialSnapshotAsync(MainViewModel viewModel, string directory, Func<string, Task> shot)
     {
         var trials = viewModel.Trials;
         // Without a trial service or a selected group, the method returns before any screenshot is

@@ -13,7 +13,7 @@ public partial class App : Application
     /// Самопроверка интерфейса на испытании источника 27 В: проходит разделы испытаний, запускает испытание,
     /// сама подтверждает паузу подтверждения и снимает кадры каждого этапа; протокол сохраняется в PDF и DOCX.
     /// </summary>
-    private async Task RunSnapshotAsync(MainViewModel viewModel, Func<string, Task> shot, string directory)
+    private async Task RunDcTrialSnapshotAsync(MainViewModel viewModel, Func<string, Task> shot, string directory)
     {
         var trials = viewModel.Trials;
         var groups = viewModel.Groups.SelectedGroup?.Group;

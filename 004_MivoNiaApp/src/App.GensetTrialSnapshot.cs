@@ -22,7 +22,7 @@ namespace MivoNia.App;
 
 public partial class App : System.Windows.Application
 {
-    private async Task RunGlobalTripSnapshotDemoAsync(MainViewModel viewModel, Func<string, Task> shot, string directory)
+    private async Task RunGensetTrialSnapshotAsync(MainViewModel viewModel, Func<string, Task> shot, string directory)
     {
         var trials = viewModel.Trials;
         // The whole walkthrough is skipped unless runtime trials, a launch view and a selected

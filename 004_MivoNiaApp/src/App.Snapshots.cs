@@ -39,9 +39,9 @@ public partial class App : System.Windows.Application
         // The window publishes its real layout size only a while after it is shown.
         await Task.Delay(2500);
         if (tour) await DemoTour.SnapshotAsync(mainWindow!, viewModel, directory);
-        else if (battery) await DebugTrialBatteryDischargeAsync(viewModel, directory, ShotAsync);
-        else if (direct) await RunSnapshotAsync(viewModel, ShotAsync, directory);
-        else if (aerodrome) await RunTrialSnapshotAsync(viewModel, directory, ShotAsync);
+        else if (battery) await RunBatteryTrialSnapshotAsync(viewModel, directory, ShotAsync);
+        else if (direct) await RunDcTrialSnapshotAsync(viewModel, ShotAsync, directory);
+        else if (aerodrome) await RunAerodromeTrialSnapshotAsync(viewModel, directory, ShotAsync);
         else
         {
             // Самопроверка § 5.6: прямая команда уставки до первого кадра. The sign of the reactive
@@ -89,7 +89,7 @@ public partial class App : System.Windows.Application
                 await ShotAsync($"{index + 1:00}-{steps[index].Method.Name}");
             }
 
-            if (trial) await RunGlobalTripSnapshotDemoAsync(viewModel, ShotAsync, directory);
+            if (trial) await RunGensetTrialSnapshotAsync(viewModel, ShotAsync, directory);
         }
 
         closeConfirmed = true;
