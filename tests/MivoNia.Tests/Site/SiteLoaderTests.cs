@@ -5,7 +5,7 @@ namespace MivoNia.Tests.Site;
 
 public class SiteLoaderTests
 {
-    /// <summary>The demo module's data folder as the App ships it (004_MivoNiaApp/demo).</summary>
+    /// <summary>The demo module's data folder as the App ships it (MivoNia.App/demo).</summary>
     internal static string DemoRoot => Path.Combine(AppContext.BaseDirectory, "demo", "nm250");
 
     /// <summary>Loads a data folder laid out as the App's (Settings/site.json, Profiles) against the production keys.</summary>
